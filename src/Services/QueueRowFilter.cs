@@ -1,0 +1,36 @@
+using ObnoTra.Models;
+
+namespace ObnoTra.Services;
+
+/// <summary>Kuyruk satırlarını durum ve arama metniyle filtreler.</summary>
+public static class QueueRowFilter
+{
+    public const string All = "All";
+    /// <summary>Henüz bitmemiş (Failed/Skipped/Matched) kayıtları gösterir.</summary>
+    public const string Unfinished = "Unfinished";
+
+    /// <summary>
+    /// Null, empty or All match any status. Other values must equal the enum name exactly, and
+    /// search matches file, site or message ignoring case.
+    /// </summary>
+    public static bool Matches(TransferItem it, string? statusFilter, string? search)
+    {
+        // Unfinished covers Failed, Skipped and Matched only.
+        if (statusFilter == Unfinished)
+        {
+            if (it.Status is not (TransferStatus.Failed or TransferStatus.Skipped or TransferStatus.Matched))
+                return false;
+        }
+        else if (!string.IsNullOrEmpty(statusFilter) && statusFilter != All
+                 && it.Status.ToString() != statusFilter)
+        {
+            return false;
+        }
+        if (!string.IsNullOrEmpty(search)
+            && !(it.FileName.Contains(search, StringComparison.OrdinalIgnoreCase)
+                 || it.SiteName.Contains(search, StringComparison.OrdinalIgnoreCase)
+                 || it.Message.Contains(search, StringComparison.OrdinalIgnoreCase)))
+            return false;
+        return true;
+    }
+}
