@@ -5,20 +5,6 @@ using System.Windows.Input;
 
 namespace ObnoTra.Services
 {
-    /// <summary>
-    /// One action's key binding. Default and Norton hold the gesture text for each scheme, and an
-    /// empty string leaves the action unassigned in that scheme.
-    /// </summary>
-    public sealed record ShortcutDef(
-        string Id,
-        string Title,
-        string Group,
-        ShortcutScope Scope,
-        string Default,
-        string Norton,
-        string HeaderKey,
-        string MenuKey);
-
     public static class Shortcuts
     {
         /// <summary>

@@ -38,8 +38,6 @@ public enum ShortcutScope { Window, Pane, Both }
 
 public enum SiteGroup { Servers, Cloud, Web, Panel }
 
-public enum SiteNodeKind { Group, Folder, Site }
-
 public enum SizeFormat { Adaptive, Kilobytes, Bytes }
 
 public enum SkipReason { None, NameCollision }

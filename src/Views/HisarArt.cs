@@ -330,5 +330,3 @@ public sealed class HisarArt : FrameworkElement
         target.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, d));
     }
 }
-
-public enum HisarArtKind { Remote, Search, Folder, Queue, Lock }

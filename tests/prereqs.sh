@@ -1,0 +1,18 @@
+#!/usr/bin/env bash
+# Installs what the tests need: real local servers (FTP/FTPS, SFTP, WebDAV, S3, Azure Blob).
+# Idempotent: installs only what is missing; apt-get update runs at most once.
+set -euo pipefail
+export DEBIAN_FRONTEND=noninteractive
+
+apt_pkgs=(python3-pyftpdlib python3-openssl openssh-server openssh-client rclone)
+missing=()
+for p in "${apt_pkgs[@]}"; do
+  dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q "install ok installed" || missing+=("$p")
+done
+if ((${#missing[@]})); then
+  apt-get update -qq
+  apt-get install -y -qq --no-install-recommends "${missing[@]}" >/dev/null
+fi
+
+command -v azurite >/dev/null 2>&1 || npm install -g --silent azurite >/dev/null
+command -v moto_server >/dev/null 2>&1 || { echo "moto_server missing (comes with the machine's Python)" >&2; exit 1; }
