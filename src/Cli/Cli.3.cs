@@ -33,7 +33,7 @@ public static partial class Cli
             SkipSameSize = !a.Flag("--no-skip"),
             DestCaseInsensitive = MigrateOptions.IsCaseInsensitive(dst.Protocol),
             Exclude = ex is null ? null
-                : GalnozoIgnore.Parse(string.Join("\n", ex.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)), caseInsensitive: false),
+                : GalnozoIgnore.Parse(string.Join("\n", ex.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))),
         };
         await using var source = await ConnectAsync(src, ct);
         await using var dest = await ConnectAsync(dst, ct);

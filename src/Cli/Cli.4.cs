@@ -50,7 +50,7 @@ public static partial class Cli
         // --no-safe-upload turns off both safe-upload settings. Otherwise the FTP, FTP-explicit
         // and FTPS protocols always get SafeUploadFtp forced on.
         if (a.Flag("--no-safe-upload")) { App.Settings.SafeUpload = false; App.Settings.SafeUploadFtp = false; }
-        else if (s.Protocol is Protocol.Ftp or Protocol.FtpEplain or Protocol.Ftps) App.Settings.SafeUploadFtp = true;
+        else if (s.Protocol is Protocol.Ftp or Protocol.FtpsExplicit or Protocol.FtpsImplicit) App.Settings.SafeUploadFtp = true;
         bool strict = !a.Flag("--no-safe-upload");
         local = LocalRootChecked(local);
         string pw = _passwords.GetValueOrDefault(s, "");

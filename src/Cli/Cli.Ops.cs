@@ -2,13 +2,9 @@ using System.Collections.Concurrent;
 using ObnoTra.Models;
 using ObnoTra.Services;
 using ObnoTra.Services.Remote;
-using ObnoTra.Services.Remote.Providers;
-using ObnoTra.Services.Remote.Providers.Ftp;
-using ObnoTra.Services.Sync;
-using ObnoTra.Services.Tls;
 using static ObnoTra.Services.L10n;
 using SshNetKeyboardInteractiveAuthenticationMethod = Renci.SshNet.KeyboardInteractiveAuthenticationMethod;
-using SshNetKeyboardInteractiveAuthenticationPrompt = Renci.SshNet.AuthenticationPrompt;
+using SshNetKeyboardInteractiveAuthenticationPrompt = Renci.SshNet.Common.AuthenticationPrompt;
 
 namespace ObnoTra.Cli;
 

@@ -339,7 +339,7 @@ public static partial class Cli
             CancellationToken ct) =>
             Inner.ExecuteRawAsync(command, ct);
 
-        public Task<(string Algorithm, string Hex)?> TryGetChecksumAsync(
+        public Task<(string Algorithm, string Value)?> TryGetChecksumAsync(
                 string path, CancellationToken ct) =>
             Inner.TryGetChecksumAsync(path, ct);
 

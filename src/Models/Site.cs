@@ -39,7 +39,7 @@ public class Site
     public bool RouteNeedsSetup { get; set; }
     public ConnectionMode Mode { get; set; } = ConnectionMode.Passive;
     public TransferMode TransferType { get; set; } = TransferMode.Auto;
-    public LoginMethod Login { get; set; } = LoginMethod.UsePassword;
+    public LoginMethod Login { get; set; } = LoginMethod.Normal;
     public int MaxConnections { get; set; }
     public bool AcceptAnyCertificate { get; set; }
     public bool AllowServerCommands { get; set; }

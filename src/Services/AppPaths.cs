@@ -173,7 +173,7 @@ public static class AppPaths
         var path = Path.Combine(HashTempDir, prefix + Guid.NewGuid().ToString("N"));
         // CreateNew fails if the file already exists. The empty block closes the handle at once
         // and leaves an empty file reserved at the path.
-        using (var reservation = LocalStaging.OpenDownloadFile(path, FileMode.CreateNew))
+        using (var reservation = LocalStaging.OpenDownloadFile(path, FileMode.CreateNew, FileShare.None, 4096))
         { }
         return path;
     }

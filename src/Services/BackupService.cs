@@ -513,7 +513,7 @@ public static class BackupService
                     // The pin is checked again before every delete, and the path must still
                     // resolve under it.
                     if (!LocalRootPin.Verify(deleteBase, rootPin, out var pinSorun) ||
-                        LocalRootPin.ValidateUnderPin(deleteBase, rootPin!, a.path, dirTail: true,
+                        LocalRootPin.ValidateUnderPin(deleteBase, rootPin!, a.path, true,
                             out pinSorun) is null)
                     {
                         complete = false;

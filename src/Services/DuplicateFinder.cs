@@ -111,7 +111,7 @@ public static class DuplicateFinder
     {
         // A server checksum avoids downloading the whole file.
         var cs = await client.TryGetChecksumAsync(path, ct).ConfigureAwait(false);
-        if (cs != null) return $"{cs.Value.Algo}:{cs.Value.Value}";
+        if (cs != null) return $"{cs.Value.Algorithm}:{cs.Value.Value}";
         string tmp = Path.Combine(AppPaths.DupTempDir, Guid.NewGuid().ToString("N")[..12] + ".bin");
         try
         {

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using ICSharpCode.AvalonEdit.Highlighting;
 
 namespace ObnoTra.Services;
 

@@ -306,7 +306,7 @@ public sealed class EditorService : IDisposable
 
     /// <summary>Yerel dosyayı uzak yola, yazma kilidi altında yükler.</summary>
     internal static Task SaveUploadAsync(IRemoteClient client, string local, string remotePath)
-        => RemoteWriteLocks.UploadLockedAsync(client, local, remotePath);
+        => RemoteWriteLocks.UploadLockedAsync(client, local, remotePath, null, CancellationToken.None);
 
     private async Task<bool> UploadBack(Session session, string local, string remotePath)
     {

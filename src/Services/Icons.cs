@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+#if WINDOWS
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
+#endif
 
 namespace ObnoTra.Services;
 
@@ -93,6 +95,7 @@ public static class Icons
     /// <summary>Geçerli set "piksel" (özel piksel font) mi?</summary>
     public static bool IsPixel => Current == PikselCode;
 
+#if WINDOWS
     /// <summary>Piksel seti etkinken yazı boyutunu 16'nın katına oturtan ve keskin (aliased) çizimi açan attached property.</summary>
     public static readonly DependencyProperty PixelProperty =
         DependencyProperty.RegisterAttached("Pixel", typeof(bool), typeof(Icons),
@@ -111,9 +114,11 @@ public static class Icons
     public static bool GetPixel(DependencyObject o) => (bool)o.GetValue(PixelProperty);
     public static void SetPixel(DependencyObject o, bool v) => o.SetValue(PixelProperty, v);
 
+#endif
     /// <summary>Piksel-set boyutunu 16'nın tam katına (en az 16) oturtur.</summary>
     public static double SnapSize(double size) => Math.Max(16, Math.Round(size / 16.0) * 16.0);
 
+#if WINDOWS
     /// <summary>
     /// Elements other than TextBlock, Control and TextElement return null and are left untouched by
     /// pixel sizing.
@@ -187,8 +192,10 @@ public static class Icons
         }
     }
 
+#endif
     public static string Current { get; private set; } = "fluent";
 
+#if WINDOWS
     /// <summary>Yeni bir ikon takımı uygular ve bağlı her şeyi canlı yeniden çizdirir.</summary>
     public static void Apply(string set)
     {
@@ -216,14 +223,17 @@ public static class Icons
         _dict = dict;
     }
     private static ResourceDictionary? _dict;
+#endif
     public const string PikselCode = "piksel";
     public const string ConnectKey = "Icon.Connect";
+#if WINDOWS
     /// <summary>
     /// FirstOrDefault on a tuple array gives a default tuple whose Fonts is null, so ?? falls back
     /// to the first set's fonts.
     /// </summary>
     public static FontFamily Font => Themes.Family(Sets.FirstOrDefault(s => s.Id == Current).Fonts ?? Sets[0].Fonts);
 
+#endif
     /// <summary>Fluent kodunu geçerli takımın karşılığına çevirir.</summary>
     public static string G(string fluent) => Current == "fluent" || Current == PikselCode || fluent.Length == 0
         ? fluent
@@ -235,6 +245,7 @@ public static class Icons
     public static string? Key(string fluent) => fluent.Length > 0 && Map.ContainsKey(fluent[0])
         ? "Icon." + ((int)fluent[0]).ToString("X4") : null;
 
+#if WINDOWS
     /// <summary>Kod-içi atama: bilinen ikonu canlı bağla, bilinmeyeni düz yaz (ve fontu ikon yap).</summary>
     public static TextBlock Bind(TextBlock tb, string fluent)
     {
@@ -261,4 +272,5 @@ public static class Icons
         return cc;
     }
 
+#endif
 }

@@ -4,11 +4,13 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
+#if WINDOWS
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Documents;
+#endif
 
 namespace ObnoTra.Services;
 
@@ -105,6 +107,7 @@ public static class L10n
 
     public static int Count => _map.Count;
 
+#if WINDOWS
     /// <summary>Bir pencere ya da UserControl ağacını gezip metinleri çevirir. Eşleşmeyen metin değişmeden kalır.</summary>
     public static void Apply(DependencyObject root)
     {
@@ -165,4 +168,5 @@ public static class L10n
         foreach (var c in LogicalTreeHelper.GetChildren(d))
             if (c is DependencyObject child && !(d is ItemsControl ic2 && ic2.ItemsSource == null && ic2.Items.Contains(c))) Walk(child);
     }
+#endif
 }

@@ -16,7 +16,7 @@ namespace ObnoTra.Services;
 public static class Motw
 {
     /// Yol DOĞRULAMASI (LocalPathSafety) burada yapılır; doğrulanamayan yola Zone.Identifier yazılmaz.
-    public static void MarkIfSafe(string root, string path, Site site)
+    public static void MarkIfSafe(string? root, string path, Site? site = null)
     {
         // Zone.Identifier is an NTFS alternate data stream, so marking is skipped entirely on
         // other platforms.
@@ -43,7 +43,7 @@ public static class Motw
     }
 
     /// <summary>Ayar açıksa dosyayı İnternet bölgesi olarak işaretler; başarılıysa true.</summary>
-    public static bool Mark(string localPath, Site site)
+    public static bool Mark(string localPath, Site? site = null)
     {
         if (!OperatingSystem.IsWindows()) return false;
         try

@@ -57,7 +57,7 @@ public static class ProxyResolver
         return new(s.ProxyType, s.ProxyHost.Trim(), s.ProxyPort, s.ProxyUser ?? "", s.ProxyPass ?? "");
     }
 
-    private static bool IsFtp(Protocol p) => p is Protocol.Ftp or Protocol.Ftps or Protocol.Ftpes;
+    private static bool IsFtp(Protocol p) => p is Protocol.Ftp or Protocol.FtpsExplicit or Protocol.FtpsImplicit;
 
     /// <summary>Siteye özel proxy'yi doğrular ve çözer; geçersiz tür, sunucu, port, kullanıcı adı ya da parolada ProxyConfigException atar.</summary>
     private static Resolved Custom(SiteProxy p, Site site)

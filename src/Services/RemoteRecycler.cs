@@ -151,8 +151,9 @@ public sealed class RemoteRecycler
                 "<IfModule !mod_authz_core.c>\n" +
                 "Deny from all\n" +
                 "</IfModule>\n", ct).ConfigureAwait(false);
-            // allowOverwrite is false, so an .htaccess already in the root is never replaced.
-            await _c.UploadAsync(tmp, Root + "/.htaccess", null, ct, allowOverwrite: false).ConfigureAwait(false);
+            // An .htaccess already in the root is never replaced.
+            if (!await _c.FileExistsAsync(Root + "/.htaccess", ct).ConfigureAwait(false))
+                await _c.UploadAsync(tmp, Root + "/.htaccess", null, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex)

@@ -1,4 +1,3 @@
-using ObnoTra.Helpers;
 
 namespace ObnoTra.Services;
 

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text;
+using ObnoTra.Services.Remote;
 
 namespace ObnoTra.Services;
 

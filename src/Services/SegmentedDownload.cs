@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
-using ObnoTra.Helpers;
 using ObnoTra.Models;
 using ObnoTra.Services.Remote;
 
@@ -125,11 +124,11 @@ public static class SegmentedDownload
         // anything behind.
         if (!FitsOnDisk(localPath, size, out var free))
             throw new IOException(string.Format(L10n.T("'{0}' için yerel diskte yer yok ({1} gerekli, {2} boş)."),
-                name, Formatter.Size(size), Formatter.Size(free)));
+                name, Format.Size(size), Format.Size(free)));
         log?.Invoke(LogLevel.Info, string.Format(L10n.T("'{0}' parçalı yöntemle indiriliyor ({1} bağlantı)."), name, segments));
 
         // The partial file sits beside the target, so the final move stays in the same directory.
-        var dest = Path.Combine(dir!, PartialStore.ForName(name));
+        var dest = LocalStaging.PathFor(localPath);
         var ranges = Split(size, segments);
 
         try
@@ -253,7 +252,7 @@ public static class SegmentedDownload
         if (lastErr is not null)
             throw new IOException(string.Format(L10n.T("'{0}' yerleştirilemedi (dosya kilitli)."), Path.GetFileName(localPath)), lastErr);
 
-        log?.Invoke(LogLevel.Ok, string.Format(L10n.T("'{0}' indirildi (parçalı, {1} bağlantı)."), Path.GetFileName(remotePath), segments));
+        log?.Invoke(LogLevel.Info, string.Format(L10n.T("'{0}' indirildi (parçalı, {1} bağlantı)."), Path.GetFileName(remotePath), segments));
         return true;
     }
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ObnoTra.Common;
 using ObnoTra.Models;
 using ObnoTra.Services.Remote;
 
@@ -432,10 +431,12 @@ namespace ObnoTra.Services
             // a lookup.
             if (!L10n.Available.Any(a => a.Code == incoming.Language))
                 incoming.Language = current.Language;
+#if WINDOWS
             if (incoming.Theme is not ("System" or "SystemDark" or "SystemLight")
                 && Themes.Find(incoming.Theme) == null)
                 incoming.Theme = current.Theme;
-            if (incoming.IconSet != "Auto" && !Icons.Sets.Any(s => s.Code == incoming.IconSet))
+#endif
+            if (incoming.IconSet != "Auto" && !Icons.Sets.Any(s => s.Id == incoming.IconSet))
                 incoming.IconSet = current.IconSet;
         }
     }

@@ -115,7 +115,7 @@ namespace ObnoTra.Services
         /// PaneFunctionKeys never return it.
         /// </summary>
         public static bool IsPane(ShortcutDef d) =>
-            d.Scope is ShortcutScope.Pane or ShortcutScope.PaneOnly;
+            d.Scope is ShortcutScope.Pane;
 
         public static bool IsWindow(ShortcutDef d) =>
             d.Scope is ShortcutScope.Window or ShortcutScope.Both;

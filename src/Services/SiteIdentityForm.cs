@@ -1,5 +1,6 @@
 using ObnoTra.Models;
 using ObnoTra.Services.Remote;
+using ObnoTra.Views;
 
 namespace ObnoTra.Services;
 

@@ -1,4 +1,5 @@
 using ObnoTra.Models;
+using ObnoTra.Views;
 
 namespace ObnoTra.Services;
 

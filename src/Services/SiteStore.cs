@@ -279,7 +279,7 @@ public class SiteStore
         s.ClientCertPasswordProtected = null;
         SiteOptions.StripSecrets(s);
         // Without its secret the login cannot run unattended.
-        if (hadMaterial && s.Login == LoginMethod.Auto) s.Login = LoginMethod.Ask;
+        if (hadMaterial && s.Login == LoginMethod.Normal) s.Login = LoginMethod.Ask;
         return hadMaterial;
     }
 

@@ -1,11 +1,5 @@
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Media;
 using ObnoTra.Models;
 using ObnoTra.Services;
-using Brushes = System.Windows.Media.Brushes;
 
 namespace ObnoTra.Services;
 

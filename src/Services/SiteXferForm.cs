@@ -1,4 +1,4 @@
-using System.Windows.Controls;
+using ObnoTra.Views;
 using ObnoTra.Models;
 using ObnoTra.Services;
 using static ObnoTra.Models.OptionValues;

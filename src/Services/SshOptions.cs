@@ -43,7 +43,7 @@ public static class SshOptions
                 string.Join(";", probe.KeyExchangeAlgorithms.Keys));
     }
 
-    public static void Apply(Renci.SshNet.ConnectionInfo info, Settings s, Action<LogLevel, string>? log)
+    public static void Apply(Renci.SshNet.ConnectionInfo info, Settings s, Action<LogLevel, string>? log = null)
     {
         ApplyOrder(info.Encryptions, s.SshCipherOrder);
         ApplyOrder(info.HmacAlgorithms, s.SshMacOrder);
@@ -103,7 +103,7 @@ public static class SshOptions
                 // Critical and Error map to Error, Warning maps to Warning, and everything else is
                 // reported as Info.
                 var lv = level >= Microsoft.Extensions.Logging.LogLevel.Error ? LogLevel.Error
-                    : level == Microsoft.Extensions.Logging.LogLevel.Warning ? LogLevel.Warning : LogLevel.Info;
+                    : level == Microsoft.Extensions.Logging.LogLevel.Warning ? LogLevel.Warn : LogLevel.Info;
                 _log(lv, $"SSH[{_cat}] {fmt(state, ex)}" + (ex != null ? " — " + ex.Message : ""));
             }
         }

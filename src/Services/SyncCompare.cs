@@ -66,7 +66,7 @@ public static class SyncCompare
     /// </summary>
     public static async Task<(bool Same, bool Uncertain)> SameContentAsync(
         IRemoteClient client, string remotePath, long remoteSize, string localPath,
-        CancellationToken ct, Action<LogLevel, string>? log)
+        CancellationToken ct, Action<LogLevel, string>? log = null)
     {
         if (!File.Exists(localPath))
             return (false, false);
@@ -79,10 +79,10 @@ public static class SyncCompare
         var srv = await client.TryGetChecksumAsync(remotePath, ct).ConfigureAwait(false);
         if (srv != null)
         {
-            var local = await HashService.ComputeAsync(localPath, srv.Value.algo, ct).ConfigureAwait(false);
+            var local = await HashService.ComputeAsync(localPath, srv.Value.Algorithm, ct).ConfigureAwait(false);
             // The hex from the two sources may differ in letter case.
             if (local != null)
-                return (string.Equals(local, srv.Value.hex, StringComparison.OrdinalIgnoreCase), false);
+                return (string.Equals(local, srv.Value.Value, StringComparison.OrdinalIgnoreCase), false);
             // yerel sağlama hesaplanamadıysa indirme yoluna geç
         }
 
@@ -90,8 +90,8 @@ public static class SyncCompare
         var scratch = Path.Combine(AppPaths.HashTempDir, Guid.NewGuid().ToString("N")[..12] + ".bin");
         try
         {
-            await LocalStaging.DownloadDirectAsync(client, remotePath, scratch, onProgress: null, ct,
-                overwrite: false, null, checksum: null, announce: true).ConfigureAwait(false);
+            await LocalStaging.DownloadDirectAsync(client, remotePath, scratch, null, ct,
+                false, null, null, true).ConfigureAwait(false);
             var s = await HashService.ComputeAsync(scratch, "SHA256", ct).ConfigureAwait(false);
             var l = await HashService.ComputeAsync(localPath, "SHA256", ct).ConfigureAwait(false);
             if (s == null || l == null)

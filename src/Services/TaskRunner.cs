@@ -125,7 +125,7 @@ public static class TaskRunner
         }
         log(LogLevel.Warn, string.Format(L10n.T("Görev '{0}': {1}/{2} sitede SORUN VAR."), t.Name, bad, results.Count));
         foreach (var r in results.Where(r => !r.AllOk))
-            foreach (var f in r.Files.Where(f => f.State != FleetVerify.Ok))
+            foreach (var f in r.Files.Where(f => f.State != FleetVerify.FileState.Same))
                 log(LogLevel.Warn, string.Format(L10n.T("    {0} — {1}: {2}"), r.SiteName, f.RemotePath, f.Note));
         // Without AutoFix, problems are only logged.
         if (!t.AutoFix) return false;

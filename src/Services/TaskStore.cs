@@ -4,8 +4,10 @@ using System.Linq;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+#if WINDOWS
 using System.Windows;
 using ObnoTra.Views;
+#endif
 
 namespace ObnoTra.Services;
 
@@ -49,7 +51,7 @@ public sealed class ScheduledTask
     public bool Enabled { get; set; } = true;
     public bool ReportExtras { get; set; }
     public bool AutoFix { get; set; }
-    public CompareMode Compare { get; set; } = CompareMode.SizeAndDate;
+    public CompareMode Compare { get; set; } = CompareMode.SizeAndTime;
     public DateTime? LastRun { get; set; }
     public bool? LastOk { get; set; }
     public string LastMessage { get; set; } = "";
@@ -169,6 +171,7 @@ public sealed class TaskStore
     /// </summary>
     public string? LastSaveError { get; private set; }
 
+#if WINDOWS
     /// <summary>Save() false dönerse kullanıcıyı uyar.</summary>
     public bool SaveOrWarn(System.Windows.Window? owner = null)
     {
@@ -178,4 +181,5 @@ public sealed class TaskStore
         try { if (owner is not null) GalnozoMessage.Show(owner, msg, L10n.T("Kaydedilemedi"), MessageBoxButton.OK, MessageBoxImage.Error); else GalnozoMessage.Show(msg, L10n.T("Kaydedilemedi"), MessageBoxButton.OK, MessageBoxImage.Error); } catch { }
         return false;
     }
+#endif
 }

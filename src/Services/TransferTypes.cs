@@ -8,7 +8,7 @@ public enum CompareMode { Size, SizeAndTime, Hash }
 
 public enum CompareState { None, OnlyHere, Different, NewerHere, OlderHere }
 
-public enum DateTimeStyle { Default, Windows, Iso }
+public enum DateTimeStyle { Default, Tr, Iso }
 
 public enum DiffState { Same, Changed, Removed, Added }
 

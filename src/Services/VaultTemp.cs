@@ -39,7 +39,7 @@ public static class VaultTemp
                     {
                         continue; // yakın zamanda yazılmış: hâlâ kullanımda olabilir
                     }
-                    if (VerifiedDelete.Tree(d, wipe: false))
+                    if (VerifiedDelete.Tree(d, false))
                     {
                         n++;
                     }

@@ -16,7 +16,7 @@ public sealed class UsageNode
     public int Files;
     public int Dirs;
     public double Percent;
-    public string SizeLabel => ObnoTra.Format.Size(Bytes);
+    public string SizeLabel => ObnoTra.Services.Format.Size(Bytes);
     public string CountLabel => Dirs > 0 ? string.Format(L10n.T("{0:N0} dosya · {1:N0} klasör"), Files, Dirs) : $"{Files:N0} dosya";
     public string Display => Name;
     public List<UsageNode> Children { get; } = new();

@@ -258,7 +258,7 @@ public partial class ConnectionWizardWindow : Window
         // A name cleared on page 4 falls back to the suggestion.
         site.Name = string.IsNullOrWhiteSpace(NameBox.Text) ? WizardModel.SuggestName(site.Host, site.Username) : NameBox.Text.Trim();
         site.AskPassword = AskPass.IsChecked == true;
-        site.Login = site.AskPassword ? LoginMethod.AskPassword : LoginMethod.Normal;
+        site.Login = site.AskPassword ? LoginMethod.Ask : LoginMethod.Normal;
         // With AskPassword, nothing from the password box is stored.
         if (!site.AskPassword)
         {

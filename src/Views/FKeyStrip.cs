@@ -79,8 +79,8 @@ public sealed class FKeyStrip : Border
             // Pencere ataması önce gelir; yoksa tuş panelin işlev tuşu olabilir.
             FKeySource src = binding != null
                 ? FKeySource.Window
-                : (PaneControl.FunctionKeys.Contains(key) ? FKeySource.Pane : FKeySource.Unassigned);
-            if (src == FKeySource.Unassigned)
+                : (PaneControl.FunctionKeys.Contains(key) ? FKeySource.Pane : FKeySource.None);
+            if (src == FKeySource.None)
             {
                 // Unassigned keys get an empty label and only "F<n>" as their tooltip.
                 list.Add(new FKeyEntry(i, key, src, null, "", "F" + i));

@@ -295,7 +295,7 @@ public partial class FleetVerifyWindow : Window
             // The plan is empty at this point, so any fixable entries counted here are ones that
             // matched no single row with a password. They are reported as uncertain together with
             // one-sided and error states.
-            var unsure = _last.Sum(r => r.Res.Files.Count(f => f.State is FleetVerify.FileState.OneSided or FleetVerify.FileState.Error))
+            var unsure = _last.Sum(r => r.Res.Files.Count(f => f.State is FleetVerify.FileState.NoSource or FleetVerify.FileState.Undecided))
                        + _last.Sum(r => FleetVerify.Fixable(new[] { r.Res }).Count);
             var errs = _last.Count(r => r.Res.Error != null);
             StatusText.Text = unsure > 0 || errs > 0

@@ -290,7 +290,7 @@ public partial class GlobalOptionsWindow : Window
                 var who = x.Owner switch
                 {
                     UrlProtocol.Owner.Ours => L10n.T("obnoTra"),
-                    UrlProtocol.Owner.Other or UrlProtocol.Owner.Stale => L10n.T("başka program") + (x.Command is { } c ? $" ({Shorten(ShellSendMenu.ExeOf(c) ?? c)})" : ""),
+                    UrlProtocol.Owner.OtherUser or UrlProtocol.Owner.OtherMachine => L10n.T("başka program") + (x.Command is { } c ? $" ({Shorten(ShellSendMenu.ExeOf(c) ?? c)})" : ""),
                     _ => L10n.T("kayıtlı değil"),
                 };
                 return $"{x.Scheme}://  {who}" + (x.UserChoice ? " — " + L10n.T("Windows varsayılan uygulama seçimi var") : "");
@@ -315,7 +315,7 @@ public partial class GlobalOptionsWindow : Window
                     var st = UrlProtocol.Inspect(hive, sc);
                     // The prompt appears only when another program owns the scheme. Declining
                     // skips just that scheme, and the others are still registered.
-                    if (st.Owner is UrlProtocol.Owner.Other or UrlProtocol.Owner.Stale &&
+                    if (st.Owner is UrlProtocol.Owner.OtherUser or UrlProtocol.Owner.OtherMachine &&
                         GalnozoMessage.Show(this, string.Format(L10n.T("{0}:// bağlantılarını şu an başka bir program açıyor:\n\n{1}\n\nobnoTra ile değiştirilsin mi? Eski kayıt yedeklenir; bu ayarı kapatınca geri yüklenebilir."), sc, st.Command ?? "?"), L10n.T("Bağlantı protokolleri"), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                         continue;
                     UrlProtocol.Register(hive, sc, exe);

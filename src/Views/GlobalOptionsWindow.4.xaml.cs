@@ -156,11 +156,11 @@ public partial class GlobalOptionsWindow : Window
         UpnpResult.Text = L10n.T("Yönlendirici aranıyor (SSDP, ~3 sn)…");
         try
         {
-            var d = await Upnp.DiscoverAsync(App.Settings.UpnpDeviceUrl);
+            var d = await Upnp.DiscoverAsync(App.Settings.UpnpDeviceUrl, CancellationToken.None);
             // A null result means no router answered, so there is no device to ask for the
             // external IP.
             if (d == null) { UpnpResult.Text = L10n.T("UPnP yönlendirici bulunamadı (yönlendiricide UPnP kapalı olabilir)."); return; }
-            string? ip = await Upnp.GetExternalIpAsync(d);
+            string? ip = await Upnp.GetExternalIpAsync(d, CancellationToken.None);
             // A null external IP still counts as a successful find and is shown as unknown.
             UpnpResult.Text = string.Format(L10n.T("Bulundu: {0}\nServis: {1}\nDış IP: {2}"), d.Location, d.ServiceType, ip ?? L10n.T("bilinmiyor"));
         }

@@ -16,7 +16,7 @@ public partial class GlobalOptionsWindow : Window
     private void WriteSettings(Services.Settings st)
     {
         // Only two startup actions come from this window: Remember when checked, None otherwise.
-        st.Startup = StartupSM.IsChecked == true ? StartupAction.Remember : StartupAction.None;
+        st.Startup = StartupSM.IsChecked == true ? StartupAction.ShowSiteManager : StartupAction.None;
         st.CheckUpdates = CheckUpdatesBox.IsChecked == true;
         var ch = (UpdateChannelBox.SelectedItem as ComboBoxItem)?.Tag as string;
         // An empty or missing tag is stored as null rather than an empty string.
@@ -62,10 +62,10 @@ public partial class GlobalOptionsWindow : Window
         st.ConfirmDragDrop = DragConfirm.IsChecked == true;
         st.StartWithPwd = StartPwd.IsChecked == true;
         // The first checked option wins in this order; with none checked, links are not resolved.
-        st.LinkResolve = LinkExt.IsChecked == true ? LinkResolveMode.Extension
-            : LinkFile.IsChecked == true ? LinkResolveMode.File
-            : LinkFolder.IsChecked == true ? LinkResolveMode.Folder
-            : LinkResolveMode.None;
+        st.LinkResolve = LinkExt.IsChecked == true ? LinkResolveMode.ByExtension
+            : LinkFile.IsChecked == true ? LinkResolveMode.AlwaysFile
+            : LinkFolder.IsChecked == true ? LinkResolveMode.AlwaysFolder
+            : LinkResolveMode.Detect;
         st.RemoteShowHidden = TolHidden.IsChecked == true;
         st.ListForceList = TolForceList.IsChecked == true;
         st.ListUseNlst = TolNlst.IsChecked == true;

@@ -147,7 +147,7 @@ public partial class PublishWindow : Window
         {
             await using var client = RemoteClientFactory.Create(_session.Site, _session.Password);
             // Only errors and notices reach the window's log.
-            client.Log += (l, m) => { if (l is LogLevel.Error or LogLevel.Notice) _log(l, m); };
+            client.Log += (l, m) => { if (l is LogLevel.Error or LogLevel.Warn) _log(l, m); };
             await client.ConnectAsync(_cts.Token);
             return await work(client, _cts.Token);
         }
@@ -284,7 +284,7 @@ public partial class PublishWindow : Window
             StatusText.Text = SessionSecretMask.UserMessage(ex);
             // If the site was left unchanged, the failure is logged as a notice and shown as a
             // warning.
-            _log(ex.SiteUnchanged ? LogLevel.Notice : LogLevel.Error, SessionSecretMask.UserMessage(ex));
+            _log(ex.SiteUnchanged ? LogLevel.Warn : LogLevel.Error, SessionSecretMask.UserMessage(ex));
             GalnozoMessage.Show(this, SessionSecretMask.UserMessage(ex), Title, MessageBoxButton.OK,
                 ex.SiteUnchanged ? MessageBoxImage.Warning : MessageBoxImage.Error);
         }

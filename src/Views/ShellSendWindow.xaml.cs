@@ -42,7 +42,7 @@ public partial class ShellSendWindow : Window
         TargetBox.Text = "";
         // The target box starts empty. The site's remote path is only offered as a tooltip.
         TargetBox.ToolTip = string.IsNullOrWhiteSpace(site.RemotePath) ? null : site.RemotePath;
-        _baseWarn = site.Protocol == SiteProtocol.Ftp
+        _baseWarn = site.Protocol == Protocol.Ftp
             ? L10n.T("Bu site düz FTP kullanıyor: dosyalar ve parola ağda şifresiz gider.") : null;
         ShowWarn(_baseWarn);
     }

@@ -28,7 +28,7 @@ public partial class SiteManagerWindow
             var custom = s.Options?.ProxyOverride;
             // Item 0 of ProxyModeBox is the "Global" entry, so its label shows the global proxy
             // type or "yok".
-            var globalHint = App.Settings.ProxyType == ProxyType.None ? L10n.T("yok") : ProxyResolver.Label(App.Settings.ProxyType);
+            var globalHint = App.Settings.ProxyType == ProxyKind.None ? L10n.T("yok") : ProxyResolver.Label(App.Settings.ProxyType);
             ((ComboBoxItem)ProxyModeBox.Items[0]).Content = GlobalLabel(globalHint);
             SelectTag(ProxyModeBox, SiteIdentityForm.ProxyMode(s));
             // An unknown or empty stored type is shown as SOCKS5.

@@ -33,7 +33,7 @@ public partial class SiteManagerWindow
         var s = _current; if (s == null) return;
         var sftp = s.Protocol == Protocol.Sftp;
         // Yalnız WebDAV (HTTP/HTTPS) siteleri.
-        var dav = s.Protocol is Protocol.Http or Protocol.Https;
+        var dav = s.Protocol is Protocol.Http or Protocol.WebDav;
         GrpSftp236.IsEnabled = sftp; GrpSftp236.Opacity = sftp ? 1 : 0.45;
         GrpDav236.IsEnabled = dav; GrpDav236.Opacity = dav ? 1 : 0.45;
         // The warning follows the check box state, not the protocol.

@@ -8,7 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using ObnoTra.Services;
-using ObnoTra.Services.QueuePrep;
+using static ObnoTra.Services.QueuePrep;
 using ObnoTra.Services.Remote;
 
 namespace ObnoTra.Views
@@ -298,7 +298,7 @@ namespace ObnoTra.Views
                     targetSources.UnionWith(local.Keys);
                     foreach (var t in mirrorDel)
                     {
-                        if (!UploadDeletePolicy.Allows(_session.Client, t, localHandled: true)) { uploadHiddenKept++; continue; }
+                        if (!UploadDeletePolicy.Allows(_session.Client, t, true)) { uploadHiddenKept++; continue; }
                         // Delete rows start unticked, and the header checkbox never ticks them, so
                         // each delete needs its own tick. Both the mapped and the raw local names
                         // protect a remote file.
@@ -489,7 +489,7 @@ namespace ObnoTra.Views
                         async (client, token) =>
                         {
                             one = await TimestampSync.ApplyRemoteAsync(client,
-                                [(remotePath, action.SourceTime!.Value)], token: token);
+                                [(remotePath, action.SourceTime!.Value)], null, token);
                         }, ct);
                 }
                 catch (OperationCanceledException) { throw; }
@@ -792,7 +792,7 @@ namespace ObnoTra.Views
                 {
                     // The upload delete policy is applied again at apply time, and a refusal
                     // counts as a failure.
-                    if (a.Upload && !UploadDeletePolicy.Allows(_session.Client, a.Rel, localHandled: true))
+                    if (a.Upload && !UploadDeletePolicy.Allows(_session.Client, a.Rel, true))
                     { delFail++; continue; }
                     if (a.Upload && recycle.Enabled)
                     {

@@ -85,7 +85,7 @@ public sealed class WizardModel
             remotePath = remotePath.Replace("[kullanıcı]", (user ?? "").Trim());
         // Non-cloud protocols always get UseTls = true. Cloud ones follow the tls flag.
         // Certificate bypass is never set for plain FTP, or for a cloud site without TLS.
-        bool cloud = p is Protocol.S3 or Protocol.B2 or Protocol.AzureBlob or Protocol.GoogleCloud;
+        bool cloud = p is Protocol.S3 or Protocol.AzureBlob;
         // A non-numeric port falls back to Site.DefaultPort(p, tls). A numeric port is kept as
         // given; its range is checked only in Validate.
         var s = new Site

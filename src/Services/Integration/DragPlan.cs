@@ -244,7 +244,7 @@ public static class DragPlan
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 await LocalStaging.DownloadDirectAsync(
                     client, e.RemotePath, target, progress, ct, false,
-                    root, site, emitPlaceholder: false).ConfigureAwait(false);
+                    root, site).ConfigureAwait(false);
                 // Fail CLOSED on MOTW: a protected delivery path that
                 // accepts an unmarked file under an error policy would
                 // hand an internet-origin file to Explorer wearing a

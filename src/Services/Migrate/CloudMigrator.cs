@@ -155,7 +155,7 @@ public sealed class CloudMigrator
             try
             {
                 await LocalStaging.DownloadDirectAsync(_src, Join(srcRoot, f.Rel), tmp, null, ct,
-                    agentVerify: false, onOk: null, onLine: null, fromWireIsCache: true).ConfigureAwait(false);
+                    false, null, null, true).ConfigureAwait(false);
                 return (f, tmp, null);
             }
             catch (OperationCanceledException) { throw; }
@@ -203,7 +203,7 @@ public sealed class CloudMigrator
                     // Doğrulama: hedefteki dosyayı geri indirip SHA-256'sını kaynağınkiyle karşılaştır.
                     File.Delete(tmp);
                     await LocalStaging.DownloadDirectAsync(_dst, target, tmp, null, ct,
-                        agentVerify: false, onOk: null, onLine: null, fromWireIsCache: true).ConfigureAwait(false);
+                        false, null, null, true).ConfigureAwait(false);
                     string gotSha = await HashFileAsync(tmp, ct).ConfigureAwait(false);
                     if (gotSha != sha)
                         throw new IOException(L10n.T("hedefteki içerik kaynakla aynı değil (SHA-256)"));

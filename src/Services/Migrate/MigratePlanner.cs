@@ -7,21 +7,21 @@ namespace ObnoTra.Services.Migrate;
 public sealed class MigrateOptions
 {
     /// <summary>Hedefte aynı boyutta dosya zaten varsa atla.</summary>
-    public bool SkipSameSize { get; init; } = true;
+    public bool SkipSameSize { get; set; } = true;
     /// <summary>Dosya zamanlarını koru.</summary>
-    public bool PreserveTimes { get; init; } = true;
+    public bool PreserveTimes { get; set; } = true;
     /// <summary>Taşındıktan sonra her dosyayı doğrula — "taşındı" değil, "doğrulandı"</summary>
-    public bool FullVerify { get; init; }
+    public bool FullVerify { get; set; }
     /// <summary>Hariç tutma kuralları (.ciciignore biçimi)</summary>
-    public GalnozoIgnore Exclude { get; init; }
+    public GalnozoIgnore? Exclude { get; set; }
     /// <summary>Hedef dosya sistemi büyük/küçük harf duyarsızsa, yalnız BÜYÜK/küçük
     /// harfte ayrışan yollar aynı dosyaya düşer. Çağıran belirler.</summary>
-    public bool DestCaseInsensitive { get; init; }
+    public bool DestCaseInsensitive { get; set; }
 
     /// <summary>
     /// These are the protocols whose destinations are treated as case-insensitive.
     /// </summary>
-    public static bool IsCaseInsensitive(Protocol p) => p is Protocol.Html or Protocol.Wdav or Protocol.OneDriveApi;
+    public static bool IsCaseInsensitive(Protocol p) => p is Protocol.Http or Protocol.WebDav or Protocol.OneDrive;
 }
 
 public sealed class MigrateItem

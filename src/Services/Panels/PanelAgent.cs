@@ -42,7 +42,7 @@ public static class PanelAgent
             typeof(PanelAgent).Assembly.GetManifestResourceStream(
                 "obnotra-agent.sh")
             ?? throw new InvalidOperationException(
-                ObnoTra.Utilities.L10n.T(
+                ObnoTra.Services.L10n.T(
                 "obnotra-agent.sh gömülü değil")), System.Text.Encoding.UTF8);
         // Line endings are normalised before hashing, so ScriptSha256 covers the LF text. The
         // served script must match it byte for byte, or sha256sum -c fails and bash never runs.
@@ -80,7 +80,7 @@ public static class PanelAgent
         // HasKey needs both key files, so a lone private key also stops the call here.
         if (!HasKey)
             throw new InvalidOperationException(
-                ObnoTra.Utilities.L10n.T(
+                ObnoTra.Services.L10n.T(
                 "obnoTra ajan anahtarı yok (Seçenekler → Güvenlik → SSH'tan üretin)."));
         var key = KeyFiles.Open(PrivateKeyPath);
         // This is the connection timeout only. Command run time is limited separately by
@@ -120,7 +120,7 @@ public static class PanelAgent
             // Çıktı boşsa hata; doluysa ayrıştırmaya bırak.
             if (string.IsNullOrWhiteSpace(output))
                 throw new IOException(
-                    ObnoTra.Utilities.L10n.T("Ajan yanıt vermedi: ") +
+                    ObnoTra.Services.L10n.T("Ajan yanıt vermedi: ") +
                     (cmd.Error ?? "").Trim());
             // Whitespace-only output has already thrown, so Parse always gets non-empty trimmed
             // text.
@@ -138,13 +138,13 @@ public static class PanelAgent
             // A literal JSON null becomes IOException. This exception is not a JsonException, so
             // the catch below does not swallow it.
             return JsonSerializer.Deserialize<T>(json, J)
-                ?? throw new IOException(ObnoTra.Utilities.L10n.T("Ajan yanıtı boş."));
+                ?? throw new IOException(ObnoTra.Services.L10n.T("Ajan yanıtı boş."));
         }
         catch (JsonException)
         {
             // Only the length is reported. Raw agent output does not go into the message.
             throw new IOException(string.Format(
-                ObnoTra.Utilities.L10n.T("Ajan yanıtı JSON değil ({0} karakter)."), json.Length));
+                ObnoTra.Services.L10n.T("Ajan yanıtı JSON değil ({0} karakter)."), json.Length));
         }
     }
 
@@ -290,7 +290,7 @@ public static class PanelAgent
         var r = Parse<Info>(await RunAsync(host, port, "info", ct, log));
         // A failed reply without an error text gets a localized default message. The same applies
         // to the commands below.
-        if (!r.Ok) throw new IOException(r.Error ?? ObnoTra.Utilities.L10n.T("info başarısız"));
+        if (!r.Ok) throw new IOException(r.Error ?? ObnoTra.Services.L10n.T("info başarısız"));
         return r;
     }
     public static async Task<ListResult> ListAsync(string host, int port,
@@ -298,7 +298,7 @@ public static class PanelAgent
         Action<LogLevel, string>? log = null)
     {
         var r = Parse<ListResult>(await RunAsync(host, port, "list", ct, log));
-        if (!r.Ok) throw new IOException(r.Error ?? ObnoTra.Utilities.L10n.T("list başarısız"));
+        if (!r.Ok) throw new IOException(r.Error ?? ObnoTra.Services.L10n.T("list başarısız"));
         return r;
     }
 
@@ -309,7 +309,7 @@ public static class PanelAgent
         // kullanıldığı için burada da reddedilir.
         if (!System.Text.RegularExpressions.Regex.IsMatch(
                 domain, @"^[a-z0-9]([a-z0-9.-]{0,251}[a-z0-9])?$"))
-            throw new ArgumentException(ObnoTra.Utilities.L10n.T("Geçersiz alan adı: ") + domain);
+            throw new ArgumentException(ObnoTra.Services.L10n.T("Geçersiz alan adı: ") + domain);
     }
     public static async Task<Grant> GrantAsync(string host, int port,
         string domain, CancellationToken ct,
@@ -322,7 +322,7 @@ public static class PanelAgent
         // sites.
         var r = Parse<Grant>(await RunAsync(host, port, "grant " + domain + " " +
                 PublicKeyLine, ct, log));
-        if (!r.Ok) throw new IOException(r.Error ?? ObnoTra.Utilities.L10n.T("grant başarısız"));
+        if (!r.Ok) throw new IOException(r.Error ?? ObnoTra.Services.L10n.T("grant başarısız"));
         return r;
     }
     public static async Task RevokeAsync(string host, int port,
@@ -331,7 +331,7 @@ public static class PanelAgent
     {
         CheckDomain(domain);
         var r = Parse<Simple>(await RunAsync(host, port, "revoke " + domain, ct, log));
-        if (!r.Ok) throw new IOException(r.Error ?? ObnoTra.Utilities.L10n.T("revoke başarısız"));
+        if (!r.Ok) throw new IOException(r.Error ?? ObnoTra.Services.L10n.T("revoke başarısız"));
     }
     public static async Task<int> RevokeAllAsync(string host, int port,
         CancellationToken ct,
@@ -339,7 +339,7 @@ public static class PanelAgent
     {
         // Takes no domain and returns the agent's count of revoked grants.
         var r = Parse<Simple>(await RunAsync(host, port, "revoke-all", ct, log));
-        if (!r.Ok) throw new IOException(r.Error ?? ObnoTra.Utilities.L10n.T("revoke-all başarısız"));
+        if (!r.Ok) throw new IOException(r.Error ?? ObnoTra.Services.L10n.T("revoke-all başarısız"));
         return r.Revoked;
     }
 
@@ -360,7 +360,7 @@ public static class PanelAgent
         // du/find büyük sitelerde uzun sürebilir: SSH tarafına 2 dk.
         var r = Parse<Status>(await RunAsync(host, port, "status " + domain, ct, log,
                 timeout: TimeSpan.FromMinutes(2)));
-        if (!r.Ok) throw new IOException(r.Error ?? ObnoTra.Utilities.L10n.T("status başarısız"));
+        if (!r.Ok) throw new IOException(r.Error ?? ObnoTra.Services.L10n.T("status başarısız"));
         return r;
     }
     public static async Task<LogTail> LogAsync(string host, int port, string domain, int lines,
@@ -369,7 +369,7 @@ public static class PanelAgent
         CheckDomain(domain);
         var r = Parse<LogTail>(await RunAsync(host, port,
             $"log {domain} {Math.Clamp(lines, 1, 1000)}", ct, log));
-        if (!r.Ok) throw new IOException(r.Error ?? ObnoTra.Utilities.L10n.T("log başarısız"));
+        if (!r.Ok) throw new IOException(r.Error ?? ObnoTra.Services.L10n.T("log başarısız"));
         return r;
     }
     public static async Task<DbDump> DbDumpAsync(string host, int port, string domain,
@@ -380,11 +380,11 @@ public static class PanelAgent
         // the command line.
         if (!System.Text.RegularExpressions.Regex.IsMatch(
                 database, @"^[A-Za-z0-9_]{1,64}$"))
-            throw new ArgumentException(ObnoTra.Utilities.L10n.T("Geçersiz veritabanı adı: ") + database);
+            throw new ArgumentException(ObnoTra.Services.L10n.T("Geçersiz veritabanı adı: ") + database);
         // mysqldump uzun sürebilir — SSH tarafı 30 dk
         var r = Parse<DbDump>(await RunAsync(host, port, $"dbdump {domain} {database}", ct, log,
                 timeout: TimeSpan.FromMinutes(30)));
-        if (!r.Ok) throw new IOException(r.Error ?? ObnoTra.Utilities.L10n.T("dbdump başarısız"));
+        if (!r.Ok) throw new IOException(r.Error ?? ObnoTra.Services.L10n.T("dbdump başarısız"));
         return r;
     }
 
@@ -428,9 +428,9 @@ public static class PanelAgent
         {
             // Likewise, the key path is dropped when a site moves to FTP.
             site.PrivateKeyFile = null;
-            site.PasswordProtected = ObnoTra.Models.Secrets.Protect(g.Password!);
+            site.PasswordProtected = ObnoTra.Services.Secrets.Protect(g.Password!);
         }
-        site.Notes = string.Format(ObnoTra.Utilities.L10n.T(
+        site.Notes = string.Format(ObnoTra.Services.L10n.T(
             "{0} paneli · obnotra-agent · {1:yyyy-MM-dd}"), panel, DateTime.Now);
         // Only a new site is added to folder. An existing one stays where it already is.
         if (existing is null) folder.Sites.Add(site);

@@ -87,7 +87,7 @@ public static class PanelApi
         string key = c.Host + "|" + s.Domain;
         // Any protocol string other than "sftp" or "ftp" maps to FTPS.
         var proto = g.Protocol == "sftp" ? Models.Protocol.Sftp
-            : g.Protocol == "ftp" ? Models.Protocol.Ftp : Models.Protocol.Ftps;
+            : g.Protocol == "ftp" ? Models.Protocol.Ftp : Models.Protocol.FtpsExplicit;
         // All folders are searched, so a matched entry stays in its current folder and the passed
         // folder is ignored.
         Models.Site? found = store.Root.AllSites()

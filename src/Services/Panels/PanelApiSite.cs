@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ObnoTra.Models;
-using ObnoTra.Utilities;
 namespace ObnoTra.Services.Panels;
 /// <summary>PanelApiSite — panel API'lerinden ortak okuma modeli. FTP hesap
 /// adı domain'den yeniden türetilebilir: "obnotra_" + (domain küçük, ASCII)

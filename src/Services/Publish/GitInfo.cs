@@ -7,9 +7,9 @@ namespace ObnoTra.Services.Publish;
 /// ve gerekirse packed-refs. Depoyu silmez, taşımaz, değiştirmez; her hata null döner.</summary>
 public static class GitInfo
 {
-    /// <summary>HEAD'in gösterdiği commit'i (Sha, false) olarak döner; klasör bir depo değilse
+    /// <summary>HEAD'in gösterdiği commit'i (Commit, false) olarak döner; klasör bir depo değilse
     /// ya da HEAD güvenle çözülemiyorsa null döner.</summary>
-    public static (string Sha, bool Detached)? Read(string dir)
+    public static (string Commit, bool Dirty)? Read(string dir)
     {
         try
         {

@@ -414,7 +414,7 @@ public sealed class BoxRemoteClient : IRemoteClient, IAsyncDisposable, ISiteBoun
             if (have > 0 && have < total) mode = FileMode.Append; else have = 0;
         }
         await using var src = await OpenReadAsync(remotePath, have, ct).ConfigureAwait(false);
-        await using var dst = LocalStaging.OpenDownloadFile(localPath, mode);
+        await using var dst = LocalStaging.OpenDownloadFile(localPath, mode, FileShare.None, 65536, true);
         var buf = new byte[64 * 1024];
         var done = have;
         var sw = System.Diagnostics.Stopwatch.StartNew();

@@ -59,7 +59,7 @@ public static class ConnectRetry
             catch (Exception ex) when (i < retries && !ct.IsCancellationRequested
                 && IsRetryable(ex))
             {
-                log?.Invoke(LogLevel.Status,
+                log?.Invoke(LogLevel.Info,
                     string.Format(L10n.T("Bağlanılamadı: {0} — {1:0.#} sn sonra yeniden denenecek ({2}/{3})."),
                         ex.Message, Delay.TotalSeconds, i + 1, retries));
                 if (cleanup != null)

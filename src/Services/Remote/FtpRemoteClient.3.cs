@@ -12,10 +12,8 @@ using System.IO;
 using FluentFTP;
 using FluentFTP.Exceptions;
 using FluentFTP.Helpers;
-using ObnoTra.Infrastructure;
 using System.Runtime.ExceptionServices;
 using ObnoTra.Models;
-using ObnoTra.Services.Sites;
 
 namespace ObnoTra.Services.Remote;
 
@@ -100,7 +98,7 @@ public sealed partial class FtpRemoteClient : IRemoteClient, System.IAsyncDispos
                 {
                     _allFlagRejected = true;
                     hiddenUnknown = true;
-                    Emit(LogLevel.Notice, string.Format(L10n.T("Sunucu gizli girdi bayrağını ('-a') reddetti ({0}); bu bağlantıda bayraksız listeleniyor. Noktalı (gizli) adlar listede olmayabilir; ayna ve yedek kararları onları 'uzakta yok' saymaz."), red is { } r ? r.Code + " " + _mask.Mask(r.Message ?? "") : "5xx"));
+                    Emit(LogLevel.Warn, string.Format(L10n.T("Sunucu gizli girdi bayrağını ('-a') reddetti ({0}); bu bağlantıda bayraksız listeleniyor. Noktalı (gizli) adlar listede olmayabilir; ayna ve yedek kararları onları 'uzakta yok' saymaz."), red is { } r ? r.Code + " " + _mask.Mask(r.Message ?? "") : "5xx"));
                 }
             }
         }

@@ -11,7 +11,6 @@ using FluentFTP.Client.BaseClient;
 using FluentFTP.Exceptions;
 using FluentFTP.Proxy;
 using FluentFTP.Proxy.AsyncProxy;
-using ObnoTra.Converters;
 using ObnoTra.Models;
 
 namespace ObnoTra.Services.Remote;

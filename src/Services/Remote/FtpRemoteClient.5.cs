@@ -4,9 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Threading;
 using System.Threading.Tasks;
-using ObnoTra.Services.Debugging;
 using FluentFTP;
-using ObnoTra.Services.Transfers;
 
 namespace ObnoTra.Services.Remote;
 

@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Net.Security;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
-using ObnoTra.Transfers;
 using FluentFTP;
 using ConnectRetry = ObnoTra.Services.Remote.ConnectRetry;
 

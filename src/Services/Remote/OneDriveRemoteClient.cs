@@ -524,7 +524,7 @@ public sealed class OneDriveRemoteClient : IRemoteClient, IAsyncDisposable, ISit
     /// Graph öğe özeti: önce SHA256, sonra SHA1.
     /// Yoksa null.
     /// </summary>
-    public async Task<(string Alg, string Hex)?> TryGetChecksumAsync(string path, CancellationToken ct)
+    public async Task<(string Algorithm, string Value)?> TryGetChecksumAsync(string path, CancellationToken ct)
     {
         var meta = await MetaAsync(path, ct).ConfigureAwait(false);
         // Folders and items without hashes yield null.

@@ -226,7 +226,7 @@ public sealed class ReconnectingClient : IRemoteClient, IAsyncDisposable, IWrapp
     public Task<IReadOnlyList<RemoteEntry>> ListAsync(string path, CancellationToken ct) => ReadAsync(c => _inner.ListAsync(path, c), ct);
     public Task<bool> FileExistsAsync(string path, CancellationToken ct) => ReadAsync(c => _inner.FileExistsAsync(path, c), ct);
     public Task<long> GetFileSizeAsync(string path, CancellationToken ct) => ReadAsync(c => _inner.GetFileSizeAsync(path, c), ct);
-    public Task<(string Algorithm, string Hex)?> TryGetChecksumAsync(string path, CancellationToken ct) => ReadAsync(c => _inner.TryGetChecksumAsync(path, c), ct);
+    public Task<(string Algorithm, string Value)?> TryGetChecksumAsync(string path, CancellationToken ct) => ReadAsync(c => _inner.TryGetChecksumAsync(path, c), ct);
     public Task CreateDirectoryAsync(string path, CancellationToken ct) => WriteAsync(c => _inner.CreateDirectoryAsync(path, c), ct);
     public Task DeleteFileAsync(string path, CancellationToken ct) => WriteAsync(c => _inner.DeleteFileAsync(path, c), ct);
     public Task DeleteDirectoryAsync(string path, CancellationToken ct) => WriteAsync(c => _inner.DeleteDirectoryAsync(path, c), ct);

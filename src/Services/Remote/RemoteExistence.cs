@@ -343,7 +343,7 @@ public static class RemoteExistence
 
         public Task<IReadOnlyList<RemoteEntry>> All(IRemoteClient c, string dir, CancellationToken ct) =>
             Get(c, dir, ct, _all, async (client, path, t) =>
-                (await RemoteClientChain.ListAllAsync(client, path, t).ConfigureAwait(false)).ToArray());
+                (IReadOnlyList<RemoteEntry>)(await RemoteClientChain.ListAllAsync(client, path, t).ConfigureAwait(false)).ToArray());
 
         /* Gizli-dosyalı liste; null sonuç önbellekte tutulmaz. Ham liste
            kanıtı varsa kopyasıyla birlikte saklanır. */

@@ -65,7 +65,7 @@ public static class SshAgentAuth
     internal static AgentKeySlot[] NewSlots() =>
         Enumerable.Range(0, MaxKeys).Select(_ => new AgentKeySlot()).ToArray();
 
-    internal static void Load(Models.Site site, AgentKeySlot[] slots, Action<LogLevel, string>? log)
+    internal static void Load(Models.Site site, AgentKeySlot[] slots, Action<LogLevel, string>? log = null)
     {
         var client = NewClient(site.SshAgentSource);
         var keys = client.ListKeys();

@@ -247,7 +247,7 @@ public sealed class ScriptRunner
                 string remote = c.Args.Count > 1
                     ? ResolveRemote(Expand(c.Arg(1)))
                     : RemotePath.Combine(_remoteCwd, Path.GetFileName(local));
-                await RemoteWriteLocks.UploadLockedAsync(Need(), local, remote, cancel: ct);
+                await RemoteWriteLocks.UploadLockedAsync(Need(), local, remote, null, ct);
                 _res.Uploaded++;
                 _log(LogLevel.Info, string.Format(L10n.T("↑ {0} → {1}"), Path.GetFileName(local), remote));
                 break;
@@ -262,7 +262,7 @@ public sealed class ScriptRunner
                     : Path.Combine(_localCwd, SafeLeaf(RemotePath.Name(remote)));
                 EnsureLocalDir(local);
                 if (!toLocal) GuardLocalTarget(local); // yol kilidi yalnız örtük 'lcd' köküne karşı; açık hedef betiğe emanet
-                await LocalStaging.DownloadAsync(Need(), remote, local, cancel: ct);
+                await LocalStaging.DownloadAsync(Need(), remote, local, null, ct);
                 Motw.Mark(local, _site);
                 _res.Downloaded++;
                 _log(LogLevel.Info, string.Format(L10n.T("↓ {0} → {1}"), remote, local));
@@ -283,7 +283,7 @@ public sealed class ScriptRunner
                     // Local links are counted as skipped and never uploaded.
                     if (LocalPathSafety.IsLink(new FileInfo(f))) { _res.Skipped++; continue; }
                     string remote = RemotePath.Combine(_remoteCwd, Path.GetFileName(f));
-                    await RemoteWriteLocks.UploadLockedAsync(Need(), f, remote, cancel: ct);
+                    await RemoteWriteLocks.UploadLockedAsync(Need(), f, remote, null, ct);
                     _res.Uploaded++;
                     _log(LogLevel.Info, string.Format(L10n.T("↑ {0}"), Path.GetFileName(f)));
                 }
@@ -323,7 +323,7 @@ public sealed class ScriptRunner
                         continue;
                     }
                     GuardLocalTarget(local);
-                    await LocalStaging.DownloadAsync(Need(), e.FullPath, local, cancel: ct);
+                    await LocalStaging.DownloadAsync(Need(), e.FullPath, local, null, ct);
                     Motw.Mark(local, _site);
                     _res.Downloaded++;
                     _log(LogLevel.Info, string.Format(L10n.T("↓ {0}"), e.Name));
@@ -541,7 +541,7 @@ public sealed class ScriptRunner
                 string target = RemotePath.Combine(_remoteCwd, rel);
                 // Parent folders are created at most once per sync, through the _madeDirs cache.
                 await EnsureRemoteDir(cl, RemotePath.Parent(target), ct);
-                await RemoteWriteLocks.UploadLockedAsync(cl, Path.Combine(_localCwd, rel.Replace('/', Path.DirectorySeparatorChar)), target, cancel: ct);
+                await RemoteWriteLocks.UploadLockedAsync(cl, Path.Combine(_localCwd, rel.Replace('/', Path.DirectorySeparatorChar)), target, null, ct);
                 _res.Uploaded++;
             }
             if (mirror)
@@ -558,7 +558,7 @@ public sealed class ScriptRunner
                     // Checks run in this order. First the delete policy, which may keep hidden
                     // names. Then paths filtered out locally, whose remote counterpart must stay.
                     // Then paths whose equivalent name cannot be determined.
-                    if (!UploadDeletePolicy.Allows(cl, rel, mirror: true)) { _res.Skipped++; hiddenKept++; continue; }
+                    if (!UploadDeletePolicy.Allows(cl, rel, true)) { _res.Skipped++; hiddenKept++; continue; }
                     if (UnderSkippedLocal(rel)) { _res.Skipped++; continue; } // yerelde filtreye takılan yol: karşılığı silinmez
                     if (UncertainDelete(rel)) { _res.Skipped++; continue; } // geçersiz UTF-16: eşdeğeri belirlenemez
                     ct.ThrowIfCancellationRequested();
@@ -595,7 +595,7 @@ public sealed class ScriptRunner
                     continue;
                 }
                 EnsureLocalDir(target);
-                await LocalStaging.DownloadAsync(cl, RemotePath.Combine(_remoteCwd, rel), target, cancel: ct);
+                await LocalStaging.DownloadAsync(cl, RemotePath.Combine(_remoteCwd, rel), target, null, ct);
                 Motw.Mark(target, _site);
                 _res.Downloaded++;
             }
@@ -725,7 +725,7 @@ public sealed class ScriptRunner
         }
 
         TimestampSync.Result result = upload
-            ? await TimestampSync.ApplyRemoteAsync(cl, toRemote, pacing: null, ct)
+            ? await TimestampSync.ApplyRemoteAsync(cl, toRemote, null, ct)
             : TimestampSync.ApplyLocal(_localCwd, toLocal, ct);
 
         _res.Timestamped += result.Done;

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using ObnoTra.Services.Publish;
 using ObnoTra.Services.Remote;
-using ObnoTra.Services.Sync;
 
 namespace ObnoTra.Services.Vault;
 
