@@ -3,6 +3,7 @@ using ObnoTra.Models;
 using ObnoTra.Services;
 using ObnoTra.Services.Remote;
 using FluentFTP;
+using ObnoTra.Services.Importers;
 
 namespace ObnoTra.Cli;
 
@@ -129,7 +130,7 @@ public static partial class Cli
     internal static string CleanRemote(string path, string what)
     {
         if (path.Length == 0) return "/";
-        if (path.Any(UntrustedText.IsBadChar))
+        if (path.Any(ImportText.IsBadChar))
             throw new UsageException(string.Format(
                 L10n.T("{0}: uzak yolda denetim ya da yön karakteri (CR/LF/NUL…) olamaz."), what));
         if (path.Contains('\\'))

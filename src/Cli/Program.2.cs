@@ -4,6 +4,7 @@ using System.Windows;
 using ObnoTra.Models;
 using ObnoTra.Services;
 using ObnoTra.Services.Remote;
+using ObnoTra.Services.Importers;
 using static ObnoTra.App;
 
 namespace ObnoTra.Cli;
@@ -90,7 +91,7 @@ public static partial class Cli
         string full;
         try { full = Path.GetFullPath(local); }
         catch (Exception ex) { why = ex.Message; return null; }
-        if (!UntrustedText.LocalPathOk(full, 32000, false, true)) { why = L10n.T("yerel yol güvenli değil (ağ paylaşımı/UNC, aygıt ya da ad alanı yolu, alternatif veri akışı)"); return null; }
+        if (!ImportText.LocalPathOk(full, 32000, false, true)) { why = L10n.T("yerel yol güvenli değil (ağ paylaşımı/UNC, aygıt ya da ad alanı yolu, alternatif veri akışı)"); return null; }
         return full;
     }
 

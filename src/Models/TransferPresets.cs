@@ -1,6 +1,7 @@
 using ObnoTra.Services;
 using ObnoTra.Services.Remote;
 using System.Linq;
+using ObnoTra.Services.Importers;
 
 namespace ObnoTra.Models;
 
@@ -150,7 +151,7 @@ public static class TransferPresets
             // At most one name issue per preset, but every preset is still checked so all issues
             // are listed at once.
             if (name.Length == 0) issues.Add(L10n.T("Ön ayarın adı boş olamaz."));
-            else if (name.Length > MaxNameLength || name.Any(UntrustedText.IsBadChar))
+            else if (name.Length > MaxNameLength || name.Any(ImportText.IsBadChar))
                 issues.Add(string.Format(L10n.T("{0}: ad çok uzun ya da denetim karakteri içeriyor."), label));
             else if (!seen.Add(name)) issues.Add(string.Format(L10n.T("{0}: aynı adda iki ön ayar var."), label));
 

@@ -11,6 +11,7 @@ using ObnoTra.Services.Remote;
 using Microsoft.Win32.SafeHandles;
 using Renci.SshNet;
 using Renci.SshNet.Sftp;
+using ObnoTra.Services.Importers;
 
 namespace ObnoTra.Services;
 
@@ -468,7 +469,7 @@ public static class CompressedUpload
     {
         foreach (var c in s)
         {
-            if (UntrustedText.IsBadChar(c) || c == '\u00AD')
+            if (ImportText.IsBadChar(c) || c == '\u00AD')
             {
                 return true;
             }

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using ObnoTra.Services.Importers;
 
 namespace ObnoTra.Services;
 
@@ -33,16 +34,16 @@ public static class Display
     {
         if (string.IsNullOrEmpty(s)) return s!;
         bool any = false;
-        foreach (char c in s) if (UntrustedText.IsBadChar(c)) { any = true; break; }
+        foreach (char c in s) if (ImportText.IsBadChar(c)) { any = true; break; }
         if (!any) return s;
         var sb = new StringBuilder(s.Length + 16);
         foreach (char c in s)
-            if (UntrustedText.IsBadChar(c)) sb.Append("⟨U+").Append(((int)c).ToString("X4")).Append('⟩');
+            if (ImportText.IsBadChar(c)) sb.Append("⟨U+").Append(((int)c).ToString("X4")).Append('⟩');
             else sb.Append(c);
         return sb.ToString();
     }
 
-    private static bool IsBidiControl(char c) => UntrustedText.IsBidiControl(c);
+    private static bool IsBidiControl(char c) => ImportText.IsBidiControl(c);
 
     /// <summary>Doğal sıralama: sayı parçaları sayısal değerine göre ("2" &lt; "10"), metin
     /// parçaları BÜYÜK/küçük HARF DUYARSIZ karşılaştırılır.</summary>

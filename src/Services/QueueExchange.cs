@@ -3,6 +3,7 @@ using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using ObnoTra.Models;
+using ObnoTra.Services.Importers;
 
 namespace ObnoTra.Services;
 
@@ -105,7 +106,7 @@ public static class QueueExchange
         if (path.Length > 4096) return L10n.T("uzak yol çok uzun");
         if (path[0] != '/') return L10n.T("uzak yol '/' ile başlamalı");
         if (path.Contains('\\')) return L10n.T("uzak yolda '\\' var");
-        if (path.Any(UntrustedText.IsBadChar)) return L10n.T("uzak yolda denetim/yön karakteri var");
+        if (path.Any(ImportText.IsBadChar)) return L10n.T("uzak yolda denetim/yön karakteri var");
         // Empty segments from the leading '/' or from "//" pass. Only exact "." and ".." segments
         // are rejected.
         foreach (var seg in path.Split('/'))
@@ -121,14 +122,14 @@ public static class QueueExchange
     {
         if (string.IsNullOrWhiteSpace(path)) return L10n.T("yerel yol boş");
         if (path.Length > 32000) return L10n.T("yerel yol çok uzun");
-        if (path.Any(UntrustedText.IsBadChar)) return L10n.T("yerel yolda denetim/yön karakteri var");
+        if (path.Any(ImportText.IsBadChar)) return L10n.T("yerel yolda denetim/yön karakteri var");
         // Both separators split here, and only ".." is rejected; unlike remote paths, a "."
         // segment is allowed.
         foreach (var seg in path.Split(['/', '\\']))
             if (seg == "..") return L10n.T("yerel yolda '..' kesimi var (yol geçişi)");
         // 5.51 defence-in-depth: a shareable queue file must not aim writes at UNC shares,
         // device names, extended-length paths or NTFS streams.
-        if (!UntrustedText.LocalPathOk(path))
+        if (!ImportText.LocalPathOk(path))
             return L10n.T("yerel yol güvenli değil (ağ paylaşımı/UNC, aygıt ya da ad alanı yolu, alternatif veri akışı)");
         return null;
     }
@@ -242,7 +243,7 @@ public static class QueueExchange
             // any accepted GUID spelling to the lowercase hyphenated form.
             if (!string.IsNullOrEmpty(sid) && !Guid.TryParse(sid, out _)) { problems.Add(ctx + ": " + L10n.T("siteId geçerli bir kimlik değil")); continue; }
             if (string.IsNullOrEmpty(sid) && string.IsNullOrEmpty(sname)) { problems.Add(ctx + ": " + L10n.T("site bilgisi (siteId/siteName) yok")); continue; }
-            if ((sname?.Length ?? 0) > 256 || (sname != null && sname.Any(UntrustedText.IsBadChar)) || !UntrustedText.IsNfc(sname))
+            if ((sname?.Length ?? 0) > 256 || (sname != null && sname.Any(ImportText.IsBadChar)) || !ImportText.IsNfc(sname))
             { problems.Add(ctx + ": " + L10n.T("site adı geçersiz")); continue; }
             long size = 0;
             // A missing, non-integer or negative size silently becomes 0 rather than a problem,

@@ -1,5 +1,6 @@
 using ObnoTra.Models;
 using Microsoft.Win32;
+using ObnoTra.Services.Importers;
 
 namespace ObnoTra.Services.Integration;
 
@@ -183,5 +184,5 @@ public static class ShellSendMenu
         return s.Replace("&", "&&");
     }
 
-    internal static bool IsBidiOrInvisible(char c) => UntrustedText.IsBadChar(c);
+    internal static bool IsBidiOrInvisible(char c) => ImportText.IsBadChar(c);
 }

@@ -2,6 +2,7 @@ using FluentFTP;
 using FluentFTP.Client.BaseClient;
 using FluentFTP.Helpers;
 using FluentFTP.Servers;
+using ObnoTra.Services.Importers;
 
 namespace ObnoTra.Services.Remote;
 
@@ -24,7 +25,7 @@ internal static class FtpListGuard
 
     public static FtpListRejectedException Rejected(string path, string why) =>
         new(string.Format(L10n.T("Klasör listelenemedi: sunucunun liste yanıtı geçersiz ({0}); liste eksik olacağı için kullanılmadı: {1}"),
-            why, UntrustedText.Quote(path, 200)));
+            why, ImportText.Quote(path, 200)));
     public static FtpListRejectedException Unparseable(string path, Exception e)
         => Rejected(path, string.Format(L10n.T("çözümlenemeyen yanıt: {0}"), e.GetType().Name));
 
