@@ -167,7 +167,7 @@ Kasa parolası: OBNOTRA_VAULT_PASSWORD · Ayar klasörü: OBNOTRA_HOME · Dil: O
                 // Kök listelenemediyse karşı tarafın durumu BİLİNMİYOR: üzerine yükleme de,
                 // "zaten aynı" varsayarak atlama da güvenli değil — komutu BAŞTAN başarısız say.
                 t.Ok = false; t.Skip(rel);
-                t.Notes.Add(dir + ": " + RemotePath.Sanitize(DiagInfo.Describe(ex)));
+                t.Notes.Add(dir + ": " + Clean(DiagInfo.Describe(ex)));
                 if (rel.Length == 0) rootOk = false;
                 return;
             }
