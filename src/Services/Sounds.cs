@@ -26,6 +26,7 @@ public static class Sounds
             _ => (s.SoundQueueDone, s.SoundQueueDoneFile),
         };
         if (!on) return;
+#if WINDOWS
         try
         {
             // A blank or missing file path falls back to the system sound instead of failing.
@@ -47,5 +48,6 @@ public static class Sounds
             }
         }
         catch { /* ses başarısız — sessizce atla */ }
+#endif
     }
 }
