@@ -280,6 +280,8 @@ public static partial class Cli
         // The home must exist before UseDataDir and LoadKnown read from it.
         Directory.CreateDirectory(HomeDir);
         AppPaths.UseDataDir(HomeDir);            // settings.json and the rest live in the CLI's own home
+        App.Settings = Settings.Load();
+        L10n.Load(Environment.GetEnvironmentVariable("OBNOTRA_LANG") ?? App.Settings.Language);
         LoadKnown(); // populate the single source HostKeyTrust reads
         HostKeyTrust.Prompt = null;       // non-interactive
         HostKeyTrust.RejectUnknown = true;  // a script cannot answer a trust prompt
@@ -316,7 +318,7 @@ public static partial class Cli
                 case "ls": return await LsAsync(a, ct);
                 case "get": return await GetAsync(a, ct);
                 case "put": return await PutAsync(a, ct);
-                case "publish": return await PublishAsync(a, ct);
+                case "publish": return await RunPublishAsync(a, ct);
                 case "rollback": return await RollbackAsync(a, ct);
                 case "scan": return await ScanAsync(a, ct);
                 case "vault": return await VaultAsync(a, ct);

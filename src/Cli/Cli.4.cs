@@ -54,11 +54,12 @@ public static partial class Cli
         bool strict = !a.Flag("--no-safe-upload");
         local = LocalRootChecked(local);
         string pw = _passwords.GetValueOrDefault(s, "");
-        var opts = new WatchOptions(IncludeSubdirs: !a.Flag("--no-subdirs"), MirrorDeletes: del,
-            InitialSync: a.Flag("--initial") ? "Upload" : "None", DebounceMs: 200);
+        var opts = WatchOptions.From(App.Settings) with { Subdirs = !a.Flag("--no-subdirs"), MirrorDeletes = del,
+            InitialSync = a.Flag("--initial") ? "Upload" : "None" };
 
         await using var control = await ConnectAsync(s, ct);
-        await EnsureRemoteRootAsync(control, remote, create: true, ct);
+        // A missing remote root is created, so the first changes have somewhere to go.
+        if (!await EnsureRemoteRootAsync(control, remote, true, ct)) await control.CreateDirectoryAsync(RemotePath.Normalize(remote), ct);
         // The channel is unbounded, so the watcher callback's TryWrite succeeds as long as the
         // writer is open and never blocks the engine.
         var ch = System.Threading.Channels.Channel.CreateUnbounded<TransferItem>();
@@ -124,7 +125,7 @@ public static partial class Cli
             // Yalnız kuyruğa koy: engine'in yayın hattında bağlantı AÇILMAZ.
             items => { foreach (var it in items) ch.Writer.TryWrite(it); },
             p => Task.FromResult(p.Deletes.Count == 0 || del),
-            Log);
+            Log, TimeSpan.FromMilliseconds(200));
         await using var _watcher = watcher;
         try
         {
@@ -195,7 +196,7 @@ public static partial class Cli
         var guard = new WalkGuard(c, (dir, t) => c.ListAsync(dir, t));
         if (isDir)
         {
-            await EnsureRemoteRootAsync(c, path, create: false, ct);
+            await EnsureRemoteRootAsync(c, path, false, ct);
             var rootCheck = await guard.CheckRootAsync(path, ct);
             if (!rootCheck.Safe) throw new IOException(rootCheck.Describe(path));
         }
@@ -335,7 +336,7 @@ public static partial class Cli
 
         await using var c = await ConnectAsync(s, ct);
         var e = (await FindEntryAsync(c, path, ct)) ?? throw new IOException(L10n.T("Uzakta bulunamadı: ") + Clean(path));
-        if (rec) await EnsureRemoteRootAsync(c, path, create: false, ct, true);
+        if (rec) await EnsureRemoteRootAsync(c, path, false, ct, true);
         // Without -r only the target itself changes, so the mode for its own type must be given.
         if (!rec && ((e.IsDirectory && dirMode == null) || (!e.IsDirectory && fileMode == null)))
             throw new UsageException(e.IsDirectory ? L10n.T("chmod: hedef bir klasör; --dirs verin (içindekiler için -r).") : L10n.T("chmod: hedef bir dosya; --files verin."));

@@ -27,6 +27,22 @@ public static partial class Cli
 
     private static readonly TimeSpan StopGrace = TimeSpan.FromSeconds(60);
 
+    /// <summary>
+    /// Opens the site's connection with the password the address was given, wrapped for
+    /// reconnects as the GUI's sessions are; a client that fails to connect is disposed.
+    /// </summary>
+    internal static async Task<IRemoteClient> ConnectAsync(Site site, CancellationToken ct)
+    {
+        // A WebDAV address's path is handed on as the site's collection path.
+        if (_davHint.TryGetValue(site, out var collection)) site.RemotePath = collection;
+        var client = new ReconnectingClient(RemoteClientFactory.Create(site, _passwords.GetValueOrDefault(site, "")))
+        { Enabled = App.Settings.AutoReconnect };
+        client.Log += Log;
+        try { await client.ConnectAsync(ct).ConfigureAwait(false); }
+        catch { await client.DisposeAsync().ConfigureAwait(false); throw; }
+        return client;
+    }
+
     private static readonly HashSet<string> StrictPathCommands = new(StringComparer.Ordinal)
     {
         "mkdir","rm","mv","chmod","sync",
@@ -277,7 +293,7 @@ public static partial class Cli
             ?? throw new IOException(L10n.T("Yerel klasör reddedildi: ") + why);
     }
 
-    private static bool IsFtp(Protocol p) => p is Protocol.Ftp or Protocol.Ftps or Protocol.FtpsImplicit;
+    private static bool IsFtp(Protocol p) => p is Protocol.Ftp or Protocol.FtpsExplicit or Protocol.FtpsImplicit;
 
     private static void OnlyFor(bool ok, string flag, string kinds)
     {
@@ -476,7 +492,7 @@ public static partial class Cli
     internal sealed class TreeScan
     {
         // Ad anahtarına (FoldName) göre.
-        public readonly Dictionary<string, (long size, DateTime? mtime)> Files = new(StringComparer.Ordinal);
+        public readonly Dictionary<string, (long Size, DateTime? Time)> Files = new(StringComparer.Ordinal);
         public readonly HashSet<string> Dirs = new(StringComparer.Ordinal);
 
         public readonly List<string> SkippedPrefixes = new();

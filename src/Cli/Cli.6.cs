@@ -77,7 +77,7 @@ public static partial class Cli
 
             // Hedef önce çözülür; çakışma kararı son yola göre verilir.
             var probe = await ProbeAsync(client, dest, ct);
-            AssertOk(probe, dest);
+            RequireKnownTarget(probe, dest);
             var destEntry = probe.Entry;
             string finalPath;
             // A trailing slash asks for "into this folder" even when nothing exists there yet; the
@@ -93,7 +93,7 @@ public static partial class Cli
                 // The conflict decision must use the final path. The first probe only described
                 // the folder, and "/x/" resolves to "/x/name".
                 probe = await ProbeAsync(client, finalPath, ct);
-                AssertOk(probe, finalPath);
+                RequireKnownTarget(probe, finalPath);
                 destEntry = probe.Entry;
             }
             else
@@ -218,7 +218,7 @@ public static partial class Cli
             {
                 // Cancellation still propagates. Any other removal failure keeps the move as done
                 // and reports the leftover with exit code 3.
-                try { await FencedAsync(client, fence, "/", [setAside], (f, ct) => f.RemoveAsync(setAside!, ct), ct); }
+                try { await FencedAsync(client, fence, "/", [setAside], (f, ct) => f.DeleteFileAsync(setAside!, ct), ct); }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception cx)
                 {

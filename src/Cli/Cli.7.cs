@@ -6,6 +6,12 @@ namespace ObnoTra.Cli;
 
 public static partial class Cli
 {
+    /// <summary>publish/rollback exit codes: SafetyBlock = refused or failed with the site unchanged.</summary>
+    internal static class ExitCodes
+    {
+        public const int Ok = 0, SafetyBlock = 2, Failed = 3;
+    }
+
     public static async Task<int> RunPublishAsync(Args a, CancellationToken ct)
     {
         var src = a.Need(1, "YEREL_KLASÖR");

@@ -148,14 +148,16 @@ Kasa parolası: OBNOTRA_VAULT_PASSWORD · Ayar klasörü: OBNOTRA_HOME · Dil: O
     {
         var guard = new WalkGuard(c, (p, token) => c.ListAsync(p, token));
         var rootOk = true;
-        async Task Walk(string dir, string rel)
+        async Task Walk(string dir, string rel, RemoteEntry? entry)
         {
             // The guard decides whether this folder may be walked. A refused root makes the method
             // return false, just like a listing failure.
-            if (!guard.Enter(dir))
+            var check = entry is null ? await guard.CheckRootAsync(dir, ct).ConfigureAwait(false)
+                : await guard.CheckAsync(RemotePath.Parent(dir), entry, ct).ConfigureAwait(false);
+            if (!check.Safe)
             {
                 t.Ok = false; t.Skip(rel);
-                t.Notes.Add(dir + ": " + guard.RefusalReason());
+                t.Notes.Add(check.Describe(dir));
                 if (rel.Length == 0) rootOk = false; // listelenemeyen kök: üzerine pervasız yazmak YASAK
                 return;
             }
@@ -176,16 +178,16 @@ Kasa parolası: OBNOTRA_VAULT_PASSWORD · Ayar klasörü: OBNOTRA_HOME · Dil: O
                 var relp = rel.Length == 0 ? e.Name : rel + "/" + e.Name;
                 // Remote links are skipped before the directory check, so a linked folder is never
                 // walked into.
-                if (e.IsSymlink) { t.Skip(relp); t.Filtered++; t.Notes.Add(string.Format(L10n.T("{0}: uzak bağlantı, atlandı"), relp)); continue; }
+                if (e.IsLink) { t.Skip(relp); t.Filtered++; t.Notes.Add(string.Format(L10n.T("{0}: uzak bağlantı, atlandı"), relp)); continue; }
                 // Filtered or unsafe remote names go into the skipped set as well. Plans then
                 // treat paths under them as unknown, not as absent.
                 if (f.Skip(e) || f.SkipFolder(e.Name) || UploadPolicy.HasCommandBreak(e.Name) || RemotePath.IsTraversalName(e.Name))
                 { t.Skip(relp); t.Filtered++; continue; }
-                if (e.IsDirectory) { t.Dirs.Add(relp); await Walk(RemotePath.Combine(dir, e.Name), relp).ConfigureAwait(false); }
+                if (e.IsDirectory) { t.Dirs.Add(relp); await Walk(RemotePath.Combine(dir, e.Name), relp, e).ConfigureAwait(false); }
                 else t.Files[relp] = (e.Size, e.Modified);
             }
         }
-        await Walk(root, "").ConfigureAwait(false);
+        await Walk(root, "", null).ConfigureAwait(false);
         return rootOk;
     }
 
@@ -249,6 +251,23 @@ Kasa parolası: OBNOTRA_VAULT_PASSWORD · Ayar klasörü: OBNOTRA_HOME · Dil: O
         var dstFold = new HashSet<string>(dst.Files.Keys.Select(FoldName), StringComparer.Ordinal);
         // Yokluk kanıtlarının tüm planda paylaştığı klasör listeleme önbelleği.
         var proof = new ObnoTra.Services.Remote.RemoteExistence.ListingCache();
+        // Hedefteki anahtar: yüklemede her ad parçası sitenin ad kipine (AsIs/Lower/Upper) çevrilir.
+        string DestKey(string rel) => upload && nameCase != "AsIs"
+            ? string.Join("/", rel.Split('/').Select(seg => UploadNaming.Apply(seg, nameCase))) : rel;
+        // Holds an item back: it is neither transferred nor deleted, and the reason is reported.
+        void Gate(string rel, string why) { dst.Blocked++; dst.Notes.Add(Clean(rel) + ": " + why); }
+        Task<PresenceProbe> ProveAbsentAsync(string rel) =>
+            RemoteExistence.PresenceAsync(c, RemotePath.Combine(remoteRoot, rel), ct, proof);
+        async Task<(bool Same, bool Undecided)> Compare(string rel)
+        {
+            var remoteRel = DestKey(rel);
+            var lf = L.Files[rel]; var rf = R.Files[remoteRel];
+            if (mode == CompareMode.Hash)
+                return await SyncCompare.SameContentAsync(c, RemotePath.Combine(remoteRoot, remoteRel), rf.Size,
+                    Path.Combine(localRoot, rel.Replace('/', Path.DirectorySeparatorChar)), ct).ConfigureAwait(false);
+            return (SyncCompare.LooksSame(mode, lf.Size, lf.Time, rf.Size, rf.Time), false);
+        }
+
         foreach (var (rel, sf) in src.Files.OrderBy(k => k.Key, StringComparer.Ordinal))
         {
             if (gated.Contains(rel)) continue;
@@ -323,7 +342,7 @@ Kasa parolası: OBNOTRA_VAULT_PASSWORD · Ayar klasörü: OBNOTRA_HOME · Dil: O
                         if (missing is not null && missing.State != PresenceState.Absent)
                         { plan.Uncertain++; src.Notes.Add(string.Format(L10n.T("{0}: uzakta yokluğu kanıtlanamadı ({1}); yerelde silinmedi"), Clean(rel), missing.State == PresenceState.Unknown ? L10n.T("sunucuda var, liste eksik") : missing.Why)); continue; }
                         // The size recorded for a delete is the destination file's size.
-                        plan.Acts.Add(new SyncAct(ActKind.Delete, rel, dst.Files[rel].Item1));
+                        plan.Acts.Add(new SyncAct(ActKind.Delete, rel, dst.Files[rel].Item1, null));
                     }
                 }
             }

@@ -75,6 +75,16 @@ public static partial class Cli
 
     // --local-root verilirse yerel yol ona göre çözülür ve doğrulanır; verilmezse yalnız
     // kesin ve güvenli (ağ paylaşımı, aygıt yolu ya da veri akışı olmayan) yerel yollar kabul edilir.
+    /// <summary>A queue record's property, case-insensitive; numbers and strings come back as text.</summary>
+    private static string? Json(JsonObject o, string key) =>
+        o.FirstOrDefault(p => string.Equals(p.Key, key, StringComparison.OrdinalIgnoreCase)).Value is JsonValue v
+            ? (v.TryGetValue<string>(out var s) ? s : v.ToJsonString()) : null;
+
+    /// <summary>The address for a job's site: the --map whose key is its id or name, else --url.</summary>
+    private static string? UrlFor(QueueExchange.Job j, List<(string Key, string Url)> maps, string? defaultUrl) =>
+        maps.FirstOrDefault(m => string.Equals(m.Key, j.SiteId, StringComparison.OrdinalIgnoreCase)
+                              || string.Equals(m.Key, j.SiteName, StringComparison.OrdinalIgnoreCase)).Url ?? defaultUrl;
+
     internal static string? ResolveLocal(string local, string? root, out string why)
     {
         why = "";
@@ -151,7 +161,7 @@ public static partial class Cli
         var seen = new HashSet<string>(items2.OfType<JsonObject>().Select(o =>
         {
             int.TryParse(Json(o, "Direction"), out int d);
-            return Key(Json(o, "SiteId"), Json(o, "SiteName"), d, Json(o, "LocalPath") ?? "", Json(o, "RemotePath") ?? "");
+            return QueueKey(Json(o, "SiteId"), Json(o, "SiteName"), d, Json(o, "LocalPath") ?? "", Json(o, "RemotePath") ?? "");
         }), StringComparer.Ordinal);
         // A null override is written as JSON null, leaving the rule to the app.
         var rule = QueueExchange.RestrictiveOverride(imported.Rules.Overwrite);
@@ -160,7 +170,7 @@ public static partial class Cli
         {
             int d = job.Direction == "upload" ? 1 : 0;
             var gguid = job.SiteId!;
-            if (!seen.Add(Key(gguid, job.SiteName ?? "", d, job.Local, job.Remote))) { dup++; continue; }
+            if (!seen.Add(QueueKey(gguid, job.SiteName ?? "", d, job.Local, job.Remote))) { dup++; continue; }
             bool isUpload = d == 1;
             // Yükleme işleri kuyruk dosyasına bağlı bir mühürle eklenir; indirmeler mühürsüz kalır.
             bool rejectLinks = isUpload;
@@ -168,7 +178,7 @@ public static partial class Cli
             // direction, paths and root are bound to that queue. The same job sealed for another
             // file would get a different input.
             string? seal = isUpload
-                ? QueueSeal.Compute(to, Guid.Parse(gguid), d, job.Local, lroot, true, job.Remote)
+                ? QueueSeal.Compute(to, Guid.Parse(gguid), d, job.Local, lroot!, true, job.Remote, null!)
                 : null;
             if (isUpload && seal is null)
             {
@@ -176,7 +186,7 @@ public static partial class Cli
                 skipped++;
                 // Removing the key again lets a later identical job in the same file retry sealing
                 // and be counted as skipped, not as a duplicate.
-                seen.Remove(Key(gguid, job.SiteName ?? "", d, job.Local, job.Remote));
+                seen.Remove(QueueKey(gguid, job.SiteName ?? "", d, job.Local, job.Remote));
                 Log(LogLevel.Warn, string.Format(L10n.T("{0}: kuyruk anahtarı ({1}) bu kullanıcıda açılamıyor ya da oluşturulamıyor; yükleme işi mühürlenemedi, eklenmedi"), Clean(job.Remote), QueueSeal.KeyFileFor(to)));
                 continue;
             }

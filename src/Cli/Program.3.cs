@@ -19,7 +19,7 @@ public static partial class Cli
         /// Acts and are re-evaluated on each enumeration.
         /// </summary>
         public IEnumerable<SyncAct> Transfers => Acts.Where(a =>
-            a.Kind is ActKind.Upload or ActKind.Download);
+            a.Kind is ActKind.Add or ActKind.Change);
 
         public IEnumerable<SyncAct> Deletes => Acts.Where(a => a.Kind == ActKind.Delete);
         public IEnumerable<SyncAct> Times => Acts.Where(a => a.Kind == ActKind.Time);
