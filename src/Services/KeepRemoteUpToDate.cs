@@ -315,7 +315,7 @@ public sealed class KeepRemoteUpToDate : IAsyncDisposable
         try
         {
             string? bad = await FencedWrite.WalkChainAsync(
-                    client, _remoteRoot, targetPath: targetPath, ct, oracleBlocked)
+                    client, _remoteRoot, [targetPath], ct, oracleBlocked)
                 .ConfigureAwait(false);
             // Null from the chain walk means no unsafe link or alias was found between the root
             // and the target.
@@ -579,8 +579,8 @@ public sealed class KeepRemoteUpToDate : IAsyncDisposable
                 x.Batch ??= await x.Rec.BeginBatchAsync(ct).ConfigureAwait(false);
                 var r = await x.Rec.MoveAsync(
                     x.Batch, rp, ct,
-                    precommit: () => Core.HasNewerEvent(rel) ? (bool?)false : Core.ProvenAbsent(rel),
-                    item: null).ConfigureAwait(false);
+                    stillValid: () => Core.HasNewerEvent(rel) ? (bool?)false : Core.ProvenAbsent(rel),
+                    asOriginal: null).ConfigureAwait(false);
                 if (r.Cancelled)
                 {
                     _log(LogLevel.Info, L10n.T("Klasör izleme: taşımadan hemen önce yerelde değişiklik görüldü, uzakta dokunulmadı: ") + rp);
@@ -731,7 +731,7 @@ public sealed class KeepRemoteUpToDate : IAsyncDisposable
                 // Fenced (parent-first) chain guard; a newly created folder is walked again
                 // after creation and rejected when its chain is not safe.
                 await FencedWrite.RunAsync(_client,
-                        (cl, t) => FencedWrite.WalkChainAsync(cl, _remoteRoot, rp, t, yeni),
+                        (cl, t) => FencedWrite.WalkChainAsync(cl, _remoteRoot, [rp], t, yeni),
                         async (cl, t) =>
                         {
                             await cl.CreateDirectoryAsync(rp, t).ConfigureAwait(false);
@@ -740,7 +740,7 @@ public sealed class KeepRemoteUpToDate : IAsyncDisposable
                             if (yeni.Value)
                             {
                                 string? bad = await FencedWrite.WalkChainAsync(cl, _remoteRoot,
-                                    targetPath: rp, t, null).ConfigureAwait(false);
+                                    [rp], t, null).ConfigureAwait(false);
                                 if (bad is not null)
                                     throw new RemoteChainRejectedException(bad);
                             }

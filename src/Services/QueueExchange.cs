@@ -268,7 +268,7 @@ public static class QueueExchangeApp
     /// <summary>Same-session items exportable to a queue file (§2/§3): waiting, paused, or
     /// failed-and-resumable — never running or completed ones.</summary>
     public static List<QueueExchange.Job> ExportJobs(IEnumerable<TransferItem> items) =>
-        items.Where(i => i.Status is TransferStatus.Queued or TransferStatus.Paused or TransferStatus.Failed)
+        items.Where(i => i.Status is TransferStatus.Bekliyor or TransferStatus.İptal or TransferStatus.Hata)
             .Select(i => new QueueExchange.Job
             {
                 SiteId = i.Site.Id.ToString(),

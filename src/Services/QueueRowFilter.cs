@@ -6,7 +6,7 @@ namespace ObnoTra.Services;
 public static class QueueRowFilter
 {
     public const string All = "All";
-    /// <summary>Henüz bitmemiş (Failed/Skipped/Matched) kayıtları gösterir.</summary>
+    /// <summary>Henüz bitmemiş (Hata/Atlandı) kayıtları gösterir.</summary>
     public const string Unfinished = "Unfinished";
 
     /// <summary>
@@ -15,10 +15,10 @@ public static class QueueRowFilter
     /// </summary>
     public static bool Matches(TransferItem it, string? statusFilter, string? search)
     {
-        // Unfinished covers Failed, Skipped and Matched only.
+        // Unfinished covers failed and skipped items only.
         if (statusFilter == Unfinished)
         {
-            if (it.Status is not (TransferStatus.Failed or TransferStatus.Skipped or TransferStatus.Matched))
+            if (it.Status is not (TransferStatus.Hata or TransferStatus.Atlandı))
                 return false;
         }
         else if (!string.IsNullOrEmpty(statusFilter) && statusFilter != All

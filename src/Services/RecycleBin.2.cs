@@ -7,7 +7,7 @@ namespace ObnoTra.Services;
 
 /// <summary>Outcome of moving one path to the recycle bin.</summary>
 public sealed record RecycleOutcome(
-    string Path, bool Moved, string? TrashPath, string? Error,
+    string Path, bool Moved, string? TrashPath, string? Error = null,
     bool Retryable = false, bool Cancelled = false);
 
 /// <summary>Recycle operation error.</summary>

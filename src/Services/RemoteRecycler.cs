@@ -287,7 +287,7 @@ public sealed class RemoteRecycler
         {
             _log(LogLevel.Warn, string.Format(L10n.T("Çöpe taşınamadı ({0}): {1}"), p, SessionSecretMask.MaskAll(ex.Message)));
             // Any unexpected error is reported as transient, so the caller may retry.
-            return new RecycleOutcome(p, false, null, SessionSecretMask.MaskAll(ex.Message), Transient: true);
+            return new RecycleOutcome(p, false, null, SessionSecretMask.MaskAll(ex.Message), Retryable: true);
         }
     }
 

@@ -21,6 +21,7 @@ public static class SelfTest
     public static async Task<int> RunPanelAsync(string[] args)
     {
         var log = new StringBuilder();
+        var ct = CancellationToken.None;
         string outFile = Path.Combine(AppPaths.LogDir, "paneltest.log");
         void W(string s) => log.AppendLine($"{DateTime.Now.ToString("HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)} {s}");
         // rc is the exit code: 0 all passed, 1 bad usage or an unhandled error, 2 a check failed,
@@ -43,25 +44,25 @@ public static class SelfTest
             // trailing newline that would otherwise become part of the secret.
             string secret = File.ReadAllText(args[5]).Trim();
             var conn = new PanelApiConnection(kind, args[2], int.Parse(args[3]), args[4], secret,
-                useTls: !args.Contains("--http"), acceptAnyCertificate: args.Contains("--accept-cert"),
-                ftpPort: Array.IndexOf(args, "--ftp-port") is var fi && fi >= 0 && fi + 1 < args.Length
+                Https: !args.Contains("--http"), AcceptAnyCertificate: args.Contains("--accept-cert"),
+                FtpPort: Array.IndexOf(args, "--ftp-port") is var fi && fi >= 0 && fi + 1 < args.Length
                     ? int.Parse(args[fi + 1]) : 21);
 
             using var api = PanelApi.Create(conn, (lvl, m) => W($"[{lvl}] {m}"));
             // Only the key length is logged, never the key itself.
             W($"== {kind} {conn.BaseUrl} {conn.Username} (anahtar {secret.Length} kr, dosyadan)");
-            W("test: " + await api.TestAsync());
-            var sites = await api.ListSitesAsync();
+            W("test: " + await api.TestAsync(ct));
+            var sites = await api.ListSitesAsync(ct);
             W($"siteler ({sites.Count}): " + string.Join(", ", sites.Select(s => $"{s.Domain} [{s.Owner}] {s.DocRoot}")));
             if (sites.Count == 0) { W("site yok; bitti"); rc = 3; }
             else
             {
                 // Only the first listed site is exercised.
                 var site = sites[0];
-                var grant = await api.EnsureFtpAccountAsync(site);
+                var grant = await api.EnsureFtpAccountAsync(site, ct);
                 W($"grant: {grant.Protocol} {grant.User}@{grant.Host}:{grant.Port} path={grant.Path} parola={grant.Password.Length} kr");
                 // İdempotency / yenileme: ikinci çağrı yeni bir rastgele parola üretmeli ve devam etmeli.
-                var grant2 = await api.EnsureFtpAccountAsync(site);
+                var grant2 = await api.EnsureFtpAccountAsync(site, ct);
                 W("grant2 (yenileme): parola değişti=" + (grant2.Password != grant.Password));
 
                 // Uses grant2, because the second call may have replaced the first password.
@@ -78,13 +79,13 @@ public static class SelfTest
                     // Log lines containing PASS are dropped so the login command never reaches the
                     // log.
                     client.Log += (lvl, m) => { if (!m.Contains("PASS")) W($"  [{lvl}] {m}"); };
-                    await client.ConnectAsync();
-                    var ls = await client.ListAsync(grant2.Path);
+                    await client.ConnectAsync(ct);
+                    var ls = await client.ListAsync(grant2.Path, ct);
                     W($"FTPS bağlantı OK: {grant2.Path} → {ls.Count} öğe: " + string.Join(", ", ls.Take(8).Select(e => e.Name)));
                 }
                 catch (Exception ex) { W("FTPS bağlantı HATA: " + ex.Message); rc = 2; }
 
-                await api.RevokeAsync(site);
+                await api.RevokeAsync(site, ct);
                 W("revoke ok");
                 // Geri alındıktan sonra aynı hesapla giriş reddedilmeli.
                 try
@@ -92,7 +93,7 @@ public static class SelfTest
                     // A successful login here means the revoke did not take effect. Any exception
                     // counts as the expected rejection.
                     await using var client = RemoteClientFactory.Create(secureSite, grant2.Password);
-                    await client.ConnectAsync();
+                    await client.ConnectAsync(ct);
                     W("revoke sonrası hâlâ giriyor! (hesap silinmemiş)"); rc = 2;
                 }
                 catch { W("revoke sonrası giriş reddedildi (beklenen)"); }
@@ -110,6 +111,7 @@ public static class SelfTest
     public static async Task<int> RunAsync(string[] args)
     {
         var log = new StringBuilder();
+        var ct = CancellationToken.None;
         string outFile = Path.Combine(AppPaths.LogDir, "selftest.log");
         void W(string s) => log.AppendLine($"{DateTime.Now.ToString("HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)} {s}");
         int rc = 0;
@@ -161,11 +163,11 @@ public static class SelfTest
             client.Log += (lvl, m) => W($"[{lvl}] {m}");
 
             W($"== {type} {site.Host}:{site.Port} {site.Username} dir={remoteDir} write={write}");
-            await client.ConnectAsync();
-            string pwd = await client.GetWorkingDirectoryAsync();
+            await client.ConnectAsync(ct);
+            string pwd = await client.GetWorkingDirectoryAsync(ct);
             W("pwd=" + pwd);
 
-            var ls = await client.ListAsync(remoteDir);
+            var ls = await client.ListAsync(remoteDir, ct);
             W($"LIST {remoteDir}: {ls.Count} öğe");
             foreach (var e in ls.Take(15))
                 W($"   {(e.IsDirectory ? "d" : "-")} {e.Permissions,-10} {e.Size,10} {e.Modified:yyyy-MM-dd HH:mm} {e.Name}");
@@ -180,7 +182,7 @@ public static class SelfTest
                 // rc.
                 double last = 0;
                 await LocalStaging.DownloadDirectAsync(client, file.FullPath, tmp,
-                    new Progress<TransferProgress>(p => last = p.Percent));
+                    new Progress<TransferProgress>(p => last = p.Percent), ct);
                 long got = new FileInfo(tmp).Length;
                 W($"GET {file.FullPath} -> {got} bayt (beklenen {file.Size}) son%={last:0}  {(got == file.Size ? "OK" : "BOYUT FARKLI")}");
                 // A size mismatch marks the run as failed but the remaining steps still run.
@@ -201,32 +203,32 @@ public static class SelfTest
                 File.WriteAllText(localUp, content, new System.Text.UTF8Encoding(false));
 
                 string dir = RemotePath.Combine(remoteDir, "galnozo-test-dir");
-                await client.CreateDirectoryAsync(dir);
+                await client.CreateDirectoryAsync(dir, ct);
                 string rp = RemotePath.Combine(dir, name);
-                await RemoteWriteLocks.UploadLockedAsync(client, localUp, rp);
-                W($"PUT {rp}: exists={await client.FileExistsAsync(rp)} size={await client.GetFileSizeAsync(rp)} (yerel {new FileInfo(localUp).Length})");
+                await RemoteWriteLocks.UploadLockedAsync(client, localUp, rp, null, ct);
+                W($"PUT {rp}: exists={await client.FileExistsAsync(rp, ct)} size={await client.GetFileSizeAsync(rp, ct)} (yerel {new FileInfo(localUp).Length})");
 
                 // Round-trip: aynı içeriği tekrar indir ve karşılaştır (Türkçe karakter/encoding dahil)
                 string back = localUp + ".back";
-                await LocalStaging.DownloadDirectAsync(client, rp, back);
+                await LocalStaging.DownloadDirectAsync(client, rp, back, null, ct);
                 // A content mismatch is only logged and does not change rc.
                 W("round-trip içerik " + (File.ReadAllText(back) == content ? "AYNI" : "FARKLI!"));
 
                 string rp2 = RemotePath.Combine(dir, "renamed-" + name);
-                await client.RenameAsync(rp, rp2);
-                W("RENAME ok exists(new)=" + await client.FileExistsAsync(rp2));
+                await client.RenameAsync(rp, rp2, ct);
+                W("RENAME ok exists(new)=" + await client.FileExistsAsync(rp2, ct));
 
                 // Chmod failure is tolerated because not every protocol supports it.
-                try { await client.ChmodAsync(rp2, 420); W("CHMOD 644 ok"); } // 0644 = 420
+                try { await client.ChmodAsync(rp2, 420, ct); W("CHMOD 644 ok"); } // 0644 = 420
                 catch (Exception ex) { W("CHMOD desteklenmiyor/başarısız: " + ex.Message); }
 
-                var stated = await client.ListAsync(dir);
+                var stated = await client.ListAsync(dir, ct);
                 W("LIST " + dir + ": " + string.Join(", ", stated.Select(e => e.Name + "[" + e.Permissions + "]")));
 
                 // Removes the test directory together with its contents. The exists check that
                 // follows should report false.
-                await client.DeleteDirectoryAsync(dir);
-                W("RMDIR -r ok; dir exists=" + await client.FileExistsAsync(dir));
+                await client.DeleteDirectoryAsync(dir, ct);
+                W("RMDIR -r ok; dir exists=" + await client.FileExistsAsync(dir, ct));
 
                 File.Delete(localUp); File.Delete(back);
             }
