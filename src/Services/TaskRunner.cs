@@ -228,7 +228,7 @@ public static class TaskRunner
             {
                 var r = await BackupService.RunAsync(site, pw ?? "", t.RemotePath, t.LocalPath,
                                                      t.KeepCount, t.Compress, TransferFilter.For(site), log,
-                                                     runScope.Token, localRootPin: root);
+                                                     runScope.Token, expectedPin: root);
                 log(r.Ok ? LogLevel.Info : LogLevel.Warn, "  " + site.Name + ": " + r.Summary);
                 if (r.Ok) ok++; else fail++;
             }
