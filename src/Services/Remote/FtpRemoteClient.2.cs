@@ -315,7 +315,7 @@ public sealed partial class FtpRemoteClient : IRemoteClient, IAsyncDisposable, I
 
     private bool UsesMachineListing(FtpListOption opt)
         => !opt.HasFlag(FtpListOption.ForceList) && !opt.HasFlag(FtpListOption.UseStat)
-           && Raw.Config.ListingParser == FtpParser.Machine && Raw.HasFeature(FtpCapability.MLSD);
+           && Raw.Config.ListingParser == FtpParser.Machine && Raw.HasFeature(FtpCapability.MLST);
 
     internal bool IncludesHiddenEntries() => Live.ShowHidden || _siteListFlags.HasFlag(FtpListOption.AllFiles);
 

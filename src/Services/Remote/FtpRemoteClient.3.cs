@@ -13,6 +13,7 @@ using FluentFTP;
 using FluentFTP.Exceptions;
 using FluentFTP.Helpers;
 using System.Runtime.ExceptionServices;
+using System.Text.RegularExpressions;
 using ObnoTra.Models;
 
 namespace ObnoTra.Services.Remote;
@@ -72,7 +73,7 @@ public sealed partial class FtpRemoteClient : IRemoteClient, System.IAsyncDispos
         var opt = BaseListOptions(hidden);
         var machine = UsesMachineListing(opt);
         // The time offset is chosen before locking, from whether machine listing is in use, and
-        // handed to FinishListingAsync.
+        // handed to BuildEntriesAsync.
         var offset = machine ? _mlsdOffsetMin : _listOffsetMin;
         FtpListItem[] items; FtpReply? lastReply = null;
         var nameList = opt.HasFlag(FtpListOption.NameList);
@@ -85,13 +86,13 @@ public sealed partial class FtpRemoteClient : IRemoteClient, System.IAsyncDispos
         await _listLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            (items, lastReply) = await ListAttemptAsync(path, opt, nameList, flagged, ct).ConfigureAwait(false);
+            (items, lastReply) = await ListAttemptCoreAsync(path, opt, nameList, flagged, ct).ConfigureAwait(false);
             // An empty result with a 5xx reply counts as the server refusing the flag, so the same
             // path is listed again without AllFiles.
             if (flagged && items.Length == 0 && IsFlagRejection(lastReply))
             {
                 var red = lastReply;
-                (items, lastReply) = await ListAttemptAsync(path, opt & ~FtpListOption.AllFiles, nameList, false, ct).ConfigureAwait(false);
+                (items, lastReply) = await ListAttemptCoreAsync(path, opt & ~FtpListOption.AllFiles, nameList, false, ct).ConfigureAwait(false);
                 // The fallback is remembered only if the unflagged retry returns entries or a
                 // success reply; otherwise the retry's result is passed on unchanged.
                 if (items.Length > 0 || (lastReply is { Success: true }))
@@ -104,7 +105,7 @@ public sealed partial class FtpRemoteClient : IRemoteClient, System.IAsyncDispos
         }
         finally { _listLock.Release(); }
         // Runs outside the list lock; only the raw server round trips are serialised.
-        return await FinishListingAsync(path, items, lastReply, machine, offset, hiddenUnknown, ct).ConfigureAwait(false);
+        return await BuildEntriesAsync(items, lastReply, path, machine, offset, hiddenUnknown, ct).ConfigureAwait(false);
     }
 
     /// <summary>'-a' reddi: başarısız 5xx yanıt; "no files found" iletisi red sayılmaz.</summary>
@@ -303,7 +304,7 @@ public sealed partial class FtpRemoteClient : IRemoteClient, System.IAsyncDispos
     /// </summary>
     private Task UploadOnceAsync(string localPath, string remotePath, IProgress<TransferProgress> progress, CancellationToken ct, bool resume) =>
         UseModeZFor(TypePathOf(remotePath))
-            ? UploadModeZAsync(localPath, remotePath, progress, ct, resume)
+            ? UploadCompressedAsync(localPath, remotePath, progress, ct, resume)
             : UploadPlainAsync(localPath, remotePath, progress, ct, resume);
 
     private async Task UploadPlainAsync(string localPath, string remotePath, IProgress<TransferProgress> progress, CancellationToken ct, bool resume)
@@ -443,6 +444,137 @@ public sealed partial class FtpRemoteClient : IRemoteClient, System.IAsyncDispos
         return _client.DeleteFile(path, ct);
     }
 
+    /// <summary>
+    /// Deletes a folder with everything in it. The walk uses this client's own listing, so hidden
+    /// entries are included and a link is removed as a link, never followed into its target.
+    /// </summary>
+    public async Task DeleteDirectoryAsync(string path, CancellationToken ct)
+    {
+        if (BadName(path) is { } bad) throw bad;
+        foreach (var e in await ListAllAsync(path, ct).ConfigureAwait(false))
+        {
+            if (e.IsDirectory && !e.IsLink) await DeleteDirectoryAsync(e.FullPath, ct).ConfigureAwait(false);
+            else await DeleteFileAsync(e.FullPath, ct).ConfigureAwait(false);
+        }
+        await RemoveEmptyDirectoryAsync(path, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>Plain RMD: FluentFTP's DeleteDirectory would empty the folder first.</summary>
+    public async Task RemoveEmptyDirectoryAsync(string path, CancellationToken ct)
+    {
+        if (BadName(path) is { } bad) throw bad;
+        var r = await _client.Execute("RMD " + path, ct).ConfigureAwait(false);
+        if (!r.Success) throw new FtpCommandException(r);
+        ForgetDirListing(RemotePath.Parent(path));
+    }
+
+    public async Task RenameAsync(string fromPath, string toPath, CancellationToken ct)
+    {
+        if ((BadName(fromPath) ?? BadName(toPath)) is { } bad) throw bad;
+        ct.ThrowIfCancellationRequested();
+        var r = await RenameRawAsync(fromPath, toPath).ConfigureAwait(false);
+        if (!r.Success) throw new FtpCommandException(r);
+    }
+
+    /// <summary>SITE CHMOD takes the octal digits: mode 420 goes out as 644.</summary>
+    public Task ChmodAsync(string path, int mode, CancellationToken ct)
+    {
+        if (BadName(path) is { } bad) return Task.FromException(bad);
+        return _client.Chmod(path, ModeToOctalLooking(mode & 0xFFF), ct);
+    }
+
+    /// <summary>
+    /// Sets the modification time with MFMT, or with the MDTM form that carries a time where the
+    /// server offers only MDTM; both take UTC. False when the server has neither or refuses the
+    /// command as unknown, so callers report "not supported" instead of failing. An MDTM server
+    /// that only reads times takes the stamp for part of the file name, so any MDTM refusal is
+    /// read as unsupported.
+    /// </summary>
+    public async Task<bool> SetModifiedTimeAsync(string path, DateTime localTime, CancellationToken ct)
+    {
+        if (BadName(path) is { } bad) throw bad;
+        var verb = _client.HasFeature(FtpCapability.MFMT) ? "MFMT" : _client.HasFeature(FtpCapability.MDTM) ? "MDTM" : null;
+        if (verb == null) return false;
+        var stamp = localTime.ToUniversalTime().ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
+        var r = await _client.Execute($"{verb} {stamp} {path}", ct).ConfigureAwait(false);
+        if (r.Success) { ForgetDirListing(RemotePath.Parent(path)); return true; }
+        if (verb == "MDTM" || r.Code is "500" or "501" or "502" or "504") return false;
+        throw new FtpCommandException(r);
+    }
+
+    /// <summary>The real target of a staged temp name, so type rules read the target's name.</summary>
+    private string TypePathOf(string path) => _stagedTargets.TryGetValue(path, out var target) ? target : path;
+
+    /// <summary>
+    /// PWD sent raw, past FluentFTP's cached directory, because the callers need where the server
+    /// really is after a raw CWD or CDUP. A doubled quote in the reply stands for one quote.
+    /// </summary>
+    private async Task<string> RealWorkingDirectoryAsync(CancellationToken ct)
+    {
+        var r = await _client.Execute("PWD", ct).ConfigureAwait(false);
+        var m = r.Success ? PwdReply.Match(r.Message ?? "") : Match.Empty;
+        if (!m.Success)
+            throw new IOException(string.Format(L10n.T("PWD yanıtı okunamadı: {0} {1}"), r.Code, _mask.Mask(r.Message ?? "")));
+        var dir = m.Groups["p"].Value.Replace("\"\"", "\"");
+        _client.Status.LastWorkingDir = dir;
+        return dir;
+    }
+
+    private static readonly Regex PwdReply =
+        new("\"(?<p>(?:[^\"]|\"\")*)\"", RegexOptions.CultureInvariant);
+
+    /// <summary>
+    /// Where the server really puts a folder: CWD into it, a raw PWD, then back. Null when the
+    /// server refuses the CWD (missing, not a folder, no access).
+    /// </summary>
+    public async Task<string?> RealDirectoryPathAsync(string path, CancellationToken ct)
+    {
+        if (BadName(path) is { } bad) throw bad;
+        await _cwdLock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            var before = await RealWorkingDirectoryAsync(ct).ConfigureAwait(false);
+            if (!(await _client.Execute("CWD " + path, ct).ConfigureAwait(false)).Success) return null;
+            try { return await RealWorkingDirectoryAsync(ct).ConfigureAwait(false); }
+            finally { await RestoreCwdOrDropAsync(before).ConfigureAwait(false); }
+        }
+        finally { _cwdLock.Release(); }
+    }
+
+    /// <summary>
+    /// The real path comes from CWD and PWD. With facts asked for, MLST may name a link outright
+    /// (type=OS.unix=slink), which a CWD would follow unnoticed.
+    /// </summary>
+    public async Task<DirProbe> ProbeDirAsync(string path, bool facts, CancellationToken ct)
+    {
+        if (BadName(path) is { } bad) throw bad;
+        var link = false;
+        if (facts && _client.HasFeature(FtpCapability.MLST))
+        {
+            var r = await _client.Execute("MLST " + path, ct).ConfigureAwait(false);
+            link = r.Success && LinkFact.IsMatch(r.InfoMessages ?? "");
+        }
+        return new DirProbe(await RealDirectoryPathAsync(path, ct).ConfigureAwait(false), PhysicalPwd, link);
+    }
+
+    private static readonly Regex LinkFact =
+        new(@"(^|;|\s)type=OS\.unix=s(lin|ym)k", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.CultureInvariant);
+
+    /// <summary>
+    /// One probe reply: success proves the path is there. A "not found" refusal settles nothing
+    /// but keeps allNotFound; any other refusal (no access, not a folder, busy) clears it, so the
+    /// probe can no longer call the path missing.
+    /// </summary>
+    private static PathState? ReplyPathState(FtpReply reply, ref bool allNotFound)
+    {
+        if (reply.Success) return PathState.Exists;
+        if (!(reply.Code == "550" && NotFoundReply.IsMatch(reply.Message ?? ""))) allNotFound = false;
+        return null;
+    }
+
+    private static readonly Regex NotFoundReply =
+        new(@"no such file|not found|does ?n[o']t exist|can(no|')t find", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
     private bool PhysicalPwd => _client.ServerType is (FtpServer)20 or (FtpServer)27;
 
     public bool AlwaysStrict => false;
@@ -454,9 +586,9 @@ public sealed partial class FtpRemoteClient : IRemoteClient, System.IAsyncDispos
         if (path.IndexOfAny(['\r', '\n', '\0']) >= 0 || BadName(path) != null)
             return PathState.Unknown;
         var allNotFound = true;
-        // MLST is sent only when the server advertises MLSD; a reply that settles the state ends
+        // MLST is sent only when the server advertises it; a reply that settles the state ends
         // the probe, otherwise allNotFound may be cleared.
-        if (_client.HasFeature(FtpCapability.MLSD))
+        if (_client.HasFeature(FtpCapability.MLST))
         {
             var mlst = await _client.Execute("MLST " + path, ct).ConfigureAwait(false);
             if (ReplyPathState(mlst, ref allNotFound) is { } known)

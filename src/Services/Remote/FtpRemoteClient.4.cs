@@ -85,6 +85,173 @@ public sealed partial class FtpRemoteClient : IRemoteClient, IAsyncDisposable, I
         catch (Exception ex) { ((IReconnectHint)this).NoteFailure(ex); return null; }
     }
 
+    /// <summary>
+    /// NLST -a, read through FluentFTP's listing so its log lines are captured: the raw lines go
+    /// with the names as evidence, and a read that was cut short or retried is refused rather than
+    /// passed on as a short list.
+    /// </summary>
+    public async Task<IReadOnlyList<string>> ListNamesWithHiddenAsync(string dir, CancellationToken ct)
+    {
+        if (BadName(dir) is { } bad) throw bad;
+        if (_client is not IHiddenNlstClient nlst)
+            throw new NotSupportedException(L10n.T("Bu bağlantı gizli dosyalı ad listesi (NLST -a) alamıyor."));
+        var capture = new ListCapture();
+        List<string> raw;
+        // _listLock before _cwdLock, as in every listing; one capture at a time.
+        await _listLock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await _cwdLock.WaitAsync(ct).ConfigureAwait(false);
+            try
+            {
+                _listCapture = capture;
+                raw = await nlst.GetHiddenNlstAsync(dir, ct).ConfigureAwait(false);
+            }
+            finally { _listCapture = null; _cwdLock.Release(); }
+        }
+        finally { _listLock.Release(); }
+        RemotePath.CheckListSize(raw.Count);
+        if (!capture.Complete(raw.Count(l => !StatTotal.IsMatch(l)), out var why))
+            throw new IOException(string.Format(L10n.T("Gizli dosyalı ad listesi eksik okundu ({0}): {1}"), why, dir));
+        // Some servers answer with full paths: under /pub, "/pub/a" is the name "a".
+        var prefix = dir.TrimEnd('/') + "/";
+        var names = raw.Select(n => n.StartsWith(prefix, StringComparison.Ordinal) ? n[prefix.Length..] : n)
+            .Where(n => n is not ("." or "..") && !StatTotal.IsMatch(n)).ToList();
+        // A complete read with no lines is a listed empty folder (or a missing one, which proves the
+        // same for every name under it).
+        return new RawEvidenceList(names, capture.RawLines, verifiedEmpty: raw.Count == 0);
+    }
+
+    /// <summary>
+    /// Null when path can go into a command as it is. CR, LF or NUL would end the command line
+    /// early, and a character the chosen encoding cannot carry would reach the server as another
+    /// name.
+    /// </summary>
+    private Exception? BadName(string path)
+    {
+        if (path.IndexOfAny(['\r', '\n', '\0']) >= 0)
+            return new ArgumentException(L10n.T("Yol satır sonu ya da NUL karakteri içeriyor; sunucuya gönderilmedi."));
+        if (LossyName(path) is { } lossy)
+            return new ArgumentException(string.Format(L10n.T("Ad seçili karakter kodlamasında ({0}) bozulmadan gönderilemiyor (sunucuya '{1}' olarak gider): {2}"),
+                _client.Encoding.WebName.ToUpperInvariant(), lossy, path));
+        return null;
+    }
+
+    /// <summary>The text as the server would receive it, when the encoding does not round-trip it; else null.</summary>
+    private string? LossyName(string text)
+    {
+        var enc = _client.Encoding;
+        try { var back = enc.GetString(enc.GetBytes(text)); return back == text ? null : back; }
+        catch (System.Text.EncoderFallbackException)
+        {
+            // A strict encoding throws instead of substituting; "?" then shows what is lost.
+            var loose = System.Text.Encoding.GetEncoding(enc.WebName, new System.Text.EncoderReplacementFallback("?"), new System.Text.DecoderReplacementFallback("?"));
+            return loose.GetString(loose.GetBytes(text));
+        }
+    }
+
+    /// <summary>
+    /// Whether path is there, read from a STAT listing of its folder on the control channel, so it
+    /// needs no data connection. The folder is cached for StatCacheTtl, so the several checks of
+    /// one swap cost one round trip; ForgetDirListing drops it after a change. Anything that does
+    /// not read as a whole listing of that very folder gives Known = false.
+    /// </summary>
+    private async Task<FtpStat> StatAsync(string path, CancellationToken ct)
+    {
+        var norm = RemotePath.Normalize(path);
+        var dir = RemotePath.Parent(norm);
+        var name = RemotePath.Name(norm);
+        // A quote in the path cannot be told apart from the quoting of the reply's opening line.
+        if (name.Length == 0 || norm.IndexOfAny(StatQuoteChars) >= 0 || BadName(norm) != null) return default;
+        (DateTime At, FtpListItem[] Entries, bool Sorted) hit;
+        bool cached;
+        lock (_statCache) cached = _statCache.TryGetValue(dir, out hit) && DateTime.UtcNow - hit.At < StatCacheTtl;
+        if (!cached)
+        {
+            var reply = await _client.Execute("STAT " + dir, ct).ConfigureAwait(false);
+            if (ParseStat(reply, dir, out var items) != StatState.Listing) return default;
+            var names = items.Select(i => i.Name).ToArray();
+            hit = (DateTime.UtcNow, items, names.SequenceEqual(names.Order(StringComparer.Ordinal)));
+            lock (_statCache) _statCache[dir] = hit;
+        }
+        // Most servers list in name order, which allows a binary search in a large folder.
+        var at = hit.Sorted ? Array.BinarySearch(Array.ConvertAll(hit.Entries, i => i.Name), name, StringComparer.Ordinal)
+            : Array.FindIndex(hit.Entries, i => string.Equals(i.Name, name, StringComparison.Ordinal));
+        var it = at >= 0 ? hit.Entries[at] : null;
+        if (it == null) return new FtpStat(true, false, false, -1, null, null);
+        var mode = RemotePath.StringToMode(it.RawPermissions ?? "");
+        return new FtpStat(true, true, it.Type == FtpObjectType.File, mode, it.RawOwner, it.RawGroup,
+            it.Type == FtpObjectType.Directory, mode >= 0 && (mode & 0x400) != 0);
+    }
+
+    /// <summary>
+    /// Reads a STAT reply: an opening line naming dir, then records in Unix, DOS or MLSx form.
+    /// Lines that do not look like records are server chatter and skipped; a line that looks like
+    /// one but does not parse spoils the whole reply. A reply with no records counts only with
+    /// its "total 0" line, since silence may also mean the server listed nothing.
+    /// </summary>
+    private static StatState ParseStat(FtpReply reply, string dir, out FtpListItem[] items)
+    {
+        items = [];
+        if (!reply.Success) return StatState.Unsupported;
+        var lines = (reply.InfoMessages ?? "").Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Trim().Length > 0).ToList();
+        var open = lines.Count > 0 ? StatOpening.Match(lines[0]) : Match.Empty;
+        if (!open.Success || RemotePath.Normalize(open.Groups["p"].Value) != dir) return StatState.Invalid;
+        var list = new List<FtpListItem>();
+        var emptyShown = false;
+        foreach (var line in lines.Skip(1).Select(l => l.TrimStart(' ')))
+        {
+            if (StatTotal.IsMatch(line)) { emptyShown |= StatTotalZero.IsMatch(line); continue; }
+            Match m;
+            FtpObjectType type;
+            var unix = (m = StatUnixRecord.Match(line)).Success;
+            if (unix)
+                type = char.ToLowerInvariant(line[0]) switch { 'd' => FtpObjectType.Directory, 'l' => FtpObjectType.Link, _ => FtpObjectType.File };
+            else if ((m = StatDosRecord.Match(line)).Success)
+                type = line.Contains("<DIR>", StringComparison.OrdinalIgnoreCase) ? FtpObjectType.Directory : FtpObjectType.File;
+            else if ((m = StatFactsRecord.Match(line)).Success)
+                type = Regex.IsMatch(line, @"(^|;)type=(dir|cdir|pdir);", RegexOptions.IgnoreCase) ? FtpObjectType.Directory
+                    : Regex.IsMatch(line, @"(^|;)type=OS\.unix=s(lin|ym)k", RegexOptions.IgnoreCase) ? FtpObjectType.Link : FtpObjectType.File;
+            else if (StatListingLike.IsMatch(line)) return StatState.Invalid;
+            else continue;
+            var name = m.Groups["ad"].Value;
+            // A Unix link record reads "name -> target".
+            if (unix && type == FtpObjectType.Link && name.IndexOf(" -> ", StringComparison.Ordinal) is var arrow and > 0)
+                name = name[..arrow];
+            if (name is "." or "..") continue;
+            list.Add(new FtpListItem
+            {
+                Name = name, FullName = RemotePath.Combine(dir, name), Type = type,
+                RawPermissions = unix ? line[..10] : "",
+            });
+        }
+        if (list.Count == 0 && !emptyShown) return StatState.Invalid;
+        RemotePath.CheckListSize(list.Count);
+        items = list.ToArray();
+        return StatState.Listing;
+    }
+
+    /// <summary>Drops what is cached about a folder's entries after a change in it.</summary>
+    private void ForgetDirListing(string dir)
+    {
+        var key = RemotePath.Normalize(dir);
+        lock (_statCache) { _statCache.Remove(key); _knownDirs.Remove(key); }
+    }
+
+    /// <summary>
+    /// Puts the working directory back after a probe moved it. If that fails, the connection is
+    /// closed, so no later relative command runs in an unknown directory.
+    /// </summary>
+    private async Task RestoreCwdOrDropAsync(string before)
+    {
+        try { await _client.SetWorkingDirectory(before, CancellationToken.None).ConfigureAwait(false); }
+        catch
+        {
+            _needsReconnect = true;
+            try { await _client.Disconnect(CancellationToken.None).ConfigureAwait(false); } catch { }
+        }
+    }
+
     public async Task<long> GetFileSizeAsync(string path, CancellationToken ct)
     {
         // The SIZE reply depends on the transfer type, so binary is requested first.

@@ -120,7 +120,7 @@ public sealed partial class FtpRemoteClient : IRemoteClient, IAsyncDisposable, I
 
     /// <summary>Güçlü SIZE/MLST yanıtı varlıktır.
     /// Okunamayan karar VAR sayılır: seçili satır yanlışlıkla ezilmez.</summary>
-    public async Task<bool> ExistsAsync(string path, CancellationToken cancellationToken = default)
+    public async Task<bool> FileExistsAsync(string path, CancellationToken cancellationToken = default)
     {
         var abs = await AbsoluteForEvidenceAsync(path, cancellationToken).ConfigureAwait(false);
         if (abs is null || BadName(abs) is not null || BadName(path) is not null)
@@ -137,7 +137,7 @@ public sealed partial class FtpRemoteClient : IRemoteClient, IAsyncDisposable, I
         {
             var reply = await _client.Execute($"SIZE {path}", cancellationToken).ConfigureAwait(false);
             if (reply.Success) return true;
-            if (_client.HasFeature(FtpCapability.MLSD))
+            if (_client.HasFeature(FtpCapability.MLST))
             {
                 reply = await _client.Execute($"MLST {path}", cancellationToken).ConfigureAwait(false);
                 if (reply.Success) return true;

@@ -12,7 +12,7 @@ namespace ObnoTra.Services.Remote
     /// <summary>
     /// Async FTP engine over FluentFTP.
     /// </summary>
-    public sealed partial class FtpRemoteClient : IRemoteClient, IAsyncDisposable, IDirProbe, IPathExistence, IHiddenListing, IPhysicalParent, ITunable, IPhysicalPathProbe, ISiteBound, IReconnectHint, IAllEntriesListing, ISafeUploadSwap, ISafeUploadControl, IStreamDownload, IRemoteExtras
+    public sealed partial class FtpRemoteClient : IRemoteClient, IAsyncDisposable, IDirProbe, IPathExistence, IHiddenListing, IPhysicalParent, ConnectRetry.ITunable, IPhysicalPathProbe, ISiteBound, IReconnectHint, IAllEntriesListing, ISafeUploadSwap, ISafeUploadControl, IStreamDownload, IRemoteExtras
     {
         /// <summary>Canlı ayardan çözülen etkin site seçenekleri.</summary>
         private ObnoTra.Models.EffectiveSiteOptions Live =>
@@ -75,7 +75,7 @@ namespace ObnoTra.Services.Remote
             // A failure here may have happened after the server acted, so the recovery checks the
             // state before the exception is rethrown.
             try { first = await RenameRawAsync(remotePath, oldName).ConfigureAwait(false); }
-            catch (Exception moveEx) { await RecoverFirstMoveAsync(remotePath, oldName, tmp, moveEx, epoch).ConfigureAwait(false); throw; }
+            catch (Exception moveEx) { await RecoverFailedSwapAsync(remotePath, moveEx, oldName, epoch, tmp).ConfigureAwait(false); throw; }
             if (!first.Success) throw new IOException(string.Format(L10n.T("Eski sürüm kenara alınamadı; hedefe dokunulmadı ({0}): {1}"), remotePath, (first.Code + " " + first.Message).Trim()));
             // The target name is now gone from the server, so a cached parent listing would be
             // stale.
@@ -204,6 +204,119 @@ namespace ObnoTra.Services.Remote
             catch { }
         }
 
+        /// <summary>
+        /// Set by a caller that must never see a direct write when safe upload is on: a temp name
+        /// the server refuses then fails the upload instead of falling back to the target.
+        /// </summary>
+        public bool StrictSafeUpload { get; set; }
+
+        /// <summary>
+        /// How the last upload reached its name. "direct…" wrote the target itself; "staging" is a
+        /// staged upload still writing its temp; "staged" and "staged-swap" put the finished temp in
+        /// place.
+        /// </summary>
+        public string? LastUploadRoute { get; private set; }
+
+        /// <summary>
+        /// The leftover report reads at most this many entries of one folder, so a huge folder costs
+        /// one bounded pass.
+        /// </summary>
+        private const int FtpSweepScanLimit = 10_000;
+
+        /// <summary>
+        /// With safe upload on, the file is written under a temp name beside the target and only
+        /// then put in place (CommitFtpStagedAsync), so an interrupted upload never leaves the target
+        /// half written. With it off, the target is written directly. A server that refuses the temp
+        /// name gets a direct write too, unless StrictSafeUpload forbids it.
+        /// </summary>
+        private async Task UploadWithPolicyAsync(string localPath, string remotePath, IProgress<TransferProgress>? progress, CancellationToken ct, bool resume)
+        {
+            if (!_eff.SafeUploadFtp && !StrictSafeUpload)
+            {
+                LastUploadRoute = "direct";
+                await UploadOnceAsync(localPath, remotePath, progress, ct, resume).ConfigureAwait(false);
+                return;
+            }
+            // A staged upload always starts a fresh temp from zero: resuming would append to the
+            // target, which may still hold the whole old version.
+            var tmp = RemoteStaging.UniqueTempPathFor(remotePath);
+            var dir = RemotePath.Parent(remotePath);
+            var epoch = Interlocked.Read(ref _epoch);
+            _keepStagedTemp = false;
+            // Set before the first byte, so a cancelled upload can report that the target was not
+            // touched.
+            LastUploadRoute = "staging";
+            ForgetDirListing(dir);
+            var before = await StatAsync(remotePath, ct).ConfigureAwait(false);
+            // An unreadable state counts as existing: the commit then keeps the old version until
+            // the new one is in place.
+            var existed = !before.Known || before.Exists;
+            _stagedTargets[tmp] = remotePath;
+            try
+            {
+                try { await UploadOnceAsync(localPath, tmp, progress, ct, false).ConfigureAwait(false); }
+                catch (Exception ex) when (!StrictSafeUpload && ex is not OperationCanceledException && IsPathRefused(ex) && _client.IsConnected)
+                {
+                    Emit(LogLevel.Warn, string.Format(L10n.T("{0}: sunucu geçici adla yazmayı reddetti ({1}); dosya doğrudan hedefe yazılıyor."), remotePath, SessionSecretMask.MaskAll(ex.Message)));
+                    LastUploadRoute = "direct-fallback";
+                    await UploadOnceAsync(localPath, remotePath, progress, ct, false).ConfigureAwait(false);
+                    return;
+                }
+                ForgetDirListing(dir);
+                // Runs while our temp still stands, because its time is the server-clock reference.
+                await SweepStaleFtpStagingAsync(dir, tmp, remotePath, ct).ConfigureAwait(false);
+                await CommitFtpStagedAsync(tmp, remotePath, existed, epoch).ConfigureAwait(false);
+            }
+            catch when (LastUploadRoute != "direct-fallback")
+            {
+                // The temp holds a partial upload, or, when the commit kept it, the only whole copy
+                // of the new version; a kept or undeletable temp is recorded as left behind.
+                var left = _keepStagedTemp;
+                if (!left)
+                {
+                    try
+                    {
+                        var del = await _client.Execute("DELE " + tmp, CancellationToken.None).ConfigureAwait(false);
+                        left = !del.Success && del.Code != "550";
+                    }
+                    catch { left = true; }
+                }
+                if (left) RemoteWriteLocks.MarkAbandoned(_site, tmp);
+                throw;
+            }
+            finally { _stagedTargets.TryRemove(tmp, out _); }
+        }
+
+        /// <summary>
+        /// RNFR/RNTO as raw commands, so the caller gets the server's reply to judge instead of an
+        /// exception. It takes no token: a rename that has begun is not abandoned halfway.
+        /// </summary>
+        private async Task<FtpReply> RenameRawAsync(string from, string to)
+        {
+            var first = await _client.Execute("RNFR " + from, CancellationToken.None).ConfigureAwait(false);
+            if (!first.Success) return first;
+            var reply = await _client.Execute("RNTO " + to, CancellationToken.None).ConfigureAwait(false);
+            ForgetDirListing(RemotePath.Parent(from));
+            ForgetDirListing(RemotePath.Parent(to));
+            return reply;
+        }
+
+        /// <summary>
+        /// Makes the control connection fit for the state checks of a cleanup. A connection that is
+        /// up, not flagged and answers NOOP in step is kept, so the epoch stays and an automatic
+        /// restore remains allowed; any other is renewed, which moves the epoch.
+        /// </summary>
+        private async Task ReconnectForCleanupAsync()
+        {
+            if (_client.IsConnected && !_needsReconnect)
+            {
+                try { if ((await _client.Execute("NOOP", CancellationToken.None).ConfigureAwait(false)).Code == "200") return; }
+                catch { }
+            }
+            try { await _client.Disconnect(CancellationToken.None).ConfigureAwait(false); } catch { }
+            await ConnectAsync(CancellationToken.None).ConfigureAwait(false);
+        }
+
         bool ISafeUploadSwap.SafeUploadActive(string remotePath) => _eff.SafeUploadFtp;
 
         public ObnoTra.Models.Site BoundSite => _site;
@@ -231,6 +344,31 @@ namespace ObnoTra.Services.Remote
         private readonly SemaphoreSlim _cwdLock = new SemaphoreSlim(1, 1);
         private readonly SemaphoreSlim _listLock = new SemaphoreSlim(1, 1);
         private long _extrasEpoch = -1L;
+        private readonly ObnoTra.Models.Site _site;
+        // With a gateway this describes the gateway, whose certificate the control connection meets.
+        private ObnoTra.Models.Site? _certSite;
+        private readonly string _password;
+        // Snapshot taken at construction; Live recomputes from the current settings.
+        private readonly ObnoTra.Models.EffectiveSiteOptions _eff;
+        private AsyncFtpClient _client;
+        // Raised on every successful connect; a swap that sees it change leaves the files alone.
+        private long _epoch;
+        private bool _needsReconnect, _allFlagRejected, _bannerDone, _bannerLoginSent, _gotResponse,
+            _keepStagedTemp, _modeZRefused, _tzDetectDone;
+        private int _activeDown, _activeUp, _forceBinary, _clientReplacements, _listOffsetMin, _mlsdOffsetMin;
+        private Exception? _clientUnavailable, _configError;
+        private byte[]? _controlCertHash;
+        private RemoteExtrasSupport? _extras;
+        private string? _gatewayInfo, _listFlagsError;
+        private System.Net.Sockets.Socket? _lastRetiredSocket;
+        // Installed only while a hidden name list is read, so its raw lines can serve as evidence.
+        private volatile ListCapture? _listCapture;
+        private Task? _pendingCleanup;
+        private FtpListOption _siteListFlags;
+        private Func<string>? _upnpResolver;
+        // Temp name → real target while a staged upload runs: the ASCII and MODE Z rules go by the
+        // target's name, which the temp name does not carry.
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _stagedTargets = new(StringComparer.Ordinal);
 
         internal FtpDataConnectionType DataConnectionType       => _client.Config.DataConnectionType;
         internal System.Net.IPEndPoint? ControlEndPoint         => _client.SocketRemoteEndPoint;

@@ -43,3 +43,12 @@ public sealed class SftpPassphraseException : Exception
 {
     public SftpPassphraseException(string message, Exception? inner = null) : base(message, inner) { }
 }
+
+/// <summary>
+/// The SSH agent (ssh-agent, the Windows OpenSSH agent or Pageant) could not give a usable key.
+/// No retry can change that, so RetryPolicy never retries it.
+/// </summary>
+public sealed class SshAgentException : Exception
+{
+    public SshAgentException(string message) : base(message) { }
+}
