@@ -187,7 +187,7 @@ public partial class VaultWindow : Window
         // The index and snapshot list are reloaded with force and refresh so they reflect changes
         // made by other machines.
         await _vault.LoadIndexAsync(ct, force: true);
-        var snaps = await _vault.SnapshotsAsync(ct, refresh: true);
+        var snaps = await _vault.SnapshotsAsync(ct, force: true);
         Grid.ItemsSource = snaps.Select(s => new Row { S = s }).ToList();
         if (snaps.Count > 0) Grid.SelectedIndex = 0;
         // The total is the sum of the pack sizes. Packs are shared between snapshots, so this is
@@ -492,7 +492,7 @@ public partial class VaultWindow : Window
         {
             try
             {
-                await _vault.ForgetAsync(policy, apply: false, ct);
+                await _vault.ForgetAsync(policy, dryRun: false, ct);
                 pr = await _vault.PruneAsync(p, ct);
             }
             catch (VaultMissingSnapshotsException ex) { missing = ex; }
@@ -512,7 +512,7 @@ public partial class VaultWindow : Window
             if (!adopted) return;
             await RunAsync(L10n.T("Eski yedekler siliniyor…"), async (ct, p) =>
             {
-                await _vault.ForgetAsync(policy, apply: false, ct);
+                await _vault.ForgetAsync(policy, dryRun: false, ct);
                 pr = await _vault.PruneAsync(p, ct);
                 await RefreshAsync(ct);
             });

@@ -11,6 +11,109 @@ public sealed partial class Vault
 {
     // ------------------------------------------------------------------ yedek alma
 
+    /// <summary>Kaynağın yeni bir yedeğini alır. Aynı kaynağın son yedeğindeki boyu ve tarihi
+    /// değişmemiş dosyaların parçaları yeniden okunmadan kullanılır; öbürleri parçalanır, kasada
+    /// olmayan parçalar sıkıştırılıp şifrelenerek paketlere eklenir. Okunamayan öğeler atlanıp
+    /// sayılır (Stats.Failed); kasaya yazılamazsa yedek kaydı yazılmaz.</summary>
+    public async Task<SnapshotDoc> BackupAsync(IVaultSource src, BackupOptions opt, IProgress<string>? progress, CancellationToken ct)
+    {
+        await AcquireLockAsync("yedek", ct).ConfigureAwait(false);
+        try
+        {
+            // Reloaded under the lock: another machine's prune may have removed packs since open.
+            await LoadIndexAsync(ct, force: true).ConfigureAwait(false);
+            var snaps = await SnapshotsAsync(ct, force: true).ConfigureAwait(false);
+            var parent = snaps.FirstOrDefault(s => s.Source == src.Label);   // en yenisi önce
+            var prev = new Dictionary<string, TreeFile>(StringComparer.Ordinal);
+            if (parent is not null)
+                try { foreach (var f in (await LoadTreeAsync(parent, ct).ConfigureAwait(false)).Files) prev.TryAdd(f.Path, f); }
+                catch (Exception ex) when (ex is VaultAuthException or VaultFormatException or JsonException)
+                { Log(LogLevel.Warn, string.Format(L10n.T("Önceki yedek {0} okunamadı; bütün dosyalar yeniden okunuyor: {1}"), parent.Id, ex.Message)); }
+
+            long uploadedBefore = UploadedBytes;
+            var stats = new SnapshotStats();
+            var tree = new TreeDoc();
+            void Fail(string what)
+            {
+                stats.Failed++; stats.FailedPaths.Add(what);
+                Log(LogLevel.Warn, what);
+            }
+
+            await foreach (var item in src.EnumerateAsync(Fail, ct).ConfigureAwait(false))
+            {
+                ct.ThrowIfCancellationRequested();
+                if (item.IsDir) { tree.Dirs.Add(item.Rel); stats.Dirs++; continue; }
+                long ticks = item.MtimeUtc == default ? 0 : item.MtimeUtc.ToUniversalTime().Ticks;
+                prev.TryGetValue(item.Rel, out var old);
+                // Same size and modification time: the old chunks are taken as they are, as long
+                // as the index still holds every one of them. An unknown time is never trusted.
+                if (old is not null && ticks != 0 && old.Size == item.Size && old.MtimeTicks == ticks && old.Chunks.All(Has))
+                {
+                    tree.Files.Add(old);
+                    stats.Files++; stats.UnchangedFiles++; stats.Bytes += old.Size;
+                    continue;
+                }
+                progress?.Report(string.Format(L10n.T("Yedekleniyor: {0}"), item.Rel));
+                var tf = new TreeFile { Path = item.Rel, MtimeTicks = ticks };
+                bool compress = Compressible(item.Rel);
+                // Only opening and reading the source count as a failed file; errors writing to
+                // the vault stop the whole backup.
+                Stream input;
+                try { input = await src.OpenAsync(item, ct).ConfigureAwait(false); }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                { Fail(item.Rel + ": " + SessionSecretMask.MaskAll(ex.Message)); continue; }
+                Exception? readError = null;
+                await using (input)
+                {
+                    using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+                    using var chunks = Chunker.Split(input, Keys.Gear).GetEnumerator();
+                    while (true)
+                    {
+                        byte[] chunk;
+                        try { if (!chunks.MoveNext()) break; chunk = chunks.Current; }
+                        catch (Exception ex) when (ex is not OperationCanceledException) { readError = ex; break; }
+                        var id = Keys.Id(chunk);
+                        sha.AppendData(chunk);
+                        if (await AddBlobAsync(id, chunk, compress, ct).ConfigureAwait(false)) stats.AddedBytes += chunk.Length;
+                        tf.Chunks.Add(id); tf.Size += chunk.Length;
+                    }
+                    tf.Sha256 = Convert.ToHexStringLower(sha.GetHashAndReset());
+                }
+                if (readError is not null) { Fail(item.Rel + ": " + SessionSecretMask.MaskAll(readError.Message)); continue; }
+                tree.Files.Add(tf);
+                stats.Files++; stats.Bytes += tf.Size;
+                if (old is null) stats.NewFiles++;
+                else if (old.Sha256 == tf.Sha256) stats.UnchangedFiles++;
+                else stats.ChangedFiles++;
+                await RefreshLockAsync(ct).ConfigureAwait(false);
+            }
+
+            progress?.Report(L10n.T("Yedek kaydı yazılıyor…"));
+            var treeIds = await StoreTreeAsync(tree, ct).ConfigureAwait(false);
+            await CommitIndexAsync(ct).ConfigureAwait(false);
+            await EnsurePacksPresentAsync(tree, treeIds, ct).ConfigureAwait(false);
+            stats.UploadedBytes = UploadedBytes - uploadedBefore;
+            var now = DateTime.UtcNow;
+            var doc = new SnapshotDoc
+            {
+                Id = NewSnapshotId(now), TimeUtc = now, Host = Environment.MachineName, Source = src.Label,
+                App = AppInfo.Name + " " + AppInfo.FullVersion, Parent = parent?.Id, Tree = treeIds, Stats = stats,
+            };
+            await WriteSnapshotAsync(doc, ct).ConfigureAwait(false);
+            Log(stats.Failed > 0 ? LogLevel.Warn : LogLevel.Info, string.Format(L10n.T("Yedek {0}: {1} dosya ({2}), {3} yeni, {4} değişmiş, {5} gönderildi, {6} hata."),
+                doc.Id, stats.Files, Format.Size(stats.Bytes), stats.NewFiles, stats.ChangedFiles, Format.Size(stats.UploadedBytes), stats.Failed));
+            return doc;
+        }
+        catch
+        {
+            try { await ResetWriterAsync().ConfigureAwait(false); } catch { }
+            // Packs uploaded but never listed in an index file must not be trusted for dedup.
+            _indexLoaded = false;
+            throw;
+        }
+        finally { await ReleaseLockAsync().ConfigureAwait(false); }
+    }
+
     private async Task EnsurePacksPresentAsync(TreeDoc tree, List<string> treeIds, CancellationToken ct)
     {
         var need = new HashSet<string>(StringComparer.Ordinal);

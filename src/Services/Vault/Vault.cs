@@ -336,6 +336,37 @@ public sealed partial class Vault : IDisposable
 
     // ------------------------------------------------------------------ indeks / paket
 
+    /// <summary>Dizin dosyalarını (index/, 32-hex adlar) okuyup Index ve Packs'i kurar.
+    /// <paramref name="force"/>: yüklüyse de yeniden oku. <paramref name="strict"/>: okunamayan tek
+    /// dosyada bile dur — denetim ve budama yarım bir dizine güvenmemeli.</summary>
+    public async Task LoadIndexAsync(CancellationToken ct, bool force = false, bool strict = false)
+    {
+        if (_indexLoaded && !force) return;
+        _indexLoaded = false;
+        Index.Clear(); Packs.Clear(); IndexFiles.Clear(); UnreadableIndexes.Clear(); _packHits.Clear();
+        var files = await Store.ListFilesAsync("index", ct).ConfigureAwait(false);
+        foreach (var name in files.Select(f => f.Name).Where(n => IsHexName(n, 32)).Order(StringComparer.Ordinal))
+        {
+            IndexDoc doc;
+            try
+            {
+                // The name is part of the sealing string, so an index cannot be passed off under
+                // another name.
+                doc = SealedJson.Open<IndexDoc>(Keys, await Store.ReadAsync("index/" + name, DocLimit, ct).ConfigureAwait(false), "index:" + name, DocLimit);
+            }
+            catch (Exception ex) when (ex is VaultAuthException or VaultFormatException or JsonException or InvalidDataException)
+            {
+                if (strict) throw new VaultFormatException(L10n.T("Dizin dosyası okunamadı:") + " " + name[..12] + " — " + ex.Message);
+                UnreadableIndexes.Add(name);
+                Log(LogLevel.Warn, L10n.T("Dizin dosyası okunamadı, atlandı:") + " " + name[..12] + " — " + ex.Message);
+                continue;
+            }
+            foreach (var p in doc.Packs) AddPackToIndex(p);
+            IndexFiles.Add(name);
+        }
+        _indexLoaded = true;
+    }
+
     internal void AddPackToIndex(PackEntry p, bool indexBlobs = true)
     {
         // Invalid entries are ignored silently. Ids must be 64 lowercase hex characters and Size

@@ -1,5 +1,7 @@
+using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 
 namespace ObnoTra.Services.Vault;
 
@@ -103,3 +105,74 @@ public static class RecoveryKey
 
 /// <summary>A wrong password or key, or sealed data that was changed.</summary>
 public class VaultAuthException : Exception { public VaultAuthException(string message) : base(message) { } }
+
+/// <summary>
+/// How the password becomes the key-encryption key; stored in config.json so every machine derives
+/// the same key. PBKDF2-SHA256 as Secrets uses it: deliberately slow, so each guess at a stolen
+/// config costs the attacker as much as an unlock costs us.
+/// </summary>
+public sealed class KdfParams
+{
+    public const string Pbkdf2Sha256 = "pbkdf2-sha256";
+    public string Algorithm { get; set; } = Pbkdf2Sha256;
+    public string Salt { get; set; } = "";   // base64, 16 random bytes
+    public int Iterations { get; set; } = Secrets.Pbkdf2Iterations;
+
+    public static KdfParams New() => new() { Salt = Convert.ToBase64String(RandomNumberGenerator.GetBytes(16)) };
+
+    /// <summary>The 32-byte key-encryption key. Unusable parameters count as a failed unlock
+    /// (VaultAuthException), so OpenCoreAsync moves on to the next key record.</summary>
+    public byte[] Derive(string password)
+    {
+        byte[] salt;
+        try { salt = Convert.FromBase64String(Salt); }
+        catch (FormatException) { salt = []; }
+        if (Algorithm != Pbkdf2Sha256 || salt.Length < 16 || Iterations < 1)
+            throw new VaultAuthException(L10n.T("Kasa kaydındaki anahtar türetme ayarları bu sürümle açılamıyor."));
+        var pw = Encoding.UTF8.GetBytes(password);
+        try { return Rfc2898DeriveBytes.Pbkdf2(pw, salt, Iterations, HashAlgorithmName.SHA256, 32); }
+        finally { CryptographicOperations.ZeroMemory(pw); }
+    }
+}
+
+/// <summary>
+/// Sealed JSON documents (index, snapshot, lock): a marker byte (0 stored, 1 zlib, as in blobs),
+/// then the JSON, sealed with the document's name as AAD so a file cannot be swapped for another.
+/// </summary>
+internal static class SealedJson
+{
+    public static byte[] Seal<T>(VaultKeys keys, T doc, string aad)
+    {
+        var json = JsonSerializer.SerializeToUtf8Bytes(doc);
+        using var o = new MemoryStream(json.Length / 4 + 16);
+        o.WriteByte(1);
+        using (var z = new ZLibStream(o, CompressionLevel.Fastest, leaveOpen: true)) z.Write(json);
+        return keys.Seal(o.ToArray(), aad);
+    }
+
+    /// <summary>Opens and parses; more than <paramref name="maxPlain"/> bytes of JSON (a
+    /// decompression bomb) gives InvalidDataException, a wrong key or changed byte
+    /// VaultAuthException, bad JSON JsonException.</summary>
+    public static T Open<T>(VaultKeys keys, byte[] data, string aad, long maxPlain)
+    {
+        var body = keys.Open(data, aad);
+        if (body.Length == 0) throw new InvalidDataException(L10n.T("Boş belge."));
+        using var json = new MemoryStream();
+        if (body[0] == 0) json.Write(body, 1, body.Length - 1);
+        else if (body[0] == 1)
+        {
+            using var z = new ZLibStream(new MemoryStream(body, 1, body.Length - 1), CompressionMode.Decompress);
+            var buf = new byte[1 << 16];
+            int n;
+            while ((n = z.Read(buf)) > 0)
+            {
+                json.Write(buf, 0, n);
+                if (json.Length > maxPlain) throw new InvalidDataException(L10n.T("Belge beklenenden büyük."));
+            }
+        }
+        else throw new InvalidDataException(L10n.T("Bilinmeyen belge biçimi."));
+        if (json.Length > maxPlain) throw new InvalidDataException(L10n.T("Belge beklenenden büyük."));
+        json.Position = 0;
+        return JsonSerializer.Deserialize<T>(json) ?? throw new JsonException(L10n.T("Boş belge."));
+    }
+}

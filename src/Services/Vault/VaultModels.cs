@@ -113,3 +113,9 @@ public sealed class LockDoc
 public sealed class VaultFormatException : Exception { public VaultFormatException(string message) : base(message) { } }
 /// <summary>Kasa kilidi başka bir işlemde.</summary>
 public sealed class VaultBusyException : Exception { public VaultBusyException(string message) : base(message) { } }
+/// <summary>Bu bilgisayarın daha önce gördüğü yedekler kasada yok (silinmiş ya da eski bir kopyaya dönülmüş).</summary>
+public sealed class VaultMissingSnapshotsException(IReadOnlyList<string> ids) : Exception(
+    string.Format(L10n.T("Bu bilgisayarın daha önce gördüğü {0} yedek kasada yok."), ids.Count))
+{
+    public IReadOnlyList<string> Ids { get; } = ids;
+}
