@@ -20,8 +20,8 @@ public static partial class Cli
     {
         var (src, sp) = ParseUrl(a.Need(1, "KAYNAK_ADRES"), a, 1);
         var (dst, dp) = ParseUrl(a.Need(2, "HEDEF_ADRES"), a, 2);
-        var sd = apn(src, sp);
-        var dd = apn(dst, dp);
+        var sd = SiteRootKey(src, sp);
+        var dd = SiteRootKey(dst, dp);
         // Ordinal prefix test on the combined paths. A destination equal to or below the source is
         // rejected, because every run would copy its own earlier output again.
         if (dd.StartsWith(sd, StringComparison.Ordinal))

@@ -26,6 +26,11 @@ public static class PublishCli
     /// <summary>Çıkış kodu: 0 güncellendi (ya da kuru çalıştırma), 1 kullanım hatası, 2 sunucu dokunulmadan başarısız, 3 kısmen başarısız ya da engellenen öğe var.</summary>
     public static async Task<int> RunAsync(string[] args)
     {
+        // Portable mode: --data-dir must be in force before the log folder, the settings and the
+        // saved sites are read; the sites are read here, since this run starts no window.
+        AppPaths.UseDataDir(Opt(args, "--data-dir"));
+        App.Settings = Settings.Load();
+        App.Sites.Load();
         var logFile = Path.Combine(AppPaths.LogDir, "yayin-" + DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + ".log");
         // Each line is masked, echoed to the console and appended to the day's log. Write failures
         // are swallowed so logging never aborts a run.
@@ -71,11 +76,11 @@ public static class PublishCli
             // block.
             await using var client = RemoteClientFactory.Create(site, Secrets.Unprotect(site.PasswordProtected) ?? "");
             client.Log += (l, m) => { if (l is LogLevel.Error or LogLevel.Warn) Msg(l, m); };
-            await client.ConnectAsync();
+            await client.ConnectAsync(CancellationToken.None);
             var safe = new SafePublisher(client, Msg);
             if (rollback)
             {
-                var m = await safe.RollbackAsync(remote, Opt(args, "--id"));
+                var m = await safe.RollbackAsync(remote, Opt(args, "--id"), CancellationToken.None);
                 Msg(LogLevel.Info, string.Format(L10n.T("Geri alındı: {0} ({1} dosya)."), m.RollbackOf, m.Items.Count));
                 return 0;
             }
@@ -99,7 +104,7 @@ public static class PublishCli
             // An empty plan changes nothing. Exit 3 still signals that some items were blocked.
             if (plan.IsEmpty) { Msg(LogLevel.Info, plan.Unchanged == 0 ? L10n.T("Kaynak klasörde yayınlanacak dosya yok (boş ya da hepsi .ciciignore ile dışlanmış); sunucuda hiçbir şey değiştirilmedi ya da silinmedi.") : plan.Blocked > 0 ? L10n.T("Yayınlanacak değişiklik yok; bazı öğeler engellendi (yukarıda).") : L10n.T("Site güncel; yayınlanacak bir şey yok.")); return plan.Blocked > 0 ? 3 : 0; }
             if (Has(args, "--dry-run")) { Msg(LogLevel.Info, L10n.T("Deneme kipi (--dry-run): sitede hiçbir şey değişmedi.")); return plan.Blocked > 0 ? 3 : 0; }
-            await safe.PublishAsync(plan, options);
+            await safe.PublishAsync(plan, options, CancellationToken.None);
             return plan.Blocked > 0 ? 3 : 0;
         }
         catch (PublishException ex)

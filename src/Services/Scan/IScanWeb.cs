@@ -2,7 +2,10 @@ namespace ObnoTra.Services.Scan;
 
 public interface IScanWeb
 {
-    Task<string> GetStringAsync(string url, CancellationToken ct);
+    /// <summary>
+    /// Null when the request failed (no network, error status), so the caller skips that check.
+    /// </summary>
+    Task<string?> GetStringAsync(string url, CancellationToken ct);
     /// <summary>
     /// Returns the HTTP status code of a HEAD request as an int.
     /// </summary>

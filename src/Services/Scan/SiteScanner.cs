@@ -10,10 +10,10 @@ namespace ObnoTra.Services.Scan;
 public sealed class SiteScanner
 {
     readonly IRemoteClient _c;
-    readonly IScanWeb _web;
+    readonly IScanWeb? _web;
     readonly Action<LogLevel, string> _log;
 
-    public SiteScanner(IRemoteClient client, IScanWeb web, Action<LogLevel, string>? log = null)
+    public SiteScanner(IRemoteClient client, IScanWeb? web, Action<LogLevel, string>? log = null)
     {
         _c = client; _web = web;
         _log = log ?? ((_, _) => { });
