@@ -30,6 +30,7 @@ public static class PublishPlanner
         var remoteDirs = new HashSet<string>(StringComparer.Ordinal);
         var skipped = new MirrorPlan.SkippedPaths();
         var remoteComplete = true;
+        var excluded = opt.ExcludedRemotePaths.Where(p => !string.IsNullOrEmpty(p)).Select(p => PublishPaths.Norm(p)).ToList();
         var presence = await RemoteExistence.PresenceAsync(client, remote, ct).ConfigureAwait(false);
         if (presence.State == PresenceState.Absent) plan.RemoteMissing = true;
         else if (presence.State != PresenceState.Exists || presence.Entry == null)
@@ -42,7 +43,6 @@ public static class PublishPlanner
             var rootCheck = await guard.CheckRootAsync(remote, ct).ConfigureAwait(false);
             if (!rootCheck.Safe)
                 return Block(plan, string.Format(L10n.T("Yayın hedefi bir bağlantı (symlink/junction) ya da gerçek klasör olduğu doğrulanamadı: {0} ({1}); yayın yapılmadı."), remote, rootCheck.Reason));
-            var excluded = opt.ExcludedRemotePaths.Where(p => !string.IsNullOrEmpty(p)).Select(p => PublishPaths.Norm(p)).ToList();
             remoteComplete = await WalkRemoteAsync(client, guard, remote, "", excluded, remoteFiles, remoteDirs, skipped, plan, ct).ConfigureAwait(false);
         }
 
@@ -50,6 +50,7 @@ public static class PublishPlanner
         foreach (var (rel, lf) in local.Files.OrderBy(k => k.Key, StringComparer.Ordinal))
         {
             ct.ThrowIfCancellationRequested();
+            if (excluded.Any(x => RemoteDirCache.IsSelfOrUnder(RemotePath.Combine(remote, rel), x))) { Blocked(plan, rel, L10n.T("yayının dokunmadığı bir uzak klasörün (çöp kutusu) altında")); continue; }
             if (skipped.Covers(rel)) { Blocked(plan, rel, L10n.T("uzakta atlanan (bağlantı, dışlanan ya da listelenemeyen) bir klasörün altında")); continue; }
             if (remoteDirs.Contains(rel)) { Blocked(plan, rel, L10n.T("sitede aynı adla bir klasör var")); continue; }
             if (AncestorIsRemoteFile(rel, remoteFiles)) { Blocked(plan, rel, L10n.T("sitede üst klasörün adıyla bir dosya var")); continue; }
@@ -199,7 +200,7 @@ public static class PublishPlanner
             var relp = rel.Length == 0 ? e.Name : rel + "/" + e.Name;
             var full = RemotePath.Combine(dir, e.Name);
             if (RemotePath.IsUnsafeName(e.Name) || (rel.Length == 0 && e.Name == PublishPaths.FolderName)
-                || excluded.Any(x => RemotePath.Normalize(full) == x || RemotePath.Normalize(full).StartsWith(x.TrimEnd('/') + "/", StringComparison.Ordinal)))
+                || excluded.Any(x => RemoteDirCache.IsSelfOrUnder(full, x)))
             { skipped.Add(relp); continue; }
             // Another transfer's side file is not a site file: never compared, never deleted.
             if (LocalStaging.IsTempName(e.Name)) { skipped.Add(relp); continue; }
