@@ -19,7 +19,7 @@ public static class RemoteClientFactory
     /// </summary>
     private static IRemoteClient CreateCore(Site site, string password) => site.Protocol switch
     {
-        // Protocol.Sftp => new SftpRemoteClient(site, password), — restored by the SFTP issue
+        Protocol.Sftp => new SftpRemoteClient(site, password),
         // Protocol.WebDav or Protocol.Http => new WebDavRemoteClient(site, password), — restored by the WebDAV issue
         // Protocol.S3 => new S3RemoteClient(site, password), — restored by the S3/Azure issue
         // Protocol.AzureBlob => new AzureBlobRemoteClient(site, password), — restored by the S3/Azure issue
