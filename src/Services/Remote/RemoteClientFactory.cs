@@ -20,7 +20,7 @@ public static class RemoteClientFactory
     private static IRemoteClient CreateCore(Site site, string password) => site.Protocol switch
     {
         // Protocol.Sftp => new SftpRemoteClient(site, password), — restored by the SFTP issue
-        // Protocol.WebDav or Protocol.Http => new WebDavRemoteClient(site, password), — restored by the WebDAV issue
+        Protocol.WebDav or Protocol.Http => new WebDavRemoteClient(site, password),
         // Protocol.S3 => new S3RemoteClient(site, password), — restored by the S3/Azure issue
         // Protocol.AzureBlob => new AzureBlobRemoteClient(site, password), — restored by the S3/Azure issue
         // Protocol.Dropbox => new DropboxRemoteClient(site, password), — restored by the Dropbox issue
