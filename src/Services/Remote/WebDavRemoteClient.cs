@@ -159,17 +159,23 @@ public sealed class WebDavRemoteClient : IRemoteClient, IAsyncDisposable, ISiteB
             Log?.Invoke(LogLevel.Warn, L10n.T("Düz HTTP: parola ve veriler ağda ŞİFRESİZ gider. Sunucu destekliyorsa HTTPS (davs://) kullanın."));
         Log?.Invoke(LogLevel.Info, string.Format(L10n.T("{0} sunucusuna bağlanılıyor..."), _base.GetLeftPart(UriPartial.Authority)));
         var start = await GetWorkingDirectoryAsync(ct).ConfigureAwait(false);
-        // Only the dial is retried; a refused login (UnauthorizedAccessException) is not.
+        // Only reaching the server is retried; what it answers (a refused login, no WebDAV at the
+        // start path) would be the same on every try.
+        HttpResponseMessage? resp = null;
         await ConnectRetry.RunAsync(ConnectRetriesOverride ?? _eff.RetryAttempts, async () =>
         {
-            using var resp = _readOnly
+            resp?.Dispose();
+            resp = _readOnly
                 ? await SendAsync(HttpMethod.Head, Url(start, true), null, ct).ConfigureAwait(false)
                 : await PropfindAsync(start, "0", ct).ConfigureAwait(false);
-            if (!_readOnly) await RequireMultiStatusAsync(resp, start, ct).ConfigureAwait(false);
-            else if (!resp.IsSuccessStatusCode) throw await FailAsync(resp, "HEAD", start, ct).ConfigureAwait(false);
-            var server = resp.Headers.Server.ToString();
-            _banner = (_readOnly ? "HTTP" : "WebDAV") + (server.Length > 0 ? ": " + server : "");
         }, null, Log, ct).ConfigureAwait(false);
+        using (resp)
+        {
+            if (!_readOnly) await RequireMultiStatusAsync(resp!, start, ct).ConfigureAwait(false);
+            else if (!resp!.IsSuccessStatusCode) throw await FailAsync(resp, "HEAD", start, ct).ConfigureAwait(false);
+            var server = resp!.Headers.Server.ToString();
+            _banner = (_readOnly ? "HTTP" : "WebDAV") + (server.Length > 0 ? ": " + server : "");
+        }
         _connected = true;
         Log?.Invoke(LogLevel.Info, L10n.T("Bağlantı kuruldu."));
     }
