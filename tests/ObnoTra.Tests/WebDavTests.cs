@@ -157,6 +157,25 @@ public sealed class WebDavTests : IClassFixture<WebDavTests.Servers>, IDisposabl
     }
 
     [Fact]
+    public async Task RedirectToAnotherHost_FollowedOnlyWhenTheSiteAllowsIt()
+    {
+        File.WriteAllText(DavFile("r.txt"), "r");
+        // "localhost" is another host name than the 127.0.0.1 the site names.
+        using var redirect = new RedirectServer($"http://localhost:{_s.Dav.Port}");
+        Site SiteWith(bool allow) => new()
+        {
+            Protocol = Protocol.WebDav, Host = "127.0.0.1", Port = redirect.Port, UseTls = false,
+            Username = WebDavServer.User, Options = new SiteOptions { WebDavCrossHostRedirect = allow ? true : null },
+        };
+
+        await using var refused = RemoteClientFactory.Create(SiteWith(false), WebDavServer.Password);
+        await Assert.ThrowsAsync<HttpRequestException>(() => refused.ConnectAsync(CancellationToken.None));
+        await using var allowed = RemoteClientFactory.Create(SiteWith(true), WebDavServer.Password);
+        await allowed.ConnectAsync(CancellationToken.None);
+        Assert.Contains(await allowed.ListAsync(_dir, CancellationToken.None), e => e.Name == "r.txt");
+    }
+
+    [Fact]
     public async Task Http_ListsIndexLinks_AndDownloads()
     {
         var root = Path.Combine(_s.Http.Root, _dir.TrimStart('/'));

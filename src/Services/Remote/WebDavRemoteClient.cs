@@ -110,19 +110,23 @@ public sealed class WebDavRemoteClient : IRemoteClient, IAsyncDisposable, ISiteB
         }
     }
 
+    /// <summary>
+    /// The next address of a redirect. A refused one is an HttpRequestException without an inner
+    /// exception, which RetryPolicy does not repeat: the server would send the same answer again.
+    /// </summary>
     private Uri NextHop(Uri from, Uri loc, int hop)
     {
         var next = loc.IsAbsoluteUri ? loc : new Uri(from, loc);
         if (hop + 1 >= MaxRedirects || next.Scheme is not ("http" or "https"))
-            throw new IOException(L10n.T("WebDAV: yönlendirme izlenmedi:") + " " + CloudHttp.Truncate(next.OriginalString, 120));
+            throw new HttpRequestException(L10n.T("WebDAV: yönlendirme izlenmedi:") + " " + CloudHttp.Truncate(next.OriginalString, 120));
         // A redirect must not take the password and data off TLS.
         if (from.Scheme == Uri.UriSchemeHttps && next.Scheme != Uri.UriSchemeHttps)
-            throw new IOException(L10n.T("WebDAV: HTTPS'ten düz HTTP'ye yönlendirme reddedildi:") + " " + next.GetLeftPart(UriPartial.Authority));
+            throw new HttpRequestException(L10n.T("WebDAV: HTTPS'ten düz HTTP'ye yönlendirme reddedildi:") + " " + next.GetLeftPart(UriPartial.Authority));
         bool sameHost = string.Equals(next.IdnHost, _base.IdnHost, StringComparison.OrdinalIgnoreCase) && next.Port == _base.Port;
         if (!sameHost)
         {
             if (!_eff.WebDavCrossHostRedirect)
-                throw new IOException(L10n.T("WebDAV sunucusu başka bir sunucuya yönlendirdi; site ayarında sunucular arası yönlendirme kapalı olduğu için izlenmedi:")
+                throw new HttpRequestException(L10n.T("WebDAV sunucusu başka bir sunucuya yönlendirdi; site ayarında sunucular arası yönlendirme kapalı olduğu için izlenmedi:")
                     + " " + next.GetLeftPart(UriPartial.Authority));
             Log?.Invoke(LogLevel.Warn, L10n.T("Başka sunucuya yönlendiriliyor:") + " " + next.GetLeftPart(UriPartial.Authority));
         }

@@ -46,3 +46,19 @@ public sealed class HttpIndexServer : IDisposable
         try { Directory.Delete(Root, true); } catch { }
     }
 }
+
+/// <summary>redirect.py on 127.0.0.1: sends every request on to another address with a 307.</summary>
+public sealed class RedirectServer : IDisposable
+{
+    public int Port => _server.Port;
+    private readonly ServerProcess _server;
+
+    public RedirectServer(string target)
+    {
+        var port = ServerProcess.FreePort();
+        _server = ServerProcess.Start("/usr/bin/python3",
+            [Path.Combine(AppContext.BaseDirectory, "Servers", "redirect.py"), port.ToString(), target], port);
+    }
+
+    public void Dispose() => _server.Dispose();
+}
