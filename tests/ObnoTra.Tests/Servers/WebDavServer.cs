@@ -15,6 +15,8 @@ public sealed class WebDavServer : IDisposable
         // An empty config path of its own, so no user rclone.conf is read or written.
         _server = ServerProcess.Start("rclone",
             ["serve", "webdav", Root, "--addr", $"127.0.0.1:{port}", "--user", User, "--pass", Password,
+             // Tests write files straight into the root; rclone must not answer from a cached listing.
+             "--dir-cache-time", "0s",
              "--config", Path.Combine(_conf, "rclone.conf")], port);
     }
 
