@@ -19,13 +19,8 @@ public static class RemoteClientFactory
     /// </summary>
     private static IRemoteClient CreateCore(Site site, string password) => site.Protocol switch
     {
-<<<<<<< HEAD
         Protocol.Sftp => new SftpRemoteClient(site, password),
-        // Protocol.WebDav or Protocol.Http => new WebDavRemoteClient(site, password), — restored by the WebDAV issue
-=======
-        // Protocol.Sftp => new SftpRemoteClient(site, password), — restored by the SFTP issue
         Protocol.WebDav or Protocol.Http => new WebDavRemoteClient(site, password),
->>>>>>> webdav
         // Protocol.S3 => new S3RemoteClient(site, password), — restored by the S3/Azure issue
         // Protocol.AzureBlob => new AzureBlobRemoteClient(site, password), — restored by the S3/Azure issue
         // Protocol.Dropbox => new DropboxRemoteClient(site, password), — restored by the Dropbox issue

@@ -43,4 +43,3 @@ public sealed class SftpPassphraseException : Exception
 {
     public SftpPassphraseException(string message, Exception? inner = null) : base(message, inner) { }
 }
-}
