@@ -329,9 +329,9 @@ public sealed partial class FtpRemoteClient : IRemoteClient, System.IAsyncDispos
                 Total = total,
                 BytesPerSecond = fp.TransferSpeed,
             }));
-        // Resume appends to the remote file; otherwise the upload writes without checking for an
-        // existing file.
-        var mode = resume ? FtpRemoteExists.AddToEnd : FtpRemoteExists.NoCheck;
+        // Resume sends only what the remote file lacks (AddToEnd would append the whole file
+        // again); otherwise the upload writes without checking for an existing file.
+        var mode = resume ? FtpRemoteExists.Resume : FtpRemoteExists.NoCheck;
         FtpStatus status;
         try
         {
@@ -446,14 +446,21 @@ public sealed partial class FtpRemoteClient : IRemoteClient, System.IAsyncDispos
 
     /// <summary>
     /// Deletes a folder with everything in it. The walk uses this client's own listing, so hidden
-    /// entries are included and a link is removed as a link, never followed into its target.
+    /// entries are included; a link is removed as a link, and a subfolder WalkGuard cannot verify
+    /// as real stops the walk, so it never deletes through a link into its target.
     /// </summary>
     public async Task DeleteDirectoryAsync(string path, CancellationToken ct)
     {
         if (BadName(path) is { } bad) throw bad;
+        var guard = new WalkGuard(this);
         foreach (var e in await ListAllAsync(path, ct).ConfigureAwait(false))
         {
-            if (e.IsDirectory && !e.IsLink) await DeleteDirectoryAsync(e.FullPath, ct).ConfigureAwait(false);
+            if (e.IsDirectory && !e.IsLink)
+            {
+                var check = await guard.CheckAsync(path, e, ct).ConfigureAwait(false);
+                if (!check.Safe) throw new IOException(check.Describe(e.FullPath));
+                await DeleteDirectoryAsync(e.FullPath, ct).ConfigureAwait(false);
+            }
             else await DeleteFileAsync(e.FullPath, ct).ConfigureAwait(false);
         }
         await RemoveEmptyDirectoryAsync(path, ct).ConfigureAwait(false);
@@ -476,7 +483,10 @@ public sealed partial class FtpRemoteClient : IRemoteClient, System.IAsyncDispos
         if (!r.Success) throw new FtpCommandException(r);
     }
 
-    /// <summary>SITE CHMOD takes the octal digits: mode 420 goes out as 644.</summary>
+    /// <summary>
+    /// SITE CHMOD takes the octal digits: mode 420 goes out as 644. File-type bits above 07777
+    /// are dropped, as the command carries permissions only.
+    /// </summary>
     public Task ChmodAsync(string path, int mode, CancellationToken ct)
     {
         if (BadName(path) is { } bad) return Task.FromException(bad);

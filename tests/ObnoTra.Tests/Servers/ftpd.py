@@ -26,6 +26,19 @@ else:
 
     handler = Implicit if mode == "implicit" else TLS_FTPHandler
     handler.certfile, handler.keyfile = sys.argv[6], sys.argv[7]
+
+
+class Handler(handler):
+    # Like vsftpd, ProFTPD and Pure-FTPd, NLST takes "-a" (hidden names too); pyftpdlib would
+    # read "-a /dir" as a path. Its listing holds dot names anyway.
+    def pre_process_command(self, line, cmd, arg):
+        if cmd == "NLST" and (arg == "-a" or arg.startswith("-a ")):
+            arg = arg[3:]
+        return super().pre_process_command(line, cmd, arg)
+
+
+handler = Handler
+handler.authorizer = auth
 handler.passive_ports = None
 handler.permit_foreign_addresses = False
 server = FTPServer(("127.0.0.1", port), handler)
