@@ -16,3 +16,8 @@ fi
 
 command -v azurite >/dev/null 2>&1 || npm install -g --silent azurite >/dev/null
 command -v moto_server >/dev/null 2>&1 || { echo "moto_server missing (comes with the machine's Python)" >&2; exit 1; }
+
+# The SFTP tests' sshd (127.0.0.1 only, started and stopped by the tests) logs in this local
+# account by password, key, certificate and agent; RemoteArchive runs tar in its shell.
+id obnotrasftp >/dev/null 2>&1 || useradd -m -s /bin/bash obnotrasftp
+echo 'obnotrasftp:obnotra-sftp-pw' | chpasswd
