@@ -5,15 +5,6 @@ using System.Text;
 namespace ObnoTra.Services.Remote;
 
 /// <summary>
-/// The SSH agent could not be reached, holds no usable key or refused to sign. Never retried
-/// (RetryPolicy.IsTransient): a second attempt meets the same agent.
-/// </summary>
-public sealed class SshAgentException : Exception
-{
-    public SshAgentException(string message, Exception? inner = null) : base(message, inner) { }
-}
-
-/// <summary>
 /// One public key the agent holds. The private half never leaves the agent; signing goes back
 /// to it through <see cref="SshAgentClient.Sign"/>.
 /// </summary>
