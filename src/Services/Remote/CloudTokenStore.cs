@@ -49,9 +49,11 @@ public static class CloudTokenStore
     /// Returns a usable access token, refreshing it when it has expired.
     /// <paramref name="refreshFromSite"/> is the refresh token the caller holds;
     /// one that is not in the known chain starts the chain afresh from it.
+    /// <paramref name="refresh"/> replaces the standard refresh_token grant of CloudOAuth for a
+    /// provider with its own exchange (Dropbox).
     /// </summary>
     public static async Task<string> AccessTokenAsync(OAuthProvider p, Site site, string refreshFromSite,
-        HttpClient http, CancellationToken ct)
+        HttpClient http, CancellationToken ct, Func<string, CancellationToken, Task<OAuthTokens>>? refresh = null)
     {
         // The key is the provider name, a colon, then the site id; InChain matches on that suffix.
         var e = Entries.GetOrAdd(p.Name + ":" + site.Id, _ => new Entry());
@@ -83,7 +85,9 @@ public static class CloudTokenStore
             AdoptFromDisk(e, site.Id);
             if (!e.Access.IsEmpty && DateTime.UtcNow < e.Expiry) return e.Access.Reveal();
             var prev = e.Current.Reveal();
-            var tok = await CloudOAuth.RefreshAsync(p, prev, http, cap.Token).ConfigureAwait(false);
+            var tok = refresh != null
+                ? await refresh(prev, cap.Token).ConfigureAwait(false)
+                : await CloudOAuth.RefreshAsync(p, prev, http, cap.Token).ConfigureAwait(false);
             Swap(ref e.Access, tok.AccessToken);
             // 120 s skew absorbs clock drift and the round trip; the floor
             // keeps a bogus ExpiresIn=0 from hammering the token endpoint.

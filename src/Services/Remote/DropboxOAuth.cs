@@ -34,11 +34,13 @@ public static class DropboxOAuth
     /// Uç noktalar ortam değişkeniyle yalnız loopback adreslerine yönlendirilebilir;
     /// aksi halde gerçek Dropbox adresleri kullanılır.
     /// </summary>
-    private static string AuthorizeBase => EnvEndpoint(
+    internal static string AuthorizeBase => EnvEndpoint(
         "OBNOTRA_DROPBOX_AUTHZ", "https://www.dropbox.com");
-    private static string OAuthBase => EnvEndpoint(
+    internal static string OAuthBase => EnvEndpoint(
         "OBNOTRA_DROPBOX_OAUTH", "https://api.dropboxapi.com");
-    private static string ApiBase => EnvEndpoint("OBNOTRA_DROPBOX_API", "https://api.dropboxapi.com");
+    internal static string ApiBase => EnvEndpoint("OBNOTRA_DROPBOX_API", "https://api.dropboxapi.com");
+    // File bodies (download, upload, upload sessions) go to a host of their own.
+    internal static string ContentBase => EnvEndpoint("OBNOTRA_DROPBOX_CONTENT", "https://content.dropboxapi.com");
 
     internal static string EnvEndpoint(string name, string fallback)
     {

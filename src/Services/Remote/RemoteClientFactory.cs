@@ -23,7 +23,7 @@ public static class RemoteClientFactory
         // Protocol.WebDav or Protocol.Http => new WebDavRemoteClient(site, password), — restored by the WebDAV issue
         // Protocol.S3 => new S3RemoteClient(site, password), — restored by the S3/Azure issue
         // Protocol.AzureBlob => new AzureBlobRemoteClient(site, password), — restored by the S3/Azure issue
-        // Protocol.Dropbox => new DropboxRemoteClient(site, password), — restored by the Dropbox issue
+        Protocol.Dropbox => new DropboxRemoteClient(site, password),
         Protocol.OneDrive => new OneDriveRemoteClient(site, CloudTokenStore.Latest(site, password)),
         Protocol.Box => new BoxRemoteClient(site, CloudTokenStore.Latest(site, password)),
         _ => new FtpRemoteClient(site, password),
