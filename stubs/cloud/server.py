@@ -28,7 +28,7 @@ import oauth      # noqa: E402
 import dropbox    # noqa: E402
 import graph      # noqa: E402
 import box        # noqa: E402
-from common import Request, Response, text  # noqa: E402
+from common import Request, text  # noqa: E402
 
 # One lock for all state: requests are small and few, and a download's bytes are taken under it
 # and sent after it is released, so a slow reader never holds anyone up.
