@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using ObnoTra.Models;
 using ObnoTra.Services;
@@ -12,7 +13,6 @@ public sealed class VaultFixture : IDisposable
 {
     public FtpServer Ftp { get; } = new();
     public string Data { get; } = ServerProcess.TempDir("obnotra-data-");
-    public VaultFixture() => AppPaths.UseDataDir(Data);
     public Site Site => new() { Name = "kasa", Protocol = Protocol.Ftp, Host = "127.0.0.1", Port = Ftp.Port, Username = FtpServer.User, UseTls = false };
 
     public async Task<IRemoteClient> ConnectAsync()
@@ -29,8 +29,13 @@ public sealed class VaultFixture : IDisposable
     }
 }
 
-public class VaultTests(VaultFixture fx) : IClassFixture<VaultFixture>
+/// <summary>In the AppSettings collection: the data folder is process-wide.</summary>
+[Collection("AppSettings")]
+public class VaultTests : IClassFixture<VaultFixture>
 {
+    private readonly VaultFixture fx;
+    public VaultTests(VaultFixture fx) { this.fx = fx; AppPaths.UseDataDir(fx.Data); }
+
     // Tests only: the default (KdfParams.New) stays at the full PBKDF2 cost.
     static KdfParams Fast() => new() { Salt = Convert.ToBase64String(new byte[16]), Iterations = 1000 };
     static readonly CancellationToken Ct = CancellationToken.None;
@@ -57,7 +62,7 @@ public class VaultTests(VaultFixture fx) : IClassFixture<VaultFixture>
     [Fact]
     public async Task Backup_twice_restore_check_forget_and_prune()
     {
-        var src = Folder(("a.txt", "merhaba"u8.ToArray()), ("alt/big.bin", Random.Shared.GetBytes(600_000)), ("alt/b.txt", new byte[5000]));
+        var src = Folder(("a.txt", "merhaba"u8.ToArray()), ("alt/big.bin", RandomNumberGenerator.GetBytes(600_000)), ("alt/b.txt", new byte[5000]));
         await using var c = await fx.ConnectAsync();
         var (created, key) = await Vault.CreateAsync(c, "/kasa1", "parola", true, null, Ct, Fast());
         created.Dispose();
@@ -68,7 +73,7 @@ public class VaultTests(VaultFixture fx) : IClassFixture<VaultFixture>
         Assert.Equal((3, 1, 3, 0), (s1.Stats.Files, s1.Stats.Dirs, s1.Stats.NewFiles, s1.Stats.Failed));
 
         // Second run: one file changed, one added; only their data is stored again.
-        File.WriteAllBytes(Path.Combine(src, "alt", "big.bin"), Random.Shared.GetBytes(600_000));
+        File.WriteAllBytes(Path.Combine(src, "alt", "big.bin"), RandomNumberGenerator.GetBytes(600_000));
         File.WriteAllText(Path.Combine(src, "yeni.txt"), "yeni");
         var s2 = await v.BackupAsync(new LocalFolderSource(src, null), new BackupOptions(), null, Ct);
         Assert.Equal((4, 1, 1, 2), (s2.Stats.NewFiles + s2.Stats.ChangedFiles + s2.Stats.UnchangedFiles, s2.Stats.NewFiles, s2.Stats.ChangedFiles, s2.Stats.UnchangedFiles));
@@ -116,7 +121,7 @@ public class VaultTests(VaultFixture fx) : IClassFixture<VaultFixture>
     {
         Directory.CreateDirectory(Path.Combine(fx.Ftp.Root, "site", "css"));
         File.WriteAllText(Path.Combine(fx.Ftp.Root, "site", "index.html"), "<h1>merhaba</h1>");
-        File.WriteAllBytes(Path.Combine(fx.Ftp.Root, "site", "css", "a.css"), Random.Shared.GetBytes(3000));
+        File.WriteAllBytes(Path.Combine(fx.Ftp.Root, "site", "css", "a.css"), RandomNumberGenerator.GetBytes(3000));
         File.WriteAllText(Path.Combine(fx.Ftp.Root, "site", "debug.log"), "gürültü");
         await using (var c = await fx.ConnectAsync())
             (await Vault.CreateAsync(c, "/kasa3", "parola", false, null, Ct, Fast())).Vault.Dispose();
@@ -180,12 +185,12 @@ public class VaultTests(VaultFixture fx) : IClassFixture<VaultFixture>
     // Source A, newest first: a0 today (failed), a1 yesterday (clean), a2 yesterday earlier,
     // a3 two days ago, a4 forty days ago (May). Source B has one old snapshot, always kept.
     [Theory]
-    [InlineData(0, 2, 0, 0, 0, "a2 a3 a4")]    // days: today, yesterday; a1 also as newest clean
-    [InlineData(3, 0, 0, 0, 0, "a3 a4")]
-    [InlineData(0, 0, 0, 0, 3, "a4")]
-    [InlineData(0, 0, 0, 2, 0, "a2 a3")]       // June and May
-    [InlineData(1, 0, 0, 0, 0, "a2 a3 a4")]
-    public void Retention_keeps_newest_clean_and_each_rule(int last, int daily, int weekly, int monthly, int within, string removed)
+    [InlineData(0, 2, 0, 0, "a2 a3 a4")]    // days: today, yesterday; a1 also as newest clean
+    [InlineData(3, 0, 0, 0, "a3 a4")]
+    [InlineData(0, 0, 0, 3, "a4")]
+    [InlineData(0, 0, 2, 0, "a2 a3")]       // June and May
+    [InlineData(1, 0, 0, 0, "a2 a3 a4")]       // only the newest and the newest clean (a0 failed)
+    public void Retention_keeps_newest_clean_and_each_rule(int last, int daily, int monthly, int within, string removed)
     {
         var now = new DateTime(2024, 6, 15, 12, 0, 0, DateTimeKind.Utc);
         SnapshotDoc S(string id, string src, DateTime t, int failed = 0) => new() { Id = id, Source = src, TimeUtc = t, Stats = { Failed = failed } };
@@ -194,7 +199,7 @@ public class VaultTests(VaultFixture fx) : IClassFixture<VaultFixture>
             S("a0", "A", now, failed: 1), S("a1", "A", now.AddDays(-1)), S("a2", "A", now.AddDays(-1).AddHours(-1)),
             S("a3", "A", now.AddDays(-2)), S("a4", "A", now.AddDays(-40)), S("b0", "B", now.AddDays(-100)),
         };
-        var policy = new RetentionPolicy { Last = last, Daily = daily, Weekly = weekly, Monthly = monthly, WithinDays = within };
+        var policy = new RetentionPolicy { Last = last, Daily = daily, Monthly = monthly, WithinDays = within };
         Assert.Equal(removed, string.Join(" ", Vault.SelectForget(snaps, policy, now).Select(s => s.Id).Order()));
         Assert.Throws<ArgumentException>(() => Vault.SelectForget(snaps, new RetentionPolicy(), now));
     }
@@ -202,7 +207,7 @@ public class VaultTests(VaultFixture fx) : IClassFixture<VaultFixture>
     [Fact]
     public void Site_share_round_trips_a_site_and_refuses_a_wrong_key()
     {
-        var site = new Site { Name = "Müşteri", Protocol = Protocol.Ftp, Host = "ftp.example.com", Port = 2121, Username = "ali", PasswordProtected = Secrets.Protect("gizli") };
+        var site = new Site { Name = "Müşteri", Protocol = Protocol.Ftp, Host = "ftp.example.com", Port = 2121, Username = "ali", PasswordProtected = Secrets.Protect("gizli")! };
         var exp = SiteShare.Export([site], null, includeSecrets: true);
         var back = Assert.Single(SiteShare.Import(exp.Text, exp.Key, DateTime.UtcNow));
         Assert.Equal((site.Name, site.Host, site.Port, site.Username), (back.Name, back.Host, back.Port, back.Username));
