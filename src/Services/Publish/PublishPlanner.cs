@@ -86,8 +86,6 @@ public static class PublishPlanner
                 if (kept > 0) log?.Invoke(LogLevel.Warn, UploadDeletePolicy.KeptMessage(kept));
             }
         }
-        log?.Invoke(LogLevel.Info, string.Format(L10n.T("Plan: {0} yeni, {1} değişen, {2} kaldırılacak · {3} aynı · {4} yok sayıldı"),
-            plan.Adds, plan.Changes, plan.Deletes, plan.Unchanged, plan.Ignored));
         return plan;
     }
 
