@@ -67,7 +67,7 @@ public partial class DiskUsageWindow : Window
             // A floor of 1 keeps a zero-byte tree from dividing by zero; for example, 250 of 1000
             // bytes gives 25.0.
             var total = System.Math.Max(1, r.Root.Bytes);
-            ExtGrid.ItemsSource = r.ByExtension.Select(x => new ExtRow(x.Ext, x.Bytes, x.Files, x.Bytes * 100.0 / total)).ToList();
+            ExtGrid.ItemsSource = r.ByExtension.Select(x => new ExtRow(x.Label, x.Bytes, x.Count, x.Bytes * 100.0 / total)).ToList();
             BigGrid.ItemsSource = r.LargestFiles.Select(x => new BigRow(x.Path, x.Bytes)).ToList();
             var incomplete = r.Complete ? "" : L10n.T("  ⚠ Bir veya daha çok klasör listelenemedi — TOPLAMLAR EKSİK.");
             StatusText.Text = string.Format(L10n.T("{0} · {1:N0} dosya · {2:N0} klasör"),
