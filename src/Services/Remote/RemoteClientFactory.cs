@@ -21,8 +21,8 @@ public static class RemoteClientFactory
     {
         // Protocol.Sftp => new SftpRemoteClient(site, password), — restored by the SFTP issue
         // Protocol.WebDav or Protocol.Http => new WebDavRemoteClient(site, password), — restored by the WebDAV issue
-        // Protocol.S3 => new S3RemoteClient(site, password), — restored by the S3/Azure issue
-        // Protocol.AzureBlob => new AzureBlobRemoteClient(site, password), — restored by the S3/Azure issue
+        Protocol.S3 => new S3RemoteClient(site, password),
+        Protocol.AzureBlob => new AzureBlobRemoteClient(site, password),
         // Protocol.Dropbox => new DropboxRemoteClient(site, password), — restored by the Dropbox issue
         Protocol.OneDrive => new OneDriveRemoteClient(site, CloudTokenStore.Latest(site, password)),
         Protocol.Box => new BoxRemoteClient(site, CloudTokenStore.Latest(site, password)),
