@@ -50,5 +50,5 @@ public sealed class SftpPassphraseException : Exception
 /// </summary>
 public sealed class SshAgentException : Exception
 {
-    public SshAgentException(string message) : base(message) { }
+    public SshAgentException(string message, Exception? inner = null) : base(message, inner) { }
 }
