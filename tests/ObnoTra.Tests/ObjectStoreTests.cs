@@ -104,9 +104,14 @@ public abstract class ObjectStoreTests
     public async Task Deletes_a_folder_with_everything_under_it()
     {
         await using var c = await ConnectAsync();
-        await c.CreateDirectoryAsync(Dir + "/d/e", default);
         await c.UploadAsync(LocalFile(10, out _), Dir + "/d/e/f", null, default);
+        await c.UploadAsync(LocalFile(10, out _), Dir + "/d/e/g", null, default);
         await c.CreateDirectoryAsync(Dir + "/keep", default);
+        // Folder e exists only as the prefix of its keys, yet stays when its last file goes.
+        await c.DeleteFileAsync(Dir + "/d/e/f", default);
+        await c.DeleteFileAsync(Dir + "/d/e/g", default);
+        Assert.Equal(new[] { "e" }, (await c.ListAsync(Dir + "/d", default)).Select(e => e.Name));
+        await c.UploadAsync(LocalFile(10, out _), Dir + "/d/e/f", null, default);
 
         await Assert.ThrowsAsync<IOException>(() => c.RemoveEmptyDirectoryAsync(Dir + "/d", default));
         await c.DeleteDirectoryAsync(Dir + "/d", default);

@@ -207,6 +207,20 @@ public abstract class ObjectStoreClient : IRemoteClient, IAsyncDisposable, ISite
         return keys;
     }
 
+    /// <summary>
+    /// Keeps the folder of a removed key, as a file system would. A folder that is only the prefix
+    /// of its keys vanishes with the last of them, and with it the parent that the next step of a
+    /// walk (rm -r, the write fences) checks; so it gets a marker then.
+    /// </summary>
+    private async Task KeepParentAsync(string bucket, string key, CancellationToken ct)
+    {
+        int i = key.TrimEnd('/').LastIndexOf('/');
+        if (i < 0) return;
+        string parent = key[..(i + 1)];
+        var (items, _) = await ListPageAsync(bucket, parent, false, null, 1, ct).ConfigureAwait(false);
+        if (items.Count == 0) await PutAsync(bucket, parent, () => new ByteArrayContent([]), ct).ConfigureAwait(false);
+    }
+
     // ---------- session ----------
 
     public async Task ConnectAsync(CancellationToken ct)
@@ -375,6 +389,7 @@ public abstract class ObjectStoreClient : IRemoteClient, IAsyncDisposable, ISite
     {
         var (bucket, key) = ObjectOf(path);
         await DeleteAsync(bucket, key, ct).ConfigureAwait(false);
+        await KeepParentAsync(bucket, key, ct).ConfigureAwait(false);
     }
 
     /// <summary>Deletes every object under the folder, its marker included.</summary>
@@ -383,6 +398,7 @@ public abstract class ObjectStoreClient : IRemoteClient, IAsyncDisposable, ISite
         var (bucket, key) = ObjectOf(path);
         foreach (var k in await KeysUnderAsync(bucket, key + "/", ct).ConfigureAwait(false))
             await DeleteAsync(bucket, k, ct).ConfigureAwait(false);
+        await KeepParentAsync(bucket, key, ct).ConfigureAwait(false);
     }
 
     public async Task RemoveEmptyDirectoryAsync(string path, CancellationToken ct)
@@ -390,7 +406,9 @@ public abstract class ObjectStoreClient : IRemoteClient, IAsyncDisposable, ISite
         var (bucket, key) = ObjectOf(path);
         var (items, _) = await ListPageAsync(bucket, key + "/", false, null, 2, ct).ConfigureAwait(false);
         if (items.Any(i => i.Key != key + "/")) throw new IOException(L10n.T("Dizin boş değil."));
-        await DeleteAsync(bucket, key + "/", ct).ConfigureAwait(false);
+        // A folder without a marker was only the prefix of its keys and went with the last of them.
+        if (items.Count > 0) await DeleteAsync(bucket, key + "/", ct).ConfigureAwait(false);
+        await KeepParentAsync(bucket, key, ct).ConfigureAwait(false);
     }
 
     /// <summary>Copy, then delete. A folder moves key by key; all copies are made before any delete, so a failure leaves the source whole.</summary>
@@ -402,6 +420,7 @@ public abstract class ObjectStoreClient : IRemoteClient, IAsyncDisposable, ISite
         {
             await CopyAsync(fb, fk, tb, tk, ct).ConfigureAwait(false);
             await DeleteAsync(fb, fk, ct).ConfigureAwait(false);
+            await KeepParentAsync(fb, fk, ct).ConfigureAwait(false);
             return;
         }
         var keys = await KeysUnderAsync(fb, fk + "/", ct).ConfigureAwait(false);
@@ -410,6 +429,7 @@ public abstract class ObjectStoreClient : IRemoteClient, IAsyncDisposable, ISite
             await CopyAsync(fb, k, tb, tk + k[fk.Length..], ct).ConfigureAwait(false);
         foreach (var k in keys)
             await DeleteAsync(fb, k, ct).ConfigureAwait(false);
+        await KeepParentAsync(fb, fk, ct).ConfigureAwait(false);
     }
 
     public Task ChmodAsync(string path, int mode, CancellationToken ct)
