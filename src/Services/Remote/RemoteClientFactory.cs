@@ -21,8 +21,8 @@ public static class RemoteClientFactory
     {
         Protocol.Sftp => new SftpRemoteClient(site, password),
         Protocol.WebDav or Protocol.Http => new WebDavRemoteClient(site, password),
-        // Protocol.S3 => new S3RemoteClient(site, password), — restored by the S3/Azure issue
-        // Protocol.AzureBlob => new AzureBlobRemoteClient(site, password), — restored by the S3/Azure issue
+        Protocol.S3 => new S3RemoteClient(site, password),
+        Protocol.AzureBlob => new AzureBlobRemoteClient(site, password),
         Protocol.Dropbox => new DropboxRemoteClient(site, password),
         Protocol.OneDrive => new OneDriveRemoteClient(site, CloudTokenStore.Latest(site, password)),
         Protocol.Box => new BoxRemoteClient(site, CloudTokenStore.Latest(site, password)),
