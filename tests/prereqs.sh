@@ -1,10 +1,11 @@
 #!/usr/bin/env bash
-# Installs what the tests need: real local servers (FTP/FTPS, SFTP, WebDAV, S3, Azure Blob).
+# Installs what the tests need: real local servers (FTP/FTPS, SFTP, WebDAV, S3, Azure Blob), and
+# curl and openssl for the panel agent (obnotra-agent.sh) the panel tests install and run.
 # Idempotent: installs only what is missing; apt-get update runs at most once.
 set -euo pipefail
 export DEBIAN_FRONTEND=noninteractive
 
-apt_pkgs=(python3-pyftpdlib python3-openssl openssh-server openssh-client rclone)
+apt_pkgs=(python3-pyftpdlib python3-openssl openssh-server openssh-client rclone curl openssl)
 missing=()
 for p in "${apt_pkgs[@]}"; do
   dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q "install ok installed" || missing+=("$p")

@@ -319,7 +319,7 @@ public partial class CockpitWindow : Window
     {
         try
         {
-            Clipboard.SetText(PanelAgent.InstallCommand("https://downloads.example/agent/panel-agent.sh"));
+            Clipboard.SetText(PanelAgent.InstallCommand());
             StatusText.Text = L10n.T("Kurulum satırı panoya kopyalandı.");
         }
         catch

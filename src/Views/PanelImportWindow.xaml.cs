@@ -51,7 +51,7 @@ public partial class PanelImportWindow : Window
         {
             try { await PanelAgent.EnsureKeyAsync(CancellationToken.None); }
             catch (Exception ex) { StatusText.Text = SessionSecretMask.UserMessage(ex); }
-            InstallBox.Text = PanelAgent.InstallCommand("https://agent-downloads.example/agent/panel-agent.sh");
+            InstallBox.Text = PanelAgent.InstallCommand();
             KeyText.Text = ObnoTra.Services.L10n.T("obnoTra ajan anahtarı (genel):") + " " + PanelAgent.PublicKeyLine +
                 "  ·  " + ObnoTra.Services.L10n.T("özel anahtar yalnız bu makinede:") + " " + PanelAgent.PrivateKeyPath;
             // Without a key the agent cannot sign in, so the setup section opens.

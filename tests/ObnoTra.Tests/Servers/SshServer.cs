@@ -7,6 +7,8 @@ namespace ObnoTra.Tests.Servers;
 /// keys in a temp folder. It logs in the local account tests/prereqs.sh creates, by password, by
 /// the key in <see cref="KeyFile"/> (authorized_keys) or by <see cref="CertKeyFile"/> with its
 /// certificate signed by the server's trusted user CA (that key alone is not authorized).
+/// Given an agent root (a copy of a panel server's files), it logs in root too and takes every
+/// user's keys from that copy, as obnotra-agent.sh writes them there.
 /// </summary>
 public sealed class SshServer : IDisposable
 {
@@ -24,7 +26,7 @@ public sealed class SshServer : IDisposable
     private readonly string _conf = ServerProcess.TempDir("obnotra-sshd-");
     private readonly ServerProcess _server;
 
-    public SshServer()
+    public SshServer(string? agentRoot = null)
     {
         // sshd refuses to start without its privilege separation folder.
         Directory.CreateDirectory("/run/sshd");
@@ -52,9 +54,9 @@ public sealed class SshServer : IDisposable
             PasswordAuthentication yes
             KbdInteractiveAuthentication no
             PubkeyAuthentication yes
-            AuthorizedKeysFile {_conf}/authorized_keys
+            AuthorizedKeysFile {(agentRoot is null ? _conf + "/authorized_keys" : agentRoot + "%h/.ssh/authorized_keys")}
             TrustedUserCAKeys {_conf}/ca.pub
-            AllowUsers {User}
+            AllowUsers {User}{(agentRoot is null ? "" : " root\nSetEnv OBNOTRA_AGENT_ROOT=" + agentRoot)}
             AllowTcpForwarding yes
             Subsystem sftp internal-sftp
             LogLevel VERBOSE
