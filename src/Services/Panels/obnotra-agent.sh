@@ -247,6 +247,7 @@ ssl_cert() {
 
 # The owner's databases: Hestia keeps a list, the other panels prefix them with "owner_".
 databases() {
+  local d
   if [ "$(panel)" = hestia ]; then
     sed -n "s/^DB='\([^']*\)'.*/\1/p" "$HESTIA/data/users/$OWNER/db.conf" 2>/dev/null
   else
