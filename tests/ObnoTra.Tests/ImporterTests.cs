@@ -195,6 +195,23 @@ public class ImporterTests
         Assert.Throws<InvalidDataException>(() => HestiaImporter.ParseFile(Write("x.json", "Error: no such user")));
     }
 
+    // The job: HestiaImportDialog's "Adresten al" → FetchAsync over the panel API → ToBatch.
+    [Fact]
+    public async Task Hestia_fetch_over_the_panel_api_lists_each_users_domains()
+    {
+        using var panel = new PanelStub();
+        var url = $"http://127.0.0.1:{panel.Port}";
+        var export = await HestiaImporter.FetchAsync(url, "hestia-access:hestia-secret", CancellationToken.None);
+        var batch = HestiaImporter.ToBatch(export);
+        var site = batch.Sites.Single();
+        Assert.Equal(("hestia.example", "127.0.0.1", "admin_deploy", "/public_html", "admin"),
+            (site.Site.Name, site.Site.Host, site.Site.Username, site.Site.RemotePath, site.Folder));
+        Assert.Contains(batch.NotImported, n => n.Contains("old.example"));
+        // A wrong key: Hestia's text answer reaches the user.
+        var ex = await Assert.ThrowsAsync<HttpRequestException>(() => HestiaImporter.FetchAsync(url + "/api", "x:y", CancellationToken.None));
+        Assert.Contains("authentication failed", ex.Message);
+    }
+
     [Fact]
     public void Applying_a_batch_saves_sites_links_the_jump_and_marks_a_second_import_duplicate()
     {
