@@ -277,6 +277,9 @@ public static partial class Cli
         // A key accepted without a prompt, such as one pinned through --host-key, is saved too.
         if (!approved.ContainsKey(key) && App.Settings.KnownHostKeys.TryGetValue(key, out var known))
             approved[key] = known;
+        // Likewise a certificate accepted through its --cert pin.
+        if (seenCert == null && a.Opt("--cert") != null)
+            App.Settings.TrustedCertificates.TryGetValue(certKey, out seenCert);
         // The bastion's key is saved as well, so later runs through the jump host need no new
         // prompt.
         if (bastion != null)

@@ -137,6 +137,10 @@ public sealed class CloudMigrator
     {
         // Skipped files are counted up front; they are checked again only in the final listing.
         MigrateResult res = new() { Skipped = plan.Skip.Count };
+        // A copy is byte for byte: FTP's ASCII mode would change line endings, and with them the
+        // sizes and hashes the checks below compare (as SafePublisher does).
+        using var srcBinary = FtpRemoteClient.ForceBinary(_src);
+        using var dstBinary = FtpRemoteClient.ForceBinary(_dst);
         await MkdirsAsync(PublishPaths.Norm(dstRoot), ct);
         foreach (string d in plan.Dirs) await MkdirsAsync(Join(dstRoot, d), ct);
 
