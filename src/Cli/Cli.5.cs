@@ -34,13 +34,23 @@ public static partial class Cli
     internal static async Task<IRemoteClient> ConnectAsync(Site site, CancellationToken ct)
     {
         // A WebDAV address's path is handed on as the site's collection path.
-        if (_davHint.TryGetValue(site, out var collection)) site.RemotePath = collection;
-        var client = new ReconnectingClient(RemoteClientFactory.Create(site, _passwords.GetValueOrDefault(site, "")))
-        { Enabled = App.Settings.AutoReconnect };
-        client.Log += Log;
-        try { await client.ConnectAsync(ct).ConfigureAwait(false); }
-        catch { await client.DisposeAsync().ConfigureAwait(false); throw; }
-        return client;
+        var dav = _davHint.TryGetValue(site, out var collection);
+        if (dav) site.RemotePath = collection;
+        for (;;)
+        {
+            var client = new ReconnectingClient(RemoteClientFactory.Create(site, _passwords.GetValueOrDefault(site, "")))
+            { Enabled = App.Settings.AutoReconnect };
+            client.Log += Log;
+            try { await client.ConnectAsync(ct).ConfigureAwait(false); return client; }
+            catch (Exception ex)
+            {
+                await client.DisposeAsync().ConfigureAwait(false);
+                // A WebDAV target that does not exist yet (mkdir, put, a new sync folder) starts
+                // the session in its nearest existing parent collection.
+                if (!dav || ex is not FileNotFoundException || RemotePath.Normalize(site.RemotePath) == "/") throw;
+                site.RemotePath = RemotePath.Parent(RemotePath.Normalize(site.RemotePath));
+            }
+        }
     }
 
     private static readonly HashSet<string> StrictPathCommands = new(StringComparer.Ordinal)
