@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using ObnoTra.Models;
+using ObnoTra.Services.Remote;
 
 namespace ObnoTra.Services;
 
@@ -55,4 +57,46 @@ public static class KeepAlive
 
     /// <summary>Bekçi bu ayar değerlerinde çalışmalı mı.</summary>
     public static bool Enabled(Settings s) => s.KeepAliveSec > 0;
+
+    /// <summary>
+    /// The watchdog of one open FTP session, started by its tab and ended with the session's own
+    /// token. Once the connection has sat idle for KeepAliveSec it sends the configured commands
+    /// at random intervals, until the idle lifetime runs out and the server may close it. SFTP
+    /// and the HTTP-based clients need none: the commands are FTP commands.
+    /// </summary>
+    /// <param name="idleSince">When the tab last used the connection itself.</param>
+    public static async Task RunAsync(Session session, Func<DateTime> idleSince, Action<LogLevel, string>? log)
+    {
+        if (session.Site.Protocol is not (Protocol.Ftp or Protocol.FtpsExplicit or Protocol.FtpsImplicit)) return;
+        var ct = session.Cts.Token;
+        var rnd = new System.Random();
+        var i = 0;
+        try
+        {
+            while (true)
+            {
+                // Settings are read every round, so a change in Options reaches open sessions.
+                var s = App.Settings;
+                await Task.Delay(System.TimeSpan.FromSeconds(Enabled(s) ? NextDelaySec(s, rnd) : 60), ct).ConfigureAwait(false);
+                s = App.Settings;
+                var since = idleSince();
+                var now = System.DateTime.Now;
+                // A dropped connection is left dropped: sending would reconnect it.
+                if (!Enabled(s) || !session.Client.IsConnected || (now - since).TotalSeconds < s.KeepAliveSec
+                    || Expired(s, since, now)) continue;
+                var cmd = CommandAt(ParseCommands(s.KeepAliveCommands), i++);
+                try
+                {
+                    var reply = await session.Client.ExecuteRawAsync(cmd, ct).ConfigureAwait(false);
+                    if (s.KeepAliveLog) log?.Invoke(LogLevel.Command, L10n.T("Canlı tutma: ") + cmd + " → " + reply);
+                }
+                catch (System.OperationCanceledException) { throw; }
+                catch (System.Exception ex)
+                {
+                    log?.Invoke(LogLevel.Warn, L10n.T("Canlı tutma komutu gönderilemedi: ") + SessionSecretMask.UserMessage(ex));
+                }
+            }
+        }
+        catch (System.OperationCanceledException) { }
+    }
 }

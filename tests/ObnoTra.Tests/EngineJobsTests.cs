@@ -234,6 +234,24 @@ public sealed class EngineJobsTests : IClassFixture<EngineServers>, IDisposable
         Assert.False(File.Exists(LocalStaging.PathFor(local)));
     }
 
+    [Fact]
+    public async Task Keep_alive_sends_only_a_safe_command_on_an_idle_session()
+    {
+        App.Settings.KeepAliveRandomMin = App.Settings.KeepAliveRandomMax = 5;
+        App.Settings.KeepAliveCommands = "DELE x; PWD";
+        App.Settings.KeepAliveLog = true;
+        var sent = new List<string>();
+        Task run;
+        await using (var session = await OpenAsync(FtpSite(), FtpServer.Password))
+        {
+            run = KeepAlive.RunAsync(session, () => DateTime.Now.AddMinutes(-5), (l, m) => { lock (sent) sent.Add(m); });
+            for (var i = 0; i < 100 && sent.Count == 0; i++) await Task.Delay(100);
+        }
+        await run;
+        // "DELE x" is not on the safe list, so NOOP goes in its place.
+        Assert.StartsWith("Canlı tutma: NOOP → 200", Assert.Single(sent));
+    }
+
     /// <summary>App's start hands "--test …" to SelfTest.RunAsync; 0 means every step passed.</summary>
     [Theory]
     [InlineData("ftp")]
