@@ -11,8 +11,10 @@ public static class ReleaseSigning
 {
     public const string PublicKeySpkiB64 = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAECzni8bVBmLz6jzs/MiVDddZ7S09XPkvnBOLn0g+VfbvsWwmPk6zBIsq3yN5oYriKgjHIDcJraDvAhxfpO9oOoQ==";
 
+    // Create: off Windows the folder may not exist yet, and an empty answer would put the key in
+    // the current directory.
     /// <summary>Özel anahtar — YALNIZ İŞBU Windows KULLANICISINA bağlı (DPAPI) olarak bu klasörde saklanır.</summary>
-    public static string KeyDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "obnoTra-release");
+    public static string KeyDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "obnoTra-release");
     public static string PrivateKeyPath => Path.Combine(KeyDir, "version-sign.key");
     public static string PublicKeyPath => Path.Combine(KeyDir, "version-sign.pub");
 
