@@ -1,4 +1,3 @@
-using System.Text;
 using ObnoTra.Models;
 using ObnoTra.Services;
 using ObnoTra.Services.Remote;
