@@ -24,7 +24,7 @@ public enum OverwriteFolderRule { Merge, Skip, Rename }
 
 public enum OverwriteRule { Ask, Overwrite, Skip, Resume, Rename, OverwriteIfNewer, Smart }
 
-public enum PreviewType { Unsupported, Text, Image, TooLarge }
+public enum PreviewType { Unsupported, Text, Image, TooLarge, Unknown }
 
 /// <summary>
 /// Member values follow position; inserting or reordering shifts later members and breaks any value
