@@ -47,7 +47,7 @@ public partial class GlobalOptionsWindow : Window
                 FontSize = 13, Margin = new Thickness(0, 0, 7, 0),
                 VerticalAlignment = VerticalAlignment.Center
             }, g);
-            SiteTreeView.RefFg(ic, "BrandBlue");
+            SiteTreeView.RefFg(ic, "BrandBlue", "AccentTextFillColorPrimaryBrush");
             // The icon must stay the first TextBlock in the panel, because HeaderText skips the
             // first TextBlock to recover the plain caption.
             sp.Children.Add(ic);

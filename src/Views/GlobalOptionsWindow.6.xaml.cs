@@ -244,12 +244,12 @@ public partial class GlobalOptionsWindow : Window
         st.OverwritePromptTimeoutSec = ParseInt(PromptTimeout.Text, 0, 0, 3600);
         if (Enum.TryParse<OverwriteRule>((PromptTimeoutRule.SelectedItem as ComboBoxItem)?.Tag as string, out var timeoutRule))
             st.OverwritePromptTimeoutRule = timeoutRule;
-        st.SmartDestSmaller = bri(SmDestSmaller, OverwriteRule.Resume);
-        st.SmartSameSizeSameTime = bri(SmSameSame, OverwriteRule.Skip);
-        st.SmartSameSizeSourceNewer = bri(SmSrcNewer, OverwriteRule.Overwrite);
-        st.SmartSameSizeDestNewer = bri(SmDstNewer, OverwriteRule.Skip);
-        st.SmartSameSizeUnknownTime = bri(SmUnknown, OverwriteRule.Ask);
-        st.SmartDifferentSize = bri(SmDiff, OverwriteRule.Overwrite);
+        st.SmartDestSmaller = Rule(SmDestSmaller, OverwriteRule.Resume);
+        st.SmartSameSizeSameTime = Rule(SmSameSame, OverwriteRule.Skip);
+        st.SmartSameSizeSourceNewer = Rule(SmSrcNewer, OverwriteRule.Overwrite);
+        st.SmartSameSizeDestNewer = Rule(SmDstNewer, OverwriteRule.Skip);
+        st.SmartSameSizeUnknownTime = Rule(SmUnknown, OverwriteRule.Ask);
+        st.SmartDifferentSize = Rule(SmDiff, OverwriteRule.Overwrite);
 
         st.PreserveTimestamp = PreserveTs.IsChecked == true;
         st.PlaySounds = PlaySounds.IsChecked == true;

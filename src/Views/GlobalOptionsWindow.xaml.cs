@@ -63,8 +63,8 @@ namespace ObnoTra.Views
 
         private void SaveListing(Settings st)
         {
-            st.LocalColumns = PaneColumns.ForStorage(Layout(_localCols, _localWidths), false);
-            st.RemoteColumns = PaneColumns.ForStorage(Layout(_remoteCols, _remoteWidths), true);
+            st.LocalColumns = PaneColumns.ForStorage(BuildColumnLayout(_localCols, _localWidths), false);
+            st.RemoteColumns = PaneColumns.ForStorage(BuildColumnLayout(_remoteCols, _remoteWidths), true);
             // A missing or unparsable tag stores the default DateTimeStyle.
             st.DateTimeFormat = Enum.TryParse(
                 (DateFormatBox.SelectedItem as ComboBoxItem)?.Tag as string,

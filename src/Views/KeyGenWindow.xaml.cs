@@ -78,7 +78,7 @@ public partial class KeyGenWindow : Window
         }
         catch (Exception ex)
         {
-            GalnozoMessage.Show(this, SessionSecretMask.UserMessage(ex), L10n.T("Anahtar üretilemedi"), image: MessageBoxImage.Error);
+            GalnozoMessage.Show(this, SessionSecretMask.UserMessage(ex), L10n.T("Anahtar üretilemedi"), MessageBoxButton.OK, MessageBoxImage.Error);
             GenBtn.IsEnabled = true;
         }
     }

@@ -55,7 +55,12 @@ public static class CliCommand
                 return (null, string.Format(L10n.T("'{0}' değeri bu kabukta güvenle tırnaklanamıyor; başka bir kabuk seçin."), Display.MarkControls(a)));
             quoted.Add(q);
         }
-        return (string.Join(" ", quoted), null);
+        var line = string.Join(" ", quoted);
+        // cmd expands %NAME% across the whole pasted line, quotes or not. A lone '%' (as in the
+        // address's %20) stays literal; a pair around a name could be replaced by a variable.
+        if (shell == CliShell.Cmd && System.Text.RegularExpressions.Regex.Match(line, "%[A-Za-z0-9_]+%") is { Success: true } v)
+            return (null, string.Format(L10n.T("'{0}' cmd'de ortam değişkeni olarak açılır; PowerShell ya da bash seçin."), v.Value));
+        return (line, null);
     }
 
     private static bool SiteConnIsFtp(Protocol p) => p is Protocol.Ftp or Protocol.FtpsExplicit or Protocol.FtpsImplicit;
@@ -106,7 +111,7 @@ public static class CliCommand
     /// <summary>
     /// One argument for the shell, or null when it cannot be written there safely: control
     /// characters anywhere, and in the Windows shells a double quote (Windows PowerShell mangles
-    /// it on the way to a program) or, for cmd, '%' and '!', which cmd expands even inside quotes.
+    /// it on the way to a program, and cmd cannot escape it inside quotes).
     /// </summary>
     internal static string? Quote(string value, CliShell shell)
     {
@@ -116,7 +121,7 @@ public static class CliCommand
             case CliShell.Posix:
                 return IsPlain(value) ? value : ShellQuote.Arg(value);
             case CliShell.Cmd:
-                if (value.IndexOfAny(['"', '%', '!']) >= 0) return null;
+                if (value.Contains('"')) return null;
                 var w = WindowsQuote.Arg(value);
                 // WindowsQuote quotes only for blanks; cmd also needs quotes around its own
                 // operators. Trailing backslashes are doubled so they do not escape the closing quote.
