@@ -11,5 +11,6 @@ public partial class App
     public static Settings Settings { get; set; } = new();
     public static SiteStore Sites { get; set; } = new();
     public static TaskStore Tasks { get; set; } = new();
+    public static TransferQueue Queue { get; } = new();
     public static string Version => AppInfo.FullVersion;
 }
