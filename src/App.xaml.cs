@@ -44,6 +44,8 @@ public partial class App : Application
         CertTrust.Prompt = info => Dispatcher.Invoke(() => CertificateWindow.Ask(info));
         HostKeyTrust.Prompt = info => Dispatcher.Invoke(() => HostKeyWindow.Ask(info));
         AuthPrompt.KeyboardInteractive = r => Dispatcher.Invoke(() => InputDialog.AskAuth(ActiveOwner(), r));
+        Queue.AskConflict = (it, f, why) => Dispatcher.Invoke(() =>
+            ConflictDialog.Ask(ActiveOwner(), it.FileName, it.DirectionLabel, f.SrcSize, f.DstSize, f.SrcTime, f.DstTime, why));
 
         if (StartupArgs.IsUpload(args) && await TakeUploadAsync(args) is int sendCode) { Shutdown(sendCode); return; }
         if (StartupArgs.IsOpenUrl(args))
@@ -53,8 +55,7 @@ public partial class App : Application
         }
 
         StartupChecks();
-        // The transfer queue (App.Queue, issue 13) restores the saved queue here:
-        // QueueStore.Load() → Rebuild into App.Queue.
+        RestoreQueue();
         // The main window (issue 19) opens here: MainWindow = new MainWindow(), Show(), then
         // ShutdownMode = OnMainWindowClose; it takes StartUrl/StartSend, and with
         // Settings.Startup == StartupAction.ShowSiteManager it opens its site manager.
@@ -122,6 +123,19 @@ public partial class App : Application
         return null;
     }
 
+    /// <summary>
+    /// The queue left by the last run (queue.json) comes back paused when the user wants it;
+    /// otherwise the snapshot is removed.
+    /// </summary>
+    static void RestoreQueue()
+    {
+        if (QueueStore.Load() is not { } saved) return;
+        if (GalnozoMessage.Show(string.Format(L10n.T("Önceki oturumdan {0} aktarım kuyrukta kaldı. Geri yüklensin mi? (Kuyruk duraklatılmış gelir.)"), saved.Items.Count),
+                "obnoTra", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+            Queue.Restore(saved, Sites);
+        else QueueStore.Delete();
+    }
+
     static int Fail(string why)
     {
         GalnozoMessage.Show(why, "obnoTra", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -168,6 +182,8 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
+        // What waits or runs now is offered again at the next start.
+        Queue.Save();
         // The day's log is buffered; write out what is left.
         LogFiles.Close();
         base.OnExit(e);
