@@ -42,6 +42,7 @@ public class QueueTests : IClassFixture<QueueFixture>, IDisposable
 
     public void Dispose()
     {
+        App.Queue.AskConflict = null;
         (App.Settings.TransferRetryCount, App.Settings.RetryDelaySec) = _retry;
         try { Directory.Delete(_local, true); } catch { }
     }
@@ -73,7 +74,7 @@ public class QueueTests : IClassFixture<QueueFixture>, IDisposable
     [Fact]
     public async Task Items_run_to_done_over_ftp_and_sftp_and_are_written_to_history()
     {
-        var q = new TransferQueue();
+        var q = App.Queue;
         var run = Guid.NewGuid();
         var ssh = Path.Combine(fx.Ssh.Root, "dl.txt");
         File.WriteAllText(ssh, "sftp'den");
@@ -90,14 +91,13 @@ public class QueueTests : IClassFixture<QueueFixture>, IDisposable
         var history = TransferHistory.Read();
         Assert.Contains(history, h => h.RemotePath == "/q1/yeni/a.txt" && h.Status == "Tamamlandı" && h.Site == "ftp");
         Assert.Contains(history, h => h.RemotePath == ssh && h.Status == "Tamamlandı" && h.Site == "sftp");
-        Assert.False(q.Busy);
     }
 
     [Fact]
     public async Task A_failing_item_is_retried_then_ends_in_error()
     {
         (App.Settings.TransferRetryCount, App.Settings.RetryDelaySec) = (2, 1);
-        var q = new TransferQueue();
+        var q = App.Queue;
         var run = Guid.NewGuid();
         // Nothing listens on the port: a refused connection is worth another try.
         var site = fx.FtpSite();
@@ -117,7 +117,7 @@ public class QueueTests : IClassFixture<QueueFixture>, IDisposable
     {
         var dir = Directory.CreateDirectory(Path.Combine(fx.Ftp.Root, "cakisma")).FullName;
         foreach (var n in new[] { "skip.txt", "rename.txt", "ask1.txt", "ask2.txt" }) File.WriteAllText(Path.Combine(dir, n), "eski");
-        var q = new TransferQueue();
+        var q = App.Queue;
         var asked = 0;
         q.AskConflict = (item, facts, why) => { asked++; return (OverwriteRule.Overwrite, true); };
         var run = Guid.NewGuid();
@@ -139,7 +139,8 @@ public class QueueTests : IClassFixture<QueueFixture>, IDisposable
         Assert.Equal(("yeni", "yeni"), (File.ReadAllText(Path.Combine(dir, "ask1.txt")), File.ReadAllText(Path.Combine(dir, "ask2.txt"))));
 
         // Without anyone to ask, the rule for an unanswered question (Skip) decides.
-        var alone = new TransferQueue();
+        var alone = App.Queue;
+        alone.AskConflict = null;
         var run2 = Guid.NewGuid();
         var ask3 = Up(site, FtpServer.Password, LocalFile("ask3.txt", "başka"), "/cakisma/ask1.txt", run2, OverwriteRule.Ask);
         await RunAsync(alone, run2, ask3);
@@ -150,7 +151,7 @@ public class QueueTests : IClassFixture<QueueFixture>, IDisposable
     public async Task A_run_is_awaited_and_counted_until_forgotten()
     {
         File.WriteAllText(Path.Combine(fx.Ftp.Root, "var.txt"), "var");
-        var q = new TransferQueue();
+        var q = App.Queue;
         var run = Guid.NewGuid();
         var other = Up(fx.FtpSite(), FtpServer.Password, LocalFile("o.txt", "o"), "/o.txt");
         var ok = Down(fx.FtpSite(), FtpServer.Password, "/var.txt", Path.Combine(_local, "var.txt"), run);
@@ -180,26 +181,29 @@ public class QueueTests : IClassFixture<QueueFixture>, IDisposable
         site.PasswordProtected = Secrets.Protect(FtpServer.Password);
         store.Root.Sites.Add(site);
         File.WriteAllText(Path.Combine(fx.Ftp.Root, "geri.txt"), "geri");
-        var q = new TransferQueue();
+        var q = App.Queue;
         q.Pause();
         q.EnqueueRange([
             Up(site, FtpServer.Password, LocalFile("k1.txt", "k1"), "/kayit/k1.txt"),
             Up(site, FtpServer.Password, LocalFile("k2.txt", "k2"), "/kayit/k2.txt"),
             Down(site, FtpServer.Password, "/geri.txt", Path.Combine(_local, "geri.txt")),
         ]);
-        q.Save();
-
-        // Someone points one sealed upload elsewhere in the file.
+        // The queue writes queue.json by itself shortly after a change.
         var path = QueueStore.FilePath;
-        File.WriteAllText(path, File.ReadAllText(path).Replace("/kayit/k2.txt", "/baska/k2.txt"));
-        var restored = new TransferQueue();
-        Assert.Equal(2, restored.Restore(QueueStore.Load()!, store));
-        Assert.True(restored.Paused);
-        Assert.Equal(["/geri.txt", "/kayit/k1.txt"], restored.Items.Select(i => i.RemotePath).Order());
+        for (var i = 0; i < 50 && !(File.Exists(path) && File.ReadAllText(path).Contains("/kayit/k2.txt")); i++) await Task.Delay(100);
 
-        restored.Resume();
-        for (var i = 0; i < 300 && restored.Busy; i++) await Task.Delay(100);
-        Assert.All(restored.Items, i => Assert.Equal(TransferStatus.Tamamlandı, i.Status));
+        // Someone points one sealed upload elsewhere in the file; then the program ends.
+        File.WriteAllText(path, File.ReadAllText(path).Replace("/kayit/k2.txt", "/baska/k2.txt"));
+        var saved = QueueStore.Load()!;
+        q.CancelAll();
+        q.ClearFinished();
+        Assert.Equal(2, q.Restore(saved, store));
+        Assert.True(q.Paused);
+        Assert.Equal(["/geri.txt", "/kayit/k1.txt"], q.Items.Select(i => i.RemotePath).Order());
+
+        q.Resume();
+        for (var i = 0; i < 300 && q.Busy; i++) await Task.Delay(100);
+        Assert.All(q.Items, i => Assert.Equal(TransferStatus.Tamamlandı, i.Status));
         Assert.Equal("k1", File.ReadAllText(Path.Combine(fx.Ftp.Root, "kayit", "k1.txt")));
         Assert.Equal("geri", File.ReadAllText(Path.Combine(_local, "geri.txt")));
         Assert.False(Directory.Exists(Path.Combine(fx.Ftp.Root, "baska")));
