@@ -28,16 +28,14 @@ public partial class App : Application
         // first of them closing must not end the application.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
-        // Loaded before the switches because --publish/--rollback find their site by name in
-        // App.Sites, and every message below is translated.
+        // The headless switches run to their exit code; no window opens. --publish/--rollback
+        // read their own settings and sites (PublishCli, portable --data-dir).
+        if (await RunSwitchAsync(args) is int code) { Shutdown(code); return; }
+
         Settings = Settings.Load();
         Sites.Load();
         Tasks.Load();
         L10n.Load(Settings.Language);
-
-        // The headless switches run to their exit code; no window opens.
-        if (await RunSwitchAsync(args) is int code) { Shutdown(code); return; }
-
         ApplyTheme(Settings.Theme);
         Unlock();
         // The engine asks from worker threads; each question is a dialog on the UI thread.

@@ -131,7 +131,7 @@ public sealed class SiteTreeView
         {
             case SiteNodeKind.Group:
                 var title = L10n.T(n.Title);
-                item.Header = MakeGroupHeader(n.Group, title, n.Count);
+                item.Header = MakeGroupHeader(n.Group!.Value, title, n.Count);
                 AutomationProperties.SetName(item, $"{title} · {n.Count}");
                 // 8 units of space separate groups; the first group sits flush at the top.
                 item.Margin = new Thickness(0, first ? 0 : 8, 0, 1);

@@ -52,7 +52,7 @@ namespace ObnoTra.Views
         public static EffectiveSiteOptions Global()
             => SiteOptions.Effective(null, App.Settings);
 
-        public static bool IsFtp(Protocol p) => p is Protocol.Ftp or Protocol.Ftps or Protocol.FtpsImplicit;
+        public static bool IsFtp(Protocol p) => p is Protocol.Ftp or Protocol.FtpsExplicit or Protocol.FtpsImplicit;
 
         /// <summary>
         /// The address-family choice applies to the FTP family, S3 and WebDav, but not to SFTP.
