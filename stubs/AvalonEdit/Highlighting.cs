@@ -12,11 +12,14 @@ public interface IHighlightingDefinition
     IEnumerable<HighlightingColor> NamedHighlightingColors { get; }
 }
 
+// AvalonEdit itself has no nullable annotations; its users see this type the same way.
+#nullable disable
 public sealed class HighlightingColor
 {
     public string Name { get; set; } = "";
-    public HighlightingBrush? Foreground { get; set; }
+    public HighlightingBrush Foreground { get; set; }
 }
+#nullable restore
 
 public abstract class HighlightingBrush
 {
