@@ -1,6 +1,10 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Media;
+using ObnoTra.Services;
 
 namespace ObnoTra.Views;
 
@@ -233,13 +237,52 @@ public partial class GlobalOptionsWindow : Window
     /// </summary>
     private void InitializeComponent()
     {
+        Title = L10n.T("Seçenekler");
+        Width = 940; Height = 680; MinWidth = 720; MinHeight = 480;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        if (TryFindResource(typeof(Window)) is Style ws) Style = ws; // themed dialog (title bar, background)
+        // The sound rows find their file box by name (SndBox → FindName), which needs a name scope
+        // that XAML would have made.
+        NameScope.SetNameScope(this, new NameScope());
         PreviewKeyDown += Window_PreviewKeyDown;
 
-        Button Btn(string text, RoutedEventHandler click)
+        Button Btn(string text, RoutedEventHandler click, string? tag = null)
         {
-            var b = new Button { Content = text, Margin = new Thickness(2), Padding = new Thickness(8, 2, 8, 2) };
+            var b = new Button { Content = L10n.T(text), Tag = tag, Margin = new Thickness(2), Padding = new Thickness(8, 2, 8, 2) };
             b.Click += click;
             return b;
+        }
+        CheckBox Check(string caption) => new() { Content = L10n.T(caption), Margin = new Thickness(0, 3, 0, 3) };
+        RadioButton Radio(string caption) => new() { Content = L10n.T(caption), Margin = new Thickness(0, 3, 0, 3) };
+        // Every choice carries the Tag that LoadFrom selects (SelectByTag) and WriteSettings parses.
+        void Fill(ComboBox box, params (string Tag, string Label)[] items)
+        {
+            foreach (var (tag, label) in items) box.Items.Add(new ComboBoxItem { Content = L10n.T(label), Tag = tag });
+        }
+        // A caption on the left, the control filling the rest of the row; PageText finds the page
+        // by these captions.
+        DockPanel Field(string caption, UIElement control)
+        {
+            var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
+            var label = new TextBlock { Text = L10n.T(caption), Width = 250, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+            DockPanel.SetDock(label, Dock.Left);
+            row.Children.Add(label);
+            row.Children.Add(control);
+            return row;
+        }
+        TextBlock Heading(string text) => new() { Text = L10n.T(text), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 12, 0, 4) };
+        GridView Columns(params (string Header, string Path, double Width)[] cols)
+        {
+            var view = new GridView();
+            foreach (var (header, path, width) in cols)
+                view.Columns.Add(new GridViewColumn { Header = L10n.T(header), DisplayMemberBinding = new Binding(path), Width = width });
+            return view;
+        }
+        TreeViewItem NavItem(string tag, string header, params TreeViewItem[] children)
+        {
+            var item = new TreeViewItem { Header = L10n.T(header), Tag = tag, IsExpanded = true };
+            foreach (var child in children) item.Items.Add(child);
+            return item;
         }
         DockPanel Browse(Button button, TextBox box)
         {
@@ -259,9 +302,15 @@ public partial class GlobalOptionsWindow : Window
             }
             return row;
         }
-        StackPanel Page(params UIElement[] items)
+        // Nav_Changed and PageText find a page by the name "Panel" + its navigation tag. Only the
+        // first page starts visible; Nav_Changed decides from then on.
+        StackPanel Page(string tag, string title, params UIElement[] items)
         {
-            var page = new StackPanel { Margin = new Thickness(12) };
+            var page = new StackPanel { Margin = new Thickness(12), Name = "Panel" + tag };
+            if (Pages.Children.Count > 0) page.Visibility = Visibility.Collapsed;
+            var head = new TextBlock { Text = L10n.T(title), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) };
+            head.SetResourceReference(TextBlock.FontSizeProperty, "FontSizeSubtitle");
+            page.Children.Add(head);
             foreach (var item in items) page.Children.Add(item);
             Pages.Children.Add(page);
             return page;
@@ -271,34 +320,40 @@ public partial class GlobalOptionsWindow : Window
         FooterInfo = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 8, 0) };
         SearchBox = new TextBox();
         SearchBox.TextChanged += Search_Changed;
-        SearchHint = new TextBlock { IsHitTestVisible = false, Margin = new Thickness(4, 2, 0, 0), Opacity = 0.6 };
+        SearchHint = new TextBlock { Text = L10n.T("Ayarlarda ara (Ctrl+F)"), IsHitTestVisible = false, Margin = new Thickness(4, 2, 0, 0), Opacity = 0.6 };
         Nav = new TreeView();
         Nav.SelectedItemChanged += Nav_Changed;
         Pages = new Grid();
 
         LangBox = new ComboBox();
-        StartupSM = new CheckBox();
-        CheckUpdatesBox = new CheckBox();
+        StartupSM = Check("Açılışta Site Yöneticisini göster");
+        CheckUpdatesBox = Check("Güncellemeleri denetle");
         UpdateChannelBox = new ComboBox();
+        Fill(UpdateChannelBox, ("", "Kararlı sürümler"), ("RC", "Sürüm adayları (RC)"), ("Beta", "Beta sürümleri"));
         LocalPath = new TextBox();
-        ShowHidden = new CheckBox();
+        ShowHidden = Check("Yerel gizli dosyaları göster");
         DataDirText = new TextBox { IsReadOnly = true };
 
         MasterStatus = new TextBlock();
         MasterBtn = Btn("…", Master_Click);
         MasterIdle = new TextBox();
         LinkGuardBox = new ComboBox();
+        Fill(LinkGuardBox, ("Standard", "Standart"), ("Strict", "Sıkı — doğrulanamayan klasör bağlantı sayılır"));
 
         HostKeyList = new ListView { Height = 120 };
+        HostKeyList.View = Columns(("Sunucu", "Key", 280), ("Anahtar", "Value", 340));
         CertList = new ListView { Height = 120 };
+        CertList.View = Columns(("Sunucu", "Key", 280), ("Parmak izi", "Value", 340));
         CaList = new ListView { Height = 120 };
+        CaList.View = Columns(("Kapsam", "Scope", 180), ("Tür", "Type", 110), ("Parmak izi (SHA256)", "Fingerprint", 230), ("Not", "Note", 120));
         CaScopeWarn = new TextBlock { TextWrapping = TextWrapping.Wrap };
         RevokedList = new ListView { Height = 120 };
 
-        SshAskFirst = new CheckBox();
-        SshComp = new CheckBox();
+        SshAskFirst = Check("İlk bağlantıda sunucu anahtarını sor");
+        SshComp = Check("SSH sıkıştırması");
         DefaultKey = new TextBox();
         SshLog = new ComboBox();
+        Fill(SshLog, ("0", "Normal"), ("1", "Ayrıntılı"), ("2", "Hata ayıklama"));
         SshCiphers = new TextBox();
         SshMacs = new TextBox();
         SshKex = new TextBox();
@@ -310,9 +365,9 @@ public partial class GlobalOptionsWindow : Window
         CertDir = new TextBox();
         CertResult = new TextBlock { TextWrapping = TextWrapping.Wrap };
 
-        LogShowCommands = new CheckBox();
-        LogRawListing = new CheckBox();
-        LogTimestamps = new CheckBox();
+        LogShowCommands = Check("Komutları ve yanıtları göster");
+        LogRawListing = Check("Ham dizin listesini günlüğe yaz");
+        LogTimestamps = Check("Zaman damgası göster");
         LogMaxLines = new TextBox();
         LogColorCommand = new TextBox();
         LogColorCommand.TextChanged += LogColor_Changed;
@@ -329,11 +384,11 @@ public partial class GlobalOptionsWindow : Window
         LogColorInfo = new TextBox();
         LogColorInfo.TextChanged += LogColor_Changed;
         SwInfo = Swatch();
-        LogFont = new ComboBox();
+        LogFont = new ComboBox { IsEditable = true };
         LogFontSize = new TextBox();
         LogPreview = new TextBlock();
 
-        LogToFile = new CheckBox();
+        LogToFile = Check("Günlüğü dosyaya yaz");
         LogFileDir = new TextBox();
         LogKeepDays = new TextBox();
 
@@ -344,23 +399,26 @@ public partial class GlobalOptionsWindow : Window
         TransferRetries = new TextBox();
         RetryDelay = new TextBox();
         DefDataConn = new ComboBox();
+        Fill(DefDataConn, ("Auto", "Otomatik"), ("Passive", "Pasif"), ("Epsv", "EPSV"), ("Active", "Etkin"), ("Eprt", "EPRT"));
         DefDataConn.SelectionChanged += DefDataConn_Changed;
-        DefActiveWarn = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        DefActiveWarn = new TextBlock { Text = L10n.T(ObnoTra.Models.OptionValues.ActiveWarning), TextWrapping = TextWrapping.Wrap };
         DefAddr = new ComboBox();
+        Fill(DefAddr, ("Auto", "Otomatik"), ("IPv4", "IPv4"), ("IPv6", "IPv6"), ("IPv4First", "önce IPv4"));
         AnonEmail = new TextBox();
-        SendFeat = new CheckBox();
-        SendQuit = new CheckBox();
-        AutoReconnect = new CheckBox();
+        SendFeat = Check("Bağlanınca FEAT gönder");
+        SendQuit = Check("Ayrılırken QUIT gönder");
+        AutoReconnect = Check("Kopan bağlantıyı yeniden kur");
 
         DownLimit = new TextBox();
         UpLimit = new TextBox();
-        SchedEnabled = new CheckBox();
+        SchedEnabled = Check("Belirli saatlerde başka hız sınırı uygula");
         SchedFrom = new TextBox();
         SchedTo = new TextBox();
         SchedDown = new TextBox();
         SchedUp = new TextBox();
 
         ProxyType = new ComboBox();
+        Fill(ProxyType, ("None", "Yok"), ("System", "Sistem (Windows)"), ("Socks5", "SOCKS5"), ("Socks4", "SOCKS4"), ("Socks4a", "SOCKS4a"), ("Http", "HTTP"), ("FtpUserAtHost", "FTP: USER kullanıcı@sunucu"), ("FtpBlueCoat", "FTP: Blue Coat"));
         ProxyType.SelectionChanged += ProxyType_Changed;
         ProxyHost = new TextBox();
         ProxyPort = new TextBox();
@@ -373,68 +431,78 @@ public partial class GlobalOptionsWindow : Window
         KeepAliveMin = new TextBox();
         KeepAliveMaxSec = new TextBox();
         KeepAliveCmds = new TextBox();
-        KeepAliveLog = new CheckBox();
+        KeepAliveLog = Check("Canlı tutma komutlarını günlüğe yaz");
 
         ActiveMin = new TextBox();
         ActiveMax = new TextBox();
         ActiveIp = new TextBox();
-        UpnpBox = new CheckBox();
+        UpnpBox = Check("Etkin kip portlarını yönlendiricide UPnP ile aç");
         UpnpLease = new TextBox();
         UpnpResult = new TextBlock { TextWrapping = TextWrapping.Wrap };
 
         PgpList = new ListView { Height = 120 };
+        PgpList.View = Columns(("Kimlik", "UserId", 240), ("Tür", "Kind", 70), ("Anahtar no", "KeyId", 140), ("Dosya", "Name", 170));
         PgpStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
 
         BufferKB = new TextBox();
         ToleranceBytes = new TextBox();
         DefTransfer = new ComboBox();
-        PreserveTs = new CheckBox();
-        PreserveUpTs = new CheckBox();
-        SafeUploadBox = new CheckBox();
-        SafeUploadFtpBox = new CheckBox();
+        Fill(DefTransfer, ("Auto", "Otomatik"), ("Ascii", "ASCII"), ("Binary", "İkili"));
+        PreserveTs = Check("İndirilen dosyaların zaman damgasını koru");
+        PreserveUpTs = Check("Yüklenen dosyaların zaman damgasını koru");
+        SafeUploadBox = Check("Güvenli yükleme (geçici adla yükle, sonra yeniden adlandır)");
+        SafeUploadFtpBox = Check("FTP'de de güvenli yükleme");
         DefFilePermBox = new TextBox();
         DefFilePermBox.TextChanged += DefPerm_Changed;
         DefDirPermBox = new TextBox();
         DefDirPermBox.TextChanged += DefPerm_Changed;
-        IgnorePermErrBox = new CheckBox();
+        IgnorePermErrBox = Check("İzin hatalarını yok say");
         DefPermWarn = new TextBlock { TextWrapping = TextWrapping.Wrap };
         UploadCaseBox = new ComboBox();
-        PresetsBtn = Btn("…", Presets_Click);
+        Fill(UploadCaseBox, ("AsIs", "Olduğu gibi"), ("Lower", "Küçük harf"), ("Upper", "Büyük harf"));
+        PresetsBtn = Btn("Ön ayarlar…", Presets_Click);
         PresetsInfo = new TextBlock { TextWrapping = TextWrapping.Wrap };
         DefNavCacheBox = new ComboBox();
-        RecycleDefBox = new CheckBox();
-        RecycleOverwriteDefBox = new CheckBox();
+        Fill(DefNavCacheBox, ("Never", "Hiç"), ("Session", "Oturum boyunca"), ("Always", "Her zaman"));
+        RecycleDefBox = Check("Silinenleri sunucudaki çöp klasörüne taşı");
+        RecycleOverwriteDefBox = Check("Üzerine yazılanları da çöp klasörüne taşı");
         RecycleDirDefBox = new TextBox();
         RecycleDaysDefBox = new TextBox();
-        WatchSubdirsBox = new CheckBox();
-        WatchDeletesBox = new CheckBox();
+        WatchSubdirsBox = Check("Alt klasörleri de izle");
+        WatchDeletesBox = Check("Yerel silmeleri sunucuya yansıt");
         WatchInitialBox = new ComboBox();
+        Fill(WatchInitialBox, ("None", "Yok"), ("Upload", "Yükle"), ("Mirror", "Aynala"));
         WatchFloodBox = new TextBox();
-        UseExclude = new CheckBox();
+        UseExclude = Check("Dosya filtresini kullan");
         ExcludeMasks = new TextBox();
         ExcludeUnicodeNote = new TextBlock { TextWrapping = TextWrapping.Wrap };
         IncludeMasks = new TextBox();
         IncludeMasks.TextChanged += FilterMasks_Changed;
+        // FilterMasks_Changed checks both boxes, so an edit of either refreshes the error text.
+        ExcludeMasks.TextChanged += FilterMasks_Changed;
         FilterMaskErr = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        FilterCaseBox = new CheckBox();
+        FilterCaseBox = Check("Büyük/küçük harf duyarlı");
         FilterCaseBox.Checked += FilterMasks_Toggled;
         FilterCaseBox.Unchecked += FilterMasks_Toggled;
-        FilterFoldersBox = new CheckBox();
-        Accelerate = new CheckBox();
+        FilterFoldersBox = Check("Klasörlere de uygula");
+        Accelerate = Check("Büyük indirmeleri parçalı hızlandır");
         AccelSegments = new TextBox();
         AccelMinMB = new TextBox();
-        ModeZInc = new RadioButton();
+        ModeZInc = Radio("Yalnız şu uzantılarda MODE Z sıkıştırması kullan:");
         ModeZInc.Checked += ModeZMode_Changed;
         ModeZIncBox = new TextBox();
-        ModeZExc = new RadioButton();
+        ModeZExc = Radio("Şu uzantılar dışında MODE Z sıkıştırması kullan:");
         ModeZExc.Checked += ModeZMode_Changed;
         ModeZSkip = new TextBox();
 
         OverwriteBox = new ComboBox();
+        Fill(OverwriteBox, ("Ask", "Sor"), ("Overwrite", "Üzerine yaz"), ("Skip", "Atla"), ("Resume", "Sürdür"), ("Rename", "Yeniden adlandır"), ("OverwriteIfNewer", "Kaynak yeniyse üzerine yaz"), ("Smart", "Akıllı (aşağıdaki kurallar)"));
         FolderRuleBox = new ComboBox();
-        ZeroByte = new CheckBox();
+        Fill(FolderRuleBox, ("Merge", "Birleştir"), ("Skip", "Atla"), ("Rename", "Yeniden adlandır"));
+        ZeroByte = Check("Hedef 0 bayt ise sormadan üzerine yaz");
         PromptTimeout = new TextBox();
         PromptTimeoutRule = new ComboBox();
+        Fill(PromptTimeoutRule, ("Overwrite", "Üzerine yaz"), ("Skip", "Atla"), ("Resume", "Sürdür"), ("Rename", "Yeniden adlandır"), ("OverwriteIfNewer", "Kaynak yeniyse üzerine yaz"));
         SmDestSmaller = new ComboBox();
         SmSameSame = new ComboBox();
         SmSrcNewer = new ComboBox();
@@ -442,7 +510,7 @@ public partial class GlobalOptionsWindow : Window
         SmUnknown = new ComboBox();
         SmDiff = new ComboBox();
 
-        RenameEnabled = new CheckBox();
+        RenameEnabled = Check("Yeniden adlandırma kurallarını uygula");
         RenameRulesBox = new TextBox { AcceptsReturn = true, MinHeight = 60 };
         RenameTry = new TextBox();
         RenameTry.TextChanged += RenameTry_Changed;
@@ -451,86 +519,98 @@ public partial class GlobalOptionsWindow : Window
         AsciiList = new TextBox { TextWrapping = TextWrapping.Wrap };
 
         AfterAll = new ComboBox();
+        Fill(AfterAll, ("None", "Hiçbir şey yapma"), ("Notify", "Bildir"), ("Sleep", "Uyku"), ("Hibernate", "Hazırda beklet"), ("Shutdown", "Bilgisayarı kapat"), ("ExitApp", "obnoTra'dan çık"));
         AutoRemove = new TextBox();
 
         DblClick = new ComboBox();
+        Fill(DblClick, ("Open", "Aç"), ("Transfer", "Aktar"), ("Preview", "Önizle"));
         QueueAdd = new ComboBox();
-        DragConfirm = new CheckBox();
-        StartPwd = new CheckBox();
+        Fill(QueueAdd, ("Start", "Hemen başlat"), ("Paused", "Duraklatılmış ekle"));
+        DragConfirm = Check("Sürükle-bırakta onay iste");
+        StartPwd = Check("Bağlanınca sunucunun başlangıç klasörünü aç (PWD)");
 
-        LinkDetect = new RadioButton();
-        LinkExt = new RadioButton();
-        LinkFile = new RadioButton();
-        LinkFolder = new RadioButton();
+        LinkDetect = Radio("Sunucuya sorarak belirle");
+        LinkExt = Radio("Uzantıya göre (uzantılı ad dosyadır)");
+        LinkFile = Radio("Her zaman dosya");
+        LinkFolder = Radio("Her zaman klasör");
 
-        TolHidden = new CheckBox();
-        TolForceList = new CheckBox();
-        TolNlst = new CheckBox();
+        TolHidden = Check("Uzak gizli dosyaları göster (LIST -a)");
+        TolForceList = Check("MLSD yerine her zaman LIST kullan");
+        TolNlst = Check("Listeleme için NLST kullan");
         DefParent = new ComboBox();
+        Fill(DefParent, ("Logical", "Mantıksal"), ("Physical", "Fiziksel"));
         TolDataTimeout = new TextBox();
 
         ThemeBox = new ComboBox();
         IconSetBox = new ComboBox();
-        ShowRoomTitles = new CheckBox();
-        PaneFont = new ComboBox();
+        ShowRoomTitles = Check("Menülerde oda başlıklarını göster");
+        PaneFont = new ComboBox { IsEditable = true };
         PaneFontSize = new TextBox();
-        PanePreview = new TextBlock();
-        NaturalSort = new CheckBox();
+        PanePreview = new TextBlock { Text = L10n.T("Örnek: rapor-2024.pdf   1,2 MB   dosya10.txt"), Margin = new Thickness(0, 4, 0, 4) };
+        NaturalSort = Check("Doğal sıralama (dosya2, dosya10 önünde)");
         SizeFormatBox = new ComboBox();
-        QuickBarBox = new CheckBox();
-        TbSiteMgr = new CheckBox();
-        TbDisconnect = new CheckBox();
-        TbHome = new CheckBox();
-        TbUp = new CheckBox();
-        TbRefresh = new CheckBox();
-        TbNewFolder = new CheckBox();
-        TbFilter = new CheckBox();
-        TbBackFwd = new CheckBox();
-        TbBig = new CheckBox();
-        GridLinesBox = new CheckBox();
+        Fill(SizeFormatBox, ("Adaptive", "Uyarlanır (KB, MB, GB)"), ("Kilobytes", "Kilobayt"), ("Bytes", "Bayt"));
+        QuickBarBox = Check("Hızlı bağlantı çubuğunu göster");
+        TbSiteMgr = Check("Araç çubuğunda Site Yöneticisi düğmesi");
+        TbDisconnect = Check("Araç çubuğunda Bağlantıyı kes düğmesi");
+        TbHome = Check("Panelde Giriş klasörü düğmesi");
+        TbUp = Check("Panelde Üst klasör düğmesi");
+        TbRefresh = Check("Panelde Yenile düğmesi");
+        TbNewFolder = Check("Panelde Yeni klasör düğmesi");
+        TbFilter = Check("Panelde Filtre düğmesi");
+        TbBackFwd = Check("Panelde Geri/İleri düğmeleri");
+        TbBig = Check("Büyük araç çubuğu simgeleri");
+        GridLinesBox = Check("Kuyrukta ızgara çizgileri");
 
-        LocalColList = new ListBox { Height = 140 };
+        LocalColList = new ListBox { Height = 140, ItemTemplate = ColumnTemplate() };
         LocalColList.PreviewKeyDown += ColList_KeyDown;
-        RemoteColList = new ListBox { Height = 140 };
+        RemoteColList = new ListBox { Height = 140, ItemTemplate = ColumnTemplate() };
         RemoteColList.PreviewKeyDown += ColList_KeyDown;
         DateFormatBox = new ComboBox();
+        Fill(DateFormatBox, ("Default", "Sistem biçimi"), ("Tr", "Türkçe (gg.aa.yyyy)"), ("Iso", "ISO (yyyy-aa-gg)"));
         DateFormatBox.SelectionChanged += DateFormat_Changed;
         DateSample = new TextBlock();
 
         ShortcutSchemeBox = new ComboBox();
+        Fill(ShortcutSchemeBox, ("Default", "Varsayılan"), ("Norton", "Norton Commander"));
         ShortcutSchemeBox.SelectionChanged += ShortcutScheme_Changed;
         ShortcutNote = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        ShortcutList = new ItemsControl();
+        ShortcutList = new ItemsControl { ItemTemplate = ShortcutTemplate() };
 
-        PrDelLocal = new CheckBox();
-        PrDelRemote = new CheckBox();
-        PrQueueCancel = new CheckBox();
-        PrExit = new CheckBox();
-        PrCloseTab = new CheckBox();
-        PrErrors = new CheckBox();
-        PrWelcome = new CheckBox();
+        PrDelLocal = Check("Yerel dosya silmeden önce sor");
+        PrDelRemote = Check("Sunucuda silmeden önce sor");
+        PrQueueCancel = Check("Kuyruğu iptal etmeden önce sor");
+        PrExit = Check("Aktarım sürerken çıkmadan önce sor");
+        PrCloseTab = Check("Aktarım sürerken sekmeyi kapatmadan önce sor");
+        PrErrors = Check("Hataları ileti kutusunda göster");
+        PrWelcome = Check("Açılışta karşılama iletisini göster");
 
-        PlaySounds = new CheckBox();
-        SndConn = new CheckBox();
-        SndConnFile = new TextBox();
-        SndDisc = new CheckBox();
-        SndDiscFile = new TextBox();
-        SndDone = new CheckBox();
-        SndDoneFile = new TextBox();
-        SndErr = new CheckBox();
-        SndErrFile = new TextBox();
-        SndQueue = new CheckBox();
-        SndQueueFile = new TextBox();
+        PlaySounds = Check("Sesleri çal");
+        SndConn = Check("Bağlanınca");
+        SndConnFile = new TextBox { Name = "SndConnFile" };
+        RegisterName(SndConnFile.Name, SndConnFile);
+        SndDisc = Check("Bağlantı kesilince");
+        SndDiscFile = new TextBox { Name = "SndDiscFile" };
+        RegisterName(SndDiscFile.Name, SndDiscFile);
+        SndDone = Check("Aktarım bitince");
+        SndDoneFile = new TextBox { Name = "SndDoneFile" };
+        RegisterName(SndDoneFile.Name, SndDoneFile);
+        SndErr = Check("Aktarım hatasında");
+        SndErrFile = new TextBox { Name = "SndErrFile" };
+        RegisterName(SndErrFile.Name, SndErrFile);
+        SndQueue = Check("Kuyruk bitince");
+        SndQueueFile = new TextBox { Name = "SndQueueFile" };
+        RegisterName(SndQueueFile.Name, SndQueueFile);
 
-        UrlProtoBox = new CheckBox();
+        UrlProtoBox = Check("ftp://, ftps:// ve sftp:// bağlantılarını obnoTra açsın");
         UrlProtoBox.Click += UrlProto_Click;
         UrlProtoStatus = new TextBlock();
-        DragOutBox = new CheckBox();
-        DragStreamBox = new CheckBox();
+        DragOutBox = Check("Dosyaları Gezgin'e sürükleyerek indir");
+        DragStreamBox = Check("Sürüklenen dosyaları akış kipinde ver (geçici kopya yok)");
         DragStreamBox.Checked += DragStream_Changed;
         DragStreamBox.Unchecked += DragStream_Changed;
-        DragStreamWarn = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        ExtList = new ListBox { Height = 120 };
+        DragStreamWarn = new TextBlock { Text = L10n.T("Akış kipinde dosya, bırakıldığı anda sunucudan okunur: büyük dosyalarda Gezgin beklerken yanıt vermeyebilir, bağlantı koparsa kopya yarım kalır."), TextWrapping = TextWrapping.Wrap };
+        ExtList = new ListBox { Height = 120, DisplayMemberPath = nameof(ObnoTra.Models.ExternalCommand.Name) };
         ExtList.SelectionChanged += ExtList_Selected;
         ExtName = new TextBox();
         ExtName.TextChanged += ExtField_Changed;
@@ -540,25 +620,26 @@ public partial class GlobalOptionsWindow : Window
         ExtArgs.TextChanged += ExtField_Changed;
         ExtWarn = new TextBlock { TextWrapping = TextWrapping.Wrap };
         ExtForm = new StackPanel();
-        ExtForm.Children.Add(ExtName);
-        ExtForm.Children.Add(Browse(Btn("…", ExtBrowse_Click), ExtProgram));
-        ExtForm.Children.Add(ExtArgs);
+        ExtForm.Children.Add(Field("Ad (menüde görünür)", ExtName));
+        ExtForm.Children.Add(Field("Program", Browse(Btn("…", ExtBrowse_Click), ExtProgram)));
+        ExtForm.Children.Add(Field("Bağımsız değişkenler (%1 = dosya)", ExtArgs));
         ExtForm.Children.Add(ExtWarn);
 
-        EdInternal = new RadioButton();
-        EdExternal = new RadioButton();
+        EdInternal = Radio("Dahili düzenleyici");
+        EdExternal = Radio("Harici program");
         EditorPath = new TextBox();
-        AutoUpload = new CheckBox();
-        EdFont = new ComboBox();
+        AutoUpload = Check("Kaydedince otomatik yükle");
+        EdFont = new ComboBox { IsEditable = true };
         EdFontSize = new TextBox();
         EdTab = new TextBox();
-        EdWrap = new CheckBox();
-        EdSpaces = new CheckBox();
-        EdLines = new CheckBox();
-        EdHighlight = new CheckBox();
-        EdMax = new CheckBox();
-        EdTagTips = new CheckBox();
+        EdWrap = Check("Satırları kaydır");
+        EdSpaces = Check("Sekme yerine boşluk");
+        EdLines = Check("Satır numaralarını göster");
+        EdHighlight = Check("Geçerli satırı vurgula");
+        EdMax = Check("Düzenleyiciyi büyütülmüş aç");
+        EdTagTips = Check("Etiket ipuçlarını göster");
         EdScheme = new ComboBox();
+        Fill(EdScheme, ("Auto", "Temaya göre"), ("Light", "Açık"), ("Dark", "Koyu"), ("Monokai", "Monokai"), ("Custom", "Özel"));
         EdScheme.SelectionChanged += EdScheme_Changed;
         EcBg = new TextBox();
         EcBg.TextChanged += EdColor_Changed;
@@ -585,82 +666,164 @@ public partial class GlobalOptionsWindow : Window
         EcNumber.TextChanged += EdColor_Changed;
         SwNumber = Swatch();
         var colors = new StackPanel();
-        colors.Children.Add(Line(EcBg, SwBg));
-        colors.Children.Add(Line(EcFg, SwFg));
-        colors.Children.Add(Line(EcComment, SwComment));
-        colors.Children.Add(Line(EcString, SwString));
-        colors.Children.Add(Line(EcKeyword, SwKeyword));
-        colors.Children.Add(Line(EcTag, SwTag));
-        colors.Children.Add(Line(EcAttr, SwAttr));
-        colors.Children.Add(Line(EcNumber, SwNumber));
+        colors.Children.Add(Field("Arka plan", Line(EcBg, SwBg)));
+        colors.Children.Add(Field("Metin", Line(EcFg, SwFg)));
+        colors.Children.Add(Field("Yorum", Line(EcComment, SwComment)));
+        colors.Children.Add(Field("Dizgi", Line(EcString, SwString)));
+        colors.Children.Add(Field("Anahtar sözcük", Line(EcKeyword, SwKeyword)));
+        colors.Children.Add(Field("Etiket", Line(EcTag, SwTag)));
+        colors.Children.Add(Field("Öznitelik", Line(EcAttr, SwAttr)));
+        colors.Children.Add(Field("Sayı", Line(EcNumber, SwNumber)));
         EdCustomGrid = new Grid();
         EdCustomGrid.Children.Add(colors);
         SnippetDirBox = new TextBox();
         ViewerPath = new TextBox();
 
-        PanelGenel = Page(LangBox, StartupSM, CheckUpdatesBox, UpdateChannelBox,
-            Browse(Btn("…", BrowseLocal_Click), LocalPath), ShowHidden,
-            DataDirText, Line(Btn("Open", OpenDataDir_Click)),
-            Line(Btn("Export…", ExportSettings_Click), Btn("Import…", ImportSettings_Click)));
-        PanelGuvenlik = Page(MasterStatus, MasterBtn, MasterIdle, LinkGuardBox);
-        PanelGuvenilen = Page(HostKeyList, Line(Btn("Remove", HostKeyRemove_Click), Btn("Clear", HostKeyClear_Click)),
-            CertList, Line(Btn("Remove", CertRemove_Click), Btn("Clear", CertClear_Click)),
-            CaList, CaScopeWarn, Line(Btn("Add…", CaAdd_Click), Btn("Import…", CaImport_Click), Btn("Remove", CaRemove_Click)),
-            RevokedList, Line(Btn("Add…", RevokedAdd_Click), Btn("Remove", RevokedRemove_Click)));
-        PanelSsh = Page(SshAskFirst, SshComp, Browse(Btn("…", BrowseDefaultKey_Click), DefaultKey), SshLog,
-            SshCiphers, SshMacs, SshKex, Line(Btn("Defaults", SshDefaults_Click), Btn("Clear", SshClear_Click)));
-        PanelTls = Page(Browse(Btn("…", BrowseGlobalCert_Click), GlobalCertFile), GlobalCertPass, CertCn, CertPass,
-            Browse(Btn("…", BrowseCertDir_Click), CertDir), Line(Btn("Create", CertCreate_Click)), CertResult);
-        PanelGunlukler = Page(LogShowCommands, LogRawListing, LogTimestamps, LogMaxLines,
-            Line(LogColorCommand, SwCommand), Line(LogColorResponse, SwResponse), Line(LogColorWarn, SwWarn),
-            Line(LogColorError, SwError), Line(LogColorInfo, SwInfo), Line(Btn("Defaults", LogColorsDefault_Click)),
-            LogFont, LogFontSize, LogPreview);
-        PanelGunlukDosyalari = Page(LogToFile, Line(Btn("Open", OpenLogDir_Click)),
-            Browse(Btn("…", BrowseLogDir_Click), LogFileDir), LogKeepDays);
-        PanelBaglanti = Page(GlobalMax, PerSiteMax, Timeout, Retries, TransferRetries, RetryDelay,
-            DefDataConn, DefActiveWarn, DefAddr, AnonEmail, SendFeat, SendQuit, AutoReconnect);
-        PanelBantGenisligi = Page(DownLimit, UpLimit, SchedEnabled, Line(SchedFrom, SchedTo), Line(SchedDown, SchedUp));
-        PanelProxy = Page(ProxyType, ProxyHost, ProxyPort, ProxyUser, ProxyPass, ProxySysInfo);
-        PanelCanliTutma = Page(KeepAlive, KeepAliveMax, KeepAliveMin, KeepAliveMaxSec, KeepAliveCmds, KeepAliveLog);
-        PanelEtkinKip = Page(ActiveMin, ActiveMax, ActiveIp, UpnpBox, UpnpLease, Line(Btn("Test", UpnpTest_Click)), UpnpResult);
-        PanelPgp = Page(PgpList,
-            Line(Btn("Generate…", PgpGenerate_Click), Btn("Import…", PgpImport_Click), Btn("Export…", PgpExport_Click),
-                Btn("Delete", PgpDelete_Click), Btn("Open", PgpOpenDir_Click)),
+        PanelGenel = Page("Genel", "Genel", Field("Dil", LangBox), StartupSM, CheckUpdatesBox, Field("Güncelleme kanalı", UpdateChannelBox),
+            Field("Başlangıç klasörü", Browse(Btn("…", BrowseLocal_Click), LocalPath)), ShowHidden,
+            Field("Veri klasörü", DataDirText), Line(Btn("Veri klasörünü aç", OpenDataDir_Click)),
+            Heading("Ayarları yedekle"),
+            Line(Btn("Dışa aktar…", ExportSettings_Click), Btn("İçe aktar…", ImportSettings_Click)));
+        PanelGuvenlik = Page("Guvenlik", "Güvenlik", Heading("Ana parola"), MasterStatus, Line(MasterBtn),
+            Field("Boşta kilitle (dakika, 0 = kapalı)", MasterIdle), Field("Klasör bağlantısı (symlink) koruması", LinkGuardBox));
+        PanelGuvenilen = Page("Guvenilen", "Güvenilen sunucular", Heading("Bilinen SSH sunucu anahtarları"),
+            HostKeyList, Line(Btn("Kaldır", HostKeyRemove_Click), Btn("Tümünü temizle", HostKeyClear_Click)),
+            Heading("Güvenilen TLS sertifikaları"),
+            CertList, Line(Btn("Kaldır", CertRemove_Click), Btn("Tümünü temizle", CertClear_Click)),
+            Heading("SSH sertifika yetkilileri"),
+            CaList, CaScopeWarn, Line(Btn("Ekle…", CaAdd_Click), Btn("known_hosts'tan al…", CaImport_Click), Btn("Kaldır", CaRemove_Click)),
+            Heading("İptal edilen anahtarlar (SHA256)"),
+            RevokedList, Line(Btn("Ekle…", RevokedAdd_Click), Btn("Kaldır", RevokedRemove_Click)));
+        PanelSsh = Page("Ssh", "SSH", SshAskFirst, SshComp, Field("Genel özel anahtar", Browse(Btn("…", BrowseDefaultKey_Click), DefaultKey)),
+            Field("SSH günlük ayrıntısı", SshLog),
+            Heading("Algoritma sırası (boş = kitaplık varsayılanı)"),
+            Field("Şifreler", SshCiphers), Field("MAC'ler", SshMacs), Field("Anahtar değişimi", SshKex),
+            Line(Btn("Varsayılanlar", SshDefaults_Click), Btn("Temizle", SshClear_Click)));
+        PanelTls = Page("Tls", "TLS sertifikaları", Heading("Genel istemci sertifikası"),
+            Field("Sertifika dosyası (PFX)", Browse(Btn("…", BrowseGlobalCert_Click), GlobalCertFile)), Field("Sertifika parolası", GlobalCertPass),
+            Heading("İstemci sertifikası üret"),
+            Field("Ad (CN)", CertCn), Field("Özel anahtar parolası", CertPass),
+            Field("Klasör", Browse(Btn("…", BrowseCertDir_Click), CertDir)), Line(Btn("Üret", CertCreate_Click)), CertResult);
+        PanelGunlukler = Page("Gunlukler", "Günlükler", LogShowCommands, LogRawListing, LogTimestamps, Field("En çok satır", LogMaxLines),
+            Heading("Renkler"),
+            Field("Komut", Line(LogColorCommand, SwCommand)), Field("Sunucu yanıtı", Line(LogColorResponse, SwResponse)),
+            Field("Uyarı", Line(LogColorWarn, SwWarn)), Field("Hata", Line(LogColorError, SwError)),
+            Field("Bilgi (boş = tema rengi)", Line(LogColorInfo, SwInfo)), Line(Btn("Varsayılan renkler", LogColorsDefault_Click)),
+            Field("Yazı tipi (boş = arayüz yazı tipi)", LogFont), Field("Yazı boyutu", LogFontSize),
+            Heading("Önizleme"), LogPreview);
+        PanelGunlukDosyalari = Page("GunlukDosyalari", "Günlük dosyaları", LogToFile, Line(Btn("Günlük klasörünü aç", OpenLogDir_Click)),
+            Field("Klasör (boş = varsayılan)", Browse(Btn("…", BrowseLogDir_Click), LogFileDir)), Field("Saklama süresi (gün)", LogKeepDays));
+        PanelBaglanti = Page("Baglanti", "Bağlantı", Field("Eşzamanlı aktarım (toplam)", GlobalMax), Field("Eşzamanlı aktarım (site başına)", PerSiteMax),
+            Field("Bağlantı zaman aşımı (sn)", Timeout), Field("Bağlanma denemesi", Retries),
+            Field("Aktarım yeniden denemesi", TransferRetries), Field("Denemeler arası bekleme (sn)", RetryDelay),
+            Heading("FTP"),
+            Field("Veri bağlantısı", DefDataConn), DefActiveWarn, Field("Adres ailesi", DefAddr), Field("Anonim giriş e-postası", AnonEmail),
+            SendFeat, SendQuit, AutoReconnect);
+        PanelBantGenisligi = Page("BantGenisligi", "Bant genişliği", Field("İndirme sınırı (KB/sn, 0 = sınırsız)", DownLimit),
+            Field("Yükleme sınırı (KB/sn, 0 = sınırsız)", UpLimit), SchedEnabled,
+            Field("Saat aralığı (başlangıç – bitiş, SS:dd)", Line(SchedFrom, SchedTo)),
+            Field("Aralıkta indirme – yükleme (KB/sn)", Line(SchedDown, SchedUp)));
+        PanelProxy = Page("Proxy", "Proxy", Field("Proxy türü", ProxyType), Field("Sunucu", ProxyHost), Field("Port", ProxyPort),
+            Field("Kullanıcı", ProxyUser), Field("Parola", ProxyPass), ProxySysInfo);
+        PanelCanliTutma = Page("CanliTutma", "Canlı tutma", Field("Canlı tutma aralığı (sn, 0 = kapalı)", KeepAlive),
+            Field("En uzun boşta kalma (dakika, 0 = sınırsız)", KeepAliveMax),
+            Field("Rastgele aralık, en az (sn)", KeepAliveMin), Field("Rastgele aralık, en çok (sn)", KeepAliveMaxSec),
+            Field("Gönderilecek komutlar (; ile ayrılır)", KeepAliveCmds), KeepAliveLog);
+        PanelEtkinKip = Page("EtkinKip", "Etkin kip", Field("Port aralığı, en az (0 = herhangi)", ActiveMin), Field("Port aralığı, en çok", ActiveMax),
+            Field("Dış IP adresi (boş = otomatik)", ActiveIp), UpnpBox, Field("UPnP kira süresi (sn)", UpnpLease),
+            Line(Btn("Yönlendiriciyi sına", UpnpTest_Click)), UpnpResult);
+        PanelPgp = Page("Pgp", "OpenPGP anahtarları", PgpList,
+            Line(Btn("Üret…", PgpGenerate_Click), Btn("İçe aktar…", PgpImport_Click), Btn("Dışa aktar…", PgpExport_Click),
+                Btn("Sil", PgpDelete_Click), Btn("Klasörü aç", PgpOpenDir_Click)),
             PgpStatus);
-        PanelAktarim = Page(BufferKB, ToleranceBytes, DefTransfer, PreserveTs, PreserveUpTs, SafeUploadBox, SafeUploadFtpBox,
-            DefFilePermBox, DefDirPermBox, IgnorePermErrBox, DefPermWarn, UploadCaseBox, Line(PresetsBtn), PresetsInfo,
-            DefNavCacheBox, RecycleDefBox, RecycleOverwriteDefBox, RecycleDirDefBox, RecycleDaysDefBox,
-            WatchSubdirsBox, WatchDeletesBox, WatchInitialBox, WatchFloodBox,
-            UseExclude, ExcludeMasks, ExcludeUnicodeNote, IncludeMasks, FilterMaskErr, FilterCaseBox, FilterFoldersBox,
-            Line(Btn("…", FilterDetail_Click)), Accelerate, AccelSegments, AccelMinMB,
+        PanelAktarim = Page("Aktarim", "Aktarım", Field("Arabellek (KB)", BufferKB), Field("Sürdürme toleransı (bayt)", ToleranceBytes),
+            Field("Varsayılan aktarım türü", DefTransfer), PreserveTs, PreserveUpTs, SafeUploadBox, SafeUploadFtpBox,
+            Heading("Yükleme izinleri"),
+            Field("Dosya izni (ör. 644, boş = sunucuya bırak)", DefFilePermBox), Field("Klasör izni (ör. 755, boş = sunucuya bırak)", DefDirPermBox),
+            IgnorePermErrBox, DefPermWarn, Field("Yüklenen adların harfleri", UploadCaseBox),
+            Heading("Aktarım ön ayarları"), Line(PresetsBtn), PresetsInfo,
+            Heading("Sunucu klasörleri"),
+            Field("Liste önbelleği", DefNavCacheBox), RecycleDefBox, RecycleOverwriteDefBox,
+            Field("Çöp klasörü", RecycleDirDefBox), Field("Çöpte saklama (gün, boş = süresiz)", RecycleDaysDefBox),
+            Heading("Klasör izleme"),
+            WatchSubdirsBox, WatchDeletesBox, Field("İlk eşitleme", WatchInitialBox), Field("Taşma eşiği (değişiklik sayısı)", WatchFloodBox),
+            Heading("Dosya filtresi"),
+            UseExclude, Field("Hariç maskeler (; ile, re: ile düzenli ifade)", ExcludeMasks), ExcludeUnicodeNote,
+            Field("Dahil maskeler (boş = hepsi)", IncludeMasks), FilterMaskErr, FilterCaseBox, FilterFoldersBox,
+            Line(Btn("Ayrıntılı filtre…", FilterDetail_Click)),
+            Heading("Hızlandırma"), Accelerate, Field("Parça sayısı (2–8)", AccelSegments), Field("En küçük dosya (MB)", AccelMinMB),
+            Heading("MODE Z sıkıştırması"),
             ModeZInc, ModeZIncBox, ModeZExc, ModeZSkip);
-        PanelUzerineYazma = Page(OverwriteBox, FolderRuleBox, ZeroByte, PromptTimeout, PromptTimeoutRule,
-            SmDestSmaller, SmSameSame, SmSrcNewer, SmDstNewer, SmUnknown, SmDiff);
-        PanelYenidenAd = Page(RenameEnabled, RenameRulesBox, RenameTry, RenameTryOut);
-        PanelAsciiTurleri = Page(AsciiList, Line(Btn("Defaults", AsciiDefault_Click), Btn("Clear", AsciiClear_Click)));
-        PanelOlaylar = Page(AfterAll, AutoRemove);
-        PanelGezinme = Page(DblClick, QueueAdd, DragConfirm, StartPwd);
-        PanelBaglantilar = Page(LinkDetect, LinkExt, LinkFile, LinkFolder);
-        PanelTolerans = Page(TolHidden, TolForceList, TolNlst, DefParent, TolDataTimeout);
-        PanelGorunum = Page(ThemeBox, IconSetBox, ShowRoomTitles, PaneFont, PaneFontSize, PanePreview, NaturalSort,
-            SizeFormatBox, QuickBarBox, TbSiteMgr, TbDisconnect, TbHome, TbUp, TbRefresh, TbNewFolder, TbFilter,
+        PanelUzerineYazma = Page("UzerineYazma", "Üzerine yazma", Field("Dosya varsa", OverwriteBox), Field("Klasör varsa", FolderRuleBox), ZeroByte,
+            Field("Soru zaman aşımı (sn, 0 = bekle)", PromptTimeout), Field("Zaman aşımında", PromptTimeoutRule),
+            Heading("Akıllı kurallar"),
+            Field("Hedef daha küçük", SmDestSmaller), Field("Aynı boyut, aynı tarih", SmSameSame), Field("Aynı boyut, kaynak daha yeni", SmSrcNewer),
+            Field("Aynı boyut, hedef daha yeni", SmDstNewer), Field("Aynı boyut, tarih bilinmiyor", SmUnknown), Field("Boyut farklı", SmDiff));
+        PanelYenidenAd = Page("YenidenAd", "Yeniden adlandırma", RenameEnabled, Field("Kurallar (satır başına bir kural)", RenameRulesBox),
+            Field("Dene: dosya adı", RenameTry), Field("Sonuç", RenameTryOut));
+        PanelAsciiTurleri = Page("AsciiTurleri", "ASCII türleri", Field("ASCII kipinde aktarılan uzantılar (; ile)", AsciiList),
+            Line(Btn("Varsayılanlar", AsciiDefault_Click), Btn("Temizle", AsciiClear_Click)));
+        PanelOlaylar = Page("Olaylar", "Olaylar", Field("Tüm aktarımlar bitince", AfterAll),
+            Field("Bitenleri kuyruktan kaldır (sn, 0 = kaldırma)", AutoRemove));
+        PanelGezinme = Page("Gezinme", "Gezinme", Field("Çift tıklayınca", DblClick), Field("Kuyruğa eklenen aktarım", QueueAdd), DragConfirm, StartPwd);
+        PanelBaglantilar = Page("Baglantilar", "Sembolik bağlantılar",
+            new TextBlock { Text = L10n.T("Sunucudaki bir sembolik bağlantı dosya mı, klasör mü sayılsın:"), TextWrapping = TextWrapping.Wrap },
+            LinkDetect, LinkExt, LinkFile, LinkFolder);
+        PanelTolerans = Page("Tolerans", "Liste toleransı", TolHidden, TolForceList, TolNlst, Field("Üst klasöre çıkış", DefParent),
+            Field("Veri bağlantısı zaman aşımı (sn)", TolDataTimeout));
+        PanelGorunum = Page("Gorunum", "Görünüm", Field("Tema", ThemeBox), Field("Simge takımı", IconSetBox), ShowRoomTitles,
+            Field("Panel yazı tipi (boş = sistem)", PaneFont), Field("Panel yazı boyutu", PaneFontSize), PanePreview, NaturalSort,
+            Field("Boyut biçimi", SizeFormatBox),
+            Heading("Araç çubukları"),
+            QuickBarBox, TbSiteMgr, TbDisconnect, TbHome, TbUp, TbRefresh, TbNewFolder, TbFilter,
             TbBackFwd, TbBig, GridLinesBox);
-        PanelListeleme = Page(Line(Btn("Up", ColUp_Click), Btn("Down", ColDown_Click)), LocalColList,
-            Line(Btn("Up", ColUp_Click), Btn("Down", ColDown_Click)), RemoteColList,
-            Line(Btn("Defaults", ColsDefault_Click)), DateFormatBox, DateSample);
-        PanelKisayollar = Page(ShortcutSchemeBox, ShortcutNote, ShortcutList, Line(Btn("Reset all", ShortcutResetAll_Click)));
-        PanelIstemler = Page(PrDelLocal, PrDelRemote, PrQueueCancel, PrExit, PrCloseTab, PrErrors, PrWelcome);
-        PanelSesler = Page(PlaySounds,
-            Line(SndConn, SndConnFile, Btn("…", SndBrowse_Click), Btn("▶", SndPlay_Click)),
-            Line(SndDisc, SndDiscFile, Btn("…", SndBrowse_Click), Btn("▶", SndPlay_Click)),
-            Line(SndDone, SndDoneFile, Btn("…", SndBrowse_Click), Btn("▶", SndPlay_Click)),
-            Line(SndErr, SndErrFile, Btn("…", SndBrowse_Click), Btn("▶", SndPlay_Click)),
-            Line(SndQueue, SndQueueFile, Btn("…", SndBrowse_Click), Btn("▶", SndPlay_Click)));
-        PanelWindows = Page(Line(UrlProtoBox, UrlProtoStatus), DragOutBox, DragStreamBox, DragStreamWarn,
-            Line(Btn("Add", ExtAdd_Click), Btn("Remove", ExtRemove_Click)), ExtList, ExtForm);
-        PanelDuzenleyici = Page(EdInternal, EdExternal, Browse(Btn("…", BrowseEditor_Click), EditorPath), AutoUpload,
-            EdFont, EdFontSize, EdTab, EdWrap, EdSpaces, EdLines, EdHighlight, EdMax, EdTagTips, EdScheme, EdCustomGrid,
-            Browse(Btn("…", BrowseSnippetDir_Click), SnippetDirBox), Browse(Btn("…", BrowseViewer_Click), ViewerPath));
+        PanelListeleme = Page("Listeleme", "Listeleme", Heading("Yerel panel sütunları (Boşluk: göster/gizle)"),
+            Line(Btn("Yukarı", ColUp_Click, "Local"), Btn("Aşağı", ColDown_Click, "Local")), LocalColList,
+            Heading("Uzak panel sütunları (Boşluk: göster/gizle)"),
+            Line(Btn("Yukarı", ColUp_Click, "Remote"), Btn("Aşağı", ColDown_Click, "Remote")), RemoteColList,
+            Line(Btn("Varsayılan sütunlar", ColsDefault_Click)), Field("Tarih-saat biçimi", DateFormatBox), DateSample);
+        PanelKisayollar = Page("Kisayollar", "Klavye kısayolları", Field("Kısayol şeması", ShortcutSchemeBox), ShortcutNote, ShortcutList,
+            Line(Btn("Tümünü şemaya döndür", ShortcutResetAll_Click)));
+        PanelIstemler = Page("Istemler", "İstemler", PrDelLocal, PrDelRemote, PrQueueCancel, PrExit, PrCloseTab, PrErrors, PrWelcome);
+        PanelSesler = Page("Sesler", "Sesler", PlaySounds,
+            Heading("Olay sesleri (boş = sistem sesi)"),
+            Line(SndConn, SndConnFile, Btn("…", SndBrowse_Click, "SndConnFile"), Btn("▶", SndPlay_Click, "SndConnFile")),
+            Line(SndDisc, SndDiscFile, Btn("…", SndBrowse_Click, "SndDiscFile"), Btn("▶", SndPlay_Click, "SndDiscFile")),
+            Line(SndDone, SndDoneFile, Btn("…", SndBrowse_Click, "SndDoneFile"), Btn("▶", SndPlay_Click, "SndDoneFile")),
+            Line(SndErr, SndErrFile, Btn("…", SndBrowse_Click, "SndErrFile"), Btn("▶", SndPlay_Click, "SndErrFile")),
+            Line(SndQueue, SndQueueFile, Btn("…", SndBrowse_Click, "SndQueueFile"), Btn("▶", SndPlay_Click, "SndQueueFile")));
+        foreach (var snd in new[] { SndConn, SndDisc, SndDone, SndErr, SndQueue }) snd.MinWidth = 160;
+        PanelWindows = Page("Windows", "Windows bütünleşmesi", Heading("Bağlantı protokolleri"), UrlProtoBox, UrlProtoStatus,
+            Heading("Sürükle-bırak"), DragOutBox, DragStreamBox, DragStreamWarn,
+            Heading("Dış program komutları"),
+            Line(Btn("Ekle", ExtAdd_Click), Btn("Kaldır", ExtRemove_Click)), ExtList, ExtForm);
+        PanelDuzenleyici = Page("Duzenleyici", "Düzenleyici", EdInternal, EdExternal,
+            Field("Harici düzenleyici", Browse(Btn("…", BrowseEditor_Click), EditorPath)), AutoUpload,
+            Field("Yazı tipi", EdFont), Field("Yazı boyutu", EdFontSize), Field("Sekme genişliği", EdTab),
+            EdWrap, EdSpaces, EdLines, EdHighlight, EdMax, EdTagTips, Field("Renk şeması", EdScheme), EdCustomGrid,
+            Field("Kod parçacığı klasörü", Browse(Btn("…", BrowseSnippetDir_Click), SnippetDirBox)),
+            Field("Yerel görüntüleyici", Browse(Btn("…", BrowseViewer_Click), ViewerPath)));
+
+        // Two levels, as Search_Changed walks them; each tag names a page above ("Panel" + tag).
+        // The main items' tags are the NavGlyphs keys, which the constructor gives an icon.
+        Nav.Items.Add(NavItem("Genel", "Genel",
+            NavItem("Istemler", "İstemler"), NavItem("Sesler", "Sesler"), NavItem("Gunlukler", "Günlükler"),
+            NavItem("GunlukDosyalari", "Günlük dosyaları"), NavItem("Windows", "Windows bütünleşmesi")));
+        Nav.Items.Add(NavItem("Baglanti", "Bağlantı",
+            NavItem("BantGenisligi", "Bant genişliği"), NavItem("Proxy", "Proxy"), NavItem("CanliTutma", "Canlı tutma"),
+            NavItem("EtkinKip", "Etkin kip")));
+        Nav.Items.Add(NavItem("Guvenlik", "Güvenlik",
+            NavItem("Guvenilen", "Güvenilen sunucular"), NavItem("Ssh", "SSH"), NavItem("Tls", "TLS sertifikaları"),
+            NavItem("Pgp", "OpenPGP anahtarları")));
+        Nav.Items.Add(NavItem("Aktarim", "Aktarım",
+            NavItem("UzerineYazma", "Üzerine yazma"), NavItem("YenidenAd", "Yeniden adlandırma"),
+            NavItem("AsciiTurleri", "ASCII türleri"), NavItem("Olaylar", "Olaylar")));
+        Nav.Items.Add(NavItem("Gezinme", "Gezinme",
+            NavItem("Baglantilar", "Sembolik bağlantılar"), NavItem("Tolerans", "Liste toleransı")));
+        Nav.Items.Add(NavItem("Gorunum", "Görünüm",
+            NavItem("Listeleme", "Listeleme"), NavItem("Kisayollar", "Klavye kısayolları")));
+        Nav.Items.Add(NavItem("Duzenleyici", "Düzenleyici"));
+        ((TreeViewItem)Nav.Items[0]).IsSelected = true;
 
         var search = new Grid { Margin = new Thickness(0, 0, 0, 4) };
         search.Children.Add(SearchBox);
@@ -671,9 +834,9 @@ public partial class GlobalOptionsWindow : Window
         left.Children.Add(Nav);
 
         var footer = new DockPanel { Margin = new Thickness(8) };
-        var defaultsBtn = Btn("Defaults", Defaults_Click);
-        var okBtn = Btn("OK", Ok_Click);
-        var applyBtn = Btn("Apply", Apply_Click);
+        var defaultsBtn = Btn("Varsayılanlar", Defaults_Click);
+        var okBtn = Btn("Tamam", Ok_Click);
+        var applyBtn = Btn("Uygula", Apply_Click);
         DockPanel.SetDock(defaultsBtn, Dock.Left);
         DockPanel.SetDock(applyBtn, Dock.Right);
         DockPanel.SetDock(okBtn, Dock.Right);
@@ -681,6 +844,7 @@ public partial class GlobalOptionsWindow : Window
         footer.Children.Add(applyBtn);
         footer.Children.Add(okBtn);
         footer.Children.Add(FooterInfo);
+        if (TryFindResource("PrimaryButton") is Style primary) okBtn.Style = primary;
 
         var root = new DockPanel();
         DockPanel.SetDock(footer, Dock.Bottom);
@@ -689,5 +853,71 @@ public partial class GlobalOptionsWindow : Window
         root.Children.Add(left);
         root.Children.Add(new ScrollViewer { Content = Pages, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         Content = root;
+    }
+
+    /// <summary>
+    /// One shortcut row (ShortcutRow): group, command, the gesture box and its two buttons. The
+    /// box is read-only and tagged "gesture", so Window_PreviewKeyDown lets its keys through to
+    /// Gesture_PreviewKeyDown, which records them; RowOf finds the row from the DataContext.
+    /// </summary>
+    private DataTemplate ShortcutTemplate()
+    {
+        var row = new FrameworkElementFactory(typeof(StackPanel));
+        row.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        row.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 1, 0, 1));
+        var group = new FrameworkElementFactory(typeof(TextBlock));
+        group.SetBinding(TextBlock.TextProperty, new Binding(nameof(ShortcutRow.Group)));
+        group.SetValue(FrameworkElement.WidthProperty, 110.0);
+        group.SetValue(UIElement.OpacityProperty, 0.7);
+        group.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+        row.AppendChild(group);
+        var title = new FrameworkElementFactory(typeof(TextBlock));
+        title.SetBinding(TextBlock.TextProperty, new Binding(nameof(ShortcutRow.Title)));
+        title.SetValue(FrameworkElement.WidthProperty, 240.0);
+        title.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+        row.AppendChild(title);
+        var box = new FrameworkElementFactory(typeof(TextBox));
+        box.SetBinding(TextBox.TextProperty, new Binding(nameof(ShortcutRow.Gesture)) { Mode = BindingMode.OneWay });
+        box.SetValue(FrameworkElement.TagProperty, "gesture");
+        box.SetValue(TextBoxBase.IsReadOnlyProperty, true);
+        box.SetValue(FrameworkElement.WidthProperty, 150.0);
+        box.SetValue(FrameworkElement.ToolTipProperty, L10n.T("Kısayolu atamak için tuşlara basın; Esc vazgeçer."));
+        box.AddHandler(UIElement.PreviewKeyDownEvent, new KeyEventHandler(Gesture_PreviewKeyDown));
+        row.AppendChild(box);
+        var reset = new FrameworkElementFactory(typeof(Button));
+        reset.SetValue(ContentControl.ContentProperty, L10n.T("Şemadaki"));
+        reset.SetBinding(FrameworkElement.ToolTipProperty, new Binding(nameof(ShortcutRow.SchemeGesture)));
+        reset.SetBinding(UIElement.IsEnabledProperty, new Binding(nameof(ShortcutRow.IsCustom)));
+        reset.SetValue(FrameworkElement.MarginProperty, new Thickness(4, 0, 0, 0));
+        reset.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(ShortcutReset_Click));
+        row.AppendChild(reset);
+        var clear = new FrameworkElementFactory(typeof(Button));
+        clear.SetValue(ContentControl.ContentProperty, L10n.T("Temizle"));
+        clear.SetBinding(UIElement.IsEnabledProperty, new Binding(nameof(ShortcutRow.HasGesture)));
+        clear.SetValue(FrameworkElement.MarginProperty, new Thickness(4, 0, 0, 0));
+        clear.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(ShortcutClear_Click));
+        row.AppendChild(clear);
+        return new DataTemplate(typeof(ShortcutRow)) { VisualTree = row };
+    }
+
+    /// <summary>
+    /// One column row (ColItem): a check box for Visible, disabled where CanToggle is false (the
+    /// Name column), and the title beside it, so a click on the title still selects the row for
+    /// the Up/Down buttons.
+    /// </summary>
+    private static DataTemplate ColumnTemplate()
+    {
+        var row = new FrameworkElementFactory(typeof(StackPanel));
+        row.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        var visible = new FrameworkElementFactory(typeof(CheckBox));
+        visible.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(ColItem.Visible)) { Mode = BindingMode.TwoWay });
+        visible.SetBinding(UIElement.IsEnabledProperty, new Binding(nameof(ColItem.CanToggle)) { Mode = BindingMode.OneWay });
+        visible.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+        row.AppendChild(visible);
+        var title = new FrameworkElementFactory(typeof(TextBlock));
+        title.SetBinding(TextBlock.TextProperty, new Binding(nameof(ColItem.Title)));
+        title.SetValue(FrameworkElement.MarginProperty, new Thickness(6, 0, 0, 0));
+        row.AppendChild(title);
+        return new DataTemplate(typeof(ColItem)) { VisualTree = row };
     }
 }
