@@ -55,9 +55,11 @@ public partial class App : Application
         StartupChecks();
         // The transfer queue (App.Queue, issue 13) restores the saved queue here:
         // QueueStore.Load() → Rebuild into App.Queue.
-        // The main window (issue 19) opens here: MainWindow = new MainWindow(), Show(), then
-        // ShutdownMode = OnMainWindowClose; it takes StartUrl/StartSend, and with
-        // Settings.Startup == StartupAction.ShowSiteManager it opens its site manager.
+        // The main window takes StartUrl/StartSend, and with Settings.Startup ==
+        // StartupAction.ShowSiteManager it opens its site manager.
+        MainWindow = new Views.MainWindow();
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
+        MainWindow.Show();
     }
 
     /// <summary>
