@@ -54,7 +54,7 @@ public sealed class FKeyStrip : Border
     private static (string Short, string Long)? KnownLabel(ICommand? cmd, Key key)
     {
         // With no window command, the key is looked up by the pane action it maps to.
-        var def = Shortcuts.Get(cmd != null ? MainWindow.IdFor(cmd) : Shortcuts.PaneActionFor(key));
+        var def = Shortcuts.Get(cmd != null ? MainWindow.IdFor(cmd) : Shortcuts.PaneActionFor(key, ModifierKeys.None));
         return def is null ? null : (def.ShortLabel, def.LongLabel);
     }
 

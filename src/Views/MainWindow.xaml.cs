@@ -2,9 +2,9 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Threading;
 using Microsoft.Win32;
 using ObnoTra.Models;
 using ObnoTra.Services;
@@ -48,8 +48,6 @@ public partial class MainWindow : Window
     private readonly System.Collections.ObjectModel.ObservableCollection<LogLine> _log = new();
     private readonly Dictionary<LogLevel, Brush> _logBrushes = new();
     private readonly EditorService _editor;
-    private readonly DispatcherTimer _scheduler = new() { Interval = TimeSpan.FromSeconds(30) };
-    private readonly HashSet<Guid> _runningTasks = new();
     private PaneControl? _active;
     private (SessionTab Tab, bool Remote, List<FileRow> Rows)? _cut;
     private bool _logHidden;
@@ -70,8 +68,15 @@ public partial class MainWindow : Window
         BuildCommands();
         BuildMenus();
         LogList.ItemsSource = _log;
+        // The queue changes its items from worker threads under its own lock.
+        BindingOperations.EnableCollectionSynchronization(App.Queue.Items, App.Queue.SyncRoot);
         QueueGrid.ItemsSource = App.Queue.Items;
-        App.Queue.Items.CollectionChanged += (_, _) => UpdateQueueStatus();
+        QueueGrid.ContextMenu = QueueMenu();
+        App.Queue.Items.CollectionChanged += (_, _) => Dispatcher.BeginInvoke(() => UpdateQueueStatus());
+        App.Queue.Log += Log;
+        App.Queue.Drained += (action, summary) => Dispatcher.BeginInvoke(() => QueueDrained(action, summary));
+        App.Queue.AskConflict = (item, facts, reason) => Dispatcher.Invoke(() => ConflictDialog.Ask(this, item.FileName,
+            item.DirectionLabel, facts.SrcSize, facts.DstSize, facts.SrcTime, facts.DstTime, reason));
         QuickUrl.ItemsSource = s.QuickConnectHistory;
         Sidebar.ConnectRequested += site => _ = ConnectAsync(site);
         Sidebar.ManageRequested += OpenSiteManager;
@@ -83,8 +88,7 @@ public partial class MainWindow : Window
         NewTab();
         UpdateQueueStatus();
 
-        _scheduler.Tick += (_, _) => RunDueTasks(DateTime.Now);
-        _scheduler.Start();
+        Scheduler.Start(Log);
         Loaded += async (_, _) => await StartAsync();
     }
 
@@ -109,7 +113,6 @@ public partial class MainWindow : Window
         }
         else if (App.Settings.Startup == StartupAction.ShowSiteManager)
             OpenSiteManager(null);
-        RunDueTasks(DateTime.Now);
     }
 
     // ───────────────────────────── members other windows call ─────────────────────────────
@@ -164,27 +167,8 @@ public partial class MainWindow : Window
         return (opened, missing, failed);
     }
 
-    /// <summary>Runs a scheduled task now ("Şimdi çalıştır" and the scheduler).</summary>
-    public async void RunTaskNow(ScheduledTask t)
-    {
-        // One run of a task at a time.
-        if (!_runningTasks.Add(t.Id)) return;
-        string? lastError = null;
-        void TaskLog(LogLevel l, string m)
-        {
-            if (l == LogLevel.Error) lastError = m;
-            Log(l, m);
-        }
-        try
-        {
-            t.LastRun = DateTime.Now;
-            var ok = await TaskRunner.RunAsync(t, TaskLog, Guid.NewGuid());
-            t.LastOk = ok;
-            t.LastMessage = ok ? "" : t.PreflightMessage ?? lastError ?? "";
-            App.Tasks.SaveOrWarn(this);
-        }
-        finally { _runningTasks.Remove(t.Id); }
-    }
+    /// <summary>Runs a scheduled task now ("Şimdi çalıştır").</summary>
+    public void RunTaskNow(ScheduledTask t) => _ = Scheduler.RunNowAsync(t);
 
     /// <summary>After Options: panes, sidebar and the window's own settings follow the new
     /// settings and theme.</summary>
@@ -541,9 +525,55 @@ public partial class MainWindow : Window
 
     private void UpdateQueueStatus()
     {
-        var items = App.Queue.Items;
-        int waiting = items.Count(i => i.Status is TransferStatus.Bekliyor or TransferStatus.Aktarılıyor);
-        QueueStatus.Text = string.Format(L10n.T("Kuyruk: {0} bekliyor, {1} toplam"), waiting, items.Count);
+        int count, waiting;
+        lock (App.Queue.SyncRoot)
+        {
+            count = App.Queue.Items.Count;
+            waiting = App.Queue.Items.Count(i => i.Status is TransferStatus.Bekliyor or TransferStatus.Aktarılıyor);
+        }
+        QueueStatus.Text = string.Format(L10n.T("Kuyruk: {0} bekliyor, {1} toplam"), waiting, count);
+    }
+
+    /// <summary>The queue grid's menu: cancel (asked first with ConfirmQueueCancel), clear the
+    /// finished items, pause and resume.</summary>
+    private ContextMenu QueueMenu()
+    {
+        var pause = new MenuItem();
+        var cm = new ContextMenu
+        {
+            Items =
+            {
+                Item("Seçilenleri _iptal et", () =>
+                {
+                    var sel = QueueGrid.SelectedItems.OfType<TransferItem>().ToList();
+                    if (sel.Count > 0 && ConfirmCancel()) foreach (var i in sel) App.Queue.Cancel(i);
+                }),
+                Item("_Tümünü iptal et", () => { if (ConfirmCancel()) App.Queue.CancelAll(); }),
+                Item("Tamamlananları _temizle", App.Queue.ClearFinished),
+                new Separator(),
+                pause,
+            },
+        };
+        pause.Click += (_, _) => Guard(() => { if (App.Queue.Paused) App.Queue.Resume(); else App.Queue.Pause(); });
+        cm.Opened += (_, _) => pause.Header = L10n.T(App.Queue.Paused ? "Kuyruğu _sürdür" : "Kuyruğu _duraklat");
+        MenuLayout.Attach(cm);
+        return cm;
+
+        bool ConfirmCancel() => !App.Settings.ConfirmQueueCancel
+            || GalnozoMessage.Show(this, L10n.T("Aktarımlar iptal edilsin mi?"), L10n.T("Kuyruk"),
+                   MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+    }
+
+    /// <summary>The queue ran dry: a notice, or the countdown before sleep, shutdown or exit.</summary>
+    private void QueueDrained(AfterTransfersAction action, string summary)
+    {
+        Log(LogLevel.Info, summary);
+        if (action == AfterTransfersAction.Notify)
+            GalnozoMessage.Show(this, summary, L10n.T("Aktarımlar tamamlandı"), MessageBoxButton.OK, MessageBoxImage.Information);
+        if (!AfterTransfers.NeedsCountdown(action) || Modal(new CountdownWindow(action, summary)) != true) return;
+        if (action == AfterTransfersAction.ExitApp) { Close(); return; }
+        try { AfterTransfers.Execute(action); }
+        catch (Exception ex) { Fail(AfterTransfers.Label(action), ex); }
     }
 
     /// <summary>Kuyruk → Kuyruğu içe aktar: a queue-exchange file; sites are matched by id or
@@ -567,21 +597,12 @@ public partial class MainWindow : Window
     /// <summary>Kuyruk → Kuyruğu dışa aktar: waiting, cancelled and failed items.</summary>
     private void ExportQueue()
     {
-        var jobs = QueueExchangeApp.ExportJobs(App.Queue.Items);
+        List<QueueExchange.Job> jobs;
+        lock (App.Queue.SyncRoot) jobs = QueueExchangeApp.ExportJobs(App.Queue.Items);
         var dlg = new SaveFileDialog { Filter = L10n.T("Kuyruk dosyası|*.json"), FileName = "obnotra-kuyruk.json" };
         if (dlg.ShowDialog(this) != true) return;
         File.WriteAllText(dlg.FileName, QueueExchange.Serialize(jobs, QueueExchange.OverwriteToken(App.Settings.Overwrite)));
         StatusText.Text = string.Format(L10n.T("{0} iş dışa aktarıldı: {1}"), jobs.Count, dlg.FileName);
-    }
-
-    // ───────────────────────────── scheduler ─────────────────────────────
-
-    /// <summary>Runs each enabled task whose time today has come and that has not run since.</summary>
-    private void RunDueTasks(DateTime now)
-    {
-        foreach (var t in App.Tasks.Tasks.ToList())
-            if (t.TodayScheduled(now) is { } due && due <= now && (t.LastRun is null || t.LastRun < due))
-                RunTaskNow(t);
     }
 
     // ───────────────────────────── log ─────────────────────────────
@@ -639,15 +660,8 @@ public partial class MainWindow : Window
         _logBrushes.Clear();
         foreach (var (level, hex) in new[] { (LogLevel.Command, s.LogColorCommand), (LogLevel.Response, s.LogColorResponse),
                                              (LogLevel.Warn, s.LogColorWarn), (LogLevel.Error, s.LogColorError), (LogLevel.Info, s.LogColorInfo) })
-            if (ParseBrush(hex) is { } b) _logBrushes[level] = b;
-    }
-
-    /// <summary>A "#RRGGBB" log colour; blank or invalid keeps the theme's text colour.</summary>
-    private static Brush? ParseBrush(string hex)
-    {
-        if (string.IsNullOrWhiteSpace(hex)) return null;
-        try { return new BrushConverter().ConvertFromString(hex.Trim()) as Brush; }
-        catch (FormatException) { return null; }
+            // Blank or unreadable keeps the theme's text colour.
+            if (LogAppearance.TryParseColor(hex, out var c)) _logBrushes[level] = new SolidColorBrush(c);
     }
 
     private void Splitter_DragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
@@ -664,7 +678,7 @@ public partial class MainWindow : Window
         // Asked and flushed asynchronously: the first close is held, the second goes through.
         e.Cancel = true;
         base.OnClosing(e);
-        if (App.Settings.ConfirmExitWhileTransferring && App.Queue.Items.Any(i => i.Status is TransferStatus.Bekliyor or TransferStatus.Aktarılıyor)
+        if (App.Settings.ConfirmExitWhileTransferring && App.Queue.Busy
             && GalnozoMessage.Show(this, L10n.T("Aktarımlar sürüyor. Yine de çıkılsın mı?"), "obnoTra",
                    MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
             return;
@@ -684,7 +698,7 @@ public partial class MainWindow : Window
         s.WindowWidth = bounds.Width;
         s.WindowHeight = bounds.Height;
         s.Save();
-        _scheduler.Stop();
+        Scheduler.Stop();
         foreach (var t in _tabs)
             if (t.Session is { } session) await session.DisposeAsync();
         _editor.Dispose();
@@ -772,7 +786,7 @@ public partial class MainWindow : Window
     private async Task CloseTabAsync(SessionTab t)
     {
         if (t.Session is { } s && App.Settings.ConfirmCloseTabWhileTransferring
-            && App.Queue.Items.Any(i => i.Site.Id == s.Site.Id && i.Status is TransferStatus.Bekliyor or TransferStatus.Aktarılıyor)
+            && SiteBusy(s.Site.Id)
             && GalnozoMessage.Show(this, L10n.T("Bu sitenin aktarımları sürüyor. Sekme kapatılsın mı?"), s.DisplayName,
                    MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
             return;
@@ -780,6 +794,12 @@ public partial class MainWindow : Window
         _tabs.Remove(t);
         Tabs.Items.Remove(t.Item);
         if (_tabs.Count == 0) NewTab();
+    }
+
+    private static bool SiteBusy(Guid siteId)
+    {
+        lock (App.Queue.SyncRoot)
+            return App.Queue.Items.Any(i => i.Site.Id == siteId && i.Status is TransferStatus.Bekliyor or TransferStatus.Aktarılıyor);
     }
 
     // ───────────────────────────── connect ─────────────────────────────
