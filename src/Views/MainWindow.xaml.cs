@@ -253,7 +253,7 @@ public partial class MainWindow : Window
     private void BuildMenus()
     {
         var m = MenuRooms.Menus;
-        Top(m[0],
+        TopMenu(m[0],
             Cmd(Shortcuts.SiteManager),
             Item("Bağlantı _sihirbazı…", ConnectionWizard),
             Cmd(Shortcuts.QuickConnect),
@@ -266,13 +266,13 @@ public partial class MainWindow : Window
             Item("FileZilla'dan içe aktar…", () => SiteManagerWindow.RunFileZillaImportDialog(this, () => Sidebar.Reload())),
             null,
             Cmd(Shortcuts.Exit));
-        Top(m[1],
+        TopMenu(m[1],
             Cmd(Shortcuts.Mask),
             Cmd(Shortcuts.Compare),
             Cmd(Shortcuts.Find),
             null,
             Cmd(Shortcuts.Properties));
-        Top(m[2],
+        TopMenu(m[2],
             Cmd(Shortcuts.Refresh),
             Cmd(Shortcuts.NavBack),
             Cmd(Shortcuts.NavForward),
@@ -282,7 +282,7 @@ public partial class MainWindow : Window
             null,
             Cmd(Shortcuts.NextTab),
             Cmd(Shortcuts.PrevTab));
-        Top(m[3],
+        TopMenu(m[3],
             Cmd(Shortcuts.Sync),
             Item("_Disk kullanımı…", () => WithSession(s => Open(new DiskUsageWindow(s, s.CurrentPath)))),
             Item("_Yinelenen dosyalar…", () => WithSession(s => Open(new DuplicateWindow(s, s.CurrentPath)))),
@@ -293,31 +293,31 @@ public partial class MainWindow : Window
             null,
             Item("_Taşıma…", () => Open(new MigrateWindow(Current.Session?.Site, Current.Session?.CurrentPath ?? "/", Log))),
             Item("_Kasa…", () => Open(new VaultWindow(Current.Session?.Site, Current.LocalPath, Log))));
-        Top(m[4],
+        TopMenu(m[4],
             Item("_Bağlantı testi…", () => Open(new ConnectionTestWindow())),
             Item("_Dağıt…", Distribute),
             Item("Sitelerde _doğrula…", () => Open(new FleetVerifyWindow(Current.Local.SelectedRows.Select(r => r.FullPath).ToList(), Current.Session?.CurrentPath ?? "/"))),
             Item("Filo _sağlık raporu…", () => Open(new FleetHealthWindow())),
             Item("Çok sitede _bul/değiştir…", () => Open(new FindReplaceWindow())),
             Item("Sunucu _kokpiti…", () => Open(new CockpitWindow(Log))));
-        Top(m[5],
+        TopMenu(m[5],
             Item("Aktarım _geçmişi…", () => Open(new HistoryWindow())),
             Item("_Zamanlanmış görevler…", () => Modal(new ScheduledTasksWindow())),
             null,
             Item("Kuyruğu _içe aktar…", ImportQueue),
             Item("Kuyruğu _dışa aktar…", ExportQueue));
-        Top(m[6],
+        TopMenu(m[6],
             Cmd(Shortcuts.Scripts),
             Item("_OpenPGP…", () => Open(new PgpWindow())),
             null,
             Item("_Seçenekler…", () => Modal(new GlobalOptionsWindow())));
-        Top(m[7],
+        TopMenu(m[7],
             Cmd(Shortcuts.ShortcutsHelp),
             Item("_Hakkında…", () => Modal(new AboutWindow())));
         MenuLayout.Attach(MainMenu);
     }
 
-    private void Top(string key, params MenuItem?[] items)
+    private void TopMenu(string key, params MenuItem?[] items)
     {
         var top = new MenuItem { Header = L10n.T(key) };
         foreach (var i in items) top.Items.Add(i is null ? new Separator() : i);
@@ -352,7 +352,7 @@ public partial class MainWindow : Window
             cm.Items.Add(mi);
         }
         cm.Items.Add(new Separator());
-        cm.Items.Add(Cmd(Shortcuts.Properties));
+        cm.Items.Add(new MenuItem { Header = L10n.T(Shortcuts.Get(Shortcuts.Properties)!.LongLabel), Command = _commands[Shortcuts.Properties], Tag = Shortcuts.Properties });
         cm.Opened += (_, _) =>
         {
             var table = Shortcuts.CurrentTable();
@@ -413,8 +413,11 @@ public partial class MainWindow : Window
     private void WithSession(Action<Session> run)
     {
         if (Current.Session is { } s) run(s);
-        else GalnozoMessage.Show(this, L10n.T("Önce bir siteye bağlanın."), "obnoTra", MessageBoxButton.OK, MessageBoxImage.Information);
+        else NotConnected();
     }
+
+    private void NotConnected() =>
+        GalnozoMessage.Show(this, L10n.T("Önce bir siteye bağlanın."), "obnoTra", MessageBoxButton.OK, MessageBoxImage.Information);
 
     private void Distribute()
     {
@@ -488,7 +491,7 @@ public partial class MainWindow : Window
     /// <summary>The selected local file against the selected remote file, line by line.</summary>
     private async Task DiffAsync(SessionTab t)
     {
-        if (t.Session is not { } s) { WithSession(_ => { }); return; }
+        if (t.Session is not { } s) { NotConnected(); return; }
         if (t.Local.SelectedRow is not { IsDirectory: false, IsParent: false } left
             || t.Remote.SelectedRow is not { IsDirectory: false, IsParent: false, Remote: { } entry })
         {
@@ -568,6 +571,7 @@ public partial class MainWindow : Window
     private void QueueDrained(AfterTransfersAction action, string summary)
     {
         Log(LogLevel.Info, summary);
+        UpdateQueueStatus();
         if (action == AfterTransfersAction.Notify)
             GalnozoMessage.Show(this, summary, L10n.T("Aktarımlar tamamlandı"), MessageBoxButton.OK, MessageBoxImage.Information);
         if (!AfterTransfers.NeedsCountdown(action) || Modal(new CountdownWindow(action, summary)) != true) return;
