@@ -75,8 +75,6 @@ public partial class MainWindow : Window
         App.Queue.Items.CollectionChanged += (_, _) => Dispatcher.BeginInvoke(() => UpdateQueueStatus());
         App.Queue.Log += Log;
         App.Queue.Drained += (action, summary) => Dispatcher.BeginInvoke(() => QueueDrained(action, summary));
-        App.Queue.AskConflict = (item, facts, reason) => Dispatcher.Invoke(() => ConflictDialog.Ask(this, item.FileName,
-            item.DirectionLabel, facts.SrcSize, facts.DstSize, facts.SrcTime, facts.DstTime, reason));
         QuickUrl.ItemsSource = s.QuickConnectHistory;
         Sidebar.ConnectRequested += site => _ = ConnectAsync(site);
         Sidebar.ManageRequested += OpenSiteManager;
