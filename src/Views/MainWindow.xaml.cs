@@ -782,6 +782,7 @@ public partial class MainWindow : Window
         pane.SelectionChanged += () => _active = pane;
         pane.GotKeyboardFocus += (_, _) => _active = pane;
         if (remote) pane.AdvancedFilterRequested += () => AdvancedFilter(t);
+        if (remote) pane.ExternalDrag = rows => App.Settings.DragOutToExplorer && t.Session is { } s && DragOut(s, pane, rows);
         pane.List.ContextMenu = PaneMenu(pane);
     }
 
@@ -1297,6 +1298,28 @@ public partial class MainWindow : Window
             return;
         if (payload != null) await TransferAsync(t, payload.FromRemote, payload.Rows);
         else Enqueue(BuildUploads(s, files!, s.CurrentPath).Select(x => x.Item).ToList());
+    }
+
+    /// <summary>
+    /// Drag of remote rows out to Explorer (Settings.DragOutToExplorer): the tree is staged in the
+    /// drag cache under a cancellable busy dialog while the button is held, then dragged as files;
+    /// the rows ride along so a drop on the local pane still works. True: the drag is handled.
+    /// </summary>
+    private bool DragOut(Session s, PaneControl pane, IReadOnlyList<FileRow> rows)
+    {
+        var root = Path.Combine(AppPaths.DragTempDir, Guid.NewGuid().ToString("N")[..12]);
+        var staged = BusyWindow.Run<List<string>?>(this, L10n.T("Sürükleme için indiriliyor…"), async (w, ct) =>
+        {
+            var plan = await DragPlan.BuildAsync(s.Client, rows.Select(r => r.Remote).OfType<RemoteEntry>(), null, null, ct);
+            foreach (var skipped in plan.Skipped) Log(LogLevel.Warn, skipped);
+            return (await DragPlan.MaterializeAllAsync(s.Client, plan.Entries, root, s.Site,
+                (e, i, n) => w.Detail($"{i}/{n}  {e.RelativePath}"), null, ct)).Roots;
+        }, null, ex => Fail(L10n.T("Sürüklenemedi"), ex));
+        if (staged is not { Count: > 0 }) return true;
+        var data = new DataObject(DataFormats.FileDrop, staged.ToArray());
+        data.SetData("obnoTra/rows", new DragPayload { FromRemote = true, Rows = [.. rows] });
+        DragDrop.DoDragDrop(pane, data, DragDropEffects.Copy);
+        return true;
     }
 
     /// <summary>The remote pane's advanced filter: the site's own filter, edited in FilterWindow
