@@ -54,9 +54,11 @@ public partial class App : Application
 
         StartupChecks();
         RestoreQueue();
-        // The main window (issue 19) opens here: MainWindow = new MainWindow(), Show(), then
-        // ShutdownMode = OnMainWindowClose; it takes StartUrl/StartSend, and with
-        // Settings.Startup == StartupAction.ShowSiteManager it opens its site manager.
+        // The main window takes StartUrl/StartSend, and with Settings.Startup ==
+        // StartupAction.ShowSiteManager it opens its site manager.
+        MainWindow = new Views.MainWindow();
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
+        MainWindow.Show();
     }
 
     /// <summary>
