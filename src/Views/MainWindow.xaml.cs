@@ -615,7 +615,13 @@ public partial class MainWindow : Window
     {
         if (!Dispatcher.CheckAccess()) { Dispatcher.BeginInvoke(() => Log(level, text)); return; }
         var s = App.Settings;
-        if (s.LogToFile) LogFiles.Append(s, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{level}] {text}");
+        if (s.LogToFile)
+        {
+            // An unusable log folder is reported once; the lines then go to the default folder.
+            var problem = LogFiles.DirProblem(s);
+            LogFiles.Append(s, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{level}] {text}");
+            if (problem != null) Log(LogLevel.Warn, problem);
+        }
         if (level == LogLevel.Error) StatusText.Text = text;
         if (!s.LogShowCommands && level is LogLevel.Command or LogLevel.Response) return;
         _log.Add(new LogLine((s.LogTimestamps ? DateTime.Now.ToString("HH:mm:ss ") : "") + text,

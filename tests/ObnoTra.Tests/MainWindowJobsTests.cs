@@ -124,6 +124,20 @@ public class MainWindowJobsTests : IClassFixture<QueueFixture>, IDisposable
     }
 
     [Fact]
+    public void Log_to_file_writes_the_days_file_and_reports_an_unusable_folder_once()
+    {
+        var s = new Settings { LogToFile = true, LogFileDir = Path.Combine(_local, "gunluk") };
+        LogFiles.Append(s, "12:00:00 [Info] satır bir");
+        LogFiles.Close();
+        Assert.Contains("satır bir", File.ReadAllText(LogFiles.TodayFile(s)));
+        var file = Path.Combine(_local, "dosya");
+        File.WriteAllText(file, "x");
+        var blocked = new Settings { LogToFile = true, LogFileDir = Path.Combine(file, "alt") };
+        Assert.NotNull(LogFiles.DirProblem(blocked));
+        Assert.Null(LogFiles.DirProblem(blocked));
+    }
+
+    [Fact]
     public void Panel_compare_marks_missing_newer_older_and_different_files()
     {
         var t = new DateTime(2026, 1, 1, 12, 0, 0);
