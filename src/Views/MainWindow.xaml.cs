@@ -35,6 +35,8 @@ public partial class MainWindow : Window
         public string RemoteHome { get; set; } = "/";
         public NavHistory LocalHistory { get; } = new();
         public NavHistory RemoteHistory { get; } = new();
+        /// <summary>When the tab last used its connection (the keep-alive watches it).</summary>
+        public DateTime LastUse { get; set; }
         /// <summary>The remote listing in flight; a newer one cancels it.</summary>
         public CancellationTokenSource? Listing { get; set; }
     }
@@ -881,6 +883,9 @@ public partial class MainWindow : Window
         t.Remote.ChipShowsName = true;
         t.Remote.SavedFilter = PaneFilter.SavedSpecFor(site);
         t.RemoteHistory.Clear();
+        t.LastUse = DateTime.Now;
+        // Ends with the session's token.
+        _ = KeepAlive.RunAsync(session, () => t.LastUse, Log);
         if (App.Settings.ShowWelcomeMessage && session.Client.ServerBanner is { Length: > 0 } banner)
             GalnozoMessage.Show(this, banner, session.DisplayName, MessageBoxButton.OK, MessageBoxImage.Information);
         var local = !string.IsNullOrWhiteSpace(localPath) ? localPath : site.LocalPath;
@@ -987,6 +992,7 @@ public partial class MainWindow : Window
         t.Listing?.Cancel();
         var cts = CancellationTokenSource.CreateLinkedTokenSource(s.Cts.Token);
         t.Listing = cts;
+        t.LastUse = DateTime.Now;
         t.Remote.SetBusy(true, "Listeleniyor...");
         try
         {
