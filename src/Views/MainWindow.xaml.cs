@@ -878,6 +878,7 @@ public partial class MainWindow : Window
             return false;
         }
         t.Remote.SetBusy(false);
+        Sounds.Play(App.Settings, Sounds.Event.Connected);
         UpdateHeader(t);
         t.Remote.Title = session.DisplayName;
         t.Remote.ChipShowsName = true;
@@ -912,6 +913,7 @@ public partial class MainWindow : Window
         t.Remote.SetDisconnected();
         UpdateHeader(t);
         Log(LogLevel.Info, string.Format(L10n.T("{0} bağlantısı kesildi."), s.DisplayName));
+        Sounds.Play(App.Settings, Sounds.Event.Disconnected);
         await s.DisposeAsync();
     }
 
