@@ -35,6 +35,8 @@ public partial class MainWindow : Window
         public string RemoteHome { get; set; } = "/";
         public NavHistory LocalHistory { get; } = new();
         public NavHistory RemoteHistory { get; } = new();
+        /// <summary>When the tab last used its connection (the keep-alive watches it).</summary>
+        public DateTime LastUse { get; set; }
         /// <summary>The remote listing in flight; a newer one cancels it.</summary>
         public CancellationTokenSource? Listing { get; set; }
     }
@@ -615,7 +617,13 @@ public partial class MainWindow : Window
     {
         if (!Dispatcher.CheckAccess()) { Dispatcher.BeginInvoke(() => Log(level, text)); return; }
         var s = App.Settings;
-        if (s.LogToFile) LogFiles.Append(s, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{level}] {text}");
+        if (s.LogToFile)
+        {
+            // An unusable log folder is reported once; the lines then go to the default folder.
+            var problem = LogFiles.DirProblem(s);
+            LogFiles.Append(s, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{level}] {text}");
+            if (problem != null) Log(LogLevel.Warn, problem);
+        }
         if (level == LogLevel.Error) StatusText.Text = text;
         if (!s.LogShowCommands && level is LogLevel.Command or LogLevel.Response) return;
         _log.Add(new LogLine((s.LogTimestamps ? DateTime.Now.ToString("HH:mm:ss ") : "") + text,
@@ -870,11 +878,15 @@ public partial class MainWindow : Window
             return false;
         }
         t.Remote.SetBusy(false);
+        Sounds.Play(App.Settings, Sounds.Event.Connected);
         UpdateHeader(t);
         t.Remote.Title = session.DisplayName;
         t.Remote.ChipShowsName = true;
         t.Remote.SavedFilter = PaneFilter.SavedSpecFor(site);
         t.RemoteHistory.Clear();
+        t.LastUse = DateTime.Now;
+        // Ends with the session's token.
+        _ = KeepAlive.RunAsync(session, () => t.LastUse, Log);
         if (App.Settings.ShowWelcomeMessage && session.Client.ServerBanner is { Length: > 0 } banner)
             GalnozoMessage.Show(this, banner, session.DisplayName, MessageBoxButton.OK, MessageBoxImage.Information);
         var local = !string.IsNullOrWhiteSpace(localPath) ? localPath : site.LocalPath;
@@ -901,6 +913,7 @@ public partial class MainWindow : Window
         t.Remote.SetDisconnected();
         UpdateHeader(t);
         Log(LogLevel.Info, string.Format(L10n.T("{0} bağlantısı kesildi."), s.DisplayName));
+        Sounds.Play(App.Settings, Sounds.Event.Disconnected);
         await s.DisposeAsync();
     }
 
@@ -981,6 +994,7 @@ public partial class MainWindow : Window
         t.Listing?.Cancel();
         var cts = CancellationTokenSource.CreateLinkedTokenSource(s.Cts.Token);
         t.Listing = cts;
+        t.LastUse = DateTime.Now;
         t.Remote.SetBusy(true, "Listeleniyor...");
         try
         {
