@@ -8,17 +8,11 @@ using ObnoTra.Tests.Servers;
 namespace ObnoTra.Tests;
 
 /// <summary>
-/// Runs alone: these tests point process-wide settings (XDG_DATA_HOME, the DPAPI stand-in's key
-/// file, AppPaths' data folder) at a temp folder.
-/// </summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public sealed class ProcessEnvironmentCollection { public const string Name = "process environment"; }
-
-/// <summary>
 /// The exe switches App.OnStartup hands over before any window opens, called with the argument
-/// array OnStartup passes them (e.Args).
+/// array OnStartup passes them (e.Args). They point process-wide settings (XDG_DATA_HOME, the
+/// DPAPI stand-in's key file, AppPaths' data folder) at a temp folder.
 /// </summary>
-[Collection(ProcessEnvironmentCollection.Name)]
+[Collection("AppSettings")]
 public sealed class StartupSwitchTests : IDisposable
 {
     private readonly string _home = ServerProcess.TempDir("obnotra-switch-");
