@@ -306,20 +306,24 @@ public sealed class CliTests : IClassFixture<CliFixture>, IDisposable
         var (rc, o, _) = await Run("vault", "init", vault);
         Assert.Equal(0, rc);
         Assert.Contains("Kurtarma anahtarı", o);
-        Assert.Equal(0, (await Run("vault", "backup", vault, src)).Rc);
+        (rc, _, var e) = await Run("vault", "backup", vault, src);
+        Assert.True(rc == 0, e);
         File.WriteAllText(Path.Combine(src, "two.txt"), "2");
-        Assert.Equal(0, (await Run("vault", "backup", vault, src)).Rc);
+        (rc, _, e) = await Run("vault", "backup", vault, src);
+        Assert.True(rc == 0, e);
 
         (rc, o, _) = await Run("vault", "snapshots", vault);
         var ids = o.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split(' ')[0]).ToList();
         Assert.Equal(2, ids.Count);
         var back = Path.Combine(ServerProcess.TempDir("obnotra-clirestore-"), "r");
-        Assert.Equal(0, (await Run("vault", "restore", vault, back, "--snapshot", ids[1])).Rc);
+        (rc, _, e) = await Run("vault", "restore", vault, back, "--snapshot", ids[1]);
+        Assert.True(rc == 0, e);
         Assert.Equal("rrr", File.ReadAllText(Path.Combine(back, "d", "r.bin")));
         Assert.False(File.Exists(Path.Combine(back, "two.txt")));
-        Assert.Equal(0, (await Run("vault", "check", vault, "--full")).Rc);
-
-        Assert.Equal(0, (await Run("vault", "forget", vault, "--keep-last", "1")).Rc);
+        (rc, _, e) = await Run("vault", "check", vault, "--full");
+        Assert.True(rc == 0, e);
+        (rc, _, e) = await Run("vault", "forget", vault, "--keep-last", "1");
+        Assert.True(rc == 0, e);
         (_, o, _) = await Run("vault", "snapshots", vault);
         Assert.Equal(ids[0], o.Trim().Split(' ')[0]);
     }

@@ -15,7 +15,12 @@ public sealed class SftpFixture : IDisposable
     public SshServer Jump { get; } = new();
 
     // First-contact pins stay in memory; the tests never write the user's settings file.
-    public SftpFixture() => HostKeyTrust.SaveSettings = () => { };
+    // First contact is accepted here (the CLI's runs leave RejectUnknown set in this process).
+    public SftpFixture()
+    {
+        HostKeyTrust.SaveSettings = () => { };
+        HostKeyTrust.RejectUnknown = false;
+    }
 
     public void Dispose()
     {
