@@ -398,40 +398,8 @@ public sealed class BoxRemoteClient : IRemoteClient, IAsyncDisposable, ISiteBoun
         finally { first.Dispose(); }
     }
 
-    public async Task DownloadAsync(string remotePath, string localPath,
-                                    IProgress<TransferProgress>? progress, CancellationToken ct,
-                                    bool resume = false)
-    {
-        // Size is -1 for a missing path or a folder. A resume is used only when 0 < local length <
-        // remote size. Otherwise the file is rewritten from zero. Example: a 100-byte local copy
-        // of a 100-byte file is downloaded again in full.
-        var total = await GetFileSizeAsync(remotePath, ct).ConfigureAwait(false);
-        long have = 0;
-        var mode = FileMode.Create;
-        if (resume && File.Exists(localPath))
-        {
-            have = new FileInfo(localPath).Length;
-            if (have > 0 && have < total) mode = FileMode.Append; else have = 0;
-        }
-        await using var src = await OpenReadAsync(remotePath, have, ct).ConfigureAwait(false);
-        await using var dst = LocalStaging.OpenDownloadFile(localPath, mode, FileShare.None, 65536, true);
-        var buf = new byte[64 * 1024];
-        var done = have;
-        var sw = System.Diagnostics.Stopwatch.StartNew();
-        int n;
-        while ((n = await src.ReadAsync(buf, ct).ConfigureAwait(false)) > 0)
-        {
-            await dst.WriteAsync(buf.AsMemory(0, n), ct).ConfigureAwait(false);
-            done += n;
-            progress?.Report(new TransferProgress
-            {
-                Transferred = done, Total = total, BytesPerSecond = done / Math.Max(0.001, sw.Elapsed.TotalSeconds),
-            });
-        }
-        // Erken kopma sessizce tamamlanmış sayılmasın.
-        if (total >= 0 && done != total)
-            throw new IOException($"Box download size mismatch: expected {total}, received {done}");
-    }
+    public Task DownloadAsync(string remotePath, string localPath, IProgress<TransferProgress>? progress, CancellationToken ct, bool resume = false)
+        => RemoteRead.DownloadByRangeAsync(this, "Box", remotePath, localPath, progress, ct, resume);
 
     public async Task UploadAsync(string localPath, string remotePath,
                                   IProgress<TransferProgress>? progress, CancellationToken ct,

@@ -283,36 +283,8 @@ public sealed class DropboxRemoteClient : IRemoteClient, IAsyncDisposable, ISite
         catch { resp.Dispose(); throw; }
     }
 
-    public async Task DownloadAsync(string remotePath, string localPath, IProgress<TransferProgress>? progress, CancellationToken ct, bool resume = false)
-    {
-        // -1 for a folder or a missing item: resume then never appends and the size check is
-        // skipped.
-        long total = await GetFileSizeAsync(remotePath, ct).ConfigureAwait(false);
-        long have = 0;
-        FileMode mode = FileMode.Create;
-        if (resume && File.Exists(localPath))
-        {
-            have = new FileInfo(localPath).Length;
-            // An empty, complete or larger local file is rewritten from zero.
-            if (have > 0 && have < total) mode = FileMode.Append;
-            else have = 0;
-        }
-        await using var src = await OpenReadAsync(remotePath, have, ct).ConfigureAwait(false);
-        await using var dst = LocalStaging.OpenDownloadFile(localPath, mode, FileShare.None, 65536, true);
-        var buf = new byte[64 * 1024];
-        long done = have;
-        var sw = Stopwatch.StartNew();
-        int n;
-        while ((n = await src.ReadAsync(buf, ct).ConfigureAwait(false)) > 0)
-        {
-            await dst.WriteAsync(buf.AsMemory(0, n), ct).ConfigureAwait(false);
-            done += n;
-            progress?.Report(new TransferProgress { Transferred = done, Total = total,
-                BytesPerSecond = done / Math.Max(0.001, sw.Elapsed.TotalSeconds) });
-        }
-        if (total >= 0 && done != total)
-            throw new IOException($"Dropbox download size mismatch: expected {total}, received {done}");
-    }
+    public Task DownloadAsync(string remotePath, string localPath, IProgress<TransferProgress>? progress, CancellationToken ct, bool resume = false)
+        => RemoteRead.DownloadByRangeAsync(this, "Dropbox", remotePath, localPath, progress, ct, resume);
 
     /// <summary>Yükleme hedefi: var olan dosyanın üzerine yazılır (mode=overwrite).</summary>
     private static object Commit(string remotePath) =>

@@ -291,33 +291,8 @@ public abstract class ObjectStoreClient : IRemoteClient, IAsyncDisposable, ISite
         catch { resp.Dispose(); throw; }
     }
 
-    public async Task DownloadAsync(string remotePath, string localPath, IProgress<TransferProgress>? progress, CancellationToken ct, bool resume = false)
-    {
-        long total = await GetFileSizeAsync(remotePath, ct).ConfigureAwait(false);
-        long have = 0;
-        var mode = FileMode.Create;
-        // Resume only a local file shorter than the object; anything else is fetched again.
-        if (resume && File.Exists(localPath) && new FileInfo(localPath).Length is var len && len > 0 && len < total)
-        {
-            have = len;
-            mode = FileMode.Append;
-        }
-        await using var src = await OpenReadAsync(remotePath, have, ct).ConfigureAwait(false);
-        await using var dst = LocalStaging.OpenDownloadFile(localPath, mode, FileShare.None, 65536, true);
-        var buf = new byte[64 * 1024];
-        long done = have;
-        var sw = Stopwatch.StartNew();
-        int n;
-        while ((n = await src.ReadAsync(buf, ct).ConfigureAwait(false)) > 0)
-        {
-            await dst.WriteAsync(buf.AsMemory(0, n), ct).ConfigureAwait(false);
-            done += n;
-            progress?.Report(new TransferProgress { Transferred = done, Total = total,
-                BytesPerSecond = done / Math.Max(0.001, sw.Elapsed.TotalSeconds) });
-        }
-        if (total >= 0 && done != total)
-            throw new IOException($"{Service} download size mismatch: expected {total}, received {done}");
-    }
+    public Task DownloadAsync(string remotePath, string localPath, IProgress<TransferProgress>? progress, CancellationToken ct, bool resume = false)
+        => RemoteRead.DownloadByRangeAsync(this, Service, remotePath, localPath, progress, ct, resume);
 
     // ---------- writing ----------
 

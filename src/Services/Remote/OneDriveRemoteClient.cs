@@ -296,40 +296,8 @@ public sealed class OneDriveRemoteClient : IRemoteClient, IAsyncDisposable, ISit
         catch { resp.Dispose(); throw; }
     }
 
-    public async Task DownloadAsync(string remotePath, string localPath, IProgress<TransferProgress>? progress, CancellationToken ct, bool resume = false)
-    {
-        // The value is -1 for a folder or missing item. Resume then never appends, and the final
-        // size check is skipped.
-        long total = await GetFileSizeAsync(remotePath, ct).ConfigureAwait(false);
-
-        long have = 0;
-        FileMode mode = FileMode.Create;
-        if (resume && File.Exists(localPath))
-        {
-            have = new FileInfo(localPath).Length;
-            // A local file that is empty, complete or larger than the remote file is rewritten
-            // from zero. With remote 1000 and local 400, writing resumes at byte 400; with local
-            // 1000, the whole file is downloaded again.
-            if (have > 0 && have < total) mode = FileMode.Append;
-            else have = 0;
-        }
-        await using var src = await OpenReadAsync(remotePath, have, ct).ConfigureAwait(false);
-        await using var dst = LocalStaging.OpenDownloadFile(localPath, mode, FileShare.None, 65536, true);
-
-        var buf = new byte[64 * 1024];
-        long done = have;
-        var sw = Stopwatch.StartNew();
-        int n;
-        while ((n = await src.ReadAsync(buf, ct).ConfigureAwait(false)) > 0)
-        {
-            await dst.WriteAsync(buf.AsMemory(0, n), ct).ConfigureAwait(false);
-            done += n;
-            progress?.Report(new TransferProgress { Transferred = done, Total = total,
-                BytesPerSecond = done / Math.Max(0.001, sw.Elapsed.TotalSeconds) });
-        }
-        if (total >= 0 && done != total)
-            throw new IOException($"OneDrive download size mismatch: expected {total}, received {done}");
-    }
+    public Task DownloadAsync(string remotePath, string localPath, IProgress<TransferProgress>? progress, CancellationToken ct, bool resume = false)
+        => RemoteRead.DownloadByRangeAsync(this, "OneDrive", remotePath, localPath, progress, ct, resume);
 
     public async Task UploadAsync(string localPath, string remotePath, IProgress<TransferProgress>? progress, CancellationToken ct, bool resume = false)
     {

@@ -17,6 +17,42 @@ namespace ObnoTra.Services.Remote;
 /// Uzak dosya okuma yardımcıları.
 public static class RemoteRead
 {
+    /// <summary>
+    /// Downloads through the client's own GetFileSizeAsync and OpenReadAsync, as the HTTP-based
+    /// clients do. The size is -1 for a folder or a missing item: resume then never appends and
+    /// the final size check is skipped. Only a partial local copy (0 &lt; length &lt; size) is
+    /// continued; an empty, complete or larger one is rewritten from zero. A stream that ends
+    /// early is an error, never a finished file.
+    /// </summary>
+    internal static async Task DownloadByRangeAsync(IRemoteClient c, string service, string remotePath, string localPath,
+        IProgress<TransferProgress>? progress, CancellationToken ct, bool resume)
+    {
+        long total = await c.GetFileSizeAsync(remotePath, ct).ConfigureAwait(false);
+        long have = 0;
+        var mode = FileMode.Create;
+        if (resume && File.Exists(localPath))
+        {
+            have = new FileInfo(localPath).Length;
+            if (have > 0 && have < total) mode = FileMode.Append;
+            else have = 0;
+        }
+        await using var src = await c.OpenReadAsync(remotePath, have, ct).ConfigureAwait(false);
+        await using var dst = LocalStaging.OpenDownloadFile(localPath, mode, FileShare.None, 65536, true);
+        var buf = new byte[64 * 1024];
+        long done = have;
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        int n;
+        while ((n = await src.ReadAsync(buf, ct).ConfigureAwait(false)) > 0)
+        {
+            await dst.WriteAsync(buf.AsMemory(0, n), ct).ConfigureAwait(false);
+            done += n;
+            progress?.Report(new TransferProgress { Transferred = done, Total = total,
+                BytesPerSecond = done / Math.Max(0.001, sw.Elapsed.TotalSeconds) });
+        }
+        if (total >= 0 && done != total)
+            throw new IOException($"{service} download size mismatch: expected {total}, received {done}");
+    }
+
     /// HTTP Range yanıtını denetle: 206 ise Content-Range istenen başlangıçla ve gövde
     /// uzunluğuyla uyuşmalıdır; 200 yalnız baştan okumada kabul edilir. Aksi halde IOException.
     internal static void RequireRange(HttpResponseMessage response, long offset)

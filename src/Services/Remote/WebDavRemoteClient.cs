@@ -368,36 +368,8 @@ public sealed class WebDavRemoteClient : IRemoteClient, IAsyncDisposable, ISiteB
         catch { resp.Dispose(); throw; }
     }
 
-    public async Task DownloadAsync(string remotePath, string localPath, IProgress<TransferProgress>? progress, CancellationToken ct, bool resume = false)
-    {
-        // -1 when the size is unknown (HTTP index without Content-Length): then resume never
-        // appends and the final size check is skipped.
-        long total = await GetFileSizeAsync(remotePath, ct).ConfigureAwait(false);
-        long have = 0;
-        var mode = FileMode.Create;
-        if (resume && File.Exists(localPath))
-        {
-            have = new FileInfo(localPath).Length;
-            // Only a partial local copy is continued; an empty, complete or larger one is rewritten.
-            if (have > 0 && have < total) mode = FileMode.Append;
-            else have = 0;
-        }
-        await using var src = await OpenReadAsync(remotePath, have, ct).ConfigureAwait(false);
-        await using var dst = LocalStaging.OpenDownloadFile(localPath, mode, FileShare.None, 65536, true);
-        var buf = new byte[64 * 1024];
-        long done = have;
-        var sw = Stopwatch.StartNew();
-        int n;
-        while ((n = await src.ReadAsync(buf, ct).ConfigureAwait(false)) > 0)
-        {
-            await dst.WriteAsync(buf.AsMemory(0, n), ct).ConfigureAwait(false);
-            done += n;
-            progress?.Report(new TransferProgress { Transferred = done, Total = total,
-                BytesPerSecond = done / Math.Max(0.001, sw.Elapsed.TotalSeconds) });
-        }
-        if (total >= 0 && done != total)
-            throw new IOException($"WebDAV download size mismatch: expected {total}, received {done}");
-    }
+    public Task DownloadAsync(string remotePath, string localPath, IProgress<TransferProgress>? progress, CancellationToken ct, bool resume = false)
+        => RemoteRead.DownloadByRangeAsync(this, "WebDAV", remotePath, localPath, progress, ct, resume);
 
     /// <summary>
     /// One PUT of the whole file (WebDAV has no standard way to append, so resume starts over).
