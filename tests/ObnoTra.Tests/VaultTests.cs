@@ -150,6 +150,17 @@ public class VaultTests : IClassFixture<VaultFixture>
     }
 
     [Fact]
+    public async Task A_sealed_json_file_crosses_ftp_byte_for_byte_in_auto_mode()
+    {
+        // Auto mode sends *.json as text; a server that turns CRLF into LF would break the seal.
+        await using var c = await fx.ConnectAsync();
+        var store = new VaultStore(c, "/bytes");
+        byte[] data = [1, 13, 10, 13, 10, 0, 255, 10];
+        await store.WriteAsync("lock.json", data, Ct);
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(fx.Ftp.Root, "bytes", "lock.json")));
+    }
+
+    [Fact]
     public void Sealed_data_opens_only_unchanged_and_under_its_own_name()
     {
         using var keys = new VaultKeys(VaultKeys.NewMaster());

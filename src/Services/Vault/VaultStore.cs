@@ -71,7 +71,9 @@ internal sealed class VaultStore(IRemoteClient c, string root)
             // CreateNew fails rather than overwriting an existing file.
             await using (var wfs = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20, FileOptions.Asynchronous))
                 await wfs.WriteAsync(data, ct).ConfigureAwait(false);
-            await RemoteWriteLocks.UploadLockedAsync(Client, temp, remote, null, ct).ConfigureAwait(false);
+            // Vault files are sealed bytes, even those named .json: FTP must not send them as text.
+            using (FtpRemoteClient.ForceBinary(Client))
+                await RemoteWriteLocks.UploadLockedAsync(Client, temp, remote, null, ct).ConfigureAwait(false);
         }
         finally { try { File.Delete(temp); } catch { } }
     }
