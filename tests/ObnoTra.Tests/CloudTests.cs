@@ -53,7 +53,7 @@ public sealed class CloudTests : IClassFixture<CloudStub>, IDisposable
     {
         await using var c = await ConnectAsync(p);
         var dir = "/t" + Guid.NewGuid().ToString("N")[..6];
-        await c.CreateDirectoryAsync(dir, None);
+        // The missing parent is made with the folder.
         await c.CreateDirectoryAsync(dir + "/sub", None);
         var local = LocalFile(5000);
         await c.UploadAsync(local, dir + "/sub/a.bin", null, None);

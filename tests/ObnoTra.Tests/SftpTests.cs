@@ -148,6 +148,16 @@ public class SftpTests(SftpFixture f) : IClassFixture<SftpFixture>
     }
 
     [Fact]
+    public void Cli_mkdir_p_makes_the_missing_parents()
+    {
+        var dir = NewDir("mkdirp");
+        var env = new Dictionary<string, string> { ["OBNOTRA_HOME"] = ServerProcess.TempDir("obnotra-clihome-"), ["OBNOTRA_PASSWORD"] = SshServer.Password };
+        SshServer.Run(Path.Combine(AppContext.BaseDirectory, "obnotra"), env, "mkdir", "-p",
+            $"sftp://{SshServer.User}@127.0.0.1:{f.Ssh.Port}{dir}/m1/m%202/m3", "--host-key", "SHA256:" + f.Ssh.HostKeySha256);
+        Assert.True(Directory.Exists(dir + "/m1/m 2/m3"));
+    }
+
+    [Fact]
     public async Task Wrong_password_is_an_authentication_error()
     {
         var ex = await Assert.ThrowsAnyAsync<Exception>(() => ConnectAsync(SiteFor(f.Ssh), "wrong-password"));

@@ -610,10 +610,10 @@ public sealed class BoxRemoteClient : IRemoteClient, IAsyncDisposable, ISiteBoun
     {
         var p = RemotePath.Normalize(path);
         var name = RemotePath.Name(p);
-        // Unlike EnsureFolderAsync, the parent must already exist; no ancestors are created here.
-        var parent = await RequireAsync(RemotePath.Parent(p), ct, fresh: true).ConfigureAwait(false);
+        // Missing ancestors are made by EnsureFolderAsync; the folder itself must not exist yet.
+        var parentId = await EnsureFolderAsync(RemotePath.Parent(p), ct, fresh: true).ConfigureAwait(false);
         using var doc = (await JsonAsync(HttpMethod.Post, "/folders",
-            new { name, parent = new { id = parent.Id } }, ct).ConfigureAwait(false))!;
+            new { name, parent = new { id = parentId } }, ct).ConfigureAwait(false))!;
         Remember(p, doc.RootElement.GetProperty("id").GetString()!, true);
     }
 

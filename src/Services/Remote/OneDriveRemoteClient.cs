@@ -411,6 +411,9 @@ public sealed class OneDriveRemoteClient : IRemoteClient, IAsyncDisposable, ISit
         // With "fail", an existing item of that name makes the POST fail and throw.
         string parent = RemotePath.Parent(RemotePath.Normalize(path));
         string name = RemotePath.Name(path);
+        // A missing parent is made first, as the FTP, WebDAV and Dropbox clients make it.
+        if (parent != "/" && await MetaAsync(parent, ct).ConfigureAwait(false) is null)
+            await CreateDirectoryAsync(parent, ct).ConfigureAwait(false);
         using var doc = await JsonAsync(HttpMethod.Post, Sub(parent, "children"),
             new Dictionary<string, object>
             {

@@ -494,6 +494,10 @@ public sealed class SftpRemoteClient : IRemoteClient, IAsyncDisposable, IDirProb
     public async Task CreateDirectoryAsync(string path, CancellationToken ct)
     {
         var full = Full(path);
+        // Missing parents are made first, as the FTP, WebDAV and Dropbox clients make them.
+        var parent = RemotePath.Parent(full);
+        if (parent != "/" && await StatOrNullAsync(parent, ct).ConfigureAwait(false) is null)
+            await CreateDirectoryAsync(parent, ct).ConfigureAwait(false);
         await Op(c => c.CreateDirectoryAsync(full, ct)).ConfigureAwait(false);
         if (_eff.DefaultDirPerm is int perm) await ApplyPermAsync(full, perm, ct).ConfigureAwait(false);
     }
