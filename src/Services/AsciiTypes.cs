@@ -18,7 +18,9 @@ public static class AsciiTypes
         {
             TransferMode.Ascii  => true,
             TransferMode.Binary => false,
-            _                   => IsAscii(path, s.AsciiExtensions),
+            // ASCII mode hands over the wire's CR LF line ends, which are the local ones on
+            // Windows only; elsewhere Auto sends every file as binary, so it arrives byte for byte.
+            _                   => OperatingSystem.IsWindows() && IsAscii(path, s.AsciiExtensions),
         };
     }
 

@@ -99,15 +99,16 @@ public sealed class CliTests : IClassFixture<CliFixture>, IDisposable
     [Fact]
     public async Task Put_ls_and_get_one_file()
     {
-        var local = Tree(("up.bin", "payload"));
-        var (rc, o, _) = await Run("put", Path.Combine(local, "up.bin"), Url("/io/"));
-        Assert.Equal((0, "/io/up.bin"), (rc, o.Trim()));
+        // A text name in the default (Auto) mode: its LF line ends come back as they went.
+        var local = Tree(("up.txt", "pay\nload\n"));
+        var (rc, o, _) = await Run("put", Path.Combine(local, "up.txt"), Url("/io/"));
+        Assert.Equal((0, "/io/up.txt"), (rc, o.Trim()));
         (rc, o, _) = await Run("ls", Url("/io"));
         Assert.Equal(0, rc);
-        Assert.Contains(" up.bin", o);
-        var back = Path.Combine(local, "back.bin");
-        Assert.Equal(0, (await Run("get", Url("/io/up.bin"), back)).Rc);
-        Assert.Equal("payload", File.ReadAllText(back));
+        Assert.Contains(" up.txt", o);
+        var back = Path.Combine(local, "back.txt");
+        Assert.Equal(0, (await Run("get", Url("/io/up.txt"), back)).Rc);
+        Assert.Equal("pay\nload\n", File.ReadAllText(back));
     }
 
     [Fact]

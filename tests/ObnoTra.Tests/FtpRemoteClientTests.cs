@@ -186,6 +186,9 @@ public sealed class FtpRemoteClientTests : IClassFixture<FtpRemoteClientTests.Pl
     public async Task A_missing_path_gives_errors_not_empty_results()
     {
         await using var c = await ConnectAsync(_ftp);
+        // The proof lists the missing folder; its 550 is a bad path, not a lost connection.
+        Assert.False(await c.FileExistsAsync("/nope/x.txt", CancellationToken.None));
+        Assert.False(((IReconnectHint)RemoteClientChain.Unwrap(c)).NeedsReconnect);
         await Assert.ThrowsAsync<FtpCommandException>(() => c.ListAsync("/nope", CancellationToken.None));
         await Assert.ThrowsAnyAsync<Exception>(() => c.DownloadAsync("/nope.txt", Local("n"), null, CancellationToken.None));
         await Assert.ThrowsAsync<FtpCommandException>(() => c.RemoveEmptyDirectoryAsync("/nope", CancellationToken.None));

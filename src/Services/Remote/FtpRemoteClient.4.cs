@@ -111,8 +111,10 @@ public sealed partial class FtpRemoteClient : IRemoteClient, IAsyncDisposable, I
         }
         finally { _listLock.Release(); }
         RemotePath.CheckListSize(raw.Count);
+        // A 550 before any data is the server's answer for a folder that is not there (or not
+        // readable): a bad path, not a cut-off read.
         if (!capture.Complete(raw.Count(l => !StatTotal.IsMatch(l)), out var why))
-            throw new IOException(string.Format(L10n.T("Gizli dosyalı ad listesi eksik okundu ({0}): {1}"), why, dir));
+            throw capture.Refused ? new DirectoryNotFoundException(dir) : new IOException(string.Format(L10n.T("Gizli dosyalı ad listesi eksik okundu ({0}): {1}"), why, dir));
         // Some servers answer with full paths: under /pub, "/pub/a" is the name "a".
         var prefix = dir.TrimEnd('/') + "/";
         var names = raw.Select(n => n.StartsWith(prefix, StringComparison.Ordinal) ? n[prefix.Length..] : n)
@@ -483,7 +485,8 @@ public sealed partial class FtpRemoteClient : IRemoteClient, IAsyncDisposable, I
         const string Start = "+---------------------------------------+", End = "-----------------------------------------";
         static readonly Regex TotalLine = new(@"^\s*total\s+\d+\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         public IReadOnlyList<string> RawLines { get { lock (_gate) return _lines.ToArray(); } }
-        int _starts, _ends, _raw; bool _retry, _open; readonly object _gate = new();
+        int _starts, _ends, _raw; bool _retry, _open, _refused; readonly object _gate = new();
+        public bool Refused { get { lock (_gate) return _refused && _starts == 0; } }
         readonly List<string> _lines = new();
         public void Observe(string msg)
         {
@@ -501,6 +504,7 @@ public sealed partial class FtpRemoteClient : IRemoteClient, IAsyncDisposable, I
                     if (!TotalLine.IsMatch(msg[10..])) _raw++;
                 }
                 else if (msg.Contains("Retry GetListing", StringComparison.OrdinalIgnoreCase)) _retry = true;
+                else if (msg.StartsWith("Response: 550", StringComparison.Ordinal)) _refused = true;
             }
         }
         public bool Complete(int parsed, out string why)

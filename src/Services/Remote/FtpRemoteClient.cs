@@ -452,6 +452,7 @@ namespace ObnoTra.Services.Remote
             client.Config.DataConnectionConnectTimeout = Math.Max(5, settings.DataConnectTimeoutSec) * 1000;
             client.Config.DataConnectionReadTimeout = Math.Max(connectMs, 30000);
             client.Config.DisconnectWithQuit = settings.SendQuit;
+            client.Config.CheckCapabilities = settings.SendFeat;
             client.Config.TimeConversion = FtpDate.LocalTime;
             client.Config.LogPassword = false;
             client.Config.LogUserName = true;
