@@ -30,6 +30,7 @@ public partial class ScanWindow : Window
                      : remotePath;
         UrlBox.Text = session.Site.ScanUrl;
         Closing += (_, e) => { if (_cts is not null) { _cts.Cancel(); e.Cancel = true; } };
+        CloseBtn.Click += (_, _) => Close(); // IsCancel closes only a dialog; this window opens modeless
     }
 
     async void Scan_Click(object s, RoutedEventArgs e)

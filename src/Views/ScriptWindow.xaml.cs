@@ -61,6 +61,7 @@ public partial class ScriptWindow : Window
         // Only a GENERATED script is dirty from the start; a saved one opens clean.
         _dirty = initialText != null;
 
+        CloseBtn.Click += (_, _) => Close(); // IsCancel closes only a dialog; this window opens modeless
         Closing += (_, e) =>
         {
             // Closing during a run only asks the run to stop. The user has to close again once the

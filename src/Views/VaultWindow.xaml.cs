@@ -57,6 +57,7 @@ public partial class VaultWindow : Window
             SourcePathBox.Text = localPath ?? "";
         }
 
+        CloseBtn.Click += (_, _) => Close(); // IsCancel closes only a dialog; this window opens modeless
         Closing += (_, e) =>
         {
             // A close during a running job only cancels it and keeps the window open. RunAsync's
