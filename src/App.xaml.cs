@@ -182,8 +182,9 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
-        // What waits or runs now is offered again at the next start.
-        Queue.Save();
+        // What waits or runs now is offered again at the next start. A run that never showed the
+        // main window (a switch, askpass, a forwarded send) has no queue and must not delete the saved one.
+        if (MainWindow is Views.MainWindow) Queue.Save();
         // The day's log is buffered; write out what is left.
         LogFiles.Close();
         base.OnExit(e);
