@@ -777,14 +777,14 @@ public partial class MainWindow : Window
         pane.SwitchPaneRequested += () => (remote ? t.Local : t.Remote).FocusList();
         pane.HomeRequested += () => Navigate(t, remote, remote ? t.RemoteHome : App.Settings.DefaultLocalPath);
         pane.NewFolderRequested += () => _ = NewFolderAsync(t, remote);
-        pane.ItemActivated += row => Activate(t, remote, row);
+        pane.ItemActivated += row => Guard(() => Activate(t, remote, row));
         pane.DeleteRequested += () => _ = DeleteAsync(t, remote);
         pane.RenameRequested += () => _ = RenameAsync(t, remote);
         pane.CutRequested += () => _cut = (t, remote, pane.SelectedRows.ToList());
         pane.PasteRequested += () => _ = PasteAsync(t, remote);
         pane.TransferRequested += () => _ = TransferAsync(t, remote, pane.SelectedRows);
-        pane.ViewRequested += () => View(t, remote);
-        pane.EditRequested += () => Edit(t, remote);
+        pane.ViewRequested += () => Guard(() => View(t, remote));
+        pane.EditRequested += () => Guard(() => Edit(t, remote));
         if (!remote) pane.CompressUploadRequested += () => _ = CompressUploadAsync(t);
         pane.DropReceived += e => _ = DropAsync(t, remote, e);
         pane.SelectionChanged += () => _active = pane;
