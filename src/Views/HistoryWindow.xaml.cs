@@ -70,7 +70,7 @@ public partial class HistoryWindow : Window
 
         if (StatusBox.SelectedIndex > 0 && StatusBox.SelectedItem is ComboBoxItem si)
         {
-            var want = (si.Content as string) ?? "";
+            var want = (si.Tag as string) ?? "";
             q = q.Where(x => string.Equals(x.Status, want, StringComparison.OrdinalIgnoreCase));
         }
 
