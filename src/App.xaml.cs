@@ -59,7 +59,11 @@ public partial class App : Application
         MainWindow = new Views.MainWindow();
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         MainWindow.Show();
+        _mainShown = true;
     }
+
+    // Set once the main window is shown; Application.MainWindow is no proof of it at exit.
+    private bool _mainShown;
 
     /// <summary>
     /// The exe switches that end the process: --publish/--rollback (PublishCli), --test and
@@ -184,7 +188,7 @@ public partial class App : Application
     {
         // What waits or runs now is offered again at the next start. A run that never showed the
         // main window (a switch, askpass, a forwarded send) has no queue and must not delete the saved one.
-        if (MainWindow is Views.MainWindow) Queue.Save();
+        if (_mainShown) Queue.Save();
         // The day's log is buffered; write out what is left.
         LogFiles.Close();
         base.OnExit(e);
