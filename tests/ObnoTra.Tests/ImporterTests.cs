@@ -6,15 +6,15 @@ using ObnoTra.Tests.Servers;
 
 namespace ObnoTra.Tests;
 
-/// <summary>Sites from FileZilla, WinSCP, PuTTY and HestiaCP files, and restoring an own export.
+/// <summary>Sites from FileZilla, WinSCP and HestiaCP files.
 /// In the AppSettings collection: applying writes sites.json in the process-wide data folder.</summary>
 [Collection("AppSettings")]
 public class ImporterTests
 {
-    private static string Write(string name, string text, Encoding? enc = null)
+    private static string Write(string name, string text)
     {
         var path = Path.Combine(ServerProcess.TempDir("obnotra-import-"), name);
-        File.WriteAllText(path, text, enc ?? new UTF8Encoding(false));
+        File.WriteAllText(path, text, new UTF8Encoding(false));
         return path;
     }
 
@@ -124,52 +124,6 @@ public class ImporterTests
         Assert.Contains(batch.NotImported, n => n.Contains("web") && n.Contains("parola"));
     }
 
-    private const string PuttyReg = """
-        Windows Registry Editor Version 5.00
-
-        [HKEY_CURRENT_USER\Software\SimonTatham\PuTTY\Sessions]
-
-        [HKEY_CURRENT_USER\Software\SimonTatham\PuTTY\Sessions\Default%20Settings]
-        "HostName"=""
-
-        [HKEY_CURRENT_USER\Software\SimonTatham\PuTTY\Sessions\bastion]
-        "HostName"="ops@bastion.example"
-        "PortNumber"=dword:00000016
-        "Protocol"="ssh"
-
-        [HKEY_CURRENT_USER\Software\SimonTatham\PuTTY\Sessions\web%20sunucu]
-        "HostName"="web.internal"
-        "PortNumber"=dword:000008ae
-        "UserName"="deploy"
-        "ProxyMethod"=dword:00000006
-        "ProxyHost"="bastion"
-        "PublicKeyFile"="C:\\Users\\me\\.ssh\\id \"work\".ppk"
-
-        [HKEY_CURRENT_USER\Software\SimonTatham\PuTTY\Sessions\eski%zz]
-        "HostName"="old.example"
-
-        [HKEY_CURRENT_USER\Software\SimonTatham\PuTTY\Sessions\uzak]
-        "HostName"="t.example"
-        "Protocol"="telnet"
-        """;
-
-    [Fact]
-    public void Putty_reg_export_sessions_with_jump_and_skips()
-    {
-        // regedit writes UTF-16 with a BOM.
-        var sessions = PuttyImporter.ReadRegFile(Write("putty.reg", PuttyReg, Encoding.Unicode));
-        var batch = PuttyImporter.Parse(sessions);
-        Assert.Equal(2, batch.Sites.Count);
-        var bastion = Named(batch, "bastion");
-        Assert.Equal(("bastion.example", "ops", 22), (bastion.Site.Host, bastion.Site.Username, bastion.Site.Port));
-        var web = Named(batch, "web sunucu");
-        Assert.Equal(("bastion", 2222), (web.JumpKey, web.Site.Port));
-        Assert.True(web.Site.IdentityNeedsSetup);
-        Assert.Contains(web.Notes, n => n.Contains("id \"work\".ppk"));
-        Assert.Contains(batch.NotImported, n => n.Contains("eski%zz") && n.Contains("oturum adı çözülemedi"));
-        Assert.Contains(batch.NotImported, n => n.Contains("uzak") && n.Contains("telnet"));
-    }
-
     private const string HestiaDomains = """
         {
           "example.com": { "IP": "192.0.2.10", "FTP_USER": "admin_deploy:admin_ci", "FTP_PATH": "public_html:ci/out", "SUSPENDED": "no" },
@@ -248,48 +202,5 @@ public class ImporterTests
         Assert.True(web.RouteNeedsSetup);
         Assert.Null(web.JumpSiteId);
         Assert.NotNull(RemoteArchive.LockRefusal(web));
-    }
-
-    // The job: restoring an own export (ImportPreviewWindow(plan, file) → BackupRestore.Apply).
-    [Fact]
-    public void Restoring_an_own_export_remaps_confirmed_jumps_and_drops_secrets_and_unconfirmed_routes()
-    {
-        AppPaths.UseDataDir(ServerProcess.TempDir("obnotra-data-"));
-        var store = new SiteStore();
-        var folder = store.GetOrCreateFolder("Müşteri");
-        var bastion = new Site { Name = "bastion", Protocol = Protocol.Sftp, Host = "bastion.example", Port = 22 };
-        var web = new Site { Name = "web", Protocol = Protocol.Sftp, Host = "web.internal", Port = 22, JumpSiteId = bastion.Id,
-            PasswordProtected = Secrets.Protect("pw"), Options = new SiteOptions { OtpMode = "Sky" } };
-        var ftp = new Site { Name = "ftp", Protocol = Protocol.Ftp, Host = "ftp.example", AcceptAnyCertificate = true,
-            PasswordProtected = Secrets.Protect("pw2"), Options = new SiteOptions { PostLoginCommands = ["SITE UMASK 002"] } };
-        folder.Sites.AddRange([bastion, web, ftp, new Site { Name = "kötü\u0001ad", Host = "x.example" }]);
-        var file = Path.Combine(ServerProcess.TempDir("obnotra-backup-"), "obnoTra-siteler.json");
-        store.ExportTo(file, includeSecrets: true);
-        store.Save();
-
-        var plan = BackupRestore.Prepare(file, store.Root);
-        Assert.Single(plan.Rejected);
-        Assert.All(plan.Entries, e => Assert.True(e.Exists && !e.Include && e.FolderPath == "Müşteri"));
-        var eWeb = plan.Entries.Single(e => e.Site.Name == "web");
-        var eFtp = plan.Entries.Single(e => e.Site.Name == "ftp");
-        Assert.Equal(("bastion", true, false), (eWeb.JumpTarget, eWeb.HasPassword, eWeb.JumpOutside));
-        Assert.Contains(BackupRestore.RouteValues(eFtp.Site), v => v.Contains("SITE UMASK 002"));
-        Assert.NotEmpty(eFtp.Loosened);
-        foreach (var e in plan.Entries) e.Include = true;
-        eWeb.RestoreRoutes = true;
-
-        var r = BackupRestore.Apply(plan, store);
-        Assert.Equal((3, 2, 1, 1, 0, 1), (r.Added, r.PasswordsDropped, r.RoutesRestored, r.JumpsRemapped, r.JumpsDropped, r.Hardened));
-
-        var onDisk = new SiteStore();
-        onDisk.Load();
-        var restored = onDisk.Root.Folders.Single().Sites.Skip(4).ToList();
-        var nBastion = restored.Single(s => s.Name == "bastion");
-        var nWeb = restored.Single(s => s.Name == "web");
-        var nFtp = restored.Single(s => s.Name == "ftp");
-        Assert.NotEqual(bastion.Id, nBastion.Id);
-        Assert.Equal(nBastion.Id, nWeb.JumpSiteId);
-        Assert.Equal(("Sky", null, LoginMethod.Ask), (nWeb.Options?.OtpMode, nWeb.PasswordProtected, nWeb.Login));
-        Assert.Equal((null, false, LoginMethod.Ask), (nFtp.Options?.PostLoginCommands, nFtp.AcceptAnyCertificate, nFtp.Login));
     }
 }

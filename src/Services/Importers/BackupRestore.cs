@@ -52,60 +52,6 @@ public static class BackupRestore
     public sealed record Summary(int Added, int PasswordsDropped, int RoutesRestored, int JumpsRemapped,
         int JumpsDropped, int Hardened, int NeedsSetup, List<SiteStore.ImportClearNote> Cleared);
 
-    /// <summary>Reads an export file and sets out what restoring it would do, against the live tree.</summary>
-    public static Plan Prepare(string path, SiteFolder root)
-    {
-        var tree = SiteStore.ParseTree(SiteStore.ImportReadLimited(path));
-        var plan = new Plan();
-        var sites = new List<(Site Site, string Folder)>();
-        void Walk(SiteFolder f, string folder, bool folderOk)
-        {
-            foreach (var s in f.Sites)
-            {
-                string? why = !folderOk ? L10n.T("klasör adı geçersiz")
-                    : sites.Count >= SiteShare.MaxItems ? L10n.T("site sınırı aşıldı")
-                    : sites.Any(x => x.Site.Id == s.Id) ? L10n.T("aynı kimlik dosyada iki kez")
-                    : ImportText.SiteFieldsProblem(s);
-                if (why != null) plan.Rejected.Add(ImportText.Quote(s.Name, 60) + ": " + why);
-                else sites.Add((s, folder));
-            }
-            foreach (var sub in f.Folders)
-                Walk(sub, folder.Length == 0 ? sub.Name : folder + "/" + sub.Name,
-                    folderOk && ImportText.Clean(sub.Name, 200) && ImportText.IsNfc(sub.Name)
-                    && !string.IsNullOrWhiteSpace(sub.Name) && !sub.Name.Contains('/'));
-        }
-        Walk(tree, "", true);
-        var byId = sites.ToDictionary(x => x.Site.Id, x => x.Site);
-        var live = root.AllSites().ToList();
-        foreach (var (s, folder) in sites)
-        {
-            Site? jump = null;
-            bool hasJump = s.JumpSiteId is { } j && j != Guid.Empty;
-            if (hasJump) byId.TryGetValue(s.JumpSiteId!.Value, out jump);
-            // A site naming itself as its jump has no jump host in the file either.
-            if (ReferenceEquals(jump, s)) jump = null;
-            bool exists = live.Any(x => x.Id == s.Id || x.Protocol == s.Protocol && x.Name == s.Name
-                && string.Equals(x.Host, s.Host, StringComparison.OrdinalIgnoreCase) && x.Port == s.Port && x.Username == s.Username);
-            var e = new Entry
-            {
-                Site = s,
-                FolderPath = folder,
-                HasPassword = !string.IsNullOrEmpty(s.PasswordProtected) || !string.IsNullOrEmpty(s.KeyPassphraseProtected)
-                    || !string.IsNullOrEmpty(s.ClientCertPasswordProtected) || SiteOptions.SecretSlots(s).Any(x => !string.IsNullOrEmpty(x.Get())),
-                Exists = exists,
-                JumpOutside = hasJump && jump is null,
-                JumpChained = jump?.JumpSiteId is { } jj && jj != Guid.Empty,
-                JumpTarget = jump?.Name,
-                Include = !exists,
-            };
-            if (s.AcceptAnyCertificate) e.Loosened.Add(L10n.T("her sertifikayı kabul et"));
-            if (s.AllowServerCommands) e.Loosened.Add(L10n.T("sunucu komutlarına izin ver"));
-            if (s.NoProxy) e.Loosened.Add(L10n.T("proxy kullanma"));
-            plan.Entries.Add(e);
-        }
-        return plan;
-    }
-
     /// <summary>
     /// The values behind a site's route settings, so the user sees what a confirmation brings
     /// back. Every value is file text and is quoted.

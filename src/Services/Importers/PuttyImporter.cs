@@ -80,67 +80,6 @@ public static class PuttyImporter
     }
 
     /// <summary>
-    /// The same sessions from a .reg export of the Sessions key (regedit writes UTF-16 with a BOM,
-    /// "reg export" of REGEDIT4 writes 8-bit text), for machines without the registry. Only string
-    /// and dword values are taken, with the limits of ReadRegistry.
-    /// </summary>
-    public static List<Session> ReadRegFile(string path)
-    {
-        if (new FileInfo(path).Length > 16 * 1024 * 1024)
-            throw new InvalidDataException(string.Format(L10n.T("Dosya çok büyük (en çok {0})."), Format.Size(16 * 1024 * 1024)));
-        string text;
-        using (var reader = new StreamReader(path, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true))
-            text = reader.ReadToEnd();
-        var sessions = new List<Session>();
-        Dictionary<string, object?>? values = null;
-        string prefix = @"HKEY_CURRENT_USER\" + SessionsKey + @"\";
-        foreach (string rawLine in text.Split('\n'))
-        {
-            string line = rawLine.TrimEnd('\r').Trim();
-            if (line.StartsWith('[') && line.EndsWith(']'))
-            {
-                string key = line[1..^1];
-                values = null;
-                // Only a direct subkey of Sessions is a session; a deleted key ("[-...]") is none.
-                if (key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && !key[prefix.Length..].Contains('\\')
-                    && key.Length > prefix.Length && sessions.Count < 5_000)
-                {
-                    values = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
-                    sessions.Add(new Session(key[prefix.Length..], values));
-                }
-                continue;
-            }
-            if (values is null || !line.StartsWith('"')) continue;
-            // "Name"="text" with \\ and \" escaped, or "Name"=dword:0000002a.
-            int end = 1;
-            while (end < line.Length && line[end] != '"') end += line[end] == '\\' ? 2 : 1;
-            if (end + 1 >= line.Length || line[end + 1] != '=') continue;
-            string name = Unescape(line[1..end]);
-            string data = line[(end + 2)..];
-            if (values.Count >= 400) { sessions[^1] = sessions[^1] with { Truncated = true }; continue; }
-            if (data.Length >= 2 && data[0] == '"' && data[^1] == '"')
-            {
-                string v = Unescape(data[1..^1]);
-                if (v.Length > 4_096) { v = v[..4_096]; sessions[^1] = sessions[^1] with { Truncated = true }; }
-                values[name] = v;
-            }
-            else if (data.StartsWith("dword:", StringComparison.OrdinalIgnoreCase)
-                && uint.TryParse(data[6..], System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out uint d))
-                values[name] = unchecked((int)d);
-        }
-        return sessions;
-
-        // One pass, so an escaped backslash before a quote is not read as an escaped quote.
-        static string Unescape(string s)
-        {
-            var sb = new System.Text.StringBuilder(s.Length);
-            for (int i = 0; i < s.Length; i++)
-                sb.Append(s[i] == '\\' && i + 1 < s.Length ? s[++i] : s[i]);
-            return sb.ToString();
-        }
-    }
-
-    /// <summary>
     /// Turns raw sessions into a batch. A pure function of its input, kept apart
     /// from the registry walk so it can be unit-tested on any platform.
     ///
