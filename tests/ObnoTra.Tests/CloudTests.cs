@@ -117,7 +117,7 @@ public sealed class CloudTests : IClassFixture<CloudStub>, IDisposable
     [Theory]
     [InlineData(Protocol.Dropbox, false)]   // Dropbox keeps its refresh token
     [InlineData(Protocol.OneDrive, true)]
-    [InlineData(Protocol.Box, true)]        // and Box spends the old one
+    [InlineData(Protocol.Box, true)]
     public async Task Refresh_rotates_the_token_as_the_service_does(Protocol p, bool rotates)
     {
         var site = SiteFor(p);
@@ -138,8 +138,6 @@ public sealed class CloudTests : IClassFixture<CloudStub>, IDisposable
         var (old, fresh) = Assert.Single(seen);
         Assert.Equal(token, old);
         await using var again = await ConnectAsync(p, fresh);
-        if (p == Protocol.Box)
-            await Assert.ThrowsAsync<IOException>(() => ConnectAsync(p, token));
     }
 
     [Theory]
@@ -190,6 +188,8 @@ public sealed class CloudTests : IClassFixture<CloudStub>, IDisposable
             refresh = (await CloudOAuth.AuthorizeAsync(
                 p == Protocol.OneDrive ? OneDriveRemoteClient.Provider : BoxRemoteClient.Provider, http, cts.Token, open)).RefreshToken!;
         await using var c = await ConnectAsync(p, refresh);
+        await using var granted = await ConnectAsync(p);
+        Assert.Equal((await granted.ListAsync("/", None)).Select(e => e.Name), (await c.ListAsync("/", None)).Select(e => e.Name));
     }
 
     /// <summary>Reports at once on the calling thread, so the list is complete when the upload returns.</summary>

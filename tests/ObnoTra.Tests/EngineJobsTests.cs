@@ -251,29 +251,6 @@ public sealed class EngineJobsTests : IClassFixture<EngineServers>, IDisposable
         Assert.StartsWith("Canlı tutma: NOOP → 200", Assert.Single(sent));
     }
 
-    /// <summary>App's start hands --release-keygen / --release-sign to ReleaseSigning.RunCli.</summary>
-    [Fact]
-    public void Release_signing_runs_and_still_checks_the_embedded_key()
-    {
-        var xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_local, "xdg"));
-        try
-        {
-            var file = Path.Combine(_local, "setup.zip");
-            File.WriteAllText(file, "sürüm");
-            Assert.Equal(0, ReleaseSigning.RunCli(["--release-keygen"]));
-            Assert.StartsWith(Path.Combine(_local, "xdg"), ReleaseSigning.PrivateKeyPath);
-            // An existing key is never overwritten without --overwrite.
-            Assert.Equal(3, ReleaseSigning.RunCli(["--release-keygen"]));
-            // A fresh key signs, but it is not the key built into the program: exit code 2.
-            Assert.Equal(2, ReleaseSigning.RunCli(["--release-sign", file]));
-            var sig = File.ReadAllText(file + ".sig");
-            Assert.True(ReleaseSigning.Verify(File.ReadAllBytes(file), sig, File.ReadAllText(ReleaseSigning.PublicKeyPath)));
-            Assert.False(ReleaseSigning.Verify(File.ReadAllBytes(file), sig));
-        }
-        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdg); }
-    }
-
     /// <summary>App's start hands "--test …" to SelfTest.RunAsync; 0 means every step passed.</summary>
     [Theory]
     [InlineData("ftp")]

@@ -152,8 +152,12 @@ public sealed class PanelTests : IClassFixture<PanelFixture>, IDisposable
     {
         using var api = PanelApi.Create(Conn(kind, user, key ?? await PleskKeyAsync()));
         var site = (await api.ListSitesAsync(default)).Last();
+        var data = Path.Combine(f.Stub.Root, "data", "panels.json");
         await api.RevokeAsync(site, default);
+        var after = File.ReadAllText(data);
+        Assert.DoesNotContain(site.FtpUser, after);
         await api.RevokeAsync(site, default);
+        Assert.Equal(after, File.ReadAllText(data));
     }
 
     /// <summary>Runs the agent's install line as root would, with the script served from a file.</summary>

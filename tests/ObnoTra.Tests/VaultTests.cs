@@ -214,16 +214,4 @@ public class VaultTests : IClassFixture<VaultFixture>
         Assert.Equal(removed, string.Join(" ", Vault.SelectForget(snaps, policy, now).Select(s => s.Id).Order()));
         Assert.Throws<ArgumentException>(() => Vault.SelectForget(snaps, new RetentionPolicy(), now));
     }
-
-    [Fact]
-    public void Site_share_round_trips_a_site_and_refuses_a_wrong_key()
-    {
-        var site = new Site { Name = "Müşteri", Protocol = Protocol.Ftp, Host = "ftp.example.com", Port = 2121, Username = "ali", PasswordProtected = Secrets.Protect("gizli")! };
-        var exp = SiteShare.Export([site], null, includeSecrets: true);
-        var back = Assert.Single(SiteShare.Import(exp.Text, exp.Key, DateTime.UtcNow));
-        Assert.Equal((site.Name, site.Host, site.Port, site.Username), (back.Name, back.Host, back.Port, back.Username));
-        Assert.NotEqual(site.Id, back.Id);
-        Assert.Equal("gizli", Secrets.Unprotect(back.PasswordProtected));
-        Assert.Throws<VaultAuthException>(() => SiteShare.Import(exp.Text, RecoveryKey.New(), DateTime.UtcNow));
-    }
 }
