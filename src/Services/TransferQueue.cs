@@ -409,6 +409,9 @@ public sealed class TransferQueue
                 case null: it.Message = L10n.T("İptal edildi"); return TransferStatus.İptal;
                 case OverwriteRule.Skip: it.Message = L10n.T("Atlandı (hedefte var)"); return TransferStatus.Atlandı;
                 case OverwriteRule.Resume: resume = true; break;
+                case OverwriteRule.Overwrite when RecycleConfig.For(it.Site).OnOverwrite:
+                    await RecycleOldAsync(c, it, remote, ct).ConfigureAwait(false);
+                    break;
                 case OverwriteRule.Rename:
                     remote = await FreeRemoteNameAsync(c, it, remote, ct).ConfigureAwait(false);
                     it.RemotePath = remote;
@@ -436,6 +439,22 @@ public sealed class TransferQueue
             catch (Exception ex) { Emit(LogLevel.Warn, string.Format(L10n.T("Zaman damgası eşlenemedi ({0}): {1}"), remote, ex.Message)); }
         }
         return TransferStatus.Tamamlandı;
+    }
+
+    /// <summary>
+    /// "Move overwritten files too": the old remote file goes into the server trash before it is
+    /// replaced, consecutive transfers to one server sharing a batch. If it cannot be moved, the
+    /// item fails and nothing is replaced, as obnotra mv does.
+    /// </summary>
+    private async Task RecycleOldAsync(IRemoteClient c, TransferItem it, string remote, CancellationToken ct)
+    {
+        var bin = RemoteRecycler.For(c, it.Site, Emit);
+        string batch;
+        try { batch = await bin.SharedBatchAsync(NavCacheRegistry.KeyOf(it.Site), TimeSpan.FromMinutes(5), ct).ConfigureAwait(false); }
+        catch (RecycleException ex) { throw new IOException(L10n.T("Çöp kutusu kullanılamadı, HİÇBİR ŞEY DEĞİŞMEDİ: ") + ex.Message); }
+        var moved = await bin.MoveAsync(batch, remote, ct).ConfigureAwait(false);
+        if (!moved.Moved)
+            throw new IOException(string.Format(L10n.T("Eski hedef çöpe taşınamadı, HİÇBİR ŞEY DEĞİŞMEDİ: {0}"), moved.Error));
     }
 
     private async Task<TransferStatus> DownloadAsync(IRemoteClient c, TransferItem it, CancellationToken ct)

@@ -148,6 +148,25 @@ public class QueueTests : IClassFixture<QueueFixture>, IDisposable
     }
 
     [Fact]
+    public async Task Overwriting_with_recycle_on_moves_the_old_file_into_the_server_trash_first()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(fx.Ftp.Root, "copte")).FullName;
+        File.WriteAllText(Path.Combine(dir, "r.txt"), "eski");
+        var site = fx.FtpSite();
+        site.RemotePath = "/copte";
+        site.Options = new() { RecycleEnabled = true, RecycleOnOverwrite = true };
+        var run = Guid.NewGuid();
+        var it = Up(site, FtpServer.Password, LocalFile("r.txt", "yeni"), "/copte/r.txt", run, OverwriteRule.Overwrite);
+
+        await RunAsync(App.Queue, run, it);
+
+        Assert.Equal(TransferStatus.Tamamlandı, it.Status);
+        Assert.Equal("yeni", File.ReadAllText(Path.Combine(dir, "r.txt")));
+        var old = Directory.GetFiles(Path.Combine(dir, ".obnotra-cop"), "r.txt", SearchOption.AllDirectories);
+        Assert.Equal("eski", File.ReadAllText(Assert.Single(old)));
+    }
+
+    [Fact]
     public async Task A_run_is_awaited_and_counted_until_forgotten()
     {
         File.WriteAllText(Path.Combine(fx.Ftp.Root, "var.txt"), "var");

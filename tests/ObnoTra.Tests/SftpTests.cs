@@ -62,7 +62,7 @@ public class SftpTests(SftpFixture f) : IClassFixture<SftpFixture>
         {
             await using var c = await ConnectAsync(SiteFor(f.Ssh), SshServer.Password);
             var seen = new List<TransferProgress>();
-            await c.UploadAsync(local, dir + "/a.bin", new SyncProgress(seen), default);
+            await c.UploadAsync(local, dir + "/a.bin", new SyncProgress(seen.Add), default);
             Assert.Equal(data, File.ReadAllBytes(dir + "/a.bin"));
             Assert.Equal(data.Length, seen[^1].Transferred);
 
@@ -82,6 +82,26 @@ public class SftpTests(SftpFixture f) : IClassFixture<SftpFixture>
             Assert.Equal(data[250_000..], rest.ToArray());
         }
         finally { File.Delete(local); }
+    }
+
+    [Fact]
+    public async Task Safe_upload_keeps_the_old_file_until_the_new_one_is_whole()
+    {
+        var dir = NewDir("safe");
+        File.WriteAllText(dir + "/t.bin", "eski");
+        SshServer.Run("chown", SshServer.User + ":", dir + "/t.bin");
+        var data = new byte[300_000];
+        Random.Shared.NextBytes(data);
+        var local = Path.Combine(f.Ssh.Root, "safe-local.bin");
+        File.WriteAllBytes(local, data);
+        var during = new List<string>();
+        await using var c = await ConnectAsync(SiteFor(f.Ssh), SshServer.Password);
+        await c.UploadAsync(local, dir + "/t.bin", new SyncProgress(_ => during.Add(File.ReadAllText(dir + "/t.bin"))), default);
+
+        Assert.NotEmpty(during);
+        Assert.All(during, text => Assert.Equal("eski", text));
+        Assert.Equal(data, File.ReadAllBytes(dir + "/t.bin"));
+        Assert.Equal([dir + "/t.bin"], Directory.GetFiles(dir));
     }
 
     [Fact]
@@ -250,8 +270,8 @@ public class SftpTests(SftpFixture f) : IClassFixture<SftpFixture>
     }
 
     /// <summary>Collects reports on the reporting thread, unlike Progress&lt;T&gt;.</summary>
-    private sealed class SyncProgress(List<TransferProgress> seen) : IProgress<TransferProgress>
+    private sealed class SyncProgress(Action<TransferProgress> report) : IProgress<TransferProgress>
     {
-        public void Report(TransferProgress value) { lock (seen) seen.Add(value); }
+        public void Report(TransferProgress value) { lock (report) report(value); }
     }
 }

@@ -435,7 +435,35 @@ public sealed class SftpRemoteClient : IRemoteClient, IAsyncDisposable, IDirProb
         return done;
     }
 
+    /// <summary>
+    /// With safe upload on (Settings.SafeUpload), the file is written under a temp name beside the
+    /// target and renamed over it only when whole, as FtpRemoteClient does, so an interrupted
+    /// upload never leaves the target half written. It always starts from zero: resuming would
+    /// append to the target, which still holds the whole old version.
+    /// </summary>
     public async Task UploadAsync(string localPath, string remotePath, IProgress<TransferProgress>? progress, CancellationToken ct, bool resume = false)
+    {
+        if (!App.Settings.SafeUpload) { await UploadDirectAsync(localPath, remotePath, progress, ct, resume).ConfigureAwait(false); return; }
+        var (full, tmp) = (Full(remotePath), RemoteStaging.UniqueTempPathFor(Full(remotePath)));
+        try
+        {
+            await UploadDirectAsync(localPath, tmp, progress, ct, false).ConfigureAwait(false);
+            try { await RenameAsync(tmp, full, ct).ConfigureAwait(false); }
+            catch (SshException)
+            {
+                // Without the POSIX rename the plain request refuses an existing target.
+                await DeleteFileAsync(full, ct).ConfigureAwait(false);
+                await RenameAsync(tmp, full, ct).ConfigureAwait(false);
+            }
+        }
+        catch
+        {
+            try { await DeleteFileAsync(tmp, CancellationToken.None).ConfigureAwait(false); } catch { }
+            throw;
+        }
+    }
+
+    private async Task UploadDirectAsync(string localPath, string remotePath, IProgress<TransferProgress>? progress, CancellationToken ct, bool resume)
     {
         var full = Full(remotePath);
         var total = new FileInfo(localPath).Length;

@@ -380,10 +380,14 @@ public sealed class WebDavRemoteClient : IRemoteClient, IAsyncDisposable, ISiteB
         RefuseWrite();
         long total = new FileInfo(localPath).Length;
         string? token = _site.WebDavLock ? await LockAsync(remotePath, ct).ConfigureAwait(false) : null;
+        // With safe upload on (Settings.SafeUpload), the file is written under a temp name beside
+        // the target and moved over it only when whole, as FtpRemoteClient does, so an interrupted
+        // upload never leaves the target half written.
+        var put = App.Settings.SafeUpload ? RemoteStaging.UniqueTempPathFor(remotePath) : remotePath;
         try
         {
             await using var fs = CloudHttp.OpenUploadStream(localPath);
-            using var resp = await SendAsync(HttpMethod.Put, Url(remotePath), req =>
+            using var resp = await SendAsync(HttpMethod.Put, Url(put), req =>
             {
                 // Rewound so a resent or redirected request carries the file from its start.
                 fs.Position = 0;
@@ -391,14 +395,30 @@ public sealed class WebDavRemoteClient : IRemoteClient, IAsyncDisposable, ISiteB
                 content.Headers.ContentLength = total;
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
                 req.Content = content;
-                if (token != null) req.Headers.TryAddWithoutValidation("If", "(" + token + ")");
+                if (token != null && put == remotePath) req.Headers.TryAddWithoutValidation("If", "(" + token + ")");
             }, ct, upload: true).ConfigureAwait(false);
-            if (!resp.IsSuccessStatusCode) throw await FailAsync(resp, "PUT", remotePath, ct).ConfigureAwait(false);
+            if (!resp.IsSuccessStatusCode) throw await FailAsync(resp, "PUT", put, ct).ConfigureAwait(false);
             // A PUT does not refuse a short body: a file that shrank while being read must not
             // count as uploaded.
             if (fs.Position != total)
                 throw new IOException(L10n.T("Dosya okunurken kısaldı: ") + localPath);
+            if (put != remotePath)
+            {
+                // The lock, where one is held, is on the target the temp replaces.
+                using var moved = await SendAsync(Move, Url(put), req =>
+                {
+                    req.Headers.TryAddWithoutValidation("Destination", Url(remotePath).AbsoluteUri);
+                    req.Headers.TryAddWithoutValidation("Overwrite", "T");
+                    if (token != null) req.Headers.TryAddWithoutValidation("If", "<" + Url(remotePath).AbsoluteUri + "> (" + token + ")");
+                }, ct).ConfigureAwait(false);
+                if (!moved.IsSuccessStatusCode) throw await FailAsync(moved, "MOVE", put, ct).ConfigureAwait(false);
+            }
             progress?.Report(new TransferProgress { Transferred = total, Total = total });
+        }
+        catch when (put != remotePath)
+        {
+            try { await DeleteFileAsync(put, CancellationToken.None).ConfigureAwait(false); } catch { }
+            throw;
         }
         finally
         {
