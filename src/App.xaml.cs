@@ -60,6 +60,26 @@ public partial class App : Application
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         MainWindow.Show();
         _mainShown = true;
+        LockWhenIdle();
+    }
+
+    /// <summary>
+    /// Options → Güvenlik: with the master password open, the secrets lock after
+    /// MasterLockIdleMinutes without user input (0 never locks); Options' MasterPasswordWindow
+    /// opens them again.
+    /// </summary>
+    void LockWhenIdle()
+    {
+        var lastInput = DateTime.UtcNow;
+        System.Windows.Input.InputManager.Current.PreProcessInput += (_, _) => lastInput = DateTime.UtcNow;
+        var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+        timer.Tick += (_, _) =>
+        {
+            var minutes = Settings.MasterLockIdleMinutes;
+            if (minutes > 0 && Secrets.MasterActive && DateTime.UtcNow - lastInput >= TimeSpan.FromMinutes(minutes))
+                Secrets.Lock();
+        };
+        timer.Start();
     }
 
     // Set once the main window is shown; Application.MainWindow is no proof of it at exit.

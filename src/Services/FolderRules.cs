@@ -17,4 +17,17 @@ public static class FolderRules
         // The 6-character GUID suffix is not passed to exists.
         return name + " (" + Guid.NewGuid().ToString("N")[..6] + ")";
     }
+
+    /// <summary>
+    /// Where a file of a folder transfer goes when its top folder's name is taken at the target
+    /// (Settings.OverwriteFolders): Merge keeps the path, Skip gives null (the folder is left
+    /// out), Rename puts the folder under a free name beside it. rel is "folder/…/file"; a lone
+    /// file keeps its path.
+    /// </summary>
+    public static string? TargetRel(string rel, OverwriteFolderRule rule, Func<string, bool> exists)
+    {
+        var cut = rel.IndexOfAny(['/', '\\']);
+        if (cut < 0 || rule == OverwriteFolderRule.Merge || !exists(rel[..cut])) return rel;
+        return rule == OverwriteFolderRule.Skip ? null : UniqueName(rel[..cut], exists) + rel[cut..];
+    }
 }

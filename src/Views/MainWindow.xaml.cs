@@ -1217,7 +1217,7 @@ public partial class MainWindow : Window
         {
             var items = fromRemote
                 ? await BuildDownloadsAsync(s, rows, t.LocalPath)
-                : BuildUploads(s, rows.Select(r => r.FullPath), s.CurrentPath).Select(x => x.Item).ToList();
+                : BuildUploads(s, rows.Select(r => r.FullPath), s.CurrentPath, RemoteTaken(t)).Select(x => x.Item).ToList();
             Enqueue(items);
         }
         catch (Exception ex) { Fail(L10n.T("Aktarım hazırlanamadı"), ex); }
@@ -1225,7 +1225,8 @@ public partial class MainWindow : Window
 
     /// <summary>Upload items for local files and folders (folders with their whole tree); each
     /// with the local root it was picked from.</summary>
-    private static List<(TransferItem Item, string Root)> BuildUploads(Session s, IEnumerable<string> paths, string remoteDir)
+    private static List<(TransferItem Item, string Root)> BuildUploads(Session s, IEnumerable<string> paths, string remoteDir,
+        Func<string, bool>? taken = null)
     {
         var list = new List<(TransferItem, string)>();
         foreach (var path in paths)
@@ -1238,10 +1239,12 @@ public partial class MainWindow : Window
             {
                 var fi = new FileInfo(f);
                 var rel = Path.GetRelativePath(root, f).Replace('\\', '/');
+                // A folder whose name is taken in the remote folder follows Options' folder rule.
+                if (FolderRules.TargetRel(rel, App.Settings.OverwriteFolders, taken ?? (_ => false)) is not { } to) continue;
                 list.Add((new TransferItem
                 {
                     Site = s.Site, Password = s.Password, Direction = TransferDirection.Upload,
-                    LocalPath = fi.FullName, RemotePath = RemotePath.Combine(remoteDir, rel),
+                    LocalPath = fi.FullName, RemotePath = RemotePath.Combine(remoteDir, to),
                     Size = fi.Length, Modified = fi.LastWriteTime,
                     LocalRoot = root, RemoteRoot = remoteDir, RejectLinksInPath = true,
                 }, root));
@@ -1260,7 +1263,9 @@ public partial class MainWindow : Window
         var items = new List<TransferItem>();
         foreach (var e in plan.Entries.Where(e => !e.IsDirectory))
         {
-            var local = LocalPathSafety.ValidateDownload(localDir, Path.Combine(localDir, e.RelativePath), out var why);
+            // A folder whose name is taken in the local folder follows Options' folder rule.
+            if (FolderRules.TargetRel(e.RelativePath, App.Settings.OverwriteFolders, n => Path.Exists(Path.Combine(localDir, n))) is not { } rel) continue;
+            var local = LocalPathSafety.ValidateDownload(localDir, Path.Combine(localDir, rel), out var why);
             if (local == null) { Log(LogLevel.Warn, e.RemotePath + ": " + why); continue; }
             items.Add(new TransferItem
             {
@@ -1311,8 +1316,11 @@ public partial class MainWindow : Window
                 MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
         if (payload != null) await TransferAsync(t, payload.FromRemote, payload.Rows);
-        else Enqueue(BuildUploads(s, files!, s.CurrentPath).Select(x => x.Item).ToList());
+        else Enqueue(BuildUploads(s, files!, s.CurrentPath, RemoteTaken(t)).Select(x => x.Item).ToList());
     }
+
+    /// <summary>Whether a name stands in the remote pane's folder.</summary>
+    private static Func<string, bool> RemoteTaken(SessionTab t) => n => t.Remote.Rows.Any(r => !r.IsParent && r.Name == n);
 
     /// <summary>
     /// Drag of remote rows out to Explorer (Settings.DragOutToExplorer): the tree is staged in the

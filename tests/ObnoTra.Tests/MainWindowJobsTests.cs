@@ -65,6 +65,17 @@ public class MainWindowJobsTests : IClassFixture<QueueFixture>, IDisposable
     }
 
     [Fact]
+    public async Task A_folder_uploaded_over_one_of_its_name_is_skipped_or_renamed_by_the_folder_rule()
+    {
+        FtpFile("up/old.txt", "eski");
+        await using var s = new Session(fx.FtpSite(), FtpServer.Password);
+        await s.Client.ConnectAsync(Ct);
+        var names = (await s.Client.ListAsync("/", Ct)).Select(e => e.Name).ToHashSet();
+        Assert.Null(FolderRules.TargetRel("up/a.txt", OverwriteFolderRule.Skip, names.Contains));
+        Assert.Equal("up (2)/a.txt", FolderRules.TargetRel("up/a.txt", OverwriteFolderRule.Rename, names.Contains));
+    }
+
+    [Fact]
     public async Task Pane_download_of_a_remote_folder_arrives_with_its_tree_and_skips_unsafe_names()
     {
         FtpFile("dl/top.txt", "1");
