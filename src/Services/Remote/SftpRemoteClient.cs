@@ -444,7 +444,8 @@ public sealed class SftpRemoteClient : IRemoteClient, IAsyncDisposable, IDirProb
     public async Task UploadAsync(string localPath, string remotePath, IProgress<TransferProgress>? progress, CancellationToken ct, bool resume = false)
     {
         if (!App.Settings.SafeUpload) { await UploadDirectAsync(localPath, remotePath, progress, ct, resume).ConfigureAwait(false); return; }
-        var (full, tmp) = (Full(remotePath), RemoteStaging.UniqueTempPathFor(Full(remotePath)));
+        var full = Full(remotePath);
+        var tmp = RemoteStaging.UniqueTempPathFor(full);
         try
         {
             await UploadDirectAsync(localPath, tmp, progress, ct, false).ConfigureAwait(false);

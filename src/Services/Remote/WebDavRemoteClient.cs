@@ -402,17 +402,8 @@ public sealed class WebDavRemoteClient : IRemoteClient, IAsyncDisposable, ISiteB
             // count as uploaded.
             if (fs.Position != total)
                 throw new IOException(L10n.T("Dosya okunurken kısaldı: ") + localPath);
-            if (put != remotePath)
-            {
-                // The lock, where one is held, is on the target the temp replaces.
-                using var moved = await SendAsync(Move, Url(put), req =>
-                {
-                    req.Headers.TryAddWithoutValidation("Destination", Url(remotePath).AbsoluteUri);
-                    req.Headers.TryAddWithoutValidation("Overwrite", "T");
-                    if (token != null) req.Headers.TryAddWithoutValidation("If", "<" + Url(remotePath).AbsoluteUri + "> (" + token + ")");
-                }, ct).ConfigureAwait(false);
-                if (!moved.IsSuccessStatusCode) throw await FailAsync(moved, "MOVE", put, ct).ConfigureAwait(false);
-            }
+            // The lock, where one is held, is on the target the temp replaces.
+            if (put != remotePath) await MoveAsync(put, remotePath, true, token, ct).ConfigureAwait(false);
             progress?.Report(new TransferProgress { Transferred = total, Total = total });
         }
         catch when (put != remotePath)
@@ -510,15 +501,22 @@ public sealed class WebDavRemoteClient : IRemoteClient, IAsyncDisposable, ISiteB
     }
 
     /// <summary>MOVE with "Overwrite: F": an existing target is never replaced (412).</summary>
-    public async Task RenameAsync(string fromPath, string toPath, CancellationToken ct)
+    public Task RenameAsync(string fromPath, string toPath, CancellationToken ct) => MoveAsync(fromPath, toPath, false, null, ct);
+
+    /// <summary>
+    /// MOVE of one item. Without overwrite an existing target is refused; with it the target is
+    /// replaced (a safe upload's last step), the lock token held on it, if any, sent for it.
+    /// </summary>
+    private async Task MoveAsync(string fromPath, string toPath, bool overwrite, string? token, CancellationToken ct)
     {
         RefuseWrite();
         using var resp = await SendAsync(Move, Url(fromPath), req =>
         {
             req.Headers.TryAddWithoutValidation("Destination", Url(toPath).AbsoluteUri);
-            req.Headers.TryAddWithoutValidation("Overwrite", "F");
+            req.Headers.TryAddWithoutValidation("Overwrite", overwrite ? "T" : "F");
+            if (token != null) req.Headers.TryAddWithoutValidation("If", "<" + Url(toPath).AbsoluteUri + "> (" + token + ")");
         }, ct).ConfigureAwait(false);
-        if (resp.StatusCode == HttpStatusCode.PreconditionFailed)
+        if (!overwrite && resp.StatusCode == HttpStatusCode.PreconditionFailed)
             throw new IOException(L10n.T("Hedef zaten var; üzerine yazılmadı:") + " " + toPath);
         if (!resp.IsSuccessStatusCode) throw await FailAsync(resp, "MOVE", fromPath, ct).ConfigureAwait(false);
     }
