@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -48,11 +49,13 @@ public static class AfterTransfers
         {
             case AfterTransfersAction.Sleep:
                 // Sleep, not hibernate. Wake events stay enabled.
-                SetSuspendState(false, false, false);
+                if (!SetSuspendState(false, false, false))
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
                 break;
             case AfterTransfersAction.Hibernate:
                 // Fails when hibernation is switched off (powercfg /hibernate off).
-                SetSuspendState(true, false, false);
+                if (!SetSuspendState(true, false, false))
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
                 break;
             // The full system path keeps shutdown.exe from being looked up on PATH. Double quotes
             // become single quotes so the translated text cannot close the /c argument.
