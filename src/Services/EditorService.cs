@@ -108,7 +108,11 @@ public sealed class EditorService : IDisposable
         {
             var win = new EditorWindow(local, entry.FullPath, session.DisplayName, readOnly,
                 saveAsync: async () => await UploadBack(session, local, entry.FullPath));
-            win.Closed += (_, _) => _open.Remove(key);
+            win.Closed += (_, _) =>
+            {
+                if (_open.TryGetValue(key, out var current) && ReferenceEquals(current, win))
+                    _open.Remove(key);
+            };
             _open[key] = win;
             win.Show();
         }
