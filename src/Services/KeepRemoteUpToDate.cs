@@ -112,7 +112,16 @@ public sealed class KeepRemoteUpToDate : IAsyncDisposable
             // The rescan runs under _flushGate like a flush. It only queues local files that are
             // new or differ from the remote; deletions lost with the overflowed buffer are not
             // recovered by it.
-            _ = System.Threading.Tasks.Task.Run(() => InitialUploadAsync(_cts.Token));
+            _ = System.Threading.Tasks.Task.Run(async () =>
+            {
+                try { await InitialUploadAsync(_cts.Token).ConfigureAwait(false); }
+                catch (OperationCanceledException) { }
+                catch (Exception ex)
+                {
+                    Unapplied(); // next scan retries whatever this rescan could not do
+                    _log(LogLevel.Error, L10n.T("Klasör izleme hatası: ") + SessionSecretMask.MaskAll(ex.Message));
+                }
+            });
         };
 
         // The timer is created disarmed; only Reschedule arms it, always as a one-shot.
