@@ -266,7 +266,8 @@ public static class LocalRootPin
 
             var frozenSep = WithSeparator(frozen);
             if (candidate.StartsWith(frozenSep, cmp) && candidate.Length > frozenSep.Length)
-                return Path.Combine(realFull, candidate[frozenSep.Length..]);
+                return Path.Combine(realFull,
+                    candidate[frozenSep.Length..].TrimStart(Path.DirectorySeparatorChar));
 
             var fRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
             var fFull = Path.TrimEndingDirectorySeparator(Path.GetFullPath(candidatePath));

@@ -14,6 +14,10 @@ public class RemotePathTests
         Assert.Equal(want, RemotePath.Normalize(raw));
 
     [Fact]
+    public void A_doubled_separator_after_the_local_root_text_still_maps_under_the_real_root() =>
+        Assert.Equal("/data/real/etc/passwd", ObnoTra.Services.LocalRootPin.MapToRealRoot("/srv/site", "/data/real", "/srv/site//etc/passwd"));
+
+    [Fact]
     public void Parent_name_and_combine_agree_on_normalized_paths()
     {
         Assert.Equal(("/a", "b"), (RemotePath.Parent("/a/b/"), RemotePath.Name("/a/b/")));
