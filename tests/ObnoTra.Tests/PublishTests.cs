@@ -91,6 +91,15 @@ public sealed class PublishTests : IDisposable
     }
 
     [Fact]
+    public void A_git_worktree_records_the_commit_its_branch_names_in_the_common_dir()
+    {
+        var sha = new string('a', 40);
+        var common = LocalTree(("refs/heads/main", sha + "\n"), ("worktrees/w/HEAD", "ref: refs/heads/main\n"), ("worktrees/w/commondir", "../..\n"));
+        var tree = LocalTree((".git", "gitdir: " + Path.Combine(common, "worktrees", "w") + "\n"));
+        Assert.Equal((sha, false), GitInfo.Read(tree));
+    }
+
+    [Fact]
     public async Task Planner_ignores_blocks_links_and_skips_excluded_remote_folders()
     {
         var local = LocalTree(("a.txt", "a"), ("build/out.js", "x"), ("keep/build/k.txt", "k"), (".obnotra-cop/t.txt", "t"),

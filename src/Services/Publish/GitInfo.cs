@@ -33,8 +33,13 @@ public static class GitInfo
             var refName = head[5..].Trim();
             // ref adı yalnızca refs/ altında ve güvenli karakterlerle kabul edilir; ".." reddedilir
             if (!Regex.IsMatch(refName, @"^refs/[A-Za-z0-9._/-]{1,200}$") || refName.Contains("..")) return null;
-            // "refs/heads/main" becomes gitDir\refs\heads\main on Windows.
-            var looseRefPath = Path.Combine(gitDir, refName.Replace('/', Path.DirectorySeparatorChar));
+            // In a worktree, refs and packed-refs live in the directory named by "commondir".
+            var commonDir = gitDir;
+            var commonFile = Path.Combine(gitDir, "commondir");
+            if (File.Exists(commonFile))
+                commonDir = Path.GetFullPath(Path.Combine(gitDir, File.ReadAllText(commonFile).Trim()));
+            // "refs/heads/main" becomes commonDir\refs\heads\main on Windows.
+            var looseRefPath = Path.Combine(commonDir, refName.Replace('/', Path.DirectorySeparatorChar));
             if (File.Exists(looseRefPath))
             {
                 var sha = File.ReadAllText(looseRefPath).Trim();
@@ -43,7 +48,7 @@ public static class GitInfo
                 return IsSha(sha) ? (sha, false) : null;
             }
             // gevşek ref yoksa packed-refs'e bakılır
-            var packPath = Path.Combine(gitDir, "packed-refs");
+            var packPath = Path.Combine(commonDir, "packed-refs");
             if (!File.Exists(packPath)) return null;
             foreach (var outLine in File.ReadLines(packPath))
             {
