@@ -108,7 +108,8 @@ public static class CloudOAuth
                      ?? throw new IOException(L10n.T("access_token yok"));
         string? refresh = root.TryGetProperty("refresh_token", out var rt2) ? rt2.GetString() : null;
         // A missing or non-integer expires_in falls back to 3600 seconds (one hour).
-        var ttl = root.TryGetProperty("expires_in", out var e) && e.TryGetInt32(out var n) ? n : 3600;
+        var ttl = root.TryGetProperty("expires_in", out var e) && e.ValueKind == JsonValueKind.Number
+                  && e.TryGetInt32(out var n) ? n : 3600;
         return new OAuthTokens(access, refresh, ttl);
     }
 
