@@ -307,9 +307,9 @@ public sealed partial class FtpRemoteClient : IRemoteClient, IAsyncDisposable, I
         if (_eff.DataConnection == "Auto")
         {
             // PASV cannot carry IPv6 addresses, so IPv6 connections always use EPSV. Without EPSV
-            // on IPv4, EPRT is chosen.
+            // on IPv4, PASV is chosen.
             bool epsvCapable = Raw.HasFeature(FtpCapability.EPSV) || Raw.InternetProtocol == FtpIpVersion.IPv6;
-            Raw.Config.DataConnectionType = epsvCapable ? FtpDataConnectionType.EPSV : FtpDataConnectionType.EPRT;
+            Raw.Config.DataConnectionType = epsvCapable ? FtpDataConnectionType.EPSV : FtpDataConnectionType.PASV;
         }
     }
 
