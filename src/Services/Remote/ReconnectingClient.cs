@@ -233,7 +233,12 @@ public sealed class ReconnectingClient : IRemoteClient, IAsyncDisposable, IWrapp
     public Task RemoveEmptyDirectoryAsync(string path, CancellationToken ct) => WriteAsync(c => _inner.RemoveEmptyDirectoryAsync(path, c), ct);
     public Task RenameAsync(string fromPath, string toPath, CancellationToken ct) => WriteAsync(c => _inner.RenameAsync(fromPath, toPath, c), ct);
     public Task ChmodAsync(string path, int mode, CancellationToken ct) => WriteAsync(c => _inner.ChmodAsync(path, mode, c), ct);
-    public Task<bool> SetModifiedTimeAsync(string path, DateTime localTime, CancellationToken ct) => _inner.SetModifiedTimeAsync(path, localTime, ct);
+    public async Task<bool> SetModifiedTimeAsync(string path, DateTime localTime, CancellationToken ct)
+    {
+        await EnsureConnectedAsync(ct).ConfigureAwait(false);
+        try { return await _inner.SetModifiedTimeAsync(path, localTime, ct).ConfigureAwait(false); }
+        catch (Exception ex) when (Note(ex)) { throw; }
+    }
 
     /// <summary>
     /// Attempted once, like a write, since a raw command may change server state.
