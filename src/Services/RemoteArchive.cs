@@ -82,6 +82,7 @@ public static class RemoteArchive
             if (await Task.WhenAny(runner, Task.Delay(TimeSpan.FromMinutes(30), ct)) != runner)
             {
                 try { cmd.CancelAsync(false, 500); } catch { }
+                ct.ThrowIfCancellationRequested();
                 return new() { Reason = L10n.T("arşivleme zaman aşımına uğradı (30 dk)") };
             }
             await runner;
