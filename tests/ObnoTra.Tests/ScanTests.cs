@@ -29,11 +29,12 @@ public sealed class ScanTests : IDisposable
         Plant("site/config.php.bak", "<?php $db_pass = 'x';");
         var port = ServerProcess.FreePort();
         using var http = ServerProcess.Start("/usr/bin/python3",
-            ["-m", "http.server", port.ToString(), "--bind", "127.0.0.1", "--directory", Path.Combine(_ftp.Root, "site")], port);
+            ["-m", "http.server", port.ToString(), "--bind", "127.0.0.1", "--directory", _ftp.Root], port);
         await using var c = await PublishTests.ConnectAsync(_ftp);
         using var web = new HttpScanWeb();
 
-        var rep = await new SiteScanner(c, web).ScanAsync("/site", new ScanOptions { SiteUrl = $"http://127.0.0.1:{port}/" }, CancellationToken.None);
+        // The site is a subfolder of the web root, named without a trailing slash.
+        var rep = await new SiteScanner(c, web).ScanAsync("/site", new ScanOptions { SiteUrl = $"http://127.0.0.1:{port}/site" }, CancellationToken.None);
         Assert.Equal(6, rep.FilesListed);
         Assert.Contains(rep.Findings, f => f.Path == "wp-content/uploads/2024/x.php" && f.Category == "konum" && f.Severity == Severity.High);
         Assert.Contains(rep.Findings, f => f.Path == "wp-content/uploads/2024/x.php" && f.Category == "içerik" && f.Severity == Severity.High);

@@ -149,6 +149,7 @@ public sealed class SiteScanner
         if (_web is not null && !string.IsNullOrWhiteSpace(opt.SiteUrl) && Uri.TryCreate(opt.SiteUrl, UriKind.Absolute, out var baseUri)
             && baseUri.Scheme is "http" or "https")
         {
+            if (!baseUri.AbsolutePath.EndsWith('/')) baseUri = new Uri(baseUri.GetLeftPart(UriPartial.Path) + "/");
             // ToList snapshots the matches because the loop removes and re-adds findings in the
             // same list.
             foreach (var f in rep.Findings.Where(f => f.Category == "açıkta" && f.Severity <= Severity.Medium).ToList())
