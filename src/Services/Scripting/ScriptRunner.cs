@@ -121,7 +121,9 @@ public sealed class ScriptRunner
                 {
                     ct.ThrowIfCancellationRequested();
                     _log(LogLevel.Info, string.Format(L10n.T("── Site: {0}"), s.Name));
-                    await ConnectTo(s, ct);
+                    try { await ConnectTo(s, ct); }
+                    catch (Exception ex) when (ex is not OperationCanceledException and not ScriptAbort)
+                    { await CloseClient(); LineFailed(c, ex); continue; }
                     // The connection is closed after each site even if its body throws, so the
                     // next site, or the rest of the script, never inherits it.
                     try { await ExecBlock(cmds, body, bodyEnd, ct); }
@@ -134,7 +136,11 @@ public sealed class ScriptRunner
             if (c.Op == ScriptOp.If)
             {
                 int body = i + 1, bodyEnd = c.BlockEnd < 0 ? endExclusive : c.BlockEnd;
-                if (await EvalCondition(c, ct))
+                bool cond;
+                try { cond = await EvalCondition(c, ct); }
+                catch (Exception ex) when (ex is not OperationCanceledException and not ScriptAbort)
+                { LineFailed(c, ex); i = bodyEnd + 1; continue; }
+                if (cond)
                     await ExecBlock(cmds, body, bodyEnd, ct);
                 i = bodyEnd + 1;
                 continue;
@@ -152,14 +158,16 @@ public sealed class ScriptRunner
             }
             catch (OperationCanceledException) { throw; }
             catch (ScriptAbort) { throw; }
-            catch (Exception ex)
-            {
-                _res.Failed++;
-                _log(LogLevel.Error, string.Format(L10n.T("Satır {0} ({1}): {2}"), c.Line, SafeDescribe(c), SessionSecretMask.MaskAll(ex.Message)));
-                if (_failOnError) throw new ScriptAbort(string.Format(L10n.T("satır {0} hata verdi ve fail-on-error açık"), c.Line));
-            }
+            catch (Exception ex) { LineFailed(c, ex); }
             i++;
         }
+    }
+
+    private void LineFailed(ScriptCommand c, Exception ex)
+    {
+        _res.Failed++;
+        _log(LogLevel.Error, string.Format(L10n.T("Satır {0} ({1}): {2}"), c.Line, SafeDescribe(c), SessionSecretMask.MaskAll(ex.Message)));
+        if (_failOnError) throw new ScriptAbort(string.Format(L10n.T("satır {0} hata verdi ve fail-on-error açık"), c.Line));
     }
 
     private async Task ExecOne(ScriptCommand c, CancellationToken ct)
