@@ -392,6 +392,8 @@ public partial class CockpitWindow : Window
             // Seçim bu arada değiştiyse eski sonucu yazma.
             if (!ReferenceEquals(Selected, row))
             {
+                _logBusy = false;
+                await LoadLogAsync(quiet: false);
                 return;
             }
 
