@@ -331,12 +331,18 @@ public partial class EditorWindow : Window
         }
     }
 
-    private async void Save_Click(object s, RoutedEventArgs e) => await SaveAsync();
-    private async void Save_Executed(object s, ExecutedRoutedEventArgs e) => await SaveAsync();
+    private async Task<bool> TrySaveAsync()
+    {
+        try { return await SaveAsync(); }
+        catch (Exception ex) { StateText.Text = L10n.T("Kaydedilemedi"); GalnozoMessage.Show(this, Services.Remote.SessionSecretMask.UserMessage(ex), L10n.T("Kaydedilemedi"), MessageBoxButton.OK, MessageBoxImage.Error); return false; }
+    }
+
+    private async void Save_Click(object s, RoutedEventArgs e) => await TrySaveAsync();
+    private async void Save_Executed(object s, ExecutedRoutedEventArgs e) => await TrySaveAsync();
     /// <summary>
     /// The window closes only when the upload reports success.
     /// </summary>
-    private async void SaveClose_Click(object s, RoutedEventArgs e) { if (await SaveAsync()) Close(); }
+    private async void SaveClose_Click(object s, RoutedEventArgs e) { if (await TrySaveAsync()) Close(); }
     private void Close_Executed(object s, ExecutedRoutedEventArgs e) => Close();
 
     private void Find_Click(object s, RoutedEventArgs e) => ApplicationCommands.Find.Execute(null, Editor.TextArea);
