@@ -157,7 +157,9 @@ public partial class FindReplaceWindow : Window
 
     private async System.Threading.Tasks.Task Run(bool apply)
     {
-        var rx = BuildRegex();
+        Regex? rx;
+        try { rx = BuildRegex(); }
+        catch (ArgumentException ex) { StatusText.Text = L10n.T("hata: ") + ex.Message; return; }
         var path = PathBox.Text.Trim();
         if (rx == null || string.IsNullOrEmpty(path)) { StatusText.Text = L10n.T("Yol ve 'Bul' metni gerekli."); return; }
         var repl = ReplaceBox.Text ?? "";
