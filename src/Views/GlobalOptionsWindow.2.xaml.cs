@@ -163,7 +163,8 @@ public partial class GlobalOptionsWindow : Window
         catch (Exception ex) { GalnozoMessage.Show(this, SessionSecretMask.UserMessage(ex), "known_hosts", MessageBoxButton.OK, MessageBoxImage.Error); return; }
 
         var newRevoked = result.Revoked.Where(x => !_revokedPending.Contains(x)).ToList();
-        var newCa = result.Authorities.Where(a => !_caPending.Any(c => SshHostCa.Fingerprint(c) == a.Fingerprint && c.HostPatterns == a.Authority.HostPatterns)).ToList();
+        var newCa = result.Authorities.Where(a => !_revokedPending.Contains(a.Fingerprint) && !result.Revoked.Contains(a.Fingerprint)
+            && !_caPending.Any(c => SshHostCa.Fingerprint(c) == a.Fingerprint && c.HostPatterns == a.Authority.HostPatterns)).ToList();
         if (newCa.Count == 0 && newRevoked.Count == 0)
         {
             GalnozoMessage.Show(this, L10n.T("Dosyada eklenecek @cert-authority ya da @revoked satırı yok.") + (result.Skipped.Count == 0 ? "" : "\n\n" + string.Join("\n", result.Skipped.Take(10))), "known_hosts", MessageBoxButton.OK, MessageBoxImage.Information);
