@@ -201,10 +201,12 @@ public sealed class VirtualizingWrapPanel : VirtualizingPanel, IScrollInfo
             // matching generator positions. Rows are rebuilt on the next measure.
             case NotifyCollectionChangedAction.Remove:
             case NotifyCollectionChangedAction.Replace:
-                RemoveInternalChildRange(args.Position.Index, args.ItemUICount);
+                if (args.ItemUICount > 0)
+                    RemoveInternalChildRange(args.Position.Index, args.ItemUICount);
                 break;
             case NotifyCollectionChangedAction.Move:
-                RemoveInternalChildRange(args.OldPosition.Index, args.ItemUICount);
+                if (args.ItemUICount > 0)
+                    RemoveInternalChildRange(args.OldPosition.Index, args.ItemUICount);
                 break;
             case NotifyCollectionChangedAction.Reset:
                 if (InternalChildren.Count > 0)
