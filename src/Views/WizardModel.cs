@@ -83,7 +83,7 @@ public sealed class WizardModel
         // "/remote.php/dav/files//".
         if (p == Protocol.WebDav && !string.IsNullOrEmpty(remotePath))
             remotePath = remotePath.Replace("[kullanıcı]", (user ?? "").Trim());
-        // Non-cloud protocols always get UseTls = true. Cloud ones follow the tls flag.
+        // Cloud, WebDAV and HTTP sites follow the tls flag. Other protocols always get UseTls = true.
         // Certificate bypass is never set for plain FTP, or for a cloud site without TLS.
         bool cloud = p is Protocol.S3 or Protocol.AzureBlob;
         // A non-numeric port falls back to Site.DefaultPort(p, tls). A numeric port is kept as
@@ -93,7 +93,7 @@ public sealed class WizardModel
             Protocol = p, Host = (host ?? "").Trim(),
             Port = int.TryParse((port ?? "").Trim(), out var pn) ? pn : Site.DefaultPort(p, tls),
             Username = (user ?? "").Trim(), RemotePath = (remotePath ?? "").Trim(),
-            UseTls = !cloud || tls, AcceptAnyCertificate = anyCert && p != Protocol.Ftp && (!cloud || tls),
+            UseTls = !(cloud || p is Protocol.WebDav or Protocol.Http) || tls, AcceptAnyCertificate = anyCert && p != Protocol.Ftp && (!cloud || tls),
             Source = "manual"
         };
         // An empty FTP user becomes anonymous login. SuggestName leaves "anonymous" out of the
