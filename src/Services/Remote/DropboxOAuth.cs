@@ -91,9 +91,9 @@ public static class DropboxOAuth
         using JsonDocument doc = JsonDocument.Parse(body);
         string access = doc.RootElement.GetProperty("access_token").GetString()
                         ?? throw new IOException(L10n.T("access_token yok"));
-        // When expires_in is missing, this assumes 14400 seconds (4 hours).
+        // When expires_in is missing or not a number, this assumes 14400 seconds (4 hours).
         int expires = doc.RootElement.TryGetProperty("expires_in", out JsonElement e)
-            ? e.GetInt32() : 14400;
+            && e.ValueKind == JsonValueKind.Number ? e.GetInt32() : 14400;
         return (access, expires);
     }
 
