@@ -5,7 +5,7 @@ using ObnoTra.Tests.Servers;
 
 namespace ObnoTra.Tests;
 
-/// <summary>Server-to-server migration between two local FTP servers, called as src/Cli/Cli.3.cs calls it.</summary>
+/// <summary>Server-to-server migration between two local FTP servers, called as src/Cli/Cli.Sync.cs calls it.</summary>
 public sealed class MigrateTests : IDisposable
 {
     private readonly FtpServer _src = new(), _dst = new();

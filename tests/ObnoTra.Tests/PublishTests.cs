@@ -6,7 +6,7 @@ using ObnoTra.Tests.Servers;
 
 namespace ObnoTra.Tests;
 
-/// <summary>Safe publish and rollback against a local FTP server, called as src/Cli/Cli.7.cs and Program.cs call them.</summary>
+/// <summary>Safe publish and rollback against a local FTP server, called as src/Cli/Cli.Publish.cs and Cli.Commands.cs call them.</summary>
 [Collection("AppSettings")]
 public sealed class PublishTests : IDisposable
 {

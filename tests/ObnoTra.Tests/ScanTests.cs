@@ -4,7 +4,7 @@ using ObnoTra.Tests.Servers;
 
 namespace ObnoTra.Tests;
 
-/// <summary>The read-only site scan against a local FTP server, called as src/Cli/Program.cs calls it.</summary>
+/// <summary>The read-only site scan against a local FTP server, called as src/Cli/Cli.Commands.cs calls it.</summary>
 public sealed class ScanTests : IDisposable
 {
     private FtpServer? _server;
