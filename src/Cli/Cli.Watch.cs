@@ -316,8 +316,7 @@ public static partial class Cli
     {
         var v = a.Opt(name); if (v == null) return null;
         // A null from UploadPerm means the value was rejected.
-        int? m = ObnoTra.Models.OptionValues.UploadPerm(v);
-        return m ?? throw new UsageException(string.Format(L10n.T("{0}: 3-4 haneli sekizli izin bekleniyor, en çok 0777 (setuid/setgid/yapışkan bit desteklenmez): {1}"), name, Clean(v)));
+        return ObnoTra.Models.OptionValues.UploadPerm(v) ?? throw new UsageException(string.Format(L10n.T("{0}: 3-4 haneli sekizli izin bekleniyor, en çok 0777 (setuid/setgid/yapışkan bit desteklenmez): {1}"), name, Clean(v)));
     }
 
     // ═══════════ chmod ═══════════
@@ -386,8 +385,8 @@ public static partial class Cli
     {
         var fi = new FileInfo(file);
         if (!fi.Exists) throw new IOException(L10n.T("Dosya bulunamadı: ") + file);
-        // The size is checked before reading, with a limit of 32 MiB.
-        if (fi.Length > 32L * 1024 * 1024) throw new IOException(L10n.T("Dosya çok büyük: ") + file);
+        // The size is checked before reading.
+        if (fi.Length > QueueExchange.MaxFileBytes) throw new IOException(L10n.T("Dosya çok büyük: ") + file);
         return File.ReadAllText(file);
     }
 

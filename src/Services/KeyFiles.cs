@@ -71,7 +71,7 @@ public static class KeyFiles
         {
             var fi = new FileInfo(certPath);
             if (!fi.Exists) throw new Services.Remote.SshCertificateException(L10n.T("SSH sertifika dosyası bulunamadı: ") + certPath, null);
-            if (fi.Length > 64 * 1024) throw new Services.Remote.SshCertificateException(L10n.T("SSH sertifika dosyası çok büyük: ") + certPath, null);
+            if (fi.Length > Services.Remote.SshHostCa.MaxCertFileBytes) throw new Services.Remote.SshCertificateException(L10n.T("SSH sertifika dosyası çok büyük: ") + certPath, null);
             var bytes = File.ReadAllBytes(certPath);
             var head = Encoding.ASCII.GetString(bytes, 0, Math.Min(bytes.Length, 200)).TrimStart();
             if (!head.Split(new[] { ' ', '\t', '\r', '\n' }, 2)[0].EndsWith("-cert-v01@openssh.com", StringComparison.Ordinal))

@@ -103,7 +103,7 @@ public static class QueueExchange
         // The empty check must come first: it also catches a null from Parse and guards the
         // path[0] index below.
         if (string.IsNullOrEmpty(path)) return L10n.T("uzak yol boş");
-        if (path.Length > 4096) return L10n.T("uzak yol çok uzun");
+        if (path.Length > Remote.RemoteParent.MaxPathLength) return L10n.T("uzak yol çok uzun");
         if (path[0] != '/') return L10n.T("uzak yol '/' ile başlamalı");
         if (path.Contains('\\')) return L10n.T("uzak yolda '\\' var");
         if (path.Any(ImportText.IsBadChar)) return L10n.T("uzak yolda denetim/yön karakteri var");

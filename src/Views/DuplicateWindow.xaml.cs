@@ -67,7 +67,7 @@ public partial class DuplicateWindow : Window
             if (result.Capped > 0)
                 suffix += string.Format(
                     L10n.T("  ⚠ Sağlama sınırına ({0}) ulaşıldı; {1:N0} aday incelenmedi — daha yüksek bir en küçük boyut deneyin."),
-                    3000, result.Capped);
+                    DuplicateFinder.MaxHashCandidates, result.Capped);
             var skipped = result.Skipped > 0
                 ? string.Format(L10n.T(" · {0} atlandı (bağlantı/filtre/sağlama alınamadı)"), result.Skipped) : "";
             StatusText.Text = result.Groups.Count == 0

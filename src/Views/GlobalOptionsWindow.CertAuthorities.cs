@@ -269,7 +269,7 @@ public partial class GlobalOptionsWindow : Window
         st.DragOutStreamMode = DragStreamBox.IsChecked == true;
         // Invalid commands are dropped on save and reported only as a count. At most 32 are kept,
         // the same limit ExtAdd enforces.
-        var keep = _ext.Where(c => ExternalCommands.Validate(c, true) is null).Take(32).ToList();
+        var keep = _ext.Where(c => ExternalCommands.Validate(c, true) is null).Take(ExternalCommands.MaxCommands).ToList();
         if (keep.Count != _ext.Count)
             FooterInfo.Text = string.Format(L10n.T("{0} dış program komutu geçersiz olduğu için kaydedilmedi (Windows bütünleşmesi sayfasına bakın)."), _ext.Count - keep.Count);
         st.ExternalCommands = keep.Select(c => c.Clone()).ToList();
@@ -377,7 +377,7 @@ public partial class GlobalOptionsWindow : Window
 
     private void ExtAdd_Click(object s, RoutedEventArgs e)
     {
-        if (_ext.Count >= 32) return;
+        if (_ext.Count >= ExternalCommands.MaxCommands) return;
         var c = new ExternalCommand { Name = L10n.T("Yeni komut"), Program = "", Arguments = "%1" };
         _ext.Add(c);
         _extLoading = true;

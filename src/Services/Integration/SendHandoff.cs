@@ -49,8 +49,8 @@ public static class SendHandoff
             using var r = new BinaryReader(new MemoryStream(data), System.Text.Encoding.UTF8);
             if (r.ReadInt32() != 0x43494331) return null;
             int n = r.ReadInt32();
-            // The 1000 count limit matches the collector's cap on gathered paths.
-            if (n is < 0 or > 1000) return null;
+            // The count limit matches the collector's cap on gathered paths.
+            if (n is < 0 or > StartupArgs.MaxPaths) return null;
             var list = new List<string>(n);
             for (int i = 0; i < n; i++)
             {
@@ -140,7 +140,7 @@ public static class SendHandoff
             var got = new List<string>();
             int rejected = 0;
             var deadline = DateTime.UtcNow.AddMilliseconds(totalMs);
-            while (DateTime.UtcNow < deadline && got.Count < 1000)
+            while (DateTime.UtcNow < deadline && got.Count < StartupArgs.MaxPaths)
             {
                 if (this._server is not { } srv) break;
                 using var cts = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -177,7 +177,7 @@ public static class SendHandoff
                             if (lp == null) { rejected++; continue; }
                             // Paths are deduplicated case-insensitively, and the list never grows
                             // past 1000 entries.
-                            if (!got.Contains(lp, StringComparer.OrdinalIgnoreCase) && got.Count < 1000) got.Add(lp);
+                            if (!got.Contains(lp, StringComparer.OrdinalIgnoreCase) && got.Count < StartupArgs.MaxPaths) got.Add(lp);
                         }
                     }
                 }

@@ -100,7 +100,7 @@ public static class ShellSend
         var t = (text ?? "").Trim();
         // Empty input means no target. It returns true with target null.
         if (t.Length == 0) return true;
-        if (!t.StartsWith('/') || t.Length > 4096) return false;
+        if (!t.StartsWith('/') || t.Length > Remote.RemoteParent.MaxPathLength) return false;
         // Sunucu klasör adında ters eğik çizgi kabul edebilir; burada yol ayraç türü sayılır.
         if (t.Contains('\\') || t.Any(c => char.IsControl(c) || ShellSendMenu.IsBidiOrInvisible(c))) return false;
         // Normalleştirme sonrası bakılmaz: "/.." geçersiz, "/..." geçerli.

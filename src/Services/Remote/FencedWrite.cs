@@ -289,5 +289,5 @@ public static class FencedWrite
     /// kept. Anything else gives null, which the caller treats as an invalid server path.
     /// </summary>
     static string? Canon(string? r) => !string.IsNullOrEmpty(r) && r.StartsWith('/') &&
-        r.Length <= 4096 && !r.Any(ch => ch < ' ' || ch == 127) ? RemotePath.Normalize(r) : null;
+        r.Length <= RemoteParent.MaxPathLength && !r.Any(ch => ch < ' ' || ch == 127) ? RemotePath.Normalize(r) : null;
 }
