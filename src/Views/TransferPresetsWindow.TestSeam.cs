@@ -44,9 +44,9 @@ public static class TransferPresetForm
         var t = (text ?? "").Trim();
         value = null;
         if (t.Length == 0) return true;
-        var yazilim = OptionValues.UploadPerm(t);
-        if (yazilim == null) return false;
-        value = Convert.ToString(yazilim.Value & unchecked((int)0x1ff), 8).PadLeft(3, '0');
+        var perm = OptionValues.UploadPerm(t);
+        if (perm == null) return false;
+        value = Convert.ToString(perm.Value & 0x1ff, 8).PadLeft(3, '0');
         return true;
     }
 
