@@ -139,8 +139,7 @@ namespace ObnoTra.Services
         public static string Effective(ShortcutDef d, string? scheme,
             IReadOnlyDictionary<string, string>? overrides)
         {
-            var table = Table(scheme, overrides);
-            return table[d.Id];
+            return Table(scheme, overrides)[d.Id];
         }
 
         /// <summary>

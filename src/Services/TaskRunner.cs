@@ -304,8 +304,7 @@ public static class TaskRunner
     /// yoksa tekil SiteId; ikisi de yoksa boş liste.</summary>
     private static List<Site> BackupTargets(ScheduledTask t)
     {
-        var all = App.Sites.Root.AllSites().ToList();
-        return ResolveTargets(t, all);
+        return ResolveTargets(t, App.Sites.Root.AllSites().ToList());
     }
 
     /// <summary>Görevin hedef sitelerini çözer: çok siteli (TargetSiteIds) varsa onlar,

@@ -196,8 +196,7 @@ namespace ObnoTra.Views
             var hadCustom = _scRows.Any(r => r.IsCustom);
             foreach (var row in _scRows)
             {
-                var def = Shortcuts.Get(row.Id);
-                row.SchemeGesture = Shortcuts.SchemeGesture(def, scheme);
+                row.SchemeGesture = Shortcuts.SchemeGesture(Shortcuts.Get(row.Id), scheme);
                 // A scheme change discards all overrides, including ones that match no scheme.
                 row.Gesture = row.SchemeGesture;
             }

@@ -164,7 +164,7 @@ public partial class MigrateWindow : Window
                 plan.Copy.Count, Format.Size(plan.CopyBytes), plan.Skip.Count, plan.Dirs.Count);
             // the list shows at most 2,000 files; the count above covers all of them
             ListBoxItems.ItemsSource = plan.Warnings.Select(w => "! " + w)
-                .Concat(plan.Copy.Take(2_000).Select(i => (string)$"→ {i.Rel}  ({Format.Size(i.Size)})")).ToList();
+                .Concat(plan.Copy.Take(2_000).Select(i => $"→ {i.Rel}  ({Format.Size(i.Size)})")).ToList();
             StatusText.Text = plan.Copy.Count == 0
                 ? L10n.T("Taşınacak dosya yok: hedef güncel.")
                 : L10n.T("Plan hazır. Taşı'ya basınca başlar.");

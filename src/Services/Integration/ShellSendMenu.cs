@@ -134,8 +134,7 @@ public static class ShellSendMenu
             && File.Exists(old))
             return null;
 
-        int n = Sync(hive, all, settings, exePath);
-        return n == 0 ? "removed" : "synced";
+        return Sync(hive, all, settings, exePath) == 0 ? "removed" : "synced";
     }
 
     // Yol kabukta tırnak içinde geçiyor; çift tırnak ve yüzde işareti komutu kırar.
