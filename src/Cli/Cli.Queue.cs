@@ -146,11 +146,11 @@ public static partial class Cli
         }
         catch (IOException) { throw; }
         catch (Exception ex) { throw new IOException(L10n.T("Var olan kuyruk dosyası okunamadı (bozuk olabilir; yedekleyin): ") + ex.Message); }
-        var items2 = rootObj.FirstOrDefault(p => string.Equals(p.Key, "Items", StringComparison.OrdinalIgnoreCase)).Value as JsonArray;
-        if (items2 is null)
+        var queueItems = rootObj.FirstOrDefault(p => string.Equals(p.Key, "Items", StringComparison.OrdinalIgnoreCase)).Value as JsonArray;
+        if (queueItems is null)
         {
-            items2 = new JsonArray();
-            rootObj["Items"] = items2;
+            queueItems = new JsonArray();
+            rootObj["Items"] = queueItems;
         }
         // An existing Version is kept. SavedAt uses local time in sortable "s" form, for example
         // 2024-01-31T14:05:09.
@@ -158,7 +158,7 @@ public static partial class Cli
         rootObj["SavedAt"] = DateTime.Now.ToString("s");
         // The duplicate keys come from existing items. A Direction that is not numeric parses to 0
         // (download), so such entries are keyed as downloads.
-        var seen = new HashSet<string>(items2.OfType<JsonObject>().Select(o =>
+        var seen = new HashSet<string>(queueItems.OfType<JsonObject>().Select(o =>
         {
             int.TryParse(Json(o, "Direction"), out int d);
             return QueueKey(Json(o, "SiteId"), Json(o, "SiteName"), d, Json(o, "LocalPath") ?? "", Json(o, "RemotePath") ?? "");
@@ -169,8 +169,8 @@ public static partial class Cli
         foreach (var (job, lroot) in accepted)
         {
             int d = job.Direction == "upload" ? 1 : 0;
-            var gguid = job.SiteId!;
-            if (!seen.Add(QueueKey(gguid, job.SiteName ?? "", d, job.Local, job.Remote))) { dup++; continue; }
+            var siteId = job.SiteId!;
+            if (!seen.Add(QueueKey(siteId, job.SiteName ?? "", d, job.Local, job.Remote))) { dup++; continue; }
             bool isUpload = d == 1;
             // Yükleme işleri kuyruk dosyasına bağlı bir mühürle eklenir; indirmeler mühürsüz kalır.
             bool rejectLinks = isUpload;
@@ -178,7 +178,7 @@ public static partial class Cli
             // direction, paths and root are bound to that queue. The same job sealed for another
             // file would get a different input.
             string? seal = isUpload
-                ? QueueSeal.Compute(to, Guid.Parse(gguid), d, job.Local, lroot!, true, job.Remote, null!)
+                ? QueueSeal.Compute(to, Guid.Parse(siteId), d, job.Local, lroot!, true, job.Remote, null!)
                 : null;
             if (isUpload && seal is null)
             {
@@ -186,13 +186,13 @@ public static partial class Cli
                 skipped++;
                 // Removing the key again lets a later identical job in the same file retry sealing
                 // and be counted as skipped, not as a duplicate.
-                seen.Remove(QueueKey(gguid, job.SiteName ?? "", d, job.Local, job.Remote));
+                seen.Remove(QueueKey(siteId, job.SiteName ?? "", d, job.Local, job.Remote));
                 Log(LogLevel.Warn, string.Format(L10n.T("{0}: kuyruk anahtarı ({1}) bu kullanıcıda açılamıyor ya da oluşturulamıyor; yükleme işi mühürlenemedi, eklenmedi"), Clean(job.Remote), QueueSeal.KeyFileFor(to)));
                 continue;
             }
-            items2.Add(new JsonObject
+            queueItems.Add(new JsonObject
             {
-                ["SiteId"] = gguid, ["SiteName"] = job.SiteName ?? "", ["Direction"] = d,
+                ["SiteId"] = siteId, ["SiteName"] = job.SiteName ?? "", ["Direction"] = d,
                 ["LocalPath"] = job.Local, ["RemotePath"] = job.Remote,
                 ["Size"] = job.Size, ["Modified"] = null, ["LocalRoot"] = lroot, ["Transferred"] = 0,
                 ["TargetLength"] = null, ["TargetWriteUtc"] = null, ["UnrestoredSinceUtc"] = null,

@@ -242,9 +242,9 @@ public static class FleetVerify
             { fr.State = FileState.Different; fr.Note = string.Format(L10n.T("boyut {0} ≠ {1}"), Format.Size(rsize), Format.Size(info.Length)); return fr; }
             if (mode == CompareMode.Hash)
             {
-                var (same, err) = await SyncCompare.SameContentAsync(client, remote, rsize, local, ct, log);
+                var (same, uncertain) = await SyncCompare.SameContentAsync(client, remote, rsize, local, ct, log);
                 // A failed checksum is reported as undecided, never as a match.
-                if (err) { fr.State = FileState.Undecided; fr.Note = L10n.T("sağlama alınamadı"); return fr; }
+                if (uncertain) { fr.State = FileState.Undecided; fr.Note = L10n.T("sağlama alınamadı"); return fr; }
                 if (!same) { fr.State = FileState.Different; fr.Note = L10n.T("içerik farklı"); return fr; }   // boyut aynı ama içerik değişmiş
             }
             fr.State = FileState.Same;                                       // boyut uyuyor (+ sağlama geçti)

@@ -924,7 +924,7 @@ public sealed class KeepRemoteUpToDate : IAsyncDisposable
             catch { return false; }
         }
 
-        async Task<bool> Walk2(string dir, string rel)
+        async Task<bool> WalkRemoteAsync(string dir, string rel)
         {
             // Runaway nesting on the remote stops the snapshot instead of uploading
             // past an unbounded depth.
@@ -966,7 +966,7 @@ public sealed class KeepRemoteUpToDate : IAsyncDisposable
                     // rather than uploading against a partial remote view.
                     if (!(await walk.CheckAsync(dir, e, ct).ConfigureAwait(false)).Safe)
                         return false;
-                    if (!await Walk2(rp, er).ConfigureAwait(false))
+                    if (!await WalkRemoteAsync(rp, er).ConfigureAwait(false))
                         return false;
                 }
                 else remote[er] = e;
@@ -974,7 +974,7 @@ public sealed class KeepRemoteUpToDate : IAsyncDisposable
             return true;
         }
 
-        if (!await Walk2(_remoteRoot, "").ConfigureAwait(false))
+        if (!await WalkRemoteAsync(_remoteRoot, "").ConfigureAwait(false))
         {
             Unapplied();
             _log(LogLevel.Warn, L10n.T("Başlangıç eşitlemesi: uzak klasör eksik tarandı; güvenlik için yükleme yapılmadı."));

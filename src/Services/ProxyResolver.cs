@@ -39,15 +39,15 @@ public static class ProxyResolver
             var sp = SystemProxyFor(site);
             if (sp is null) return null;
             // Kayıtlı proxy kimliği yalnız sistem proxy'si kayıtlı proxy ile aynı host:port noktasını gösterdiğinde gönderilir.
-            bool portLit = (s.ProxyHost ?? "").Trim().Length > 0 && string.Equals(sp.Host, (s.ProxyHost ?? "").Trim(), StringComparison.OrdinalIgnoreCase)
+            bool matchesStoredProxy = (s.ProxyHost ?? "").Trim().Length > 0 && string.Equals(sp.Host, (s.ProxyHost ?? "").Trim(), StringComparison.OrdinalIgnoreCase)
                            && sp.Port == s.ProxyPort;
             bool hasCreds = !string.IsNullOrEmpty(s.ProxyUser);
             // The system proxy is always used as an HTTP proxy. Stored credentials go only to the
             // host:port the user configured. For example, with a stored proxy at host X port 3128,
             // a system answer of X:8080 sends no credentials and sets CredentialsWithheld if a
             // user name is saved.
-            return new Resolved(ProxyKind.Http, sp.Host, sp.Port, portLit ? s.ProxyUser ?? "" : "", portLit ? s.ProxyPass ?? "" : "")
-            { CredentialsWithheld = hasCreds && !portLit };
+            return new Resolved(ProxyKind.Http, sp.Host, sp.Port, matchesStoredProxy ? s.ProxyUser ?? "" : "", matchesStoredProxy ? s.ProxyPass ?? "" : "")
+            { CredentialsWithheld = hasCreds && !matchesStoredProxy };
         }
 
         var hostErr = GlobalProxyError(s.ProxyType, s.ProxyHost, s.ProxyPort);

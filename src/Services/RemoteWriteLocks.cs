@@ -39,8 +39,8 @@ public static class RemoteWriteLocks
             // RunContinuationsAsynchronously keeps a waiter from resuming inside Release's event
             // call.
             var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            Action relight = () => tcs.TrySetResult();
-            Released += relight;
+            Action wake = () => tcs.TrySetResult();
+            Released += wake;
             try
             {
                 // Subscribing before this second try catches a release that lands between the
@@ -52,7 +52,7 @@ public static class RemoteWriteLocks
                 await Task.WhenAny(tcs.Task, Task.Delay(500, ct)).ConfigureAwait(false);
                 ct.ThrowIfCancellationRequested();
             }
-            finally { Released -= relight; }
+            finally { Released -= wake; }
         }
     }
 

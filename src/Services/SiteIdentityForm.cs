@@ -130,9 +130,9 @@ public static class SiteIdentityForm
     {
         // Null text counts as empty; CRLF is folded to LF before splitting so commands don't keep
         // a trailing carriage return.
-        var (ok, invalid) = FtpPostLogin.Validate((text ?? "").Replace("\r\n", "\n").Split('\n'));
+        var (valid, invalid) = FtpPostLogin.Validate((text ?? "").Replace("\r\n", "\n").Split('\n'));
         // Invalid lines are never stored; they only go back to the caller.
-        Update(s, o => o.PostLoginCommands = ok.Count == 0 ? null : ok);
+        Update(s, o => o.PostLoginCommands = valid.Count == 0 ? null : valid);
         return invalid;
     }
 

@@ -408,10 +408,10 @@ public static class TaskRunner
             if (upload)
             {
                 var st = App.Settings;
-                var tahmin = QueuePrep.UploadTargetMapper.For(site, st, "AsIs");
+                var mapper = QueuePrep.UploadTargetMapper.For(site, st, "AsIs");
                 foreach (var (rel, (size, time)) in local)
                 {
-                    var hedef = tahmin.Map(rel, size);
+                    var hedef = mapper.Map(rel, size);
                     // Both the relative path and the mapped target name are checked, because the
                     // mapper can produce a name that falls under a skipped remote directory when
                     // rel does not.

@@ -30,8 +30,8 @@ public sealed class TransferFilter
     {
         _now = now ?? DateTime.Now;
         var errors = new List<string>();
-        var tokens = spec.Enabled && spec.ApplyToFiles;
-        if (tokens)
+        var appliesToFiles = spec.Enabled && spec.ApplyToFiles;
+        if (appliesToFiles)
         {
             _exclude = FileMask.Parse(spec.Exclude, FileMask.TransferSeparators, spec.CaseSensitive, MatchTimeout, errors);
             // Remembering the error count lets an include list whose masks all failed to parse
@@ -56,7 +56,7 @@ public sealed class TransferFilter
             }
         }
         // An enabled spec with no masks or limits filters nothing and reports Enabled as false.
-        Enabled = tokens && (_exclude.Count > 0 || _includeDeclared || _minSize is not null || _maxSize is not null
+        Enabled = appliesToFiles && (_exclude.Count > 0 || _includeDeclared || _minSize is not null || _maxSize is not null
                              || _after is not null || _before is not null);
         Errors = errors;
     }

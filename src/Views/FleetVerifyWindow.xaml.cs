@@ -282,9 +282,9 @@ public partial class FleetVerifyWindow : Window
         // A site with several bad files is counted once.
         siteCount = plan.Select(p => p.Row.Site.Id).Distinct().Count();
         // Everything that is not Missing is reported as different.
-        var iksiz = plan.Count(p => p.Fix.State == FleetVerify.FileState.Missing);
+        var missing = plan.Count(p => p.Fix.State == FleetVerify.FileState.Missing);
         return string.Format(L10n.T("{0} sitede {1} dosya yeniden yüklenecek ({2} eksik, {3} farklı).\n\nHedef klasör: {4}\n\nKuyruğa eklensin mi?"),
-            siteCount, plan.Count, iksiz, plan.Count - iksiz, verifiedDir);
+            siteCount, plan.Count, missing, plan.Count - missing, verifiedDir);
     }
 
     void Fix_Click(object sender, RoutedEventArgs e)

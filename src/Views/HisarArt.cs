@@ -277,7 +277,7 @@ public sealed class HisarArt : FrameworkElement
         // U works in 2-DIP cells; the scene is 170×100 cells.
         void U(Brush b, int x, int y, int w, int h) => R(dc, b, ox + x * p, y * p, w * p, h * p);
         // 2px ızgara üzerinde çizilir.
-        Brush sky = B(SkyP), fill = B(PanelP), yel = System.Windows.Media.Brushes.White,
+        Brush sky = B(SkyP), fill = B(PanelP), white = System.Windows.Media.Brushes.White,
               gold = B(DecorP), moon = B(MoonP), acc = B(AccentP);
         // The sky fills the whole scene first, and everything after it paints over it.
         U(sky, 0, 0, 170, 100);                               // gökyüzü
@@ -287,7 +287,7 @@ public sealed class HisarArt : FrameworkElement
             // Every fourth star is 2×2 cells and every third is gold; the rest are single white
             // cells.
             int sz = (i % 4 == 0) ? 2 : 1;
-            U(i % 3 == 0 ? gold : yel, st[i, 0], st[i, 1], sz, sz);
+            U(i % 3 == 0 ? gold : white, st[i, 0], st[i, 1], sz, sz);
         }
         U(moon, 128, 6, 6, 2); U(moon, 126, 8, 3, 6); U(moon, 128, 14, 6, 2); // ay: hilal
         U(gold, 0, 92, 170, 1);                               // Boğaz'ın sathı: ince çizgi

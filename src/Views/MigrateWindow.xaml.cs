@@ -88,10 +88,10 @@ public partial class MigrateWindow : Window
     /// <summary>Both clients, connected, disposed on every path.</summary>
     private async System.Threading.Tasks.Task WithClientsAsync(Site src, Site dst, Func<IRemoteClient, IRemoteClient, System.Threading.CancellationToken, IProgress<string>, System.Threading.Tasks.Task> work)
     {
-        var a1 = PasswordFor(src);
-        if (a1 is null) { return; }
-        var a2 = PasswordFor(dst);
-        if (a2 is null) { return; }
+        var srcPassword = PasswordFor(src);
+        if (srcPassword is null) { return; }
+        var dstPassword = PasswordFor(dst);
+        if (dstPassword is null) { return; }
         // A non-null _cts marks a running job; the Closing handler and Stop depend on it. A
         // cancelled password prompt returns before this line, so nothing is marked busy.
         _cts = new System.Threading.CancellationTokenSource();
@@ -102,8 +102,8 @@ public partial class MigrateWindow : Window
             StatusText.Text = L10n.T("Bağlanılıyor…");
             // await using disposes both clients even when connecting fails or is cancelled. b is
             // disposed before a.
-            await using var a = RemoteClientFactory.Create(src, a1);
-            await using var b = RemoteClientFactory.Create(dst, a2);
+            await using var a = RemoteClientFactory.Create(src, srcPassword);
+            await using var b = RemoteClientFactory.Create(dst, dstPassword);
             await a.ConnectAsync(_cts.Token);
             await b.ConnectAsync(_cts.Token);
             await work(a, b, _cts.Token, progress);

@@ -52,8 +52,8 @@ public partial class ScanWindow : Window
         var progress = new Progress<string>(m => StatusText.Text = m);
         try
         {
-            await using var remote2 = RemoteClientFactory.Create(_session.Site, _session.Password);
-            await remote2.ConnectAsync(_cts.Token);
+            await using var client = RemoteClientFactory.Create(_session.Site, _session.Password);
+            await client.ConnectAsync(_cts.Token);
             using var web = (ContentBox.IsChecked == true && WpBox.IsChecked == true) || url.Length > 0
                 ? new HttpScanWeb() : null;
             var opt = new ScanOptions
@@ -62,7 +62,7 @@ public partial class ScanWindow : Window
                 WordPress = WpBox.IsChecked == true,
                 SiteUrl = url.Length > 0 ? url : null,
             };
-            var scanner = new SiteScanner(remote2, web, _log);
+            var scanner = new SiteScanner(client, web, _log);
             var ct = _cts.Token;
             _report = await Task.Run(() => scanner.ScanAsync(remote, opt, ct, progress), ct);
             Show(_report);

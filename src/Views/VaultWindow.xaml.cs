@@ -301,8 +301,8 @@ public partial class VaultWindow : Window
 
     private void Source_Changed(object s, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        var robot = (SourceBox.SelectedItem as SourceChoice)?.Site is null;
-        BrowseBtn.Visibility = robot ? Visibility.Visible : Visibility.Collapsed;
+        var isLocalFolder = (SourceBox.SelectedItem as SourceChoice)?.Site is null;
+        BrowseBtn.Visibility = isLocalFolder ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void Browse_Click(object s, RoutedEventArgs e)

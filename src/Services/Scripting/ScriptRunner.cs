@@ -400,10 +400,10 @@ public sealed class ScriptRunner
             case ScriptOp.Exists:
             {
                 string p = ResolveRemote(Expand(c.Arg(0)));
-                bool ex = await Need().FileExistsAsync(p, ct);
+                bool exists = await Need().FileExistsAsync(p, ct);
                 // The result goes into $sonuc as "true" or "false", for use with an "if $sonuc ==
                 // true" line.
-                _vars["sonuc"] = ex ? "true" : "false";
+                _vars["sonuc"] = exists ? "true" : "false";
                 _log(LogLevel.Info, $"exists {p} → {_vars["sonuc"]}");
                 break;
             }
