@@ -112,20 +112,11 @@ public sealed class KeepRemoteUpToDate : IAsyncDisposable
             // The rescan runs under _flushGate like a flush. It only queues local files that are
             // new or differ from the remote; deletions lost with the overflowed buffer are not
             // recovered by it.
-            _ = System.Threading.Tasks.Task.Run(async () =>
-            {
-                try { await InitialUploadAsync(_cts.Token).ConfigureAwait(false); }
-                catch (OperationCanceledException) { }
-                catch (Exception ex)
-                {
-                    Unapplied(); // next scan retries whatever this rescan could not do
-                    _log(LogLevel.Error, L10n.T("Klasör izleme hatası: ") + SessionSecretMask.MaskAll(ex.Message));
-                }
-            });
+            _ = System.Threading.Tasks.Task.Run(() => RunUnawaitedAsync(InitialUploadAsync));
         };
 
         // The timer is created disarmed; only Reschedule arms it, always as a one-shot.
-        _timer = new System.Threading.Timer(_ => _ = TickAsync(), null,
+        _timer = new System.Threading.Timer(_ => _ = RunUnawaitedAsync(FlushAsync), null,
             System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
         // Events are enabled before the initial pass, so changes made during the scan are also
         // pending and picked up by the following flush.
@@ -175,13 +166,16 @@ public sealed class KeepRemoteUpToDate : IAsyncDisposable
         catch (ObjectDisposedException) { }
     }
 
-    private async Task TickAsync()
+    /// <summary>
+    /// Runs a flush or rescan that nobody awaits, so its failure is counted and logged here.
+    /// </summary>
+    private async Task RunUnawaitedAsync(Func<CancellationToken, Task> pass)
     {
-        try { await FlushAsync(_cts.Token).ConfigureAwait(false); }
+        try { await pass(_cts.Token).ConfigureAwait(false); }
         catch (OperationCanceledException) { }
         catch (Exception ex)
         {
-            Unapplied(); // next scan retries whatever this flush could not do
+            Unapplied(); // next scan retries whatever this pass could not do
             _log(LogLevel.Error, L10n.T("Klasör izleme hatası: ") + SessionSecretMask.MaskAll(ex.Message));
         }
     }
