@@ -331,6 +331,10 @@ public partial class EditorWindow : Window
         }
     }
 
+    /// <summary>
+    /// Only the local write is caught inside SaveAsync; a failure thrown by the upload delegate
+    /// is shown here and counts as not saved.
+    /// </summary>
     private async Task<bool> TrySaveAsync()
     {
         try { return await SaveAsync(); }
@@ -403,12 +407,9 @@ public partial class EditorWindow : Window
             // Cancel must be set before the first await, because WPF reads e.Cancel as soon as
             // this handler yields. The window is closed again later, only after a successful save.
             e.Cancel = true;           // önce sunucuya kaydet, sonra kapat
-            bool saved;
-            // Only the local write is caught inside SaveAsync; failures thrown by the upload
-            // delegate reach here. Catching them keeps this async void handler from taking the
-            // process down.
-            try { saved = await SaveAsync(); }
-            catch (Exception ex) { StateText.Text = L10n.T("Kaydedilemedi"); GalnozoMessage.Show(this, Services.Remote.SessionSecretMask.UserMessage(ex), L10n.T("Kaydedilemedi"), MessageBoxButton.OK, MessageBoxImage.Error); return; }
+            // TrySaveAsync reports a failure of the upload delegate, so this async void handler
+            // cannot take the process down.
+            bool saved = await TrySaveAsync();
             // Kaydetme sırasında yeni değişiklik yapıldıysa pencere açık kalır
             if (saved && !_dirty && !IsClosingNow) { IsClosingNow = true; try { Close(); } catch { } }
         }
