@@ -345,10 +345,11 @@ public partial class PublishWindow : Window
                 new SafePublisher(c, _log).RollbackAsync(remote, row.Id, ct));
             StatusText.Text = string.Format(L10n.T("Yayın {0} geri alındı ({1} dosya)."), row.Id, manifest.Items.Count);
             _log(LogLevel.Info, StatusText.Text);
-            // Runs after WithClientAsync has finished, so the history reload opens its own
-            // connection.
-            History_Click(sender, e);
+            // The plan is dropped before the history reload marks the window busy, which would
+            // make Invalidate a no-op. The reload runs after WithClientAsync has finished, so it
+            // opens its own connection.
             Invalidate();
+            History_Click(sender, e);
         }
         catch (PublishException ex)
         {
