@@ -518,8 +518,8 @@ public partial class VaultWindow : Window
                 await RefreshAsync(ct);
             });
         }
-        // The missing snapshots are acknowledged and then only pruned. Forget has already been
-        // applied in the first attempt.
+        // The missing snapshots are acknowledged and then forget and prune are repeated: the first
+        // forget stopped at the missing snapshots before deleting any.
         if (missing is not null)
         {
             if (GalnozoMessage.Show(this,
@@ -530,7 +530,7 @@ public partial class VaultWindow : Window
             // and the error reporting.
             var ok = await RunAsync(L10n.T("Eksik yedekler kabul ediliyor…"), (ct, _) => { _vault.AcknowledgeMissingSnapshots(); return Task.CompletedTask; });
             if (!ok) return;
-            await RunAsync(L10n.T("Eski yedekler siliniyor…"), async (ct, p) => { pr = await _vault.PruneAsync(p, ct); await RefreshAsync(ct); });
+            await RunAsync(L10n.T("Eski yedekler siliniyor…"), async (ct, p) => { await _vault.ForgetAsync(policy, dryRun: false, ct); pr = await _vault.PruneAsync(p, ct); await RefreshAsync(ct); });
         }
         // remove.Count is the preview count computed before confirmation, not a count returned by
         // the prune.
